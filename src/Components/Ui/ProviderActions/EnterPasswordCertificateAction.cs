@@ -1,0 +1,16 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public class EnterPasswordCertificateAction : UserAction
+{
+    public RemedyProperties RemedyProperties { get; }
+
+    /// <summary>
+    /// Called to produce the signed data for this prompt. It takes no arguments.
+    /// </summary>
+    public Func<SignedData> CreateSignedDataFunction { get; }
+
+    public override string Type => "enterPasswordCertificate";
+}
