@@ -63,7 +63,7 @@ public class SessionCollectionLogic : IAsyncDisposable
       /// <summary>
       ///     Indicates that the current state should be sent to Ui.
       /// </summary>
-      public event Action? OnSendCurrentState;
+      public event System.Action? OnSendCurrentState;
 
       /// <summary>
       /// Indicates that the profile switch is complete.
@@ -486,7 +486,7 @@ public class SessionCollectionLogic : IAsyncDisposable
       /// <returns>A task that represents the asynchronous operation.</returns>
       public async Task RemoveProfileConfigurationUserActionAsync()
       {
-            await CurrentSessionLogic!.AbortPendingUserActionsAsync(typeof(ProviderActions.ProfileConfigurationUpdateAction)).ConfigureAwait(false);
+            await CurrentSessionLogic!.AbortPendingUserActionsAsync(typeof(Components.Ui.ProviderActions.ProfileConfigurationUpdateAction)).ConfigureAwait(false);
       }
 
       #endregion

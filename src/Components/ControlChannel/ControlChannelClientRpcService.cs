@@ -148,7 +148,7 @@ public class ControlChannelClientRpcService
         // The check avoids serializing the whole app map when debug logging is off.
         if (Debug.Log.IsDebugEnabled)
         {
-            Debug.Log.Debug($"On Apps Update notification '{Json.Serializer.ToJson(apps)}'");
+            Debug.Log.Debug($"On Apps Update notification '{Utility.Json.Serializer.ToJson(apps)}'");
         }
 
         var appsContract = new AppsContract { Apps = apps };
@@ -160,7 +160,7 @@ public class ControlChannelClientRpcService
     {
         if (Debug.Log.IsDebugEnabled)
         {
-            Debug.Log.Debug($"On Send Logs notification '{Json.Serializer.ToJson(node)}'");
+            Debug.Log.Debug($"On Send Logs notification '{Utility.Json.Serializer.ToJson(node)}'");
         }
 
         var contract = ConvertToContract<SendLogsContract>(node);
@@ -173,13 +173,13 @@ public class ControlChannelClientRpcService
         }
         catch (NotImplementedException)
         {
-            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000);
+            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, errorData: null);
         }
         catch (Exception e)
         {
             const string message = "Failed to collect logs. ";
             Debug.Log.Error($"{message}{e.ToString()}");
-            throw new RemoteInvocationException($"{message}{e.Message}", -32000);
+            throw new RemoteInvocationException($"{message}{e.Message}", -32000, errorData: null);
         }
     }
 
@@ -207,7 +207,7 @@ public class ControlChannelClientRpcService
         if (contract is null)
         {
             Debug.Log.Warn("Failed to convert control channel contract.");
-            throw new RemoteInvocationException("Invalid request", -32600);
+            throw new RemoteInvocationException("Invalid request", -32600, errorData: null);
         }
         return contract;
     }

@@ -61,7 +61,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     }
 
     private readonly Object _networkActivityLock = new();
-    private readonly ClientApps.ClientAppLogic _clientAppLogic;
+    private ClientApps.ClientAppLogic _clientAppLogic;
     private readonly ClientType _clientType;
     private readonly ConnectedLogicFactory _connectedLogicFactory;
     private readonly ControllerApi _controllerApi;
@@ -333,7 +333,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         var currentTime = Time.GetTimeInSecondsSinceStart();
         // An empty site list with the change flag set makes synchronization drop every site
         // connection; the driver and client apps are then processed to follow that.
-        await _sitesLogic.SynchronizeSitesAsync(new Sites(), true, currentTime).ConfigureAwait(false);
+        await _sitesLogic.SynchronizeSitesAsync(new Sites.Types.Sites(), true, currentTime).ConfigureAwait(false);
         ProcessVpnDriver(currentTime);
         await _clientAppLogic.ProcessAsync();
     }
@@ -939,7 +939,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             ClearLoginSettings();
             _platformTools.ClearCookies();
             _statusProvider.AppSettings.Setup.ClearRememberMe();
-            if (Profile.IdentityProvider is CertificateProvider certProvider)
+            if (Profile.IdentityProvider is IdentityProviders.CertificateProvider certProvider)
             {
                 certProvider.SecureCertificate.RemoveCertificatePin();
             }

@@ -110,7 +110,7 @@ public class StatusProvider : IActionCenterConsumer
     public event SamlLinkDelegate? OnSendSamlLink;
     public event WeblinkActivatedDelegate? OnSendWeblink;
     public event LogoutDelegate? OnLogout;
-    public event Action? OnWebStatusUpdated;
+    public event System.Action? OnWebStatusUpdated;
 
     public StatusProvider(SetupLogic setupLogic, LogPackageHandler logPackageHandler, ISettingsManager settingsManager,
         ISecureStorage secureStorage, ISystemInformationProvider systemInformationProvider,

@@ -1,0 +1,24 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+/// <summary>
+/// One entry of a one-of group. Type is the RPC method name the remedy would otherwise come as.
+/// </summary>
+public class RemedyActionContract
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; }
+
+    [JsonPropertyName("actionIdentifier")]
+    public string ActionIdentifier { get; set; }
+
+    [JsonPropertyName("claimSuffix")]
+    public string ClaimSuffix { get; set; }
+
+    [JsonPropertyName("providerId")]
+    public string ProviderId { get; set; }
+}

@@ -1,0 +1,18 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error;
+
+/// <summary>
+/// The body of a 412 answer during on-boarding.
+/// </summary>
+public class OnBoardingRestErrorContract : RestErrorContract
+{
+    [JsonPropertyName("otpRequired")]
+    public bool OtpRequired { get; set; }
+
+    [JsonPropertyName("otpMessage")]
+    public string OtpMessage { get; set; }
+
+    [JsonPropertyName("username")]
+    public string Username { get; set; }
+}

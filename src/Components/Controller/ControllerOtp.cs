@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.Controller;
+
+public static class ControllerOtp
+{
+    /// <summary>
+    /// The display text for a refused OTP, push or FIDO2 answer.
+    /// </summary>
+    public static string GetOtpErrorMessage(bool isPush, bool isFido2, bool isInvalidInput) => throw new NotImplementedException();
+}

@@ -1,0 +1,30 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources.AuthenticationDisplayStrategy;
+
+namespace Shared.Client.Logic.Components.Controller.Interfaces;
+
+public interface IControllerLoginApi
+{
+    event Func<Task<bool>> OnCollectiveFailoverTriggeredAsync;
+
+    bool IsControllerInitialized();
+
+    void InitializeController(ControllerUrl controllerUrl, string caFingerprint, string identityProviderName, string nextCaFingerprint,
+        out IdentityProvider identityProvider, out string newCertificate, out string newCertificateFingerprint);
+
+    Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages);
+
+    Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled);
+
+    Task<ProviderNameObject> GetProviderDetailsAsync(string providerName);
+
+    IOtpSeed InitializeOnBoardingOtpSeed();
+
+    Task<bool> IsDnsResponsive();
+
+    void CleanUp();
+}

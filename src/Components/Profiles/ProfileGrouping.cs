@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.Profiles;
+
+/// <summary>
+/// A profile's place in its failover group. A weight of 0 marks the fallback profile.
+/// </summary>
+public class ProfileGrouping
+{
+    public uint? Weight { get; set; }
+}

@@ -1,0 +1,15 @@
+using Shared.Base.Types;
+
+namespace Shared.Client.Logic.Components.Session;
+
+public class LoggingInState : SessionLogicState
+{
+    public LoggingInState(SessionLogic logic) : base(logic)
+    {
+    }
+
+    public override Task ProcessAsync(Time currentTime)
+    {
+        throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.Session;
+
+public delegate void SitesUnreachableUpdatedDelegate(List<string> fallbackSites, List<string> unreachableSites);

@@ -1,0 +1,2 @@
+// StatusProvider imports this namespace; no type lives in it yet.
+namespace Shared.Client.Logic.Components.Tunnel;

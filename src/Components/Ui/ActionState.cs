@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.Ui;
+
+public enum ActionState
+{
+    CREATED,
+    WAITING,
+    SUBMITTED,
+    FINISHED
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.Ui.Interfaces;
+
+public interface IActionCenterSession
+{
+}

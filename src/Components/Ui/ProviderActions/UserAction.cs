@@ -1,0 +1,47 @@
+using Shared.Client.Logic.Components.Ui.Interfaces;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// Base of the prompts the UI addresses by id. Type names the prompt kind for the UI.
+/// </summary>
+public abstract class UserAction : Action, IUserAction
+{
+    protected UserAction()
+    {
+    }
+
+    protected UserAction(string id, string message, string? title, string? groupId, bool dismissable)
+    {
+        Id = id;
+        Message = message;
+        Title = title;
+        Dismissable = dismissable;
+        if (groupId is not null)
+        {
+            GroupIds.Add(groupId);
+        }
+    }
+
+    public string Id { get; protected init; }
+
+    public string Message { get; protected init; }
+
+    public string? Title { get; }
+
+    public bool Dismissable { get; }
+
+    public bool NotSupported { get; protected init; }
+
+    public abstract string Type { get; }
+
+    public virtual Task ActivateAsync()
+    {
+        throw new NotImplementedException();
+    }
+
+    public virtual Task DeactivateAsync()
+    {
+        throw new NotImplementedException();
+    }
+}

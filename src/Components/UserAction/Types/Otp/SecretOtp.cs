@@ -1,0 +1,25 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+/// <summary>
+/// A new TOTP secret for the user to enrol.
+/// </summary>
+public class SecretOtp : IOtpSeed
+{
+    public SecretOtp(string secret, string barcode, string otpAuthUrl, OtpInputType inputType)
+    {
+        Secret = secret;
+        Barcode = barcode;
+        OtpAuthUrl = otpAuthUrl;
+        InputType = inputType;
+    }
+
+    public string Secret { get; }
+
+    public string Barcode { get; }
+
+    public string OtpAuthUrl { get; }
+
+    public OtpInputType InputType { get; }
+}

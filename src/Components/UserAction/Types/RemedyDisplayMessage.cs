@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.UserAction.Types;
+
+public class RemedyDisplayMessage : Remedy
+{
+    public RemedyDisplayMessage(string message, string actionIdentifier, string? groupId)
+        : base(message, actionIdentifier, groupId)
+    {
+    }
+}

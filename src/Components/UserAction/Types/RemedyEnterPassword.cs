@@ -1,0 +1,14 @@
+namespace Shared.Client.Logic.Components.UserAction.Types;
+
+public class RemedyEnterPassword : Remedy
+{
+    public RemedyEnterPassword(string message, RemedyProperties remedyProperties, string actionIdentifier, string? groupId)
+        : base(message, actionIdentifier, groupId)
+    {
+        RemedyProperties = remedyProperties;
+    }
+
+    public RemedyProperties RemedyProperties { get; }
+
+    public override string ToString() => $"{base.ToString()}, RemedyProperties: {RemedyProperties}";
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Exceptions;
+
+public class NoEntitlementException : Exception
+{
+}

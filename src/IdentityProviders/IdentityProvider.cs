@@ -1,0 +1,26 @@
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Shared.Client.Logic.IdentityProviders;
+
+/// <summary>
+/// A way to sign in (credentials, external, certificate). It builds the authentication body and
+/// holds a one-shot token until DiscardToken.
+/// </summary>
+public abstract class IdentityProvider(string name)
+{
+    public string Name { get; } = name;
+
+    /// <summary>
+    /// True when renewing the claims token needs the user.
+    /// </summary>
+    public virtual bool RequireUiAction => throw new NotImplementedException();
+
+    public virtual void DiscardToken() => throw new NotImplementedException();
+
+    public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
+
+    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject) => throw new NotImplementedException();
+
+    public override string ToString() => Name;
+}

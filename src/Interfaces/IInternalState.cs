@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Interfaces;
+
+public interface IInternalState
+{
+}

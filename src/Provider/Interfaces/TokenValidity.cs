@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public enum TokenValidity
+{
+    Valid,
+    Expiring,
+    Expired,
+}

@@ -1,0 +1,2 @@
+// VpnDriverCommunication.cs imports this namespace; no type lives in it yet.
+namespace Shared.Base.Exceptions;

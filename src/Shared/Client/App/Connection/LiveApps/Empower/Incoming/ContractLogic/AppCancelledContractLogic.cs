@@ -1,0 +1,18 @@
+using System.Threading.Tasks;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class AppCancelledContractLogic : ContractLogicBase<AppCancelledContract>
+{
+    public AppCancelledContractLogic(AppCancelledContract contract) : base(contract)
+    {
+    }
+
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        await (statusProvider.ActionCenter?.AppCancelledAsync(Contract.Id) ?? Task.CompletedTask).ConfigureAwait(false);
+        return null;
+    }
+}

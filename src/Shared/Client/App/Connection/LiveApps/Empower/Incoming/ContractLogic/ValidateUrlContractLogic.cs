@@ -1,0 +1,18 @@
+using System;
+using System.Threading.Tasks;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class ValidateUrlContractLogic : ContractLogicBase<UrlContract>
+{
+    public ValidateUrlContractLogic(UrlContract contract) : base(contract)
+    {
+    }
+
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        throw new NotImplementedException();
+    }
+}

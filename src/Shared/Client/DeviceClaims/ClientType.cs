@@ -1,0 +1,10 @@
+namespace Shared.Client.DeviceClaims;
+
+public enum ClientType
+{
+    Desktop,
+    Web,
+    Connector,
+    Sso,
+    Headless,
+}

@@ -1,0 +1,2 @@
+// SessionLogic imports this namespace; no type lives in it yet.
+namespace Shared.Client.Extensions;

@@ -1,0 +1,13 @@
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// The entitlements of the user at one site.
+/// </summary>
+public class SiteEntitlement
+{
+    public string SiteName { get; set; }
+    public List<Entitlement> Entitlements { get; set; } = [];
+
+    public string ToEntitlementLogString() =>
+        $"Site '{SiteName}': {Entitlements.Count} entitlement(s), policies: {string.Join(", ", Entitlements.SelectMany(e => e.PolicyNames))}";
+}

@@ -1,0 +1,9 @@
+namespace Shared.Http.Exceptions;
+
+public class HttpPreconditionFailedException : HttpException
+{
+    public HttpPreconditionFailedException(string message, string body)
+        : base(412, message, body)
+    {
+    }
+}

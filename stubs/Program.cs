@@ -1,0 +1,15 @@
+// The stand-ins, one command each; the README names what each stands in for.
+namespace Stubs;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            default:
+                Console.Error.WriteLine("usage: dotnet run --project stubs -- controller|driver|gateway|ui PORT [...]");
+                return 2;
+        }
+    }
+}
