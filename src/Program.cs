@@ -1,6 +1,74 @@
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.App.Connection.LiveApps.Empower;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ClientIdle;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Factory;
+using Shared.Debug;
+using Shared.Utility.Json;
+
 namespace Shared.Client.Logic;
 
+/// <summary>
+/// The start: `Program [settings.json]`. Reads the settings (by default settings.json beside the
+/// program; a relative data folder is taken from the settings file's folder), creates and joins
+/// the parts, serves the UI and runs the processing loop until the UI quits.
+/// </summary>
 public static class Program
 {
-    public static int Main(string[] args) => throw new NotImplementedException();
+    private static readonly TimeSpan _processingInterval = TimeSpan.FromMilliseconds(250);
+
+    public static async Task<int> Main(string[] args)
+    {
+        string settingsPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "settings.json"));
+        ServiceSettings settings = File.ReadAllText(settingsPath).ToObject<ServiceSettings>();
+        string dataFolder = Path.Combine(Path.GetDirectoryName(settingsPath)!, settings.DataFolder);
+        Directory.CreateDirectory(dataFolder);
+        Log.LogFolder = dataFolder;
+        Log.Level = settings.LogLevel;
+        Log.Info($"Starting with '{settingsPath}', data in '{dataFolder}'.");
+
+        var settingsManager = new FileSettingsManager(dataFolder);
+        var appSettings = new AppSettings
+        {
+            AutoStart = settingsManager.AutoStart,
+            AutoSaml = settingsManager.AutoSaml,
+            PinCaching = settingsManager.PinCaching,
+            NoIntroMessage = settingsManager.NoIntroMessage,
+            ClientType = settings.ClientType,
+        };
+        var sessionCollection = new SessionCollection();
+        var statusProvider = new StatusProvider(new SetupLogic(), new LogPackageHandler(), settingsManager,
+            new FileSecureStorage(dataFolder), new SystemInformationProvider(), new VersionUpdateLogic(), appSettings,
+            sessionCollection);
+        var sessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), sessionCollection, new ClientIdleLogic());
+        statusProvider.SessionCollectionLogic = sessionCollectionLogic;
+
+        var quit = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        statusProvider.OnShutdown += () => quit.TrySetResult();
+        await using var server = new EmpowerServer(statusProvider, sessionCollection, settings.ClientType == ClientType.Web, settings.UiPort);
+        server.Start();
+
+        while (!quit.Task.IsCompleted)
+        {
+            try
+            {
+                await sessionCollectionLogic.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+            }
+            catch (Exception exception)
+            {
+                Log.Error($"Processing failed: {exception}");
+            }
+
+            await Task.WhenAny(quit.Task, Task.Delay(_processingInterval));
+        }
+
+        Log.Info("Quitting.");
+        await sessionCollectionLogic.DisposeAsync();
+        return 0;
+    }
 }

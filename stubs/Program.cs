@@ -7,6 +7,7 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "ui": return Ui.RunAsync(int.Parse(args[1])).GetAwaiter().GetResult();
             default:
                 Console.Error.WriteLine("usage: dotnet run --project stubs -- controller|driver|gateway|ui PORT [...]");
                 return 2;

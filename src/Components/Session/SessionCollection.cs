@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Shared.Client.Logic.Components.Profiles;
 
 namespace Shared.Client.Logic.Components.Session;
@@ -9,6 +10,9 @@ namespace Shared.Client.Logic.Components.Session;
 public class SessionCollection
 {
     private ISessionLogic? _currentSessionLogic;
+    private readonly ConcurrentQueue<ISessionLogic> _sessionRemovals = new();
+    private readonly ConcurrentQueue<Profile> _sessionAdditions = new();
+    private readonly ConcurrentQueue<Profile> _sessionSelections = new();
 
     /// <summary>
     /// Raised with the incoming session before it becomes current.
@@ -29,13 +33,13 @@ public class SessionCollection
         }
     }
 
-    public IEnumerable<Profile> Profiles => throw new NotImplementedException();
+    public IEnumerable<Profile> Profiles => SessionLogics.Select(sessionLogic => sessionLogic.Profile);
 
-    public Profile? SelectedProfile => throw new NotImplementedException();
+    public Profile? SelectedProfile => CurrentSessionLogic?.Profile;
 
     public bool HasQueuedSessionSelections()
     {
-        throw new NotImplementedException();
+        return !_sessionSelections.IsEmpty;
     }
 
     /// <summary>
@@ -53,17 +57,17 @@ public class SessionCollection
 
     public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic)
     {
-        throw new NotImplementedException();
+        return _sessionRemovals.TryDequeue(out sessionLogic);
     }
 
     public bool TryDequeueSessionAddition(out Profile profile)
     {
-        throw new NotImplementedException();
+        return _sessionAdditions.TryDequeue(out profile);
     }
 
     public bool TryDequeueSessionSelection(out Profile profile)
     {
-        throw new NotImplementedException();
+        return _sessionSelections.TryDequeue(out profile);
     }
 
     /// <summary>
@@ -72,16 +76,27 @@ public class SessionCollection
     /// </summary>
     public Profile? GetFirstPrioritizedProfile(Profile? groupOf = null)
     {
+        if (!Profiles.Any())
+        {
+            return null;
+        }
+
         throw new NotImplementedException();
     }
 
     public void QueueSessionSelection(Profile profile)
     {
-        throw new NotImplementedException();
+        _sessionSelections.Enqueue(profile);
     }
 
-    public Task ClearSessionsAsync()
+    public async Task ClearSessionsAsync()
     {
-        throw new NotImplementedException();
+        CurrentSessionLogic = null;
+        foreach (ISessionLogic sessionLogic in SessionLogics)
+        {
+            await sessionLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        SessionLogics.Clear();
     }
 }

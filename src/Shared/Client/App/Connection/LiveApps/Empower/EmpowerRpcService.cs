@@ -692,7 +692,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             Log.Warn("Web Client attempted an API that is not allowed.");
             // The exception goes back to the caller as a JSON-RPC error with code -10 and message
             // "Not allowed". Anything that matches on these values has to change along with them.
-            throw new RemoteInvocationException("Not allowed", -10, null);
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
     }
 }

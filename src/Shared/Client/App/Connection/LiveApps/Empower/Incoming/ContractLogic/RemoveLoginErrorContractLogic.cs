@@ -1,7 +1,7 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -13,6 +13,8 @@ public class RemoveLoginErrorContractLogic : ContractLogicBase<RespondGenericCon
 
     public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        statusProvider.GetPendingConsumerActions().FindFirstLoginAction()?.RemoveErrorMessage();
+        statusProvider.SendCurrentState();
+        return Task.FromResult<object>(null);
     }
 }

@@ -1,0 +1,45 @@
+using System.Collections.Concurrent;
+using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower;
+
+/// <summary>
+/// A UI connection that can wait until every request it took has been answered, so that the
+/// service ends only after the UI got the answer to its quit.
+/// </summary>
+public class EmpowerJsonRpc : JsonRpc
+{
+    private readonly ConcurrentDictionary<RequestId, bool> _unanswered = new();
+
+    public EmpowerJsonRpc(IJsonRpcMessageHandler messageHandler) : base(messageHandler)
+    {
+    }
+
+    public async Task WhenAnsweredAsync()
+    {
+        while (!_unanswered.IsEmpty && !Completion.IsCompleted)
+        {
+            await Task.Delay(10).ConfigureAwait(false);
+        }
+    }
+
+    protected override ValueTask<JsonRpcMessage> DispatchRequestAsync(JsonRpcRequest request, TargetMethod targetMethod, CancellationToken cancellationToken)
+    {
+        if (request.IsResponseExpected)
+        {
+            _unanswered[request.RequestId] = true;
+        }
+
+        return base.DispatchRequestAsync(request, targetMethod, cancellationToken);
+    }
+
+    protected override void OnResponseSent(JsonRpcMessage response)
+    {
+        base.OnResponseSent(response);
+        if (response is IJsonRpcMessageWithId answer)
+        {
+            _unanswered.TryRemove(answer.RequestId, out _);
+        }
+    }
+}

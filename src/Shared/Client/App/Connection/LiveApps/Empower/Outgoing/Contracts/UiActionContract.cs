@@ -1,0 +1,37 @@
+using System.Text.Json.Serialization;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Extensions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+
+/// <summary>
+/// A pending action as the UI shows it. Login actions have no id, type or message of their own:
+/// their type is their class name.
+/// </summary>
+public class UiActionContract
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; }
+
+    [JsonPropertyName("type")]
+    public string Type { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; }
+
+    [JsonPropertyName("errorMessage")]
+    public string ErrorMessage { get; set; }
+
+    public static UiActionContract FromAction(IAction action)
+    {
+        var userAction = action as UserAction;
+        return new UiActionContract
+        {
+            Id = (action as IUserAction)?.Id,
+            Type = userAction?.Type ?? action.PrintClassName(),
+            Message = userAction?.Message,
+            ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
+        };
+    }
+}

@@ -1,0 +1,145 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading.Channels;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using StreamJsonRpc;
+using ClientProgram = Shared.Client.Logic.Program;
+
+namespace Program.Tests.TestSupport;
+
+/// <summary>
+/// The client service started in-process the README's way (Main with a settings file), in its
+/// own folder on a free UI port, and a UI connected to it that keeps every notification.
+/// </summary>
+public sealed class ServiceRun : IAsyncDisposable
+{
+    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+
+    private ServiceRun(string folder, Task<int> exit)
+    {
+        Folder = folder;
+        Exit = exit;
+    }
+
+    /// <summary>
+    /// Holds settings.json and the data folder "data".
+    /// </summary>
+    public string Folder { get; }
+
+    public string DataFolder => Path.Combine(Folder, "data");
+
+    public Task<int> Exit { get; }
+
+    public int Port { get; private set; }
+
+    /// <summary>
+    /// Starts the service in folder (a new temp folder when null), reusing its data folder.
+    /// </summary>
+    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop")
+    {
+        folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
+        int port = FreePort();
+        string settingsPath = Path.Combine(folder, "settings.json");
+        File.WriteAllText(settingsPath, JsonSerializer.Serialize(new
+        {
+            uiPort = port,
+            driverHost = "127.0.0.1",
+            driverPort = FreePort(),
+            dataFolder = "data",
+            logLevel = "Debug",
+            clientType,
+        }));
+        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port };
+        // Waits for the UI port to open.
+        await using Ui probe = await run.ConnectAsync();
+        return run;
+    }
+
+    /// <summary>
+    /// Connects a UI; its notifications are read with NextAsync.
+    /// </summary>
+    public async Task<Ui> ConnectAsync()
+    {
+        DateTime deadline = DateTime.UtcNow + Timeout;
+        while (true)
+        {
+            var client = new TcpClient();
+            try
+            {
+                await client.ConnectAsync(IPAddress.Loopback, Port);
+                return new Ui(client);
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline && !Exit.IsCompleted)
+            {
+                client.Dispose();
+                await Task.Delay(50);
+            }
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!Exit.IsCompleted)
+        {
+            await using Ui ui = await ConnectAsync();
+            await ui.InvokeAsync<object>("quit");
+        }
+
+        await Exit.WaitAsync(Timeout);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public sealed class Ui : IAsyncDisposable
+    {
+        private readonly TcpClient _client;
+        private readonly JsonRpc _rpc;
+        private readonly Channel<(string Method, object Value)> _notifications = Channel.CreateUnbounded<(string, object)>();
+
+        public Ui(TcpClient client)
+        {
+            _client = client;
+            NetworkStream stream = client.GetStream();
+            _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
+            _rpc.AddLocalRpcMethod("currentState", new Action<CurrentStateContract>(state => _notifications.Writer.TryWrite(("currentState", state))));
+            _rpc.AddLocalRpcMethod("shutdown", new Action(() => _notifications.Writer.TryWrite(("shutdown", null))));
+            _rpc.StartListening();
+        }
+
+        public Task<T> InvokeAsync<T>(string method, params object[] arguments)
+        {
+            return _rpc.InvokeAsync<T>(method, arguments).WaitAsync(Timeout);
+        }
+
+        /// <summary>
+        /// The next notification named method, skipping others.
+        /// </summary>
+        public async Task<T> NextAsync<T>(string method)
+        {
+            using var timeout = new CancellationTokenSource(Timeout);
+            while (true)
+            {
+                (string name, object value) = await _notifications.Reader.ReadAsync(timeout.Token);
+                if (name == method)
+                {
+                    return (T)value;
+                }
+            }
+        }
+
+        public ValueTask DisposeAsync()
+        {
+            _rpc.Dispose();
+            _client.Dispose();
+            return ValueTask.CompletedTask;
+        }
+    }
+}
