@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Logic.Components.Controller.Contracts;
 
 /// <summary>
@@ -5,4 +7,18 @@ namespace Shared.Client.Logic.Components.Controller.Contracts;
 /// </summary>
 public class AuthorizationResponseContract
 {
+    /// <summary>
+    /// One JWT per site; the payload is an EntitlementTokenContract.
+    /// </summary>
+    [JsonPropertyName("entitlementTokens")]
+    public List<string> EntitlementTokens { get; set; } = [];
+
+    /// <summary>
+    /// A new claims token, when the controller gives one with the entitlements.
+    /// </summary>
+    [JsonPropertyName("claimsToken")]
+    public string ClaimsToken { get; set; }
+
+    [JsonPropertyName("messageOfTheDay")]
+    public string MessageOfTheDay { get; set; }
 }

@@ -7,6 +7,15 @@ namespace Shared.Client.Logic.Components.Controller.Contracts;
 /// </summary>
 public class LoginContract
 {
+    [JsonPropertyName("providerName")]
+    public string ProviderName { get; set; }
+
+    [JsonPropertyName("username")]
+    public string Username { get; set; }
+
+    [JsonPropertyName("password")]
+    public string Password { get; set; }
+
     [JsonPropertyName("onBoardingCookie")]
     public string OnBoardingCookie { get; set; }
 

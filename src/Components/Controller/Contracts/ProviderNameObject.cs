@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Logic.Components.Controller.Contracts;
 
 /// <summary>
@@ -5,4 +7,15 @@ namespace Shared.Client.Logic.Components.Controller.Contracts;
 /// </summary>
 public class ProviderNameObject
 {
+    [JsonPropertyName("id")]
+    public Guid Id { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
+    /// <summary>
+    /// "Credentials" for a user name and password.
+    /// </summary>
+    [JsonPropertyName("type")]
+    public string Type { get; set; }
 }
