@@ -7,6 +7,7 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "controller": return Controller.ControllerStub.Run(args[1..]);
             default:
                 Console.Error.WriteLine("usage: dotnet run --project stubs -- controller|driver|gateway|ui PORT [...]");
                 return 2;

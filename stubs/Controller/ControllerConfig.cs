@@ -1,0 +1,40 @@
+using System.Text.Json.Serialization;
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Stubs.Controller;
+
+/// <summary>
+/// The controller stand-in's input (stubs/controller.json).
+/// </summary>
+public class ControllerConfig
+{
+    /// <summary>
+    /// The profile name in the printed profile URL.
+    /// </summary>
+    [JsonPropertyName("profileName")]
+    public string ProfileName { get; set; }
+
+    [JsonPropertyName("messageOfTheDay")]
+    public string MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// How many users may hold a licence at once; one more gets 402 on authorization.
+    /// </summary>
+    [JsonPropertyName("licensedUsers")]
+    public int LicensedUsers { get; set; }
+
+    [JsonPropertyName("claimsTokenMinutes")]
+    public int ClaimsTokenMinutes { get; set; } = 1440;
+
+    [JsonPropertyName("entitlementTokenMinutes")]
+    public int EntitlementTokenMinutes { get; set; } = 60;
+
+    [JsonPropertyName("identityProviders")]
+    public List<ProviderNameObject> IdentityProviders { get; set; } = [];
+
+    [JsonPropertyName("users")]
+    public List<UserConfig> Users { get; set; } = [];
+
+    [JsonPropertyName("sites")]
+    public List<SiteConfig> Sites { get; set; } = [];
+}

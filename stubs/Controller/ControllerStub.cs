@@ -1,0 +1,270 @@
+// Stands in for the controller: the sign-in service that a profile's session talks to over HTTPS
+// (ControllerFetcher's paths). It is not rebuilt; it does the real work from its config file:
+// users and passwords of its identity providers, a licensed-user limit, and the sites that each
+// user's policies entitle them to. Its CA, made at start, signs its server certificate, the
+// clients' VPN certificates and (RS256) the claims and entitlement tokens.
+using System.Buffers.Binary;
+using System.Net;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Contracts.Error;
+using Shared.Client.Tokens;
+using Shared.Client.Tokens.Contracts;
+using Shared.Utility.Json;
+
+namespace Stubs.Controller;
+
+public sealed class ControllerStub : IDisposable
+{
+    private readonly ControllerConfig _config;
+    private readonly CertificateAuthority _authority = new();
+    private readonly HashSet<string> _licensedUsers = [];
+    private readonly HashSet<string> _revokedTokenIds = [];
+    private WebApplication _app;
+
+    private ControllerStub(ControllerConfig config)
+    {
+        _config = config;
+    }
+
+    public int Port { get; private set; }
+
+    /// <summary>
+    /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
+    /// </summary>
+    public string ProfileUrl =>
+        $"https://127.0.0.1:{Port}/?ca={_authority.CaFingerprint}" +
+        $"&idp={Uri.EscapeDataString(_config.IdentityProviders.FirstOrDefault()?.Name ?? "")}" +
+        $"&name={Uri.EscapeDataString(_config.ProfileName ?? "")}";
+
+    /// <summary>
+    /// `controller PORT [config.json]`: serves until the process is stopped.
+    /// </summary>
+    public static int Run(string[] args)
+    {
+        if (args.Length < 1 || !int.TryParse(args[0], out var port))
+        {
+            Console.Error.WriteLine("usage: dotnet run --project stubs -- controller PORT [config.json]");
+            return 2;
+        }
+
+        using var controller = Start(port, args.ElementAtOrDefault(1));
+        Console.WriteLine(controller.ProfileUrl);
+        controller._app.WaitForShutdown();
+        return 0;
+    }
+
+    /// <summary>
+    /// Starts the controller on 127.0.0.1 (port 0 picks a free one). Without a config path it reads
+    /// controller.json beside the program.
+    /// </summary>
+    public static ControllerStub Start(int port, string configPath = null)
+    {
+        var config = File.ReadAllText(configPath ?? Path.Combine(AppContext.BaseDirectory, "controller.json")).ToObject<ControllerConfig>();
+        var controller = new ControllerStub(config);
+        controller.Listen(port);
+        return controller;
+    }
+
+    private void Listen(int port)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseKestrelHttpsConfiguration();
+        var serverCertificate = _authority.CreateServerCertificate();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(serverCertificate)));
+        _app = builder.Build();
+
+        _app.Use(async (context, next) =>
+        {
+            await next(context);
+            Console.WriteLine($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
+        });
+        _app.MapGet("/certificate-authority/ca/", () => Json(new CertificateContract { Certificate = _authority.CaPem }));
+        _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) =>
+            WithClaims(request, _ => Error(StatusCodes.Status404NotFound, "There is no next CA certificate.")));
+        _app.MapGet("/identity-providers/by-id/{id}", (string id) =>
+            IdentityProvider(_config.IdentityProviders.Find(provider => provider.Id.ToString() == id)));
+        _app.MapGet("/identity-providers/{name}", (string name) =>
+            IdentityProvider(_config.IdentityProviders.Find(provider => provider.Name == name)));
+        _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await ReadAsync<LoginContract>(request)));
+        _app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
+            WithClaims(request, claims => Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(claims.Username, claims.DistinguishedName, claims.TokenId) })));
+        _app.MapGet("/authorization/", (HttpRequest request) => WithClaims(request, Authorize));
+        _app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
+        {
+            var publicKey = await ReadAsync<PublicKeyContract>(request);
+            return WithClaims(request, claims => Json(new CertificateContract
+            {
+                Certificate = _authority.SignClientCertificate(publicKey.PublicKey, claims.DistinguishedName, 30),
+            }));
+        });
+        _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
+
+        _app.Start();
+        Port = new Uri(_app.Urls.First()).Port;
+    }
+
+    private static async Task<T> ReadAsync<T>(HttpRequest request)
+    {
+        using var reader = new StreamReader(request.Body);
+        return (await reader.ReadToEndAsync()).ToObject<T>();
+    }
+
+    private static IResult Json(object value) => Results.Content(value.ToJson(), "application/json");
+
+    private static IResult Error(int statusCode, string message) =>
+        Results.Content(new RestErrorContract { Message = message }.ToJson(), "application/json", Encoding.UTF8, statusCode);
+
+    private static IResult IdentityProvider(ProviderNameObject provider) =>
+        provider == null ? Error(StatusCodes.Status404NotFound, "No such identity provider.") : Json(provider);
+
+    private UserConfig FindUser(string username) => _config.Users.Find(user => user.Username == username);
+
+    private static string DistinguishedName(UserConfig user) => $"CN={user.Username},OU={user.IdentityProvider}";
+
+    private static long Seconds(DateTimeOffset time) => time.ToUnixTimeSeconds();
+
+    /// <summary>
+    /// The user's sites and, per site, the entitlements that one of the user's policies grants,
+    /// each with only those policies.
+    /// </summary>
+    private List<(SiteConfig Site, List<Entitlement> Entitlements)> SitesOf(UserConfig user) =>
+        _config.Sites
+            .Select(site => (site, site.Entitlements
+                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList() })
+                .Where(entitlement => entitlement.PolicyNames.Count > 0)
+                .ToList()))
+            .Where(site => site.Item2.Count > 0)
+            .ToList();
+
+    private string CreateClaimsToken(string username, string distinguishedName, string tokenId)
+    {
+        var now = DateTimeOffset.UtcNow;
+        return _authority.SignJwt(new ClaimsTokenInfo
+        {
+            Username = username,
+            DistinguishedName = distinguishedName,
+            TokenId = tokenId,
+            IssuedAt = Seconds(now),
+            Expires = Seconds(now.AddMinutes(_config.ClaimsTokenMinutes)),
+        });
+    }
+
+    private IResult Authenticate(LoginContract login)
+    {
+        var provider = _config.IdentityProviders.Find(provider => provider.Name == login.ProviderName);
+        var user = FindUser(login.Username);
+        if (provider?.Type != "Credentials" || user?.IdentityProvider != provider.Name || user.Password != login.Password)
+        {
+            return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
+        }
+
+        var sites = SitesOf(user).Select(site => site.Site).ToList();
+        return Json(new AuthenticationResponseContract
+        {
+            ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
+            DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
+            DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
+            PasswordWarning = user.PasswordExpiresInDays is { } days
+                ? new PasswordWarningContract { Message = $"Your password expires in {days} day(s).", Expires = DateTime.UtcNow.AddDays(days) }
+                : null,
+        });
+    }
+
+    private IResult Authorize(ClaimsTokenInfo claims)
+    {
+        lock (_licensedUsers)
+        {
+            if (!_licensedUsers.Contains(claims.Username) && _licensedUsers.Count >= _config.LicensedUsers)
+            {
+                return Error(StatusCodes.Status402PaymentRequired, $"The licensed-user limit ({_config.LicensedUsers}) is reached.");
+            }
+
+            _licensedUsers.Add(claims.Username);
+        }
+
+        var user = FindUser(claims.Username);
+        var now = DateTimeOffset.UtcNow;
+        return Json(new AuthorizationResponseContract
+        {
+            EntitlementTokens = SitesOf(user).Select(site => _authority.SignJwt(new EntitlementTokenContract
+            {
+                Username = claims.Username,
+                DistinguishedName = claims.DistinguishedName,
+                IssuedAt = Seconds(now),
+                Expires = Seconds(now.AddMinutes(_config.EntitlementTokenMinutes)),
+                Site = site.Site,
+                TokenInfo = new TokenInfo { AllocatedIpv4 = AllocateIpv4(site.Site, user) },
+                Entitlements = site.Entitlements,
+            })).ToList(),
+            MessageOfTheDay = _config.MessageOfTheDay,
+        });
+    }
+
+    private string AllocateIpv4(SiteConfig site, UserConfig user)
+    {
+        if (site.Ipv4Network == null)
+        {
+            return null;
+        }
+
+        // The base address plus two plus the user's place: the first user gets .2 of a /24.
+        var bytes = IPNetwork.Parse(site.Ipv4Network).BaseAddress.GetAddressBytes();
+        BinaryPrimitives.WriteUInt32BigEndian(bytes, BinaryPrimitives.ReadUInt32BigEndian(bytes) + 2 + (uint)_config.Users.IndexOf(user));
+        return new IPAddress(bytes).ToString();
+    }
+
+    private IResult Logout(ClaimsTokenInfo claims)
+    {
+        lock (_licensedUsers)
+        {
+            _revokedTokenIds.Add(claims.TokenId);
+            _licensedUsers.Remove(claims.Username);
+        }
+
+        return Json(new { });
+    }
+
+    /// <summary>
+    /// Answers with 401 unless the bearer value (base64 of an AuthTokenContract's JSON) holds a
+    /// claims token this controller signed, unexpired, not logged out, of a user it still has.
+    /// </summary>
+    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer)
+    {
+        ClaimsTokenInfo claims = null;
+        string header = request.Headers.Authorization;
+        if (header != null && header.StartsWith("Bearer "))
+        {
+            try
+            {
+                var authToken = Encoding.UTF8.GetString(Convert.FromBase64String(header["Bearer ".Length..])).ToObject<AuthTokenContract>();
+                claims = _authority.VerifyJwt<ClaimsTokenInfo>(authToken?.ClaimsToken);
+            }
+            catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
+            {
+            }
+        }
+
+        lock (_licensedUsers)
+        {
+            if (claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null)
+            {
+                return Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
+            }
+        }
+
+        return answer(claims);
+    }
+
+    public void Dispose()
+    {
+        _app?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        _authority.Dispose();
+    }
+}

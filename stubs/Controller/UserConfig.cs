@@ -1,0 +1,30 @@
+using System.Text.Json.Serialization;
+
+namespace Stubs.Controller;
+
+public class UserConfig
+{
+    [JsonPropertyName("username")]
+    public string Username { get; set; }
+
+    [JsonPropertyName("password")]
+    public string Password { get; set; }
+
+    /// <summary>
+    /// The name of the identity provider that holds this user.
+    /// </summary>
+    [JsonPropertyName("identityProvider")]
+    public string IdentityProvider { get; set; }
+
+    /// <summary>
+    /// A site entitlement is the user's when it names one of these.
+    /// </summary>
+    [JsonPropertyName("policies")]
+    public List<string> Policies { get; set; } = [];
+
+    /// <summary>
+    /// When set, authentication answers with a password-expiry warning for that many days ahead.
+    /// </summary>
+    [JsonPropertyName("passwordExpiresInDays")]
+    public int? PasswordExpiresInDays { get; set; }
+}
