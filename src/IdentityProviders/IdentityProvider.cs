@@ -1,5 +1,6 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.IdentityProviders;
 
@@ -20,7 +21,15 @@ public abstract class IdentityProvider(string name)
 
     public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
 
-    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject) => throw new NotImplementedException();
+    /// <summary>
+    /// A provider of the controller's type for it, without credentials yet.
+    /// </summary>
+    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject) =>
+        providerNameObject.Type switch
+        {
+            "Credentials" => new CredentialProvider(providerNameObject.Name),
+            _ => throw new ProviderNotSupportedException($"Identity provider '{providerNameObject.Name}' of type '{providerNameObject.Type}' is not supported"),
+        };
 
     public override string ToString() => Name;
 }

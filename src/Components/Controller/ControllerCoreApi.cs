@@ -6,6 +6,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
+using Shared.Communication.Rpc.Fetcher.Factory;
 
 namespace Shared.Client.Logic.Components.Controller;
 
@@ -18,10 +19,16 @@ public class ControllerCoreApi
     private readonly int _connectionTimeout;
     private IControllerFetcher _fetcher;
 
+    /// <summary>
+    /// Sent with every request; ReinitializeFetcher changes it when the controller asks for another.
+    /// </summary>
+    private int _apiVersion = 1;
+
     public ControllerCoreApi(OverrideSrcIpProvider overrideSrcIpProvider, int connectionTimeout)
     {
         _overrideSrcIpProvider = overrideSrcIpProvider;
         _connectionTimeout = connectionTimeout;
+        _overrideSrcIpProvider.OnOverrideSrcUpdated += ResetConnection;
     }
 
     public bool IsInitialized => _fetcher != null;
@@ -36,14 +43,45 @@ public class ControllerCoreApi
 
     public void ResetConnection() => _fetcher?.ResetConnection();
 
-    public void Initialize(ControllerUrl controllerUrl, string caCertificate) => throw new NotImplementedException();
+    /// <summary>
+    /// Connects with the CA pinned; on failure the API stays uninitialized.
+    /// </summary>
+    public void Initialize(ControllerUrl controllerUrl, string caCertificate)
+    {
+        CleanUp();
+        ControllerUrl = controllerUrl;
+        var fetcher = CreateFetcher(controllerUrl, caCertificate);
+        try
+        {
+            fetcher.Connect();
+        }
+        catch
+        {
+            fetcher.Dispose();
+            throw;
+        }
 
-    public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string caCertificate) => throw new NotImplementedException();
+        _fetcher = fetcher;
+    }
+
+    public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string caCertificate)
+    {
+        _apiVersion = apiVersion;
+        Initialize(controllerUrl, caCertificate);
+    }
 
     /// <summary>
     /// Works before Initialize: the CA is not pinned yet, and the caller checks its fingerprint.
     /// </summary>
-    public string GetCaCertificate(ControllerUrl controllerUrl) => throw new NotImplementedException();
+    public string GetCaCertificate(ControllerUrl controllerUrl)
+    {
+        using var fetcher = CreateFetcher(controllerUrl, null);
+        return fetcher.GetCaCertificate();
+    }
+
+    private ControllerFetcher CreateFetcher(ControllerUrl controllerUrl, string caCertificate) =>
+        new(new RestFetcher(controllerUrl.Url, caCertificate, _connectionTimeout, _overrideSrcIpProvider.OverrideSrcIp, _apiVersion),
+            controllerUrl.Url.Host);
 
     public ProviderNameObject GetIdentityProviderByName(string name) => _fetcher.GetProviderByName(name);
 

@@ -1,5 +1,6 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Cryptography;
 
 namespace Shared.Client.Logic.Components.Controller;
 
@@ -10,13 +11,16 @@ namespace Shared.Client.Logic.Components.Controller;
 public static class ControllerOnBoarding
 {
     /// <summary>
-    /// Null when no key can be derived from the provider.
+    /// Null when no key can be derived from the provider: only a user name gives one, so that the
+    /// key matches the one built from the claims token's user name.
     /// </summary>
     public static string DistinguishedOnBoardingCookieKey(string caCertificate, IdentityProvider provider, DeviceInfo deviceInfo) =>
-        throw new NotImplementedException();
+        provider is CredentialProvider { Credentials.Username: { } username }
+            ? DistinguishedOnBoardingCookieKey(caCertificate, username, deviceInfo)
+            : null;
 
     public static string DistinguishedOnBoardingCookieKey(string caCertificate, string username, DeviceInfo deviceInfo) =>
-        throw new NotImplementedException();
+        GetOnBoardingPrefix(caCertificate) + username;
 
-    public static string GetOnBoardingPrefix(string caCertificate) => throw new NotImplementedException();
+    public static string GetOnBoardingPrefix(string caCertificate) => caCertificate.GetSha256ThumbprintLower() + "/";
 }

@@ -12,11 +12,21 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
 {
     public event System.Action DeviceClaimsNeedUpdate;
 
-    public DeviceClaimsToken DeviceClaimsToken => throw new NotImplementedException();
+    /// <summary>
+    /// Null until device claims have been evaluated.
+    /// </summary>
+    public DeviceClaimsToken DeviceClaimsToken { get; private set; }
 
+    /// <summary>
+    /// With no on-demand claims there is nothing to evaluate. Evaluating them is not written yet.
+    /// </summary>
     public Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract> onDemandClaims,
         List<DeviceScriptChecksumContract> deviceScriptChecksums,
-        Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) => throw new NotImplementedException();
+        Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) =>
+        onDemandClaims is not { Count: > 0 } ? Task.CompletedTask : throw new NotImplementedException();
 
-    public void CleanUp() => throw new NotImplementedException();
+    public void CleanUp()
+    {
+        DeviceClaimsToken = null;
+    }
 }

@@ -1,0 +1,90 @@
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Provider;
+
+/// <summary>
+/// Holds the tokens of the signed-in user. A new claims token is Valid; new entitlement tokens
+/// are announced to OnEntitlementTokensUpdated without holding up the caller.
+/// </summary>
+public class TokenProvider : ITokenProvider
+{
+    private ClaimsToken _claimsToken;
+    private AuthorizationData _authorizationData;
+
+    public event Action<ClaimsToken> OnClaimsTokenUpdated;
+    public event Action OnClaimsTokenExpired;
+    public event Func<AuthorizationData, Task> OnEntitlementTokensUpdated;
+
+    public ClaimsToken ClaimsToken
+    {
+        get => _claimsToken;
+        set
+        {
+            _claimsToken = value;
+            if (value == null)
+            {
+                return;
+            }
+
+            Log.Info($"New claims token: [{value.Info}]");
+            ClaimsTokenValidity = TokenValidity.Valid;
+            OnClaimsTokenUpdated?.Invoke(value);
+        }
+    }
+
+    public AuthorizationData AuthorizationData
+    {
+        get => _authorizationData;
+        set
+        {
+            _authorizationData = value;
+            if (value == null)
+            {
+                return;
+            }
+
+            Log.Info($"New entitlement tokens for: {string.Join(", ", value.Tokens.Select(token => token.SiteInfo?.Name))}");
+            EntitlementTokensValidity = TokenValidity.Valid;
+            _ = NotifyEntitlementTokensUpdatedAsync(value);
+        }
+    }
+
+    public AuthenticationData AuthenticationData { get; set; }
+
+    public TokenValidity ClaimsTokenValidity { get; set; }
+
+    public TokenValidity EntitlementTokensValidity { get; set; }
+
+    public (string, string, string, string) SendLogs
+    {
+        set => throw new NotImplementedException();
+    }
+
+    private async Task NotifyEntitlementTokensUpdatedAsync(AuthorizationData authorizationData)
+    {
+        try
+        {
+            await AsyncEvent.InvokeAsync(OnEntitlementTokensUpdated, authorizationData).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Log.Error($"Handling new entitlement tokens failed: {e}");
+        }
+    }
+
+    public EntitlementToken GetEntitlementToken(string siteId) =>
+        _authorizationData?.Tokens.Find(token => token.SiteInfo?.Name == siteId);
+
+    public void UpdateTokenId(string tokenId, int timeLeft) => throw new NotImplementedException();
+
+    public void GatewaysUpdated() => throw new NotImplementedException();
+
+    public void CleanUp()
+    {
+        _claimsToken = null;
+        _authorizationData = null;
+        AuthenticationData = null;
+    }
+}
