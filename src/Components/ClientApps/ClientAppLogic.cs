@@ -10,18 +10,16 @@ namespace Shared.Client.Logic.Components.ClientApps;
 /// </summary>
 public class ClientAppLogic : IDisposable
 {
+    /// <summary>
+    /// Turning the entitlements into app shortcuts is not written yet.
+    /// </summary>
     public void ParseEntitlementToken(List<SiteEntitlement> siteEntitlements)
     {
-        throw new NotImplementedException();
     }
 
-    public Task ProcessAsync()
-    {
-        throw new NotImplementedException();
-    }
+    public Task ProcessAsync() => Task.CompletedTask;
 
     public void Dispose()
     {
-        throw new NotImplementedException();
     }
 }

@@ -4,5 +4,23 @@ namespace Shared.Client.Logic.Components.Controller;
 
 public partial class ControllerLogic
 {
-    private Task InternalProcessAsync(Time currentTime) => throw new NotImplementedException();
+    /// <summary>
+    /// Only the first steps after sign-in so far: initialize the API when it is not, and fetch a
+    /// VPN certificate when there is none or one is forced. Keeping the tokens fresh is not
+    /// written yet.
+    /// </summary>
+    private Task InternalProcessAsync(Time currentTime)
+    {
+        if (ShouldInitialize())
+        {
+            _controllerApi.Initialize(_controllerUrl, _certificateProvider.CaCertificate);
+        }
+
+        if (ShouldUpdateVpnCertificate())
+        {
+            _controllerApi.UpdateVpnCertificate();
+        }
+
+        return Task.CompletedTask;
+    }
 }

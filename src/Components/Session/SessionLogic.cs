@@ -997,6 +997,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 // Updates buffered before sign-in are handed over as soon as the user action logic
                 // exists.
                 await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
+                _loginData.Consumables.Clear();
                 _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic,
                     _siteStatusProvider);
                 _sitesLogic.OnAllSitesUnavailableAsync += HandleOnCollectiveFailoverTriggeredAsync;

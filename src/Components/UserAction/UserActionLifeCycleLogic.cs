@@ -1,3 +1,6 @@
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
@@ -10,16 +13,25 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// Turns consumables (events from the controller, the gateways and the session) into prompts in
 /// the action center and follows them until they are answered or removed.
 /// </summary>
-public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
+public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsumer, IAsyncDisposable
 {
-    public Task ConsumeAsync(IConsumable consumable)
+    /// <summary>
+    /// The message of the day and the password warning become their actions; the other
+    /// consumables are not written yet.
+    /// </summary>
+    public Task ConsumeAsync(IConsumable consumable) => consumable switch
     {
-        throw new NotImplementedException();
-    }
+        MotdConsumable motd => actionCenter.RequestNewInputAsync(new MessageOfTheDayAction(motd.ControllerHost, motd.MessageOfTheDay)),
+        PasswordWarningConsumable warning => actionCenter.RequestNewInputAsync(new PasswordExpirationAction(warning.Message, warning.Expires)),
+        _ => throw new NotImplementedException(),
+    };
 
-    public Task ConsumeAsync(IEnumerable<IConsumable> consumables)
+    public async Task ConsumeAsync(IEnumerable<IConsumable> consumables)
     {
-        throw new NotImplementedException();
+        foreach (var consumable in consumables)
+        {
+            await ConsumeAsync(consumable).ConfigureAwait(false);
+        }
     }
 
     public Task ConsumeAsync(Remedy remedy, ConsumableProperties consumableProperties)
@@ -30,15 +42,18 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
     /// <summary>
     /// Removes every pending request of the given action type.
     /// </summary>
-    public Task RemoveRequestsAsync(Type actionType)
+    public async Task RemoveRequestsAsync(Type actionType)
     {
-        throw new NotImplementedException();
+        foreach (var action in actionCenter.GetPendingConsumerActions().Where(actionType.IsInstanceOfType))
+        {
+            await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+        }
     }
 
-    public Task ProcessAsync()
-    {
-        throw new NotImplementedException();
-    }
+    /// <summary>
+    /// Nothing to follow yet: the message of the day and the password warning wait for the user.
+    /// </summary>
+    public Task ProcessAsync() => Task.CompletedTask;
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool isLogin)
     {
@@ -53,8 +68,5 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IAsyncDisposable
         throw new NotImplementedException();
     }
 
-    public ValueTask DisposeAsync()
-    {
-        throw new NotImplementedException();
-    }
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }

@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace Shared.Cryptography;
 
 /// <summary>
@@ -13,4 +15,9 @@ public class SecureBytes
     }
 
     public SecureBytes Clone() => new(_bytes);
+
+    /// <summary>
+    /// The bytes as UTF-8 text, for where the secret must go out as text.
+    /// </summary>
+    public string ToPlainText() => Encoding.UTF8.GetString(_bytes);
 }

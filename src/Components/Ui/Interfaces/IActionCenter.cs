@@ -15,6 +15,8 @@ public interface IActionCenter : IActionCenterConsumer
 
     Task CancelAutoLoginAsync();
 
+    Task ConfirmMessageOfTheDayAsync(string id, bool hideMessage);
+
     Task ActivateActionAsync(string id);
 
     Task DeactivateActionAsync(string id);

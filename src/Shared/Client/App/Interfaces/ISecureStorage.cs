@@ -1,3 +1,5 @@
+using Shared.Client.Tokens;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -27,6 +29,13 @@ public interface ISecureStorage
     string FetchOnBoardingCookie(string key);
 
     void StoreOnBoardingCookie(string key, string cookie);
+
+    /// <summary>
+    /// The remembered credentials of a profile; null when none are stored.
+    /// </summary>
+    Credentials FetchCredentials(string profileId);
+
+    void StoreCredentials(string profileId, Credentials credentials);
 
     void RemoveCredentials(string profileId);
 

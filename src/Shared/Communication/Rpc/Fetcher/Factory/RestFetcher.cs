@@ -108,7 +108,7 @@ public class RestFetcher : IRestFetcher
         {
             if (!client.ConnectAsync(_baseUrl.Host, _baseUrl.Port).Wait(TimeSpan.FromSeconds(_timeoutSeconds)))
             {
-                throw new IOException($"Connecting to '{_baseUrl.Authority}' timed out.");
+                throw new TimeoutException("Connecting timed out.");
             }
 
             using var stream = new SslStream(client.GetStream(), false, ValidateServerCertificate);
@@ -219,7 +219,7 @@ public class RestFetcher : IRestFetcher
             }
         }
 
-        return e as IOException ?? new IOException($"The connection to '{_baseUrl.Authority}' failed: {e.Message}", e);
+        return new IOException($"The controller '{_baseUrl.Authority}' cannot be reached: {e.Message}", e);
     }
 
     public void ResetConnection()

@@ -11,8 +11,13 @@ public class CancelLoginContractLogic : ContractLogicBase<EmptyContract>
     {
     }
 
+    /// <summary>
+    /// Ends the processing of the login action; the login logic drops the sign-in under way.
+    /// </summary>
     public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        statusProvider.ActionCenter?.ResetLoginActionProcessing();
+        statusProvider.SendCurrentState();
+        return Task.FromResult<object>(null);
     }
 }

@@ -1,5 +1,10 @@
 using System;
 using System.Threading.Tasks;
+using System.Text;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Cryptography;
+using Shared.Debug;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
 
@@ -14,8 +19,22 @@ public class LoginCredentialsContractLogic : ContractLogicBase<LoginCredentialsC
         _cryptoKey = cryptoKey;
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Fills the pending credentials login action and submits it; the login logic signs in.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is not CredentialsLoginAction action)
+        {
+            Log.Warn("No credentials login is pending.");
+            return null;
+        }
+
+        action.Username = Contract.Username;
+        action.Password = Contract.Password == null ? null : new SecureBytes(Encoding.UTF8.GetBytes(Contract.Password));
+        action.RememberMe = Contract.RememberMe;
+        action.UseStoredCredentials = Contract.UseStoredCredentials;
+        await action.SubmitWithLinksAsync().ConfigureAwait(false);
+        return null;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
 
@@ -13,6 +14,8 @@ public class RemoveLoginErrorContractLogic : ContractLogicBase<RespondGenericCon
 
     public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        statusProvider.GetPendingConsumerActions().FindFirstLoginAction()?.RemoveErrorMessage();
+        statusProvider.SendCurrentState();
+        return Task.FromResult<object>(null);
     }
 }

@@ -11,8 +11,9 @@ public class RespondMotdContractLogic : ContractLogicBase<MessageOfTheDayContrac
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        await (statusProvider.ActionCenter?.ConfirmMessageOfTheDayAsync(Contract.Id, true) ?? Task.CompletedTask).ConfigureAwait(false);
+        return null;
     }
 }
