@@ -11,15 +11,15 @@ using Shared.Client.Resources;
 using Shared.Client.Resources.AuthenticationDisplayStrategy;
 using Shared.Client.Tokens;
 using Shared.Debug;
-using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login;
 
 /// <summary>
-/// The sign-in flow of one session: shows the login action for the profile's identity provider,
-/// and once the UI submits it, signs in to the controller in the background. A failure goes back
-/// to the login action as its error message; the remembered credentials sign in without asking
-/// when auto sign-in is on.
+/// The sign-in flow of one session. It first asks the controller for the profile's identity
+/// provider (checking the CA on the way), then shows the login action for it, and once the UI
+/// submits it, signs in to the controller. The controller calls run in the background; a failure
+/// goes to the login action as its error message. With auto sign-in on, the remembered
+/// credentials are submitted without asking.
 /// </summary>
 public class LoginLogic : IAsyncDisposable
 {
@@ -30,7 +30,9 @@ public class LoginLogic : IAsyncDisposable
     private readonly IControllerLoginApi _controllerLoginApi;
     private readonly ISecureStorage _secureStorage;
     private readonly ISettingsManager _settingsManager;
-    private LoginAction _loginAction;
+    private CredentialsLoginAction _loginAction;
+    private ErrorMessage _logoutError;
+    private Task _initializeTask;
     private Task _loginTask;
     private Credentials _credentials;
     private bool _autoLoginTried;
@@ -49,20 +51,25 @@ public class LoginLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// Returns true once signed in.
+    /// Returns true once signed in. The logout error is shown on the login action.
     /// </summary>
     public async Task<bool> ProcessAsync(ErrorMessage logoutError, bool removeCredentials, Time currentTime)
     {
         if (_loginAction == null)
         {
-            _loginAction = _loginData.IdentityProvider switch
+            _logoutError ??= logoutError;
+            _initializeTask ??= Task.Run(InitializeController);
+            if (_initializeTask.IsCompleted)
             {
-                CredentialProvider => new CredentialsLoginAction(),
-                var provider => throw new ProviderNotSupportedException($"Identity provider '{provider}' is not supported"),
-            };
-            _loginAction.ErrorMessage = logoutError;
-            _loginAction.OnProcessingDone += HandleProcessingDone;
-            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+                await ShowLoginActionAsync().ConfigureAwait(false);
+            }
+
+            return false;
+        }
+
+        if (_loginTask != null)
+        {
+            return _loginTask.IsCompleted && await FinishLoginAsync().ConfigureAwait(false);
         }
 
         if (!_autoLoginTried && !removeCredentials && _shouldAutoLogin() && _loginAction.State == ActionState.WAITING)
@@ -71,69 +78,86 @@ public class LoginLogic : IAsyncDisposable
             await AutoLoginAsync().ConfigureAwait(false);
         }
 
-        if (_loginTask == null)
+        if (_loginAction.State == ActionState.SUBMITTED)
         {
-            if (_loginAction.State == ActionState.SUBMITTED)
-            {
-                StartLogin();
-            }
-
-            return false;
+            StartLogin();
         }
 
-        if (!_loginTask.IsCompleted)
+        return false;
+    }
+
+    /// <summary>
+    /// Replaces the profile's identity provider, known by name only, by the controller's one.
+    /// </summary>
+    private void InitializeController()
+    {
+        _controllerLoginApi.InitializeController(_loginData.ControllerUrl, _caFingerprint, _loginData.IdentityProvider.Name, null,
+            out var identityProvider, out _, out _);
+        _loginData.IdentityProvider = identityProvider;
+    }
+
+    /// <summary>
+    /// Credentials are the one kind of identity provider so far
+    /// (IdentityProvider.CreateDefaultProviderFromContract), and the form shown when the
+    /// controller could not tell the kind.
+    /// </summary>
+    private async Task ShowLoginActionAsync()
+    {
+        _loginAction = new CredentialsLoginAction();
+        try
         {
-            return false;
+            await _initializeTask.ConfigureAwait(false);
+            _loginAction.ErrorMessage = _logoutError;
+        }
+        catch (Exception e)
+        {
+            _loginAction.ErrorMessage = ToErrorMessage(e);
         }
 
-        return await FinishLoginAsync().ConfigureAwait(false);
+        _loginAction.OnProcessingDone += HandleProcessingDone;
+        await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
     }
 
     private async Task AutoLoginAsync()
     {
         var credentials = _secureStorage.FetchCredentials(_settingsManager.Profile);
-        if (credentials == null || _loginAction is not CredentialsLoginAction credentialsLoginAction)
+        if (credentials == null)
         {
             return;
         }
 
         Log.Info($"Signing in with the remembered credentials of '{credentials.Username}'.");
-        credentialsLoginAction.Username = credentials.Username;
-        credentialsLoginAction.UseStoredCredentials = true;
-        credentialsLoginAction.RememberMe = true;
-        credentialsLoginAction.AutoLoginOngoing = true;
-        await credentialsLoginAction.SubmitWithLinksAsync().ConfigureAwait(false);
+        _loginAction.Username = credentials.Username;
+        _loginAction.UseStoredCredentials = true;
+        _loginAction.RememberMe = true;
+        _loginAction.AutoLoginOngoing = true;
+        await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
     }
 
     private void StartLogin()
     {
         _canceled = false;
-        _credentials = _loginAction switch
-        {
-            CredentialsLoginAction { UseStoredCredentials: true } => _secureStorage.FetchCredentials(_settingsManager.Profile),
-            CredentialsLoginAction action => new Credentials
+        _credentials = _loginAction.UseStoredCredentials
+            ? _secureStorage.FetchCredentials(_settingsManager.Profile)
+            : new Credentials
             {
-                Username = action.Username,
-                SecurePassword = action.Password,
-                Password = action.Password?.ToPlainText(),
-            },
-            _ => null,
-        };
+                Username = _loginAction.Username,
+                SecurePassword = _loginAction.Password,
+                Password = _loginAction.Password?.ToPlainText(),
+            };
         _loginTask = Task.Run(LoginAsync);
         _loginAction.Authenticating = true;
     }
 
     private async Task LoginAsync()
     {
-        _controllerLoginApi.InitializeController(_loginData.ControllerUrl, _caFingerprint, _loginData.IdentityProvider.Name, null,
-            out var identityProvider, out _, out _);
-        if (identityProvider is CredentialProvider credentialProvider)
+        InitializeController();
+        if (_loginData.IdentityProvider is CredentialProvider credentialProvider)
         {
             credentialProvider.Credentials = _credentials;
-            credentialProvider.RememberMe = (_loginAction as AuthenticationLoginAction)?.RememberMe ?? false;
+            credentialProvider.RememberMe = _loginAction.RememberMe;
         }
 
-        _loginData.IdentityProvider = identityProvider;
         await _controllerLoginApi.LoginAsync(_loginData,
             new AuthenticationDisplayMessages { AuthenticationFailed = DisplayMessages.InvalidPassword }).ConfigureAwait(false);
     }
@@ -143,10 +167,7 @@ public class LoginLogic : IAsyncDisposable
         var loginTask = _loginTask;
         _loginTask = null;
         _loginAction.Authenticating = false;
-        if (_loginAction is AuthenticationLoginAction authenticationLoginAction)
-        {
-            authenticationLoginAction.AutoLoginOngoing = false;
-        }
+        _loginAction.AutoLoginOngoing = false;
 
         try
         {
@@ -154,20 +175,7 @@ public class LoginLogic : IAsyncDisposable
         }
         catch (Exception e)
         {
-            if (e is ErrorMessageException)
-            {
-                Log.Info($"Sign-in failed: {e.Message}");
-            }
-            else
-            {
-                Log.Error($"Sign-in failed: {e}");
-            }
-
-            _loginAction.ErrorMessage = _canceled ? null : e switch
-            {
-                ErrorMessageException errorMessageException => new ErrorMessage(e.Message, errorMessageException.Code),
-                _ => new ErrorMessage(DisplayMessages.InternalError),
-            };
+            _loginAction.ErrorMessage = _canceled ? null : ToErrorMessage(e);
             await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
             return false;
         }
@@ -186,12 +194,24 @@ public class LoginLogic : IAsyncDisposable
         return true;
     }
 
+    private static ErrorMessage ToErrorMessage(Exception e)
+    {
+        if (e is ErrorMessageException errorMessageException)
+        {
+            Log.Info($"Sign-in failed: {e.Message}");
+            return new ErrorMessage(e.Message, errorMessageException.Code);
+        }
+
+        Log.Error($"Sign-in failed: {e}");
+        return new ErrorMessage(DisplayMessages.InternalError);
+    }
+
     /// <summary>
     /// With remember me, unless the controller's policy forbids keeping the user signed in.
     /// </summary>
     private void RememberCredentials()
     {
-        if (_loginAction is AuthenticationLoginAction { RememberMe: true } && _loginData.ForceKeepMeSignedIn != Toggle.Disabled)
+        if (_loginAction.RememberMe && _loginData.ForceKeepMeSignedIn != Toggle.Disabled)
         {
             _secureStorage.StoreCredentials(_settingsManager.Profile, _credentials);
         }
