@@ -12,6 +12,7 @@ public class TokenProvider : ITokenProvider
 {
     private ClaimsToken _claimsToken;
     private AuthorizationData _authorizationData;
+    private AuthenticationData _authenticationData;
 
     public event Action<ClaimsToken> OnClaimsTokenUpdated;
     public event Action OnClaimsTokenExpired;
@@ -28,7 +29,6 @@ public class TokenProvider : ITokenProvider
                 return;
             }
 
-            Log.Info($"New claims token: [{value.Info}]");
             ClaimsTokenValidity = TokenValidity.Valid;
             OnClaimsTokenUpdated?.Invoke(value);
         }
@@ -51,7 +51,21 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    public AuthenticationData AuthenticationData { get; set; }
+    /// <summary>
+    /// An authentication's answer brings the new claims token.
+    /// </summary>
+    public AuthenticationData AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            if (value != null)
+            {
+                ClaimsToken = value.ClaimsToken;
+            }
+        }
+    }
 
     public TokenValidity ClaimsTokenValidity { get; set; }
 
@@ -85,6 +99,6 @@ public class TokenProvider : ITokenProvider
     {
         _claimsToken = null;
         _authorizationData = null;
-        AuthenticationData = null;
+        _authenticationData = null;
     }
 }
