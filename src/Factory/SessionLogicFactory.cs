@@ -1,15 +1,57 @@
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ClientApps.Interfaces;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Creates the session of a profile, with a controller login API of its own.
+/// Creates the session of a profile, with an action center, session details and controller APIs
+/// of its own; the other parts are shared by all sessions.
 /// </summary>
-public class SessionLogicFactory
+public class SessionLogicFactory(
+    ITokenProvider tokenProvider,
+    DeviceClaimsHandler deviceClaimsHandler,
+    LoginLogicFactory loginLogicFactory,
+    ConnectedLogicFactory connectedLogicFactory,
+    AppConfiguration appConfig,
+    IVersionUpdateLogic versionUpdateLogic,
+    StatusProvider statusProvider,
+    ICertificateProvider certificateProvider,
+    IShortcutHandler shortcutHandler,
+    ISystemInformationProvider systemInformationProvider,
+    Components.Setup.Setup setup,
+    OverrideSrcIpProvider overrideSrcIpProvider,
+    int connectionTimeout)
 {
-    public Task<ISessionLogic> CreateAsync(Profile profile)
+    public async Task<ISessionLogic> CreateAsync(Profile profile)
     {
-        throw new NotImplementedException();
+        var controllerApi = new ControllerApi(appConfig.SecureStorage, systemInformationProvider, certificateProvider,
+            tokenProvider, setup, deviceClaimsHandler, overrideSrcIpProvider, connectionTimeout);
+        // The CA comes from the secure storage or the controller, never only from an OS store.
+        var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, appConfig.SecureStorage,
+            tokenProvider, false);
+
+        return await SessionLogic.CreateAsync(new ActionCenter(shortcutHandler),
+            profile,
+            tokenProvider,
+            deviceClaimsHandler,
+            loginLogicFactory,
+            connectedLogicFactory,
+            appConfig,
+            versionUpdateLogic,
+            statusProvider,
+            new SessionDetailsHandler(),
+            certificateProvider,
+            statusProvider.AppSettings.ClientType,
+            controllerApi,
+            controllerLoginApi);
     }
 }

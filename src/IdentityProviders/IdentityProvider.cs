@@ -5,9 +5,10 @@ namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
 /// A way to sign in (credentials, external, certificate). It builds the authentication body and
-/// holds a one-shot token until DiscardToken.
+/// holds a one-shot token until DiscardToken. This base class alone is a provider known only by
+/// name, as a profile URL gives it, until the controller tells its kind.
 /// </summary>
-public abstract class IdentityProvider(string name)
+public class IdentityProvider(string name)
 {
     public string Name { get; } = name;
 

@@ -5,5 +5,7 @@ namespace Shared.Client.Logic.Components.Profiles;
 /// </summary>
 public class ProfileGrouping
 {
+    public string Name { get; set; }
+
     public uint? Weight { get; set; }
 }

@@ -1,4 +1,5 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -6,10 +7,11 @@ public class DisconnectingState : SessionLogicState
 {
     public DisconnectingState(SessionLogic logic) : base(logic)
     {
+        ConnectionStatus = ConnectionStatus.Disconnecting;
     }
 
     public override Task ProcessAsync(Time currentTime)
     {
-        throw new NotImplementedException();
+        return Logic.ProcessDisconnectingAsync();
     }
 }

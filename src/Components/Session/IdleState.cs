@@ -13,6 +13,6 @@ public class IdleState : SessionLogicState
 
     public override Task ProcessAsync(Time currentTime)
     {
-        throw new NotImplementedException();
+        return Task.CompletedTask;
     }
 }

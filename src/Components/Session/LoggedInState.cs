@@ -1,21 +1,40 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// Signed in. The status stays Connecting at most for the connecting timeout.
+/// Signed in. The status stays Connecting at most for the connecting timeout while no site is
+/// connected, then becomes Idle; with a site connected it is Connected.
 /// </summary>
 public class LoggedInState : SessionLogicState
 {
     private readonly TimeSpan _connectingStatusTimeout;
+    private Time? _connectingSince;
 
     public LoggedInState(SessionLogic logic, TimeSpan connectingStatusTimeout) : base(logic)
     {
         _connectingStatusTimeout = connectingStatusTimeout;
+        ConnectionStatus = ConnectionStatus.Connecting;
     }
 
-    public override Task ProcessAsync(Time currentTime)
+    public override async Task ProcessAsync(Time currentTime)
     {
-        throw new NotImplementedException();
+        await Logic.ProcessSubLogicAsync(currentTime);
+
+        // Resume sets Connecting again from outside, which restarts the timeout.
+        _connectingSince = ConnectionStatus == ConnectionStatus.Connecting ? _connectingSince ?? currentTime : null;
+        ConnectionStatus status = Logic.GetConnectedSites() switch
+        {
+            SessionLogic.ConnectedSitesStatus.None when currentTime.Seconds - _connectingSince?.Seconds < _connectingStatusTimeout.TotalSeconds
+                => ConnectionStatus.Connecting,
+            SessionLogic.ConnectedSitesStatus.None => ConnectionStatus.Idle,
+            _ => ConnectionStatus.Connected
+        };
+        if (status != ConnectionStatus)
+        {
+            ConnectionStatus = status;
+            Logic.HandleConnectionStatusChanged();
+        }
     }
 }

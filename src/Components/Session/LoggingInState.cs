@@ -10,6 +10,6 @@ public class LoggingInState : SessionLogicState
 
     public override Task ProcessAsync(Time currentTime)
     {
-        throw new NotImplementedException();
+        return Logic.ProcessLoggingInAsync(currentTime);
     }
 }

@@ -4,10 +4,16 @@ namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
 /// The sessions, one per profile, the current one, and the queues of sessions to add, remove and
-/// select.
+/// select. The setup logic fills the queues from the UI's calls; SessionCollectionLogic empties
+/// them in its processing loop.
 /// </summary>
 public class SessionCollection
 {
+    private readonly object _lock = new();
+    private readonly List<Profile> _profiles = [];
+    private readonly Queue<Profile> _additions = new();
+    private readonly Queue<Profile> _removals = new();
+    private readonly Queue<Profile> _selections = new();
     private ISessionLogic? _currentSessionLogic;
 
     /// <summary>
@@ -29,13 +35,76 @@ public class SessionCollection
         }
     }
 
-    public IEnumerable<Profile> Profiles => throw new NotImplementedException();
+    public IEnumerable<Profile> Profiles
+    {
+        get
+        {
+            lock (_lock)
+            {
+                return _profiles.ToList();
+            }
+        }
+    }
 
-    public Profile? SelectedProfile => throw new NotImplementedException();
+    public Profile? SelectedProfile => CurrentSessionLogic?.Profile;
+
+    /// <summary>
+    /// Adds the profile and queues the creation of its session.
+    /// </summary>
+    public void AddProfile(Profile profile)
+    {
+        lock (_lock)
+        {
+            _profiles.Add(profile);
+            _additions.Enqueue(profile);
+        }
+    }
+
+    /// <summary>
+    /// Removes the profile, drops what is queued for it and queues the removal of its session.
+    /// </summary>
+    public void RemoveProfile(Profile profile)
+    {
+        lock (_lock)
+        {
+            _profiles.Remove(profile);
+            Drop(_additions, profile);
+            Drop(_selections, profile);
+            _removals.Enqueue(profile);
+        }
+    }
+
+    /// <summary>
+    /// A switch asked for by the user: tells the UI that a switch starts, then queues it.
+    /// </summary>
+    public void EnqueueSessionSelection(Profile profile)
+    {
+        OnStartProfileSwitch?.Invoke();
+        QueueSessionSelection(profile);
+    }
+
+    /// <summary>
+    /// Null (no profile to select) queues nothing.
+    /// </summary>
+    public void QueueSessionSelection(Profile? profile)
+    {
+        if (profile == null)
+        {
+            return;
+        }
+
+        lock (_lock)
+        {
+            _selections.Enqueue(profile);
+        }
+    }
 
     public bool HasQueuedSessionSelections()
     {
-        throw new NotImplementedException();
+        lock (_lock)
+        {
+            return _selections.Count > 0;
+        }
     }
 
     /// <summary>
@@ -43,45 +112,88 @@ public class SessionCollection
     /// </summary>
     public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics)
     {
-        throw new NotImplementedException();
+        sessionLogics = SessionLogics.Where(s => IsSameGroup(s.Profile, profile)).ToList();
+        return sessionLogics.Count > 0;
     }
 
     public bool TryGetSessionLogic(Profile profile, out ISessionLogic sessionLogic)
     {
-        throw new NotImplementedException();
+        sessionLogic = SessionLogics.FirstOrDefault(s => s.Profile.ExtractedId == profile.ExtractedId);
+        return sessionLogic != null;
     }
 
     public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic)
     {
-        throw new NotImplementedException();
+        while (true)
+        {
+            Profile? profile;
+            lock (_lock)
+            {
+                if (!_removals.TryDequeue(out profile))
+                {
+                    sessionLogic = null;
+                    return false;
+                }
+            }
+
+            // A profile removed before its session was created has nothing to remove.
+            if (TryGetSessionLogic(profile, out sessionLogic))
+            {
+                return true;
+            }
+        }
     }
 
     public bool TryDequeueSessionAddition(out Profile profile)
     {
-        throw new NotImplementedException();
+        lock (_lock)
+        {
+            return _additions.TryDequeue(out profile);
+        }
     }
 
     public bool TryDequeueSessionSelection(out Profile profile)
     {
-        throw new NotImplementedException();
+        lock (_lock)
+        {
+            return _selections.TryDequeue(out profile);
+        }
     }
 
     /// <summary>
     /// The highest prioritized profile, within the group of the given profile when one is given.
-    /// Null when there is none.
+    /// Null when there is none. A fallback profile (weight 0) comes after the others; otherwise
+    /// the order is the order of adding.
     /// </summary>
     public Profile? GetFirstPrioritizedProfile(Profile? groupOf = null)
     {
-        throw new NotImplementedException();
+        lock (_lock)
+        {
+            return _profiles.Where(p => groupOf == null || IsSameGroup(p, groupOf))
+                .OrderBy(p => p.Grouping?.Weight == 0)
+                .FirstOrDefault();
+        }
     }
 
-    public void QueueSessionSelection(Profile profile)
+    public async Task ClearSessionsAsync()
     {
-        throw new NotImplementedException();
+        CurrentSessionLogic = null;
+        foreach (ISessionLogic sessionLogic in SessionLogics)
+        {
+            await sessionLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        SessionLogics.Clear();
     }
 
-    public Task ClearSessionsAsync()
+    private static bool IsSameGroup(Profile profile, Profile other) =>
+        profile.ExtractedId == other.ExtractedId ||
+        (profile.Grouping != null && profile.Grouping.Name == other.Grouping?.Name);
+
+    private static void Drop(Queue<Profile> queue, Profile profile)
     {
-        throw new NotImplementedException();
+        List<Profile> kept = queue.Where(p => p != profile).ToList();
+        queue.Clear();
+        kept.ForEach(queue.Enqueue);
     }
 }

@@ -1,15 +1,63 @@
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Setup;
 
 /// <summary>
 /// Keeps the profiles: adds, removes and selects them, and applies profile configurations from
-/// controllers.
+/// controllers. The stored profiles go to the session collection at start, the last selected one
+/// (ISettingsManager.Profile) queued for selection.
 /// </summary>
 public class SetupLogic
 {
+    private readonly Setup _setup;
+    private readonly SessionCollection _sessionCollection;
+
+    public SetupLogic(Setup setup, SessionCollection sessionCollection, ISettingsManager settingsManager)
+    {
+        _setup = setup;
+        _sessionCollection = sessionCollection;
+        _setup.Profiles.ForEach(_sessionCollection.AddProfile);
+        _sessionCollection.QueueSessionSelection(GetProfile(settingsManager.Profile));
+    }
+
     public event Action? OnSetupUpdated;
+
+    public Profile? GetProfile(string id)
+    {
+        lock (_setup)
+        {
+            return _setup.Profiles.FirstOrDefault(p => p.ExtractedId == id);
+        }
+    }
+
+    /// <summary>
+    /// Adds the profile unless one with its id exists, and selects it.
+    /// </summary>
+    public Task AddProfileAsync(Profile profile)
+    {
+        lock (_setup)
+        {
+            if (GetProfile(profile.ExtractedId) is { } existing)
+            {
+                profile = existing;
+            }
+            else
+            {
+                Log.Info("Adding " + profile.ToLogString());
+                _setup.Profiles.Add(profile);
+                _setup.Save();
+                _sessionCollection.AddProfile(profile);
+            }
+        }
+
+        _sessionCollection.EnqueueSessionSelection(profile);
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
+    }
 
     public Task ReloadProfilesForWebAsync()
     {
@@ -18,12 +66,28 @@ public class SetupLogic
 
     public Task SetProfileAsync(string id)
     {
-        throw new NotImplementedException();
+        if (GetProfile(id) is not { } profile)
+        {
+            Log.Warn($"No profile with id '{id}' to select.");
+            return Task.CompletedTask;
+        }
+
+        _sessionCollection.EnqueueSessionSelection(profile);
+        return Task.CompletedTask;
     }
 
     public Task RemoveProfileAsync(Profile profile)
     {
-        throw new NotImplementedException();
+        Log.Info("Removing " + profile.ToLogString());
+        lock (_setup)
+        {
+            _setup.Profiles.Remove(profile);
+            _setup.Save();
+        }
+
+        _sessionCollection.RemoveProfile(profile);
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
     }
 
     /// <summary>

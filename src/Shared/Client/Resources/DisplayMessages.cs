@@ -17,6 +17,8 @@ public static class DisplayMessages
 
     public static string InvalidClaimsToken => "Your sign-in is no longer valid. Please sign in again.";
 
+    public static string InvalidProfileUrl => "The profile URL is not valid.";
+
     public static string InvalidIdentityProvider => "The identity provider was not found on the controller.";
 
     public static string InvalidPassword => "Invalid user name or password.";

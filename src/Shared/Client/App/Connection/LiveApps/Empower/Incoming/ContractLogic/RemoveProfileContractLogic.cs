@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
@@ -11,8 +10,13 @@ public class RemoveProfileContractLogic : ContractLogicBase<SetProfileContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.SetupLogic.GetProfile(Contract.Profile) is { } profile)
+        {
+            await statusProvider.SetupLogic.RemoveProfileAsync(profile);
+        }
+
+        return null;
     }
 }

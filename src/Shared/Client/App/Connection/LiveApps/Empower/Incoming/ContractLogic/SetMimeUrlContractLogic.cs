@@ -1,6 +1,6 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
@@ -11,8 +11,15 @@ public class SetMimeUrlContractLogic : ContractLogicBase<UrlContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Adds the profile of the URL and selects it. A URL that is not a profile URL is refused
+    /// with ErrorMessageException and changes nothing.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        Profile profile = Profile.FromUrl(Contract.Url);
+        statusProvider.ShouldAutoLogin = Contract.AutoLogin;
+        await statusProvider.SetupLogic.AddProfileAsync(profile);
+        return null;
     }
 }

@@ -1,7 +1,9 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Exceptions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -13,6 +15,15 @@ public class ValidateUrlContractLogic : ContractLogicBase<UrlContract>
 
     public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        try
+        {
+            Profile.FromUrl(Contract.Url);
+            return Task.FromResult<object>(true);
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Info(e.Message);
+            return Task.FromResult<object>(false);
+        }
     }
 }
