@@ -13,14 +13,12 @@ using Shared.Client.Logic.Provider.Interfaces;
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Creates the session of a profile, with an action center, session details and controller APIs
-/// of its own; the other parts are shared by all sessions.
+/// Creates the session of a profile, with an action center, session details, controller APIs and
+/// factories of its own; the other parts are shared by all sessions.
 /// </summary>
 public class SessionLogicFactory(
     ITokenProvider tokenProvider,
     DeviceClaimsHandler deviceClaimsHandler,
-    LoginLogicFactory loginLogicFactory,
-    ConnectedLogicFactory connectedLogicFactory,
     AppConfiguration appConfig,
     IVersionUpdateLogic versionUpdateLogic,
     StatusProvider statusProvider,
@@ -38,13 +36,14 @@ public class SessionLogicFactory(
         // The CA comes from the secure storage or the controller, never only from an OS store.
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, appConfig.SecureStorage,
             tokenProvider, false);
+        var actionCenter = new ActionCenter(shortcutHandler);
 
-        return await SessionLogic.CreateAsync(new ActionCenter(shortcutHandler),
+        return await SessionLogic.CreateAsync(actionCenter,
             profile,
             tokenProvider,
             deviceClaimsHandler,
-            loginLogicFactory,
-            connectedLogicFactory,
+            new LoginLogicFactory(profile, actionCenter, controllerLoginApi, appConfig),
+            new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider),
             appConfig,
             versionUpdateLogic,
             statusProvider,
