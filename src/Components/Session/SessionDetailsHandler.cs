@@ -4,10 +4,14 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// The session state the UI shows: user, sites, entitlements, portal banner and web status.
+/// The session state the UI shows: user, sites, entitlements, portal banner and suspension.
+/// OnSessionDetailsUpdated is raised only when something the UI shows changed.
 /// </summary>
 public class SessionDetailsHandler
 {
+    private AuthorizationData _authorizationData;
+    private string _shownSites = "";
+
     public event Action? OnSessionDetailsUpdated;
 
     public event SitesUnreachableUpdatedDelegate? OnSitesUnreachableUpdated;
@@ -18,50 +22,84 @@ public class SessionDetailsHandler
 
     public void OnNewClaimsToken(ClaimsToken claimsToken)
     {
-        throw new NotImplementedException();
+        SessionDetails.Username = claimsToken?.Info?.Username;
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public void OnClaimsTokenExpired()
     {
-        throw new NotImplementedException();
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public Task OnNewEntitlementTokensAsync(AuthorizationData authorizationData)
     {
-        throw new NotImplementedException();
+        _authorizationData = authorizationData;
+        OnSessionDetailsUpdated?.Invoke();
+        return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// The sites are shown disconnected while suspended.
+    /// </summary>
     public void Suspend(bool byPolicy)
     {
-        throw new NotImplementedException();
+        SessionDetails.Suspended = true;
+        SessionDetails.SuspendedByPolicy = byPolicy;
+        SessionDetails.Sites.ForEach(site => site.Status = SiteStatus.Disconnected);
+        _shownSites = "";
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public void Resume()
     {
-        throw new NotImplementedException();
+        SessionDetails.Suspended = false;
+        SessionDetails.SuspendedByPolicy = false;
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public void OnPortalBannerShown()
     {
-        throw new NotImplementedException();
+        SessionDetails.PortalBannerShown = true;
+        OnSessionDetailsUpdated?.Invoke();
     }
 
+    /// <summary>
+    /// Called on every pass; tells the listeners only when a site, its status, description or
+    /// entitlement count changed.
+    /// </summary>
     public void UpdateSites(List<Site> sites)
     {
-        throw new NotImplementedException();
+        sites ??= [];
+        string shownSites = string.Join(";", sites.Select(site =>
+            $"{site.Name}|{site.Status}|{site.Description}|{site.EntitlementCount}"));
+        SessionDetails.Sites = sites;
+        if (shownSites == _shownSites)
+        {
+            return;
+        }
+
+        _shownSites = shownSites;
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public void CleanUp()
     {
-        throw new NotImplementedException();
+        _authorizationData = null;
+        _shownSites = "";
+        SessionDetails.Username = null;
+        SessionDetails.Suspended = false;
+        SessionDetails.SuspendedByPolicy = false;
+        SessionDetails.PortalBannerShown = false;
+        SessionDetails.Sites = [];
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     /// <summary>
-    /// The current session's entitlements, in the form sent to the UI and written to log
+    /// The current session's entitlements, by site, in the form sent to the UI and written to log
     /// packages.
     /// </summary>
     public object GetEntitlementsContracts()
     {
-        throw new NotImplementedException();
+        return _authorizationData?.SiteEntitlements ?? [];
     }
 }

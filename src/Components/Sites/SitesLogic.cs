@@ -1,39 +1,95 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.Client.Logic.Components.Sites;
 
 /// <summary>
-/// Connects to and disconnects from the gateways of the entitled sites as their statuses change.
+/// Follows the driver's statuses of the entitled sites (the site status provider's config) and
+/// stamps when each site went down (for the all-sites-unavailable failover); a site counts as
+/// connected once it is up.
 /// </summary>
 public class SitesLogic
 {
-    public event Func<Task<bool>> OnAllSitesUnavailableAsync;
+    private readonly ISiteStatusProvider _siteStatusProvider;
+    private readonly Dictionary<string, Time> _downSince = [];
+    private Dictionary<string, SiteStatus> _statuses = [];
 
-    public LogicStatus Status => throw new NotImplementedException();
-
-    public Task SynchronizeSitesAsync(Types.Sites sites, bool changed, Time currentTime)
+    public SitesLogic(ISiteStatusProvider siteStatusProvider)
     {
-        throw new NotImplementedException();
+        _siteStatusProvider = siteStatusProvider;
     }
 
+    public event Func<Task<bool>> OnAllSitesUnavailableAsync;
+
+    /// <summary>
+    /// Working until the first synchronization.
+    /// </summary>
+    public LogicStatus Status { get; private set; } = LogicStatus.Working;
+
+    /// <summary>
+    /// With changed, the statuses are replaced by these; a site with none is disconnected. A site
+    /// that is not up gets a down time stamp unless it has one; a site that is up loses it.
+    /// </summary>
+    public Task SynchronizeSitesAsync(Types.Sites sites, bool changed, Time currentTime)
+    {
+        if (changed)
+        {
+            _statuses = new Dictionary<string, SiteStatus>(sites.Statuses);
+            foreach (string siteId in SiteIds())
+            {
+                if (GetStatus(siteId) == SiteStatus.Up)
+                {
+                    _downSince.Remove(siteId);
+                }
+                else
+                {
+                    _downSince.TryAdd(siteId, currentTime);
+                }
+            }
+        }
+
+        Status = LogicStatus.Idle;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Every site that is down counts as down from now on.
+    /// </summary>
     public void ResetAllSitesDownTimeStamp()
     {
-        throw new NotImplementedException();
+        Time now = Time.GetTimeInSecondsSinceStart();
+        foreach (string siteId in _downSince.Keys.ToList())
+        {
+            _downSince[siteId] = now;
+        }
     }
 
     public SessionLogic.ConnectedSitesStatus GetConnectedSites()
     {
-        throw new NotImplementedException();
+        List<string> siteIds = SiteIds().ToList();
+        int up = siteIds.Count(siteId => GetStatus(siteId) == SiteStatus.Up);
+        if (up == 0)
+        {
+            return SessionLogic.ConnectedSitesStatus.None;
+        }
+
+        return up == siteIds.Count ? SessionLogic.ConnectedSitesStatus.All : SessionLogic.ConnectedSitesStatus.Partially;
     }
 
+    /// <summary>
+    /// The entitled sites with their statuses; null before there is a site config.
+    /// </summary>
     public List<Site> GetSites()
     {
-        throw new NotImplementedException();
+        List<Site> sites = _siteStatusProvider.SiteConfig?.Sites.ToList();
+        sites?.ForEach(site => site.Status = GetStatus(site.Name));
+        return sites;
     }
 
     public void NotifySitesUnreachableUpdated(List<string> fallbackSites, List<string> unreachableSites)
@@ -43,6 +99,16 @@ public class SitesLogic
 
     public ValueTask DisposeAsync()
     {
-        throw new NotImplementedException();
+        return ValueTask.CompletedTask;
+    }
+
+    private IEnumerable<string> SiteIds()
+    {
+        return _siteStatusProvider.SiteConfig?.Sites.Select(site => site.Name) ?? [];
+    }
+
+    private string GetStatus(string siteId)
+    {
+        return _statuses.GetValueOrDefault(siteId)?.Status ?? SiteStatus.Disconnected;
     }
 }

@@ -6,7 +6,7 @@ namespace Shared.Client.Logic.Components.Sites.Types;
 
 /// <summary>
 /// A site as it is deployed to the driver, built from its entitlement token. Description and
-/// EntitlementCount are filled in for the UI only.
+/// EntitlementCount and Status are filled in for the UI only.
 /// </summary>
 public class Site
 {
@@ -45,6 +45,12 @@ public class Site
 
     [JsonIgnore]
     public int EntitlementCount { get; set; }
+
+    /// <summary>
+    /// The driver's status of the site (SiteStatus.Status), "disconnected" when it has none.
+    /// </summary>
+    [JsonIgnore]
+    public string Status { get; set; } = SiteStatus.Disconnected;
 
     public Site(string name, string allocatedIpv4, string allocatedIpv6, List<Gateway.Types.Gateway> gateways, List<Gateway.Types.ConnectionBroker> connectionBrokers, bool entitlementBasedRouting, List<string> routes, List<string> excludedRoutes, SpaConfigWithMode spaConfig)
     {

@@ -2,8 +2,12 @@ namespace Shared.Service.Interfaces;
 
 /// <summary>
 /// Opens the text connection to the local tunnel driver service; VpnRpc runs its JSON-RPC over
-/// it. No member is called yet: the driver link is issue 6's.
+/// it.
 /// </summary>
 public interface ITextCommunicationFactory
 {
+    /// <summary>
+    /// A new connection. Throws IOException when the driver cannot be reached.
+    /// </summary>
+    System.IO.Stream Open();
 }

@@ -23,9 +23,13 @@ public class EmpowerIncomingContractLogic
         return logic.ExecuteAsync(_statusProvider);
     }
 
+    /// <summary>
+    /// The user's sign-out forgets the stored credentials and the VPN certificate; the program's
+    /// own logouts (driver failure, controller, idle with remember-me) keep them.
+    /// </summary>
     public void Logout()
     {
-        throw new NotImplementedException();
+        _statusProvider.Logout(true);
     }
 
     public Task SuspendAsync()
