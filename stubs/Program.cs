@@ -7,6 +7,8 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "driver": return DriverStub.Run(args);
+            case "gateway": return GatewayStub.Run(args);
             default:
                 Console.Error.WriteLine("usage: dotnet run --project stubs -- controller|driver|gateway|ui PORT [...]");
                 return 2;

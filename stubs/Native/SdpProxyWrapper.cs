@@ -30,6 +30,8 @@ public static class SdpProxyWrapper
 
     private static long _lastGatewayId;
 
+    private static readonly List<Proxy> _proxies = new();
+
     private sealed class Gateway
     {
         public long Id;
@@ -72,11 +74,48 @@ public static class SdpProxyWrapper
 
     public static IntPtr sdp_proxy_new()
     {
-        return GCHandle.ToIntPtr(GCHandle.Alloc(new Proxy()));
+        Proxy proxy = new();
+        lock (_proxies)
+        {
+            _proxies.Add(proxy);
+        }
+
+        return GCHandle.ToIntPtr(GCHandle.Alloc(proxy));
+    }
+
+    /// <summary>
+    /// Not a native function: the driver stand-in finds the gateway registered for a site by its
+    /// name (the "disconnect" request names a site). -1 when there is none.
+    /// </summary>
+    public static long FindGateway(string siteName)
+    {
+        lock (_proxies)
+        {
+            foreach (Proxy proxy in _proxies)
+            {
+                lock (proxy)
+                {
+                    foreach (Gateway gateway in proxy.Gateways.Values)
+                    {
+                        if (gateway.Name == siteName)
+                        {
+                            return gateway.Id;
+                        }
+                    }
+                }
+            }
+        }
+
+        return -1;
     }
 
     public static void sdp_proxy_free(IntPtr proxy)
     {
+        lock (_proxies)
+        {
+            _proxies.Remove(Get(proxy));
+        }
+
         GCHandle.FromIntPtr(proxy).Free();
     }
 
