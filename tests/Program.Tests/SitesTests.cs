@@ -59,7 +59,7 @@ public class SitesTests
     public async Task LogoutUndeploysTheSites()
     {
         using DriverTestSession session = new();
-        await session.ProcessUntilAsync(() => session.Gateway.TunnelCount == 1);
+        await session.ProcessUntilAsync(() => session.SiteStatus == SiteStatus.Up && session.Gateway.TunnelCount == 1);
 
         session.VpnDriverLogic.Dispose();
 
