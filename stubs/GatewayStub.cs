@@ -53,6 +53,11 @@ public sealed class GatewayStub : IDisposable
     /// </summary>
     public event Action<Tunnel, string> OnMessage;
 
+    /// <summary>
+    /// The subtype of each control packet a client sent.
+    /// </summary>
+    public event Action<Tunnel, byte> OnControlPacket;
+
     public int TunnelCount
     {
         get
@@ -355,6 +360,7 @@ public sealed class GatewayStub : IDisposable
 
         private void Handle(byte subType, byte[] payload)
         {
+            _gateway.OnControlPacket?.Invoke(this, subType);
             switch (subType)
             {
                 case SubTypePing:

@@ -109,6 +109,37 @@ public static class SdpProxyWrapper
         return -1;
     }
 
+    /// <summary>
+    /// Not a native function: what the proxy holding this site's gateway was given, a line each
+    /// ("route A/N", "excluded-route A/N", "dns-server S", "search-domain D", "dns-rewriter S D",
+    /// "pac-script TEXT"), so a run or a test can see it. Empty when the site has no gateway.
+    /// </summary>
+    public static List<string> GetSettings(string siteName)
+    {
+        long id = FindGateway(siteName);
+        Proxy proxy;
+        lock (_proxies)
+        {
+            proxy = _proxies.FirstOrDefault(p => p.Gateways.ContainsKey(id));
+        }
+
+        if (proxy == null)
+        {
+            return new List<string>();
+        }
+
+        lock (proxy)
+        {
+            return proxy.Routes.Where(r => r.Id == id).Select(r => $"route {r.Addr}/{r.Prefix}")
+                .Concat(proxy.ExcludedRoutes.Where(r => r.Id == id).Select(r => $"excluded-route {r.Addr}/{r.Prefix}"))
+                .Concat(proxy.DnsServers.Select(server => "dns-server " + server))
+                .Concat(proxy.DnsSearchDomains.Select(domain => "search-domain " + domain))
+                .Append($"dns-rewriter {proxy.DnsRewriterServers} {proxy.DnsRewriterDomains}")
+                .Append("pac-script " + proxy.CurrentPacScript)
+                .ToList();
+        }
+    }
+
     public static void sdp_proxy_free(IntPtr proxy)
     {
         lock (_proxies)

@@ -638,9 +638,10 @@ namespace Shared.Proxy
                         return;
                     }
                     // Bytes 6-9 give, big-endian, how many message bytes still follow this
-                    // fragment. The sender writes 0 in the last fragment.
+                    // fragment. The sender writes 0 in the last fragment. datalen excludes the
+                    // 4-byte header, so the payload is what follows the 6-byte fragment header.
                     var fragLen = GetUInt32(packet, 6);
-                    var payloadLen = (uint)(datalen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    var payloadLen = (uint)(datalen - CTRL_FRAGMENT_HDR_SIZE);
                     ulong remainingLen = (ulong)fragLen + payloadLen;
                     // A zero position means this fragment starts a new message. The total is this
                     // fragment's payload plus the announced remainder.
