@@ -7,6 +7,7 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "controller": return Controller.ControllerStub.Run(args[1..]);
             case "driver": return DriverStub.Run(args);
             case "gateway": return GatewayStub.Run(args);
             default:

@@ -33,7 +33,7 @@ public sealed class DriverTestSession : IDisposable
         Certificates = new CertificateProvider(Storage, Tokens);
         Certificates.RetrieveVpnCertificate(null, Storage, "vpn");
         Certificates.CaCertificate = "ca-certificate";
-        Factory = new ConnectedLogicFactory(Tokens, Certificates, "127.0.0.1", Driver.Port);
+        Factory = new ConnectedLogicFactory(Tokens, Certificates, null, null, null, "127.0.0.1", Driver.Port);
         SiteStatusProvider = Factory.CreateSiteStatusProvider(null);
         VpnDriverLogic = Factory.CreateVpnDriverLogic(SiteStatusProvider);
         SitesLogic = Factory.CreateSitesLogic(Tokens, null, SiteStatusProvider);
@@ -44,7 +44,7 @@ public sealed class DriverTestSession : IDisposable
     public ProxyVpnDevice Device { get; }
     public DriverStub Driver { get; private set; }
     public string SiteName { get; }
-    public TestTokenProvider Tokens { get; } = new();
+    public TokenProvider Tokens { get; } = new();
     public TestSecureStorage Storage { get; } = new();
     public CertificateProvider Certificates { get; }
     public ConnectedLogicFactory Factory { get; }

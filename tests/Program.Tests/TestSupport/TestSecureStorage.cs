@@ -1,4 +1,5 @@
 using Shared.Client.App.Interfaces;
+using Shared.Client.Tokens;
 
 namespace Program.Tests.TestSupport;
 
@@ -20,6 +21,8 @@ public class TestSecureStorage : ISecureStorage
     public void RemoveClientCertificate(string name) => ClientCertificates.Remove(name);
     public string FetchOnBoardingCookie(string key) => null;
     public void StoreOnBoardingCookie(string key, string cookie) { }
+    public Credentials FetchCredentials(string profileId) => null;
+    public void StoreCredentials(string profileId, Credentials credentials) { }
     public void RemoveCredentials(string profileId) { }
     public void RemoveOidcRefreshToken(string identityProviderName) { }
     public void SaveFromBlob(string blob) { }
