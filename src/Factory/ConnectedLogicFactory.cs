@@ -1,3 +1,4 @@
+using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
@@ -9,6 +10,7 @@ using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Service;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -20,28 +22,38 @@ public class ConnectedLogicFactory
 {
     private const int UpdateDeviceClaimsFrequencySeconds = 300;
 
+    /// <summary>
+    /// How long the session waits before it tries the driver again.
+    /// </summary>
+    private const double VpnDriverRetrySeconds = 5;
+
     private readonly ITokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
     private readonly ControllerApi _controllerApi;
     private readonly ActionCenter _actionCenter;
     private readonly ISystemInformationProvider _systemInformationProvider;
+    private readonly string _driverHost;
+    private readonly int _driverPort;
 
     /// <summary>
-    /// The controller API and the action center are the session's own.
+    /// The controller API and the action center are the session's own; driverHost and driverPort
+    /// are the driver service's (the settings' driverHost and driverPort).
     /// </summary>
     public ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider, ControllerApi controllerApi,
-        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider)
+        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, string driverHost, int driverPort)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _controllerApi = controllerApi;
         _actionCenter = actionCenter;
         _systemInformationProvider = systemInformationProvider;
+        _driverHost = driverHost;
+        _driverPort = driverPort;
     }
 
     public SiteStatusProvider CreateSiteStatusProvider(LoginData loginData)
     {
-        throw new NotImplementedException();
+        return new SiteStatusProvider(_tokenProvider, _certificateProvider);
     }
 
     public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
@@ -49,9 +61,14 @@ public class ConnectedLogicFactory
         return new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
     }
 
+    /// <summary>
+    /// Each session has a link of its own to the driver.
+    /// </summary>
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
     {
-        throw new NotImplementedException();
+        VpnDriverClient vpnDriver = new(new VpnDriverCommunication(new TcpTextCommunicationFactory(_driverHost, _driverPort)));
+        return new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive),
+            siteStatusProvider, _certificateProvider);
     }
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
@@ -62,7 +79,7 @@ public class ConnectedLogicFactory
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider)
     {
-        throw new NotImplementedException();
+        return new SitesLogic(siteStatusProvider);
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,

@@ -30,6 +30,8 @@ public static class SdpProxyWrapper
 
     private static long _lastGatewayId;
 
+    private static readonly List<Proxy> _proxies = new();
+
     private sealed class Gateway
     {
         public long Id;
@@ -72,11 +74,79 @@ public static class SdpProxyWrapper
 
     public static IntPtr sdp_proxy_new()
     {
-        return GCHandle.ToIntPtr(GCHandle.Alloc(new Proxy()));
+        Proxy proxy = new();
+        lock (_proxies)
+        {
+            _proxies.Add(proxy);
+        }
+
+        return GCHandle.ToIntPtr(GCHandle.Alloc(proxy));
+    }
+
+    /// <summary>
+    /// Not a native function: the driver stand-in finds the gateway registered for a site by its
+    /// name (the "disconnect" request names a site). -1 when there is none.
+    /// </summary>
+    public static long FindGateway(string siteName)
+    {
+        lock (_proxies)
+        {
+            foreach (Proxy proxy in _proxies)
+            {
+                lock (proxy)
+                {
+                    foreach (Gateway gateway in proxy.Gateways.Values)
+                    {
+                        if (gateway.Name == siteName)
+                        {
+                            return gateway.Id;
+                        }
+                    }
+                }
+            }
+        }
+
+        return -1;
+    }
+
+    /// <summary>
+    /// Not a native function: what the proxy holding this site's gateway was given, a line each
+    /// ("route A/N", "excluded-route A/N", "dns-server S", "search-domain D", "dns-rewriter S D",
+    /// "pac-script TEXT"), so a run or a test can see it. Empty when the site has no gateway.
+    /// </summary>
+    public static List<string> GetSettings(string siteName)
+    {
+        long id = FindGateway(siteName);
+        Proxy proxy;
+        lock (_proxies)
+        {
+            proxy = _proxies.FirstOrDefault(p => p.Gateways.ContainsKey(id));
+        }
+
+        if (proxy == null)
+        {
+            return new List<string>();
+        }
+
+        lock (proxy)
+        {
+            return proxy.Routes.Where(r => r.Id == id).Select(r => $"route {r.Addr}/{r.Prefix}")
+                .Concat(proxy.ExcludedRoutes.Where(r => r.Id == id).Select(r => $"excluded-route {r.Addr}/{r.Prefix}"))
+                .Concat(proxy.DnsServers.Select(server => "dns-server " + server))
+                .Concat(proxy.DnsSearchDomains.Select(domain => "search-domain " + domain))
+                .Append($"dns-rewriter {proxy.DnsRewriterServers} {proxy.DnsRewriterDomains}")
+                .Append("pac-script " + proxy.CurrentPacScript)
+                .ToList();
+        }
     }
 
     public static void sdp_proxy_free(IntPtr proxy)
     {
+        lock (_proxies)
+        {
+            _proxies.Remove(Get(proxy));
+        }
+
         GCHandle.FromIntPtr(proxy).Free();
     }
 
