@@ -27,7 +27,9 @@ public class SessionLogicFactory(
     ISystemInformationProvider systemInformationProvider,
     Components.Setup.Setup setup,
     OverrideSrcIpProvider overrideSrcIpProvider,
-    int connectionTimeout)
+    int connectionTimeout,
+    string driverHost,
+    int driverPort)
 {
     public async Task<ISessionLogic> CreateAsync(Profile profile)
     {
@@ -43,7 +45,8 @@ public class SessionLogicFactory(
             tokenProvider,
             deviceClaimsHandler,
             new LoginLogicFactory(profile, actionCenter, controllerLoginApi, appConfig),
-            new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider),
+            new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider,
+                driverHost, driverPort),
             appConfig,
             versionUpdateLogic,
             statusProvider,
