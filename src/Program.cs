@@ -1,13 +1,16 @@
 using Shared.Base.Types;
 using Shared.Client.App;
+using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.Provider;
 using Shared.Debug;
 using Shared.Utility.Json;
 
@@ -21,6 +24,7 @@ namespace Shared.Client.Logic;
 public static class Program
 {
     private static readonly TimeSpan _processingInterval = TimeSpan.FromMilliseconds(250);
+    private const int ControllerConnectionTimeoutSeconds = 10;
 
     public static async Task<int> Main(string[] args)
     {
@@ -33,6 +37,7 @@ public static class Program
         Log.Info($"Starting with '{settingsPath}', data in '{dataFolder}'.");
 
         var settingsManager = new FileSettingsManager(dataFolder);
+        var secureStorage = new FileSecureStorage(dataFolder);
         var appSettings = new AppSettings
         {
             AutoStart = settingsManager.AutoStart,
@@ -41,11 +46,18 @@ public static class Program
             NoIntroMessage = settingsManager.NoIntroMessage,
             ClientType = settings.ClientType,
         };
+        var setup = new Setup(dataFolder);
         var sessionCollection = new SessionCollection();
-        var statusProvider = new StatusProvider(new SetupLogic(), new LogPackageHandler(), settingsManager,
-            new FileSecureStorage(dataFolder), new SystemInformationProvider(), new VersionUpdateLogic(), appSettings,
-            sessionCollection);
-        var sessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), sessionCollection, new ClientIdleLogic());
+        var systemInformationProvider = new SystemInformationProvider();
+        var versionUpdateLogic = new VersionUpdateLogic();
+        var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
+            settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
+        var tokenProvider = new TokenProvider();
+        var sessionLogicFactory = new SessionLogicFactory(tokenProvider, new DeviceClaimsHandler(),
+            new AppConfiguration(settingsManager, secureStorage, new PlatformTools()), versionUpdateLogic, statusProvider,
+            new CertificateProvider(secureStorage, tokenProvider), new ShortcutHandler(), systemInformationProvider, setup,
+            new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
+        var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic());
         statusProvider.SessionCollectionLogic = sessionCollectionLogic;
 
         var quit = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

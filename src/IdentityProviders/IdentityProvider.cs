@@ -1,13 +1,15 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
 /// A way to sign in (credentials, external, certificate). It builds the authentication body and
-/// holds a one-shot token until DiscardToken.
+/// holds a one-shot token until DiscardToken. This base class alone is a provider known only by
+/// name, as a profile URL gives it, until the controller tells its kind.
 /// </summary>
-public abstract class IdentityProvider(string name)
+public class IdentityProvider(string name)
 {
     public string Name { get; } = name;
 
@@ -20,7 +22,15 @@ public abstract class IdentityProvider(string name)
 
     public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
 
-    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject) => throw new NotImplementedException();
+    /// <summary>
+    /// A provider of the controller's type for it, without credentials yet.
+    /// </summary>
+    public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject providerNameObject) =>
+        providerNameObject.Type switch
+        {
+            "Credentials" => new CredentialProvider(providerNameObject.Name),
+            _ => throw new ProviderNotSupportedException($"Identity provider '{providerNameObject.Name}' of type '{providerNameObject.Type}' is not supported"),
+        };
 
     public override string ToString() => Name;
 }

@@ -1,23 +1,243 @@
 using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Client.Resources.AuthenticationDisplayStrategy;
+using Shared.Client.Tokens;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Login;
 
 /// <summary>
-/// The sign-in flow of one session.
+/// The sign-in flow of one session. It first asks the controller for the profile's identity
+/// provider (checking the CA on the way), then shows the login action for it, and once the UI
+/// submits it, signs in to the controller. The controller calls run in the background; a failure
+/// goes to the login action as its error message. With auto sign-in on, the remembered
+/// credentials are submitted without asking.
 /// </summary>
 public class LoginLogic : IAsyncDisposable
 {
-    /// <summary>
-    /// Returns true once signed in.
-    /// </summary>
-    public Task<bool> ProcessAsync(ErrorMessage logoutError, bool removeCredentials, Time currentTime)
+    private readonly LoginData _loginData;
+    private readonly Func<bool> _shouldAutoLogin;
+    private readonly string _caFingerprint;
+    private readonly ActionCenter _actionCenter;
+    private readonly IControllerLoginApi _controllerLoginApi;
+    private readonly ISecureStorage _secureStorage;
+    private readonly ISettingsManager _settingsManager;
+    private CredentialsLoginAction _loginAction;
+    private ErrorMessage _logoutError;
+    private Task _initializeTask;
+    private Task _loginTask;
+    private Credentials _credentials;
+    private bool _autoLoginTried;
+    private bool _canceled;
+
+    public LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, string caFingerprint, ActionCenter actionCenter,
+        IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ISettingsManager settingsManager)
     {
-        throw new NotImplementedException();
+        _loginData = loginData;
+        _shouldAutoLogin = shouldAutoLogin;
+        _caFingerprint = caFingerprint;
+        _actionCenter = actionCenter;
+        _controllerLoginApi = controllerLoginApi;
+        _secureStorage = secureStorage;
+        _settingsManager = settingsManager;
     }
 
-    public ValueTask DisposeAsync()
+    /// <summary>
+    /// Returns true once signed in. The logout error is shown on the login action.
+    /// </summary>
+    public async Task<bool> ProcessAsync(ErrorMessage logoutError, bool removeCredentials, Time currentTime)
     {
-        throw new NotImplementedException();
+        if (_loginAction == null)
+        {
+            _logoutError ??= logoutError;
+            _initializeTask ??= Task.Run(InitializeController);
+            if (_initializeTask.IsCompleted)
+            {
+                await ShowLoginActionAsync().ConfigureAwait(false);
+            }
+
+            return false;
+        }
+
+        if (_loginTask != null)
+        {
+            return _loginTask.IsCompleted && await FinishLoginAsync().ConfigureAwait(false);
+        }
+
+        if (!_autoLoginTried && !removeCredentials && _shouldAutoLogin() && _loginAction.State == ActionState.WAITING)
+        {
+            _autoLoginTried = true;
+            await AutoLoginAsync().ConfigureAwait(false);
+        }
+
+        if (_loginAction.State == ActionState.SUBMITTED)
+        {
+            StartLogin();
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Replaces the profile's identity provider, known by name only, by the controller's one.
+    /// </summary>
+    private void InitializeController()
+    {
+        _controllerLoginApi.InitializeController(_loginData.ControllerUrl, _caFingerprint, _loginData.IdentityProvider.Name, null,
+            out var identityProvider, out _, out _);
+        _loginData.IdentityProvider = identityProvider;
+    }
+
+    /// <summary>
+    /// Credentials are the one kind of identity provider so far
+    /// (IdentityProvider.CreateDefaultProviderFromContract), and the form shown when the
+    /// controller could not tell the kind.
+    /// </summary>
+    private async Task ShowLoginActionAsync()
+    {
+        _loginAction = new CredentialsLoginAction();
+        try
+        {
+            await _initializeTask.ConfigureAwait(false);
+            _loginAction.ErrorMessage = _logoutError;
+        }
+        catch (Exception e)
+        {
+            _loginAction.ErrorMessage = ToErrorMessage(e);
+        }
+
+        _loginAction.OnProcessingDone += HandleProcessingDone;
+        await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+    }
+
+    private async Task AutoLoginAsync()
+    {
+        var credentials = _secureStorage.FetchCredentials(_settingsManager.Profile);
+        if (credentials == null)
+        {
+            return;
+        }
+
+        Log.Info($"Signing in with the remembered credentials of '{credentials.Username}'.");
+        _loginAction.Username = credentials.Username;
+        _loginAction.UseStoredCredentials = true;
+        _loginAction.RememberMe = true;
+        _loginAction.AutoLoginOngoing = true;
+        await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
+    }
+
+    private void StartLogin()
+    {
+        _canceled = false;
+        _credentials = _loginAction.UseStoredCredentials
+            ? _secureStorage.FetchCredentials(_settingsManager.Profile)
+            : new Credentials
+            {
+                Username = _loginAction.Username,
+                SecurePassword = _loginAction.Password,
+                Password = _loginAction.Password?.ToPlainText(),
+            };
+        _loginTask = Task.Run(LoginAsync);
+        _loginAction.Authenticating = true;
+    }
+
+    private async Task LoginAsync()
+    {
+        InitializeController();
+        if (_loginData.IdentityProvider is CredentialProvider credentialProvider)
+        {
+            credentialProvider.Credentials = _credentials;
+            credentialProvider.RememberMe = _loginAction.RememberMe;
+        }
+
+        await _controllerLoginApi.LoginAsync(_loginData,
+            new AuthenticationDisplayMessages { AuthenticationFailed = DisplayMessages.InvalidPassword }).ConfigureAwait(false);
+    }
+
+    private async Task<bool> FinishLoginAsync()
+    {
+        var loginTask = _loginTask;
+        _loginTask = null;
+        _loginAction.Authenticating = false;
+        _loginAction.AutoLoginOngoing = false;
+
+        try
+        {
+            await loginTask.ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            _loginAction.ErrorMessage = _canceled ? null : ToErrorMessage(e);
+            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+            return false;
+        }
+
+        if (_canceled)
+        {
+            Log.Info("Sign-in canceled after it succeeded; signing out of the controller.");
+            _controllerLoginApi.CleanUp();
+            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+            return false;
+        }
+
+        RememberCredentials();
+        _loginAction.OnProcessingDone -= HandleProcessingDone;
+        await _actionCenter.RemoveRequestAsync(_loginAction).ConfigureAwait(false);
+        return true;
+    }
+
+    private static ErrorMessage ToErrorMessage(Exception e)
+    {
+        if (e is ErrorMessageException errorMessageException)
+        {
+            Log.Info($"Sign-in failed: {e.Message}");
+            return new ErrorMessage(e.Message, errorMessageException.Code);
+        }
+
+        Log.Error($"Sign-in failed: {e}");
+        return new ErrorMessage(DisplayMessages.InternalError);
+    }
+
+    /// <summary>
+    /// With remember me, unless the controller's policy forbids keeping the user signed in.
+    /// </summary>
+    private void RememberCredentials()
+    {
+        if (_loginAction.RememberMe && _loginData.ForceKeepMeSignedIn != Toggle.Disabled)
+        {
+            _secureStorage.StoreCredentials(_settingsManager.Profile, _credentials);
+        }
+        else
+        {
+            _secureStorage.RemoveCredentials(_settingsManager.Profile);
+        }
+    }
+
+    /// <summary>
+    /// Processing ends while the sign-in runs only when the UI cancels it.
+    /// </summary>
+    private void HandleProcessingDone()
+    {
+        if (_loginTask != null)
+        {
+            _canceled = true;
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_loginAction != null)
+        {
+            _loginAction.OnProcessingDone -= HandleProcessingDone;
+            await _actionCenter.RemoveRequestAsync(_loginAction, true).ConfigureAwait(false);
+        }
     }
 }

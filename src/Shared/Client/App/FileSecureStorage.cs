@@ -1,6 +1,9 @@
 // Stands in for the OS keychain (the platform's credential vault): the entries are kept in plain
 // JSON in one file in the data folder, so they outlast a restart, with no protection of their own.
+using System.Text;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Cryptography;
 using Shared.Utility.Json;
 
 namespace Shared.Client.App;
@@ -76,6 +79,23 @@ public class FileSecureStorage : ISecureStorage
     public string FetchOnBoardingCookie(string key) => Fetch(OnBoardingCookieKind + key);
 
     public void StoreOnBoardingCookie(string key, string cookie) => Store(OnBoardingCookieKind + key, cookie);
+
+    public Credentials FetchCredentials(string profileId)
+    {
+        Credentials credentials = Fetch(CredentialsKind + profileId)?.ToObject<Credentials>();
+        if (credentials?.Password != null)
+        {
+            credentials.SecurePassword = new SecureBytes(Encoding.UTF8.GetBytes(credentials.Password));
+        }
+
+        return credentials;
+    }
+
+    public void StoreCredentials(string profileId, Credentials credentials)
+    {
+        var stored = new Credentials { Username = credentials.Username, Password = credentials.Password ?? credentials.SecurePassword?.ToPlainText() };
+        Store(CredentialsKind + profileId, stored.ToJson());
+    }
 
     public void RemoveCredentials(string profileId) => Remove(CredentialsKind + profileId);
 

@@ -1,7 +1,8 @@
+using System;
 using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Extensions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
