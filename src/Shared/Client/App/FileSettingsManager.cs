@@ -12,8 +12,6 @@ public class FileSettingsManager : ISettingsManager
 {
     public const string FileName = "client-settings.json";
 
-    private static readonly TimeoutSettings _defaultTimeoutSettings = new() { ConnectingStatusTimeout = TimeSpan.FromSeconds(30) };
-
     private readonly object _lock = new();
     private readonly string _path;
     private readonly JsonObject _values;
@@ -71,7 +69,7 @@ public class FileSettingsManager : ISettingsManager
         set => Set("uiControllerSettings", value);
     }
 
-    public TimeoutSettings TimeoutSettings => Get<TimeoutSettings>("timeoutSettings") ?? _defaultTimeoutSettings;
+    public TimeoutSettings TimeoutSettings { get; } = new() { ConnectingStatusTimeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>
     /// Kept by collective; a message without a collective is kept under "".
