@@ -53,7 +53,7 @@ public static class Program
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
         var tokenProvider = new TokenProvider();
-        var sessionLogicFactory = new SessionLogicFactory(tokenProvider, new DeviceClaimsHandler(),
+        var sessionLogicFactory = new SessionLogicFactory(tokenProvider,
             new AppConfiguration(settingsManager, secureStorage, new PlatformTools()), versionUpdateLogic, statusProvider,
             new CertificateProvider(secureStorage, tokenProvider), new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);

@@ -5,10 +5,13 @@
 // own, undeploy is its
 // Logout, disconnect reconnects the site, send-to goes to SendToServer, and the device's status,
 // control-channel message and error events go back to every connected client as notifications.
-// A client that goes away, when it was the last, is logged out too.
+// A client that goes away, when it was the last, is logged out too. A deploy whose client
+// certificate the deployed CA did not issue, or that has expired, is refused as a bad client
+// certificate, as the gateways would refuse it.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -215,9 +218,36 @@ public sealed class DriverStub : IDisposable
         [JsonRpcMethod("deploy")]
         public void Deploy(SiteConfig siteConfig)
         {
+            if (ClientCertificateError(siteConfig) is { } error)
+            {
+                Log.Warn($"Deploy refused: {error}");
+                throw new LocalRpcException(error) { ErrorCode = (int)VpnErrorCode.BadClientCertificate };
+            }
+
             string deploymentJson = SiteConfigToDeploy.ConvertToDeployment(siteConfig).ToJson();
             Log.Info($"Deploy {deploymentJson}");
             driver.DeployOffThread(deploymentJson, siteConfig.VpnCertificate, siteConfig.CaCertificate);
+        }
+
+        /// <summary>
+        /// A config without PEM certificates (as the device's own tests deploy) is not checked.
+        /// </summary>
+        private static string ClientCertificateError(SiteConfig siteConfig)
+        {
+            if (siteConfig.CaCertificate?.Contains("-----BEGIN CERTIFICATE-----") != true || siteConfig.VpnCertificate == null)
+            {
+                return null;
+            }
+
+            using X509Certificate2 ca = X509Certificate2.CreateFromPem(siteConfig.CaCertificate);
+            using X509Certificate2 certificate = X509Certificate2.CreateFromPem(siteConfig.VpnCertificate);
+            using X509Chain chain = new();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(ca);
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            return chain.Build(certificate)
+                ? null
+                : $"The client certificate '{certificate.Subject}' is not accepted ({string.Join(", ", chain.ChainStatus.Select(status => status.Status))}).";
         }
 
         [JsonRpcMethod("undeploy")]

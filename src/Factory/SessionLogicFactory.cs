@@ -13,12 +13,11 @@ using Shared.Client.Logic.Provider.Interfaces;
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Creates the session of a profile, with an action center, session details, controller APIs and
-/// factories of its own; the other parts are shared by all sessions.
+/// Creates the session of a profile, with an action center, session details, device claims,
+/// controller APIs and factories of its own; the other parts are shared by all sessions.
 /// </summary>
 public class SessionLogicFactory(
     ITokenProvider tokenProvider,
-    DeviceClaimsHandler deviceClaimsHandler,
     AppConfiguration appConfig,
     IVersionUpdateLogic versionUpdateLogic,
     StatusProvider statusProvider,
@@ -33,6 +32,7 @@ public class SessionLogicFactory(
 {
     public async Task<ISessionLogic> CreateAsync(Profile profile)
     {
+        var deviceClaimsHandler = new DeviceClaimsHandler();
         var controllerApi = new ControllerApi(appConfig.SecureStorage, systemInformationProvider, certificateProvider,
             tokenProvider, setup, deviceClaimsHandler, overrideSrcIpProvider, connectionTimeout);
         // The CA comes from the secure storage or the controller, never only from an OS store.

@@ -46,7 +46,7 @@ public sealed class CertificateAuthority : IDisposable
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var certificate = Issue(request, 365);
+        using var certificate = Issue(request, TimeSpan.FromDays(365));
         using var withKey = certificate.CopyWithPrivateKey(key);
         // Loaded back from PKCS#12 so that the key outlives this method for TLS.
         return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
@@ -55,7 +55,7 @@ public sealed class CertificateAuthority : IDisposable
     /// <summary>
     /// A client certificate for the PEM public key (SubjectPublicKeyInfo or PKCS#1), as PEM.
     /// </summary>
-    public string SignClientCertificate(string publicKeyPem, string distinguishedName, int days)
+    public string SignClientCertificate(string publicKeyPem, string distinguishedName, TimeSpan lifetime)
     {
         using var key = RSA.Create();
         key.ImportFromPem(publicKeyPem);
@@ -63,16 +63,16 @@ public sealed class CertificateAuthority : IDisposable
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.2")], false));
-        using var certificate = Issue(request, days);
+        using var certificate = Issue(request, lifetime);
         return certificate.ExportCertificatePem();
     }
 
-    private X509Certificate2 Issue(CertificateRequest request, int days)
+    private X509Certificate2 Issue(CertificateRequest request, TimeSpan lifetime)
     {
         request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(_ca, true, false));
         var serial = RandomNumberGenerator.GetBytes(16);
         serial[0] &= 0x7f;
-        var notAfter = DateTimeOffset.UtcNow.AddDays(days);
+        var notAfter = DateTimeOffset.UtcNow + lifetime;
         return request.Create(_ca, DateTimeOffset.UtcNow.AddMinutes(-5), notAfter < _ca.NotAfter ? notAfter : _ca.NotAfter, serial);
     }
 

@@ -23,11 +23,44 @@ public class ControllerConfig
     [JsonPropertyName("licensedUsers")]
     public int LicensedUsers { get; set; }
 
+    /// <summary>
+    /// Token and VPN certificate lifetimes; fractions make short-lived ones (0.5 is 30 seconds).
+    /// </summary>
     [JsonPropertyName("claimsTokenMinutes")]
-    public int ClaimsTokenMinutes { get; set; } = 1440;
+    public double ClaimsTokenMinutes { get; set; } = 1440;
 
     [JsonPropertyName("entitlementTokenMinutes")]
-    public int EntitlementTokenMinutes { get; set; } = 60;
+    public double EntitlementTokenMinutes { get; set; } = 60;
+
+    [JsonPropertyName("vpnCertificateMinutes")]
+    public double VpnCertificateMinutes { get; set; } = 43200;
+
+    /// <summary>
+    /// Makes a next CA at start, served at /certificate-authority/ca/next until `next-ca` switches
+    /// to it.
+    /// </summary>
+    [JsonPropertyName("nextCa")]
+    public bool NextCa { get; set; }
+
+    /// <summary>
+    /// Sent with every authentication: what the client evaluates into its device claims.
+    /// </summary>
+    [JsonPropertyName("onDemandClaims")]
+    public List<OnDemandClaimContract> OnDemandClaims { get; set; } = [];
+
+    [JsonPropertyName("clientSettings")]
+    public ControllerDefinedClientSettings ClientSettings { get; set; }
+
+    [JsonPropertyName("helpUrl")]
+    public string HelpUrl { get; set; }
+
+    /// <summary>
+    /// Sent with every authorization, also with no entitlement tokens (a stop policy). A profile
+    /// written as the query of a profile URL ("idp=local&amp;name=Office") is one of this
+    /// controller's.
+    /// </summary>
+    [JsonPropertyName("profileSettings")]
+    public ProfileSettingsContract ProfileSettings { get; set; }
 
     [JsonPropertyName("identityProviders")]
     public List<ProviderNameObject> IdentityProviders { get; set; } = [];

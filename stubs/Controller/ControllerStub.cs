@@ -1,9 +1,12 @@
 // Stands in for the controller: the sign-in service that a profile's session talks to over HTTPS
 // (ControllerFetcher's paths). It is not rebuilt; it does the real work from its config file:
-// users and passwords of its identity providers, a licensed-user limit, and the sites that each
-// user's policies entitle them to. Its CA, made at start, signs its server certificate, the
-// clients' VPN certificates and (RS256) the claims and entitlement tokens.
+// users and passwords of its identity providers, a licensed-user limit, the sites that each
+// user's policies entitle them to, token lifetimes, client and profile settings. Its CA, made at
+// start, signs its server certificate, the clients' VPN certificates and (RS256) the claims and
+// entitlement tokens; with a next CA configured, `next-ca` on its standard input switches to it,
+// and `revoke USER` revokes the user's claims tokens.
 using System.Buffers.Binary;
+using System.Buffers.Text;
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -22,14 +25,19 @@ namespace Stubs.Controller;
 public sealed class ControllerStub : IDisposable
 {
     private readonly ControllerConfig _config;
-    private readonly CertificateAuthority _authority = new();
     private readonly HashSet<string> _licensedUsers = [];
     private readonly HashSet<string> _revokedTokenIds = [];
+    private readonly Dictionary<string, List<string>> _tokenIdsByUser = [];
+    private readonly Dictionary<string, string> _deviceClaimsByUser = [];
+    private CertificateAuthority _authority = new();
+    private CertificateAuthority _nextAuthority;
+    private CertificateAuthority _previousAuthority;
     private WebApplication _app;
 
     private ControllerStub(ControllerConfig config)
     {
         _config = config;
+        _nextAuthority = config.NextCa ? new CertificateAuthority() : null;
     }
 
     public int Port { get; private set; }
@@ -55,8 +63,67 @@ public sealed class ControllerStub : IDisposable
 
         using var controller = Start(port, args.ElementAtOrDefault(1));
         Console.WriteLine(controller.ProfileUrl);
+        while (Console.ReadLine() is { } line)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (words.FirstOrDefault())
+            {
+                case "next-ca":
+                    controller.SwitchToNextCa();
+                    break;
+                case "revoke" when words.Length == 2:
+                    controller.Revoke(words[1]);
+                    break;
+                case not null:
+                    Console.Error.WriteLine("commands: next-ca | revoke USER");
+                    break;
+            }
+        }
+
         controller._app.WaitForShutdown();
         return 0;
+    }
+
+    /// <summary>
+    /// Serves with a certificate of the next CA from now on, and signs with it; the connections
+    /// open so far are closed.
+    /// </summary>
+    public void SwitchToNextCa()
+    {
+        if (_nextAuthority == null)
+        {
+            Console.WriteLine("There is no next CA.");
+            return;
+        }
+
+        _app.StopAsync().GetAwaiter().GetResult();
+        (_previousAuthority, _authority, _nextAuthority) = (_authority, _nextAuthority, null);
+        Listen(Port);
+        Console.WriteLine($"Switched to the next CA {_authority.CaFingerprint}.");
+    }
+
+    /// <summary>
+    /// The claims tokens issued to the user so far are refused from now on.
+    /// </summary>
+    public void Revoke(string username)
+    {
+        lock (_licensedUsers)
+        {
+            _revokedTokenIds.UnionWith(_tokenIdsByUser.GetValueOrDefault(username) ?? []);
+        }
+
+        Console.WriteLine($"Revoked the claims tokens of '{username}'.");
+    }
+
+    /// <summary>
+    /// The payload of the device claims the user's client last sent with an authorization.
+    /// </summary>
+    public string DeviceClaimsOf(string username)
+    {
+        lock (_licensedUsers)
+        {
+            return _deviceClaimsByUser.GetValueOrDefault(username);
+        }
     }
 
     /// <summary>
@@ -86,8 +153,9 @@ public sealed class ControllerStub : IDisposable
             Console.WriteLine($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
         });
         _app.MapGet("/certificate-authority/ca/", () => Json(new CertificateContract { Certificate = _authority.CaPem }));
-        _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) =>
-            WithClaims(request, _ => Error(StatusCodes.Status404NotFound, "There is no next CA certificate.")));
+        _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => WithClaims(request, _ => _nextAuthority == null
+            ? Error(StatusCodes.Status404NotFound, "There is no next CA certificate.")
+            : Json(new CertificateContract { Certificate = _nextAuthority.CaPem })));
         _app.MapGet("/identity-providers/by-id/{id}", (string id) =>
             IdentityProvider(_config.IdentityProviders.Find(provider => provider.Id.ToString() == id)));
         _app.MapGet("/identity-providers/{name}", (string name) =>
@@ -95,13 +163,13 @@ public sealed class ControllerStub : IDisposable
         _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await ReadAsync<LoginContract>(request)));
         _app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
             WithClaims(request, claims => Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(claims.Username, claims.DistinguishedName, claims.TokenId) })));
-        _app.MapGet("/authorization/", (HttpRequest request) => WithClaims(request, Authorize));
+        _app.MapGet("/authorization/", (HttpRequest request) => WithClaims(request, claims => Authorize(claims, ReadAuthToken(request))));
         _app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
         {
             var publicKey = await ReadAsync<PublicKeyContract>(request);
             return WithClaims(request, claims => Json(new CertificateContract
             {
-                Certificate = _authority.SignClientCertificate(publicKey.PublicKey, claims.DistinguishedName, 30),
+                Certificate = _authority.SignClientCertificate(publicKey.PublicKey, claims.DistinguishedName, TimeSpan.FromMinutes(_config.VpnCertificateMinutes)),
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
@@ -146,6 +214,12 @@ public sealed class ControllerStub : IDisposable
     private string CreateClaimsToken(string username, string distinguishedName, string tokenId)
     {
         var now = DateTimeOffset.UtcNow;
+        lock (_licensedUsers)
+        {
+            _tokenIdsByUser.TryAdd(username, []);
+            _tokenIdsByUser[username].Add(tokenId);
+        }
+
         return _authority.SignJwt(new ClaimsTokenInfo
         {
             Username = username,
@@ -171,16 +245,23 @@ public sealed class ControllerStub : IDisposable
             ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
             DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
             DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
+            OnDemandClaims = _config.OnDemandClaims,
             PasswordWarning = user.PasswordExpiresInDays is { } days
                 ? new PasswordWarningContract { Message = $"Your password expires in {days} day(s).", Expires = DateTime.UtcNow.AddDays(days) }
                 : null,
         });
     }
 
-    private IResult Authorize(ClaimsTokenInfo claims)
+    private IResult Authorize(ClaimsTokenInfo claims, AuthTokenContract authToken)
     {
         lock (_licensedUsers)
         {
+            if (authToken.UntrustedClaimsToken?.Split('.') is [_, var payload, _])
+            {
+                _deviceClaimsByUser[claims.Username] = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(payload));
+                Console.WriteLine($"Device claims of '{claims.Username}': {_deviceClaimsByUser[claims.Username]}");
+            }
+
             if (!_licensedUsers.Contains(claims.Username) && _licensedUsers.Count >= _config.LicensedUsers)
             {
                 return Error(StatusCodes.Status402PaymentRequired, $"The licensed-user limit ({_config.LicensedUsers}) is reached.");
@@ -197,6 +278,7 @@ public sealed class ControllerStub : IDisposable
             {
                 Username = claims.Username,
                 DistinguishedName = claims.DistinguishedName,
+                TokenId = Guid.NewGuid().ToString(),
                 IssuedAt = Seconds(now),
                 Expires = Seconds(now.AddMinutes(_config.EntitlementTokenMinutes)),
                 Site = site.Site,
@@ -204,6 +286,16 @@ public sealed class ControllerStub : IDisposable
                 Entitlements = site.Entitlements,
             })).ToList(),
             MessageOfTheDay = _config.MessageOfTheDay,
+            ClientSettings = _config.ClientSettings,
+            HelpUrl = _config.HelpUrl,
+            ProfileSettings = _config.ProfileSettings == null ? null : new ProfileSettingsContract
+            {
+                ControlledByAdmin = _config.ProfileSettings.ControlledByAdmin,
+                Force = _config.ProfileSettings.Force,
+                Profiles = _config.ProfileSettings.Profiles
+                    .Select(profile => profile.StartsWith("https://") ? profile : $"https://127.0.0.1:{Port}/?ca={_authority.CaFingerprint}&{profile}")
+                    .ToList(),
+            },
         });
     }
 
@@ -237,19 +329,8 @@ public sealed class ControllerStub : IDisposable
     /// </summary>
     private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer)
     {
-        ClaimsTokenInfo claims = null;
-        string header = request.Headers.Authorization;
-        if (header != null && header.StartsWith("Bearer "))
-        {
-            try
-            {
-                var authToken = Encoding.UTF8.GetString(Convert.FromBase64String(header["Bearer ".Length..])).ToObject<AuthTokenContract>();
-                claims = _authority.VerifyJwt<ClaimsTokenInfo>(authToken?.ClaimsToken);
-            }
-            catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
-            {
-            }
-        }
+        string claimsToken = ReadAuthToken(request)?.ClaimsToken;
+        var claims = _authority.VerifyJwt<ClaimsTokenInfo>(claimsToken) ?? _previousAuthority?.VerifyJwt<ClaimsTokenInfo>(claimsToken);
 
         lock (_licensedUsers)
         {
@@ -262,9 +343,26 @@ public sealed class ControllerStub : IDisposable
         return answer(claims);
     }
 
+    private static AuthTokenContract ReadAuthToken(HttpRequest request)
+    {
+        string header = request.Headers.Authorization;
+        try
+        {
+            return header != null && header.StartsWith("Bearer ")
+                ? Encoding.UTF8.GetString(Convert.FromBase64String(header["Bearer ".Length..])).ToObject<AuthTokenContract>()
+                : null;
+        }
+        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
     public void Dispose()
     {
         _app?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _authority.Dispose();
+        _nextAuthority?.Dispose();
+        _previousAuthority?.Dispose();
     }
 }

@@ -1,11 +1,16 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
 /// Signed in. The status stays Connecting at most for the connecting timeout while no site is
-/// connected, then becomes Idle; with a site connected it is Connected.
+/// connected, then becomes Idle; with a site connected it is Connected. A controller of an API
+/// version this client does not speak signs the session out with the API-incompatible message.
 /// </summary>
 public class LoggedInState : SessionLogicState
 {
@@ -20,7 +25,16 @@ public class LoggedInState : SessionLogicState
 
     public override async Task ProcessAsync(Time currentTime)
     {
-        await Logic.ProcessSubLogicAsync(currentTime);
+        try
+        {
+            await Logic.ProcessSubLogicAsync(currentTime);
+        }
+        catch (ApiVersionIncompatibleException exception)
+        {
+            Log.Error($"Incompatible API version with the controller. Details: {exception.Message}");
+            Logic.Logout(false, new ErrorMessage(DisplayMessages.ApiIncompatibleError));
+            return;
+        }
 
         // Resume sets Connecting again from outside, which restarts the timeout.
         _connectingSince = ConnectionStatus == ConnectionStatus.Connecting ? _connectingSince ?? currentTime : null;

@@ -1,28 +1,41 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Setup;
 
 /// <summary>
-/// The stored profiles, kept as their URLs in profiles.json in the data folder.
+/// The stored profiles, kept as their URLs in profiles.json in the data folder, and the profile
+/// configurations from controllers not applied yet, in profile-configurations.json.
 /// </summary>
 public class Setup
 {
     private readonly string _filePath;
+    private readonly string _configurationsPath;
 
     public Setup(string dataFolder)
     {
         _filePath = Path.Combine(dataFolder, "profiles.json");
+        _configurationsPath = Path.Combine(dataFolder, "profile-configurations.json");
         Profiles = File.Exists(_filePath)
             ? File.ReadAllText(_filePath).ToObject<List<string>>().Select(Profile.FromUrl).ToList()
+            : [];
+        ProfileConfigurations = File.Exists(_configurationsPath)
+            ? File.ReadAllText(_configurationsPath).ToObject<Dictionary<string, ProfileSettingsContract>>()
             : [];
     }
 
     public List<Profile> Profiles { get; }
 
+    /// <summary>
+    /// By the CA fingerprint of the collective that sent them.
+    /// </summary>
+    public Dictionary<string, ProfileSettingsContract> ProfileConfigurations { get; }
+
     public void Save()
     {
         File.WriteAllText(_filePath, Profiles.Select(p => p.ToUrl()).ToList().ToJson(Serializer.IndentedJson));
+        File.WriteAllText(_configurationsPath, ProfileConfigurations.ToJson(Serializer.IndentedJson));
     }
 
     /// <summary>
@@ -30,6 +43,11 @@ public class Setup
     /// </summary>
     public void MigrateProfilesCaFingerprints(string currentSha256Lower, string nextSha256Lower)
     {
-        throw new NotImplementedException();
+        lock (this)
+        {
+            Profiles.Where(profile => profile.CaFingerprint == currentSha256Lower).ToList()
+                .ForEach(profile => profile.CaFingerprint = nextSha256Lower);
+            Save();
+        }
     }
 }

@@ -15,14 +15,19 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// </summary>
 public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsumer, IAsyncDisposable
 {
+    private ProviderHandler? _providerHandler;
+
     /// <summary>
-    /// The message of the day and the password warning become their actions; the other
-    /// consumables are not written yet.
+    /// The message of the day, the password warning and the profile configuration become their
+    /// actions; a token renewal is the provider handler's prompt. The other consumables are not
+    /// written yet.
     /// </summary>
     public Task ConsumeAsync(IConsumable consumable) => consumable switch
     {
         MotdConsumable motd => actionCenter.RequestNewInputAsync(new MessageOfTheDayAction(motd.ControllerHost, motd.MessageOfTheDay)),
         PasswordWarningConsumable warning => actionCenter.RequestNewInputAsync(new PasswordExpirationAction(warning.Message, warning.Expires)),
+        ProfileConfigurationUpdateConsumable update => actionCenter.RequestNewInputAsync(new ProfileConfigurationUpdateAction(update.ApplyProfileConfiguration)),
+        TokenRenewalConsumable renewal => _providerHandler!.StartRenewalAsync(renewal.OnDone),
         _ => throw new NotImplementedException(),
     };
 
@@ -51,13 +56,22 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsum
     }
 
     /// <summary>
-    /// Nothing to follow yet: the message of the day and the password warning wait for the user.
+    /// An accepted profile configuration is applied; the message of the day and the password
+    /// warning wait for the user.
     /// </summary>
-    public Task ProcessAsync() => Task.CompletedTask;
+    public async Task ProcessAsync()
+    {
+        foreach (var action in actionCenter.GetPendingConsumerActions().OfType<ProfileConfigurationUpdateAction>()
+                     .Where(action => action.State == ActionState.SUBMITTED))
+        {
+            await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+            await action.ApplyProfileConfiguration().ConfigureAwait(false);
+        }
+    }
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool isLogin)
     {
-        throw new NotImplementedException();
+        return _providerHandler = new ProviderHandler(identityProvider, actionCenter);
     }
 
     /// <summary>
@@ -65,7 +79,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsum
     /// </summary>
     public Task TokenRenewalResultAsync(ErrorMessage? errorMessage)
     {
-        throw new NotImplementedException();
+        return _providerHandler?.RenewalResultAsync(errorMessage) ?? Task.CompletedTask;
     }
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;

@@ -21,4 +21,16 @@ public class AuthorizationResponseContract
 
     [JsonPropertyName("messageOfTheDay")]
     public string MessageOfTheDay { get; set; }
+
+    [JsonPropertyName("clientSettings")]
+    public ControllerDefinedClientSettings ClientSettings { get; set; }
+
+    /// <summary>
+    /// Also sent with no entitlement tokens, when a stop policy keeps the user out.
+    /// </summary>
+    [JsonPropertyName("profileSettings")]
+    public ProfileSettingsContract ProfileSettings { get; set; }
+
+    [JsonPropertyName("helpUrl")]
+    public string HelpUrl { get; set; }
 }

@@ -3,7 +3,8 @@ using System.Text.Json.Serialization;
 namespace Shared.Client.Logic.Components.Controller.Contracts;
 
 /// <summary>
-/// Profile configuration pushed by the administrator.
+/// Profile configuration pushed by the administrator: while ControlledByAdmin, Profiles are the
+/// collective's profiles, as profile URLs.
 /// </summary>
 public class ProfileSettingsContract
 {
@@ -13,5 +14,8 @@ public class ProfileSettingsContract
     [JsonPropertyName("force")]
     public bool Force { get; set; }
 
-    public override string ToString() => $"ControlledByAdmin: {ControlledByAdmin}, Force: {Force}";
+    [JsonPropertyName("profiles")]
+    public List<string> Profiles { get; set; } = [];
+
+    public override string ToString() => $"ControlledByAdmin: {ControlledByAdmin}, Force: {Force}, Profiles: [{string.Join(", ", Profiles)}]";
 }

@@ -1,12 +1,17 @@
+using System.Runtime.InteropServices;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
+using Shared.Debug;
+using Shared.Utility.Json;
 
 namespace Shared.Client.DeviceClaims;
 
 /// <summary>
-/// Evaluates the on-demand device claims (downloading and running the scripts they need) and
-/// holds the resulting device-claims token.
+/// Evaluates the on-demand device claims and holds the resulting device-claims token; when an
+/// evaluation gives other claims than the last, DeviceClaimsNeedUpdate asks for new entitlement
+/// tokens. Device scripts reach it only behind a verified DNS-names token (ControllerFetcher drops
+/// them otherwise); running them is not part of this client, so their claims are left out.
 /// </summary>
 public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsumer
 {
@@ -17,13 +22,50 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
     /// </summary>
     public DeviceClaimsToken DeviceClaimsToken { get; private set; }
 
-    /// <summary>
-    /// With no on-demand claims there is nothing to evaluate. Evaluating them is not written yet.
-    /// </summary>
     public Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract> onDemandClaims,
         List<DeviceScriptChecksumContract> deviceScriptChecksums,
-        Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) =>
-        onDemandClaims is not { Count: > 0 } ? Task.CompletedTask : throw new NotImplementedException();
+        Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
+    {
+        if (onDemandClaims == null)
+        {
+            return Task.CompletedTask;
+        }
+
+        var token = new DeviceClaimsToken();
+        foreach (var claim in onDemandClaims)
+        {
+            if (Evaluate(claim) is { } value)
+            {
+                token.Claims[claim.Name ?? claim.Command] = value;
+            }
+        }
+
+        var previous = DeviceClaimsToken;
+        DeviceClaimsToken = token;
+        if (previous != null && previous.ToJson() != token.ToJson())
+        {
+            Log.Info($"Device claims changed: {token.ToJson()}");
+            DeviceClaimsNeedUpdate?.Invoke();
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private static string Evaluate(OnDemandClaimContract claim)
+    {
+        switch (claim.Command)
+        {
+            case "os":
+                return RuntimeInformation.OSDescription;
+            case "hostname":
+                return Environment.MachineName;
+            case "fileExists" when claim.Args.Count == 1:
+                return File.Exists(claim.Args[0]) ? "true" : "false";
+            default:
+                Log.Warn($"On-demand claim '{claim.Name}' with command '{claim.Command}' is not supported.");
+                return null;
+        }
+    }
 
     public void CleanUp()
     {

@@ -35,5 +35,9 @@ public static class DisplayMessages
 
     public static string PleaseContactYourAdministrator => "Please contact your administrator.";
 
+    public static string ProfileConfigurationUpdate => "Your administrator has changed the profiles of this controller. Apply the change?";
+
     public static string SamlFailed => "Signing in with the identity provider failed.";
+
+    public static string TokenRenewal => "Your sign-in ends soon. Please sign in again to stay connected.";
 }

@@ -70,6 +70,9 @@ public static class TokenParser
             return new EntitlementToken
             {
                 Token = token,
+                TokenId = payload.TokenId,
+                IssuedAt = payload.IssuedAt,
+                Expires = payload.Expires,
                 SiteInfo = payload.Site,
                 TokenInfo = payload.TokenInfo,
                 SiteEntitlements = new SiteEntitlement { SiteName = payload.Site?.Name, Entitlements = payload.Entitlements },
@@ -81,6 +84,9 @@ public static class TokenParser
             Tokens = tokens,
             SiteEntitlements = tokens.Select(token => token.SiteEntitlements).ToList(),
             MessageOfTheDay = response.MessageOfTheDay,
+            ClientSettings = response.ClientSettings,
+            ProfileSettings = response.ProfileSettings,
+            HelpUrl = response.HelpUrl,
             ClaimsToken = response.ClaimsToken == null ? null : ParseClaimsToken(response.ClaimsToken),
         };
     }

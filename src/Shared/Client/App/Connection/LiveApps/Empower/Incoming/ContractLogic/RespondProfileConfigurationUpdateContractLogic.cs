@@ -1,7 +1,8 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +12,18 @@ public class RespondProfileConfigurationUpdateContractLogic : ContractLogicBase<
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Accepting the prompt applies the configuration kept on disk (UserActionLifeCycleLogic).
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetUserActionFromId(Contract.Id) is not ProfileConfigurationUpdateAction action)
+        {
+            Log.Warn($"No profile configuration update '{Contract.Id}' is pending.");
+            return null;
+        }
+
+        await action.SubmitAsync().ConfigureAwait(false);
+        return null;
     }
 }

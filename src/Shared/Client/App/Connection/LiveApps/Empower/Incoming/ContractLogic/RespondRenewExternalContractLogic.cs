@@ -1,7 +1,8 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +12,15 @@ public class RespondRenewExternalContractLogic : ContractLogicBase<RespondGeneri
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetUserActionFromId(Contract.Id) is not TokenRenewalAction action)
+        {
+            Log.Warn($"No token renewal '{Contract.Id}' is pending.");
+            return null;
+        }
+
+        await action.SubmitAsync().ConfigureAwait(false);
+        return null;
     }
 }
