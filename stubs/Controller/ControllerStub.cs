@@ -43,6 +43,11 @@ public sealed class ControllerStub : IDisposable
     public int Port { get; private set; }
 
     /// <summary>
+    /// Each request answered, as it prints it: "METHOD PATH -> STATUS".
+    /// </summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> Requests { get; } = new();
+
+    /// <summary>
     /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
     /// </summary>
     public string ProfileUrl =>
@@ -150,7 +155,9 @@ public sealed class ControllerStub : IDisposable
         _app.Use(async (context, next) =>
         {
             await next(context);
-            Console.WriteLine($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
+            string request = $"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}";
+            Requests.Enqueue(request);
+            Console.WriteLine(request);
         });
         _app.MapGet("/certificate-authority/ca/", () => Json(new CertificateContract { Certificate = _authority.CaPem }));
         _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => WithClaims(request, _ => _nextAuthority == null

@@ -33,6 +33,8 @@ public sealed class ServiceRun : IAsyncDisposable
 
     public int Port { get; private set; }
 
+    public int DriverPort { get; private set; }
+
     /// <summary>
     /// Starts the service in folder (a new temp folder when null), reusing its data folder.
     /// </summary>
@@ -40,17 +42,18 @@ public sealed class ServiceRun : IAsyncDisposable
     {
         folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
         int port = FreePort();
+        int driverPort = FreePort();
         string settingsPath = Path.Combine(folder, "settings.json");
         File.WriteAllText(settingsPath, JsonSerializer.Serialize(new
         {
             uiPort = port,
             driverHost = "127.0.0.1",
-            driverPort = FreePort(),
+            driverPort,
             dataFolder = "data",
             logLevel = "Debug",
             clientType,
         }));
-        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port };
+        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port, DriverPort = driverPort };
         // Waits for the UI port to open.
         await using Ui probe = await run.ConnectAsync();
         return run;
