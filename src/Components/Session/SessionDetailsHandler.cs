@@ -10,7 +10,6 @@ namespace Shared.Client.Logic.Components.Session;
 public class SessionDetailsHandler
 {
     private AuthorizationData _authorizationData;
-    private string _shownSites = "";
 
     public event Action? OnSessionDetailsUpdated;
 
@@ -46,7 +45,6 @@ public class SessionDetailsHandler
         SessionDetails.Suspended = true;
         SessionDetails.SuspendedByPolicy = byPolicy;
         SessionDetails.Sites.ForEach(site => site.Status = SiteStatus.Disconnected);
-        _shownSites = "";
         OnSessionDetailsUpdated?.Invoke();
     }
 
@@ -69,29 +67,37 @@ public class SessionDetailsHandler
     /// </summary>
     public void UpdateSites(List<Site> sites)
     {
-        sites ??= [];
-        string shownSites = string.Join(";", sites.Select(site =>
-            $"{site.Name}|{site.Status}|{site.Description}|{site.EntitlementCount}"));
-        SessionDetails.Sites = sites;
-        if (shownSites == _shownSites)
+        List<SiteDetails> siteDetails = (sites ?? []).Select(site => new SiteDetails
+        {
+            Name = site.Name,
+            Description = site.Description,
+            Status = site.Status,
+            EntitlementCount = site.EntitlementCount
+        }).ToList();
+        if (Describe(siteDetails) == Describe(SessionDetails.Sites))
         {
             return;
         }
 
-        _shownSites = shownSites;
+        SessionDetails.Sites = siteDetails;
         OnSessionDetailsUpdated?.Invoke();
     }
 
     public void CleanUp()
     {
         _authorizationData = null;
-        _shownSites = "";
         SessionDetails.Username = null;
         SessionDetails.Suspended = false;
         SessionDetails.SuspendedByPolicy = false;
         SessionDetails.PortalBannerShown = false;
         SessionDetails.Sites = [];
         OnSessionDetailsUpdated?.Invoke();
+    }
+
+    private static string Describe(List<SiteDetails> sites)
+    {
+        return string.Join(";", sites.Select(site =>
+            $"{site.Name}|{site.Status}|{site.Description}|{site.EntitlementCount}"));
     }
 
     /// <summary>
