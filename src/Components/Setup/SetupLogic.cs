@@ -99,9 +99,12 @@ public class SetupLogic
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Nothing is kept on disk yet: HandleProfileConfiguration is not written.
+    /// </summary>
     public Task ApplyProfileConfigurationsFromDiskAsync()
     {
-        throw new NotImplementedException();
+        return Task.CompletedTask;
     }
 
     public bool ShouldTryReconnectOnTokenRenewal()
@@ -111,11 +114,21 @@ public class SetupLogic
 
     public void ResetAllUnavailableAtForCurrentProfileGroup()
     {
-        throw new NotImplementedException();
+        if (_sessionCollection.SelectedProfile is { } selected &&
+            _sessionCollection.TryGetSessionLogics(selected, out List<ISessionLogic> sessionLogics))
+        {
+            sessionLogics.ForEach(sessionLogic => sessionLogic.UnavailableAt = default);
+        }
     }
 
+    /// <summary>
+    /// Selects the first prioritized profile of the selected one's group again.
+    /// </summary>
     public void RefreshSelectedProfile()
     {
-        throw new NotImplementedException();
+        if (_sessionCollection.SelectedProfile is { } selected)
+        {
+            _sessionCollection.QueueSessionSelection(_sessionCollection.GetFirstPrioritizedProfile(selected));
+        }
     }
 }

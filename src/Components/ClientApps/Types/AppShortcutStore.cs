@@ -7,8 +7,10 @@ namespace Shared.Client.Logic.Components.ClientApps.Types;
 /// </summary>
 public class AppShortcutStore
 {
+    /// <summary>
+    /// Forgets the shortcuts. None are kept yet: the apps of the entitlements are not read.
+    /// </summary>
     public void Clear()
     {
-        throw new NotImplementedException();
     }
 }

@@ -6,10 +6,11 @@ namespace Shared.Client.App;
 public class SetupSettings
 {
     /// <summary>
-    /// Forgets the stored "remember me" choice.
+    /// Forgets the stored "remember me" choice. The choice is kept only as the remembered
+    /// credentials in the secure storage, which a credential-removing logout removes with the
+    /// certificate, so nothing else is left to forget here.
     /// </summary>
     public void ClearRememberMe()
     {
-        throw new NotImplementedException();
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Tokens;
 
 /// <summary>
@@ -5,7 +7,10 @@ namespace Shared.Client.Tokens;
 /// </summary>
 public class SiteEntitlement
 {
+    [JsonPropertyName("siteName")]
     public string SiteName { get; set; }
+
+    [JsonPropertyName("entitlements")]
     public List<Entitlement> Entitlements { get; set; } = [];
 
     public string ToEntitlementLogString() =>
