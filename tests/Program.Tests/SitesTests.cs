@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Program.Tests.TestSupport;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -27,20 +28,6 @@ public class SitesTests
     }
 
     [Fact]
-    public async Task SuspendDropsTheSitesAndResumeBringsThemBack()
-    {
-        using DriverTestSession session = new();
-        await session.ProcessUntilAsync(() => session.SiteStatus == SiteStatus.Up && session.Gateway.TunnelCount == 1);
-
-        session.SiteStatusProvider.Suspended = true;
-        await session.ProcessUntilAsync(() => session.Gateway.TunnelCount == 0);
-
-        session.SiteStatusProvider.Suspended = false;
-        session.SiteStatusProvider.UpdateSiteConfig();
-        await session.ProcessUntilAsync(() => session.SiteStatus == SiteStatus.Up && session.Gateway.TunnelCount == 1);
-    }
-
-    [Fact]
     public async Task StoppedDriverShowsSitesDisconnectedUntilItIsBack()
     {
         using DriverTestSession session = new();
@@ -56,14 +43,42 @@ public class SitesTests
     }
 
     [Fact]
-    public async Task LogoutUndeploysTheSites()
+    public async Task SignedInSessionShowsItsSiteUpAndAnswersItsEntitlements()
     {
-        using DriverTestSession session = new();
-        await session.ProcessUntilAsync(() => session.SiteStatus == SiteStatus.Up && session.Gateway.TunnelCount == 1);
+        await using SignedInRun run = await SignedInRun.StartAsync();
 
-        session.VpnDriverLogic.Dispose();
+        JsonElement entitlements = await run.Ui.InvokeAsync<JsonElement>("getEntitlements");
 
-        await WaitAsync(() => session.Gateway.TunnelCount == 0);
+        Assert.Equal("Office", entitlements[0].GetProperty("siteName").GetString());
+        Assert.Equal("staff", entitlements[0].GetProperty("entitlements")[0].GetProperty("policyNames")[0].GetString());
+    }
+
+    [Fact]
+    public async Task SuspendDropsTheSitesAndResumeBringsThemBack()
+    {
+        await using SignedInRun run = await SignedInRun.StartAsync();
+
+        await run.Ui.InvokeAsync<object>("suspend");
+        await run.NextStateAsync(state => state.Suspended && run.SiteStatus(state) == SiteStatus.Disconnected);
+        await WaitAsync(() => run.Gateway.TunnelCount == 0);
+
+        await run.Ui.InvokeAsync<object>("resume");
+        await run.NextStateAsync(state => !state.Suspended && run.SiteStatus(state) == SiteStatus.Up);
+    }
+
+    [Fact]
+    public async Task LogoutUndeploysAndForgetsTheCredentialsAndCertificate()
+    {
+        await using SignedInRun run = await SignedInRun.StartAsync();
+        string storage = Path.Combine(run.Service.DataFolder, "secure-storage.json");
+        Assert.Contains("credentials/", File.ReadAllText(storage));
+
+        await run.Ui.InvokeAsync<object>("logout");
+
+        await run.NextStateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
+        await WaitAsync(() => run.Gateway.TunnelCount == 0);
+        Assert.DoesNotContain("credentials/", File.ReadAllText(storage));
+        Assert.DoesNotContain("clientCertificate/", File.ReadAllText(storage));
     }
 
     [Fact]

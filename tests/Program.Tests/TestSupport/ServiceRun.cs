@@ -34,9 +34,10 @@ public sealed class ServiceRun : IAsyncDisposable
     public int Port { get; private set; }
 
     /// <summary>
-    /// Starts the service in folder (a new temp folder when null), reusing its data folder.
+    /// Starts the service in folder (a new temp folder when null), reusing its data folder; the
+    /// driver is looked for at driverPort (a free port when null).
     /// </summary>
-    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop")
+    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop", int? driverPort = null)
     {
         folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
         int port = FreePort();
@@ -45,7 +46,7 @@ public sealed class ServiceRun : IAsyncDisposable
         {
             uiPort = port,
             driverHost = "127.0.0.1",
-            driverPort = FreePort(),
+            driverPort = driverPort ?? FreePort(),
             dataFolder = "data",
             logLevel = "Debug",
             clientType,

@@ -1,0 +1,82 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Proxy;
+using Stubs;
+using Stubs.Controller;
+using Xunit;
+
+namespace Program.Tests.TestSupport;
+
+/// <summary>
+/// The client service signed in as alice, with the controller, driver and gateway stand-ins
+/// in-process: the controller's one site "Office" has its gateway at the gateway stand-in.
+/// </summary>
+public sealed class SignedInRun : IAsyncDisposable
+{
+    private readonly ControllerStub _controller;
+
+    private SignedInRun(ControllerStub controller, GatewayStub gateway, DriverStub driver, ServiceRun service, ServiceRun.Ui ui)
+    {
+        _controller = controller;
+        Gateway = gateway;
+        Driver = driver;
+        Service = service;
+        Ui = ui;
+    }
+
+    public GatewayStub Gateway { get; }
+    public DriverStub Driver { get; }
+    public ServiceRun Service { get; }
+    public ServiceRun.Ui Ui { get; }
+
+    public static async Task<SignedInRun> StartAsync()
+    {
+        GatewayStub gateway = new(0);
+        DriverStub driver = new(0, new ProxyVpnDevice(null, "127.0.0.1"));
+        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
+        File.WriteAllText(configPath, $$"""
+            {"profileName":"Test","licensedUsers":5,"claimsTokenMinutes":60,"entitlementTokenMinutes":60,
+             "identityProviders":[{"id":"3f0b8c52-6d0e-4c2a-9a55-0d5a3c1e7b01","name":"local","type":"Credentials"}],
+             "users":[{"username":"alice","password":"pw","identityProvider":"local","policies":["staff"]}],
+             "sites":[{"id":"8d2f7e41-3b6a-4f0e-b1c9-5e4a2d7c9f10","name":"Office","description":"The office",
+               "gateways":[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}],
+               "routes":["10.10.0.0/16"],"ipv4Network":"10.250.1.0/24","entitlements":[{"policyNames":["staff"]}]}]}
+            """);
+        ControllerStub controller = ControllerStub.Start(0, configPath);
+        ServiceRun service = await ServiceRun.StartAsync(driverPort: driver.Port);
+        ServiceRun.Ui ui = await service.ConnectAsync();
+        SignedInRun run = new(controller, gateway, driver, service, ui);
+        await ui.InvokeAsync<object>("ready");
+        await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
+        await run.NextStateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
+        await ui.InvokeAsync<object>("loginCredentials", "alice", "pw", true);
+        await run.NextStateAsync(state => run.SiteStatus(state) == "up");
+        return run;
+    }
+
+    public string SiteStatus(CurrentStateContract state) =>
+        state.SessionDetails?.Sites.SingleOrDefault(site => site.Name == "Office")?.Status;
+
+    /// <summary>
+    /// The first currentState from now on for which the condition holds.
+    /// </summary>
+    public async Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> condition)
+    {
+        while (true)
+        {
+            CurrentStateContract state = await Ui.NextAsync<CurrentStateContract>("currentState");
+            if (condition(state))
+            {
+                return state;
+            }
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Ui.DisposeAsync();
+        await Service.DisposeAsync();
+        Driver.Dispose();
+        Gateway.Dispose();
+        _controller.Dispose();
+    }
+}
