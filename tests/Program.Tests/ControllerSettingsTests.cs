@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Program.Tests.TestSupport;
 using Shared.Client.App;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
@@ -22,10 +23,11 @@ public class ControllerSettingsTests
             ["force"] = force,
             ["profiles"] = new JsonArray(profiles.Select(profile => JsonValue.Create(profile)).ToArray<JsonNode>()),
         };
-        ((JsonArray)config["users"]!).Add(new JsonObject { ["username"] = "dave", ["password"] = "dave-password", ["identityProvider"] = "local" });
+        ((JsonArray)config["users"]!).Add(new JsonObject { ["username"] = "dave", ["password"] = "pw", ["identityProvider"] = "local" });
     };
 
-    private static string[] ProfileNames(SignedInRun run) => run.State.Profiles.Select(profile => profile.Name).Order().ToArray();
+    private static bool HasProfiles(CurrentStateContract state, params string[] names) =>
+        state.Profiles.Select(profile => profile.Name).Order().SequenceEqual(names);
 
     [Fact]
     public async Task ClientSettingsOverruleTheUserAndShow()
@@ -48,11 +50,9 @@ public class ControllerSettingsTests
     [InlineData("dave")]
     public async Task ForcedConfigurationReplacesTheProfilesAtOnce(string user)
     {
-        await using var run = await SignedInRun.StartAsync(Profiles(true, "idp=local&name=Office", "idp=local&name=Lab"), user, untilSignedIn: false);
+        await using var run = await SignedInRun.StartAsync(Profiles(true, "idp=local&name=Office", "idp=local&name=Lab"), user, untilSiteUp: false);
 
-        await run.WaitForAsync(state => state.Profiles.Count == 2);
-
-        Assert.Equal(["Lab", "Office"], ProfileNames(run));
+        await run.WaitForAsync(state => HasProfiles(state, "Lab", "Office"));
     }
 
     [Fact]
@@ -61,11 +61,11 @@ public class ControllerSettingsTests
         await using var run = await SignedInRun.StartAsync(Profiles(false, "idp=local&name=Office"));
         var prompt = (await run.WaitForAsync(state => state.PendingActions.Any(action => action.Type == "profileConfigurationUpdate")))
             .PendingActions.Single(action => action.Type == "profileConfigurationUpdate");
-        Assert.Equal(["Stand-in controller"], ProfileNames(run));
+        Assert.True(HasProfiles(run.State, "Test"));
 
         await run.Ui.InvokeAsync<object>("respondProfileConfigurationUpdate", prompt.Id);
 
-        await run.WaitForAsync(state => state.Profiles.Count == 1 && state.Profiles[0].Name == "Office");
+        await run.WaitForAsync(state => HasProfiles(state, "Office"));
         Assert.DoesNotContain(run.State.PendingActions, action => action.Type == "profileConfigurationUpdate");
     }
 

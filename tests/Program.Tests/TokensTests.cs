@@ -4,8 +4,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Proxy;
-using Stubs;
 using Xunit;
 
 namespace Program.Tests;
@@ -48,7 +46,7 @@ public class TokensTests
         await run.WaitForAsync(state => state.PendingActions.Any(action => action is { Id: "token-renewal", Type: "renewCredentials" }));
         await run.Ui.InvokeAsync<object>("respondRenewCredentials", "token-renewal", "wrong");
         await run.WaitForAsync(state => state.PendingActions.Any(action => action.Id == "token-renewal" && action.ErrorMessage == DisplayMessages.InvalidPassword));
-        await run.Ui.InvokeAsync<object>("respondRenewCredentials", "token-renewal", "alice-password");
+        await run.Ui.InvokeAsync<object>("respondRenewCredentials", "token-renewal", "pw");
         await run.WaitForAsync(state => state.PendingActions.All(action => action.Id != "token-renewal"));
 
         Assert.Equal(2, run.Answered(Authentication));
@@ -70,9 +68,11 @@ public class TokensTests
     public async Task DriverRefusingTheExpiredClientCertificateBringsANewOne()
     {
         await using var run = await SignedInRun.StartAsync(config => config["vpnCertificateMinutes"] = 0.02);
-        await Task.Delay(1500);
+        await Task.Delay(1200);
 
-        using var driver = new DriverStub(run.Service.DriverPort, new ProxyVpnDevice(null, "127.0.0.1"));
+        await run.Ui.InvokeAsync<object>("suspend");
+        await run.NextStateAsync(state => state.Suspended);
+        await run.Ui.InvokeAsync<object>("resume");
 
         await SignedInRun.UntilAsync(() => run.Answered(CertificateSigned) >= 2);
     }

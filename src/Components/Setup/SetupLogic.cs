@@ -199,11 +199,21 @@ public class SetupLogic
 
     public void ResetAllUnavailableAtForCurrentProfileGroup()
     {
-        throw new NotImplementedException();
+        if (_sessionCollection.SelectedProfile is { } selected &&
+            _sessionCollection.TryGetSessionLogics(selected, out List<ISessionLogic> sessionLogics))
+        {
+            sessionLogics.ForEach(sessionLogic => sessionLogic.UnavailableAt = default);
+        }
     }
 
+    /// <summary>
+    /// Selects the first prioritized profile of the selected one's group again.
+    /// </summary>
     public void RefreshSelectedProfile()
     {
-        throw new NotImplementedException();
+        if (_sessionCollection.SelectedProfile is { } selected)
+        {
+            _sessionCollection.QueueSessionSelection(_sessionCollection.GetFirstPrioritizedProfile(selected));
+        }
     }
 }

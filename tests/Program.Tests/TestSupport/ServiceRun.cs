@@ -33,27 +33,25 @@ public sealed class ServiceRun : IAsyncDisposable
 
     public int Port { get; private set; }
 
-    public int DriverPort { get; private set; }
-
     /// <summary>
-    /// Starts the service in folder (a new temp folder when null), reusing its data folder.
+    /// Starts the service in folder (a new temp folder when null), reusing its data folder; the
+    /// driver is looked for at driverPort (a free port when null).
     /// </summary>
-    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop")
+    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop", int? driverPort = null)
     {
         folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
         int port = FreePort();
-        int driverPort = FreePort();
         string settingsPath = Path.Combine(folder, "settings.json");
         File.WriteAllText(settingsPath, JsonSerializer.Serialize(new
         {
             uiPort = port,
             driverHost = "127.0.0.1",
-            driverPort,
+            driverPort = driverPort ?? FreePort(),
             dataFolder = "data",
             logLevel = "Debug",
             clientType,
         }));
-        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port, DriverPort = driverPort };
+        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port };
         // Waits for the UI port to open.
         await using Ui probe = await run.ConnectAsync();
         return run;

@@ -1,27 +1,32 @@
 using System.Text.Json.Nodes;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.Logic.Components.Ui;
+using Shared.Proxy;
+using Stubs;
 using Stubs.Controller;
+using Xunit;
 
 namespace Program.Tests.TestSupport;
 
 /// <summary>
-/// The controller stand-in in-process, with its config changed from stubs/controller.json; the
-/// service started the README's way, a UI, and the profile of the controller added and signed in.
+/// The client service signed in as alice, with the controller, driver and gateway stand-ins
+/// in-process: the controller's one site "Office" has its gateway at the gateway stand-in. Each
+/// user's password is "pw".
 /// </summary>
 public sealed class SignedInRun : IAsyncDisposable
 {
-    private SignedInRun(ControllerStub controller, ServiceRun service, ServiceRun.Ui ui)
+    private SignedInRun(ControllerStub controller, GatewayStub gateway, DriverStub driver, ServiceRun service, ServiceRun.Ui ui)
     {
         Controller = controller;
+        Gateway = gateway;
+        Driver = driver;
         Service = service;
         Ui = ui;
     }
 
     public ControllerStub Controller { get; }
-
+    public GatewayStub Gateway { get; }
+    public DriverStub Driver { get; }
     public ServiceRun Service { get; }
-
     public ServiceRun.Ui Ui { get; }
 
     /// <summary>
@@ -30,41 +35,67 @@ public sealed class SignedInRun : IAsyncDisposable
     public CurrentStateContract State { get; private set; }
 
     /// <summary>
-    /// Without untilSignedIn, returns once the credentials are sent.
+    /// configure changes the controller's config; without untilSiteUp, returns once the
+    /// credentials are sent.
     /// </summary>
-    public static async Task<SignedInRun> StartAsync(Action<JsonObject> configure, string user = "alice", bool rememberMe = true,
-        bool untilSignedIn = true)
+    public static async Task<SignedInRun> StartAsync(Action<JsonObject> configure = null, string user = "alice", bool rememberMe = true,
+        bool untilSiteUp = true)
     {
-        JsonObject config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")))!.AsObject();
-        configure(config);
-        string folder = Directory.CreateTempSubdirectory("client-signed-in-").FullName;
-        string configPath = Path.Combine(folder, "controller.json");
+        GatewayStub gateway = new(0);
+        DriverStub driver = new(0, new ProxyVpnDevice(null, "127.0.0.1"));
+        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
+        JsonObject config = JsonNode.Parse($$"""
+            {"profileName":"Test","licensedUsers":5,"claimsTokenMinutes":60,"entitlementTokenMinutes":60,
+             "identityProviders":[{"id":"3f0b8c52-6d0e-4c2a-9a55-0d5a3c1e7b01","name":"local","type":"Credentials"}],
+             "users":[{"username":"alice","password":"pw","identityProvider":"local","policies":["staff"]}],
+             "sites":[{"id":"8d2f7e41-3b6a-4f0e-b1c9-5e4a2d7c9f10","name":"Office","description":"The office",
+               "gateways":[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}],
+               "routes":["10.10.0.0/16"],"ipv4Network":"10.250.1.0/24","entitlements":[{"policyNames":["staff"]}]}]}
+            """)!.AsObject();
+        configure?.Invoke(config);
         File.WriteAllText(configPath, config.ToJsonString());
-        var controller = ControllerStub.Start(0, configPath);
-        var service = await ServiceRun.StartAsync(folder);
-        var run = new SignedInRun(controller, service, await service.ConnectAsync());
-        await run.Ui.InvokeAsync<object>("ready");
-        await run.Ui.InvokeAsync<object>("setProvidedUrl", run.Controller.ProfileUrl);
-        await run.WaitForAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
-        await run.Ui.InvokeAsync<object>("loginCredentials", user, user + "-password", rememberMe, false);
-        await run.WaitForAsync(state => !untilSignedIn
-                                        || state.ConnectionStatus is ConnectionStatus.Connecting or ConnectionStatus.Connected or ConnectionStatus.Idle
-                                        && state.SessionDetails.Username == user);
+        ControllerStub controller = ControllerStub.Start(0, configPath);
+        ServiceRun service = await ServiceRun.StartAsync(driverPort: driver.Port);
+        ServiceRun.Ui ui = await service.ConnectAsync();
+        SignedInRun run = new(controller, gateway, driver, service, ui);
+        await ui.InvokeAsync<object>("ready");
+        await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
+        await run.NextStateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
+        await ui.InvokeAsync<object>("loginCredentials", user, "pw", rememberMe);
+        if (untilSiteUp)
+        {
+            await run.NextStateAsync(state => run.SiteStatus(state) == "up");
+        }
+
         return run;
     }
 
-    public async Task<CurrentStateContract> WaitForAsync(Func<CurrentStateContract, bool> condition)
-    {
-        while (State == null || !condition(State))
-        {
-            State = await Ui.NextAsync<CurrentStateContract>("currentState");
-        }
+    public string SiteStatus(CurrentStateContract state) =>
+        state.SessionDetails?.Sites.SingleOrDefault(site => site.Name == "Office")?.Status;
 
-        return State;
+    /// <summary>
+    /// The first currentState from now on for which the condition holds.
+    /// </summary>
+    public async Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> condition)
+    {
+        while (true)
+        {
+            CurrentStateContract state = State = await Ui.NextAsync<CurrentStateContract>("currentState");
+            if (condition(state))
+            {
+                return state;
+            }
+        }
     }
 
     /// <summary>
-    /// Polls what only the stand-in or the data folder shows.
+    /// The last currentState when the condition holds for it, else the next one for which it does.
+    /// </summary>
+    public async Task<CurrentStateContract> WaitForAsync(Func<CurrentStateContract, bool> condition) =>
+        State != null && condition(State) ? State : await NextStateAsync(condition);
+
+    /// <summary>
+    /// Polls what only the stand-ins or the data folder show.
     /// </summary>
     public static async Task UntilAsync(Func<bool> condition)
     {
@@ -86,6 +117,8 @@ public sealed class SignedInRun : IAsyncDisposable
     {
         await Ui.DisposeAsync();
         await Service.DisposeAsync();
+        Driver.Dispose();
+        Gateway.Dispose();
         Controller.Dispose();
     }
 }
