@@ -1,9 +1,15 @@
 using System.Net;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Program.Tests.TestSupport;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Resources;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
@@ -14,6 +20,129 @@ namespace Program.Tests;
 
 public class SignInTests
 {
+    /// <summary>
+    /// Adds the profile of url (signed in as user with password, when given) and returns the first
+    /// currentState that matches.
+    /// </summary>
+    private static async Task<CurrentStateContract> SignInAsync(ServiceRun.Ui ui, string url, string user, string password,
+        Func<CurrentStateContract, bool> until, bool rememberMe = false)
+    {
+        await ui.InvokeAsync<object>("ready");
+        await ui.InvokeAsync<object>("setProvidedUrl", url);
+        if (user != null)
+        {
+            await UntilAsync(ui, state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
+            await ui.InvokeAsync<object>("loginCredentials", user, password, rememberMe, false);
+        }
+
+        return await UntilAsync(ui, until);
+    }
+
+    private static async Task<CurrentStateContract> UntilAsync(ServiceRun.Ui ui, Func<CurrentStateContract, bool> until)
+    {
+        CurrentStateContract state;
+        do
+        {
+            state = await ui.NextAsync<CurrentStateContract>("currentState");
+        } while (!until(state));
+
+        return state;
+    }
+
+    private static UiActionContract LoginAction(CurrentStateContract state) =>
+        state.PendingActions.SingleOrDefault(action => action.Type == "CredentialsLoginAction");
+
+    [Fact]
+    public async Task RightPasswordSignsInWhileNoDriverRuns()
+    {
+        using var controller = ControllerStub.Start(0);
+        await using ServiceRun run = await ServiceRun.StartAsync();
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+
+        CurrentStateContract state = await SignInAsync(ui, controller.ProfileUrl, "bob", "bob-password",
+            state => state.ConnectionStatus == ConnectionStatus.Connecting && state.PendingActions.Count == 2);
+
+        Assert.Equal("bob", state.SessionDetails.Username);
+        Assert.Equal(["Office", "Lab"], state.SessionDetails.Sites.Select(site => site.Name));
+        Assert.Equal(["messageOfTheDay", "passwordExpiration"], state.PendingActions.Select(action => action.Type).Order());
+        Assert.Contains("New VPN certificate for 'CN=bob,OU=local' is retrieved", File.ReadAllText(Path.Combine(run.DataFolder, "client.log")));
+
+        await ui.InvokeAsync<object>("respondMotd", "message-of-the-day");
+        await UntilAsync(ui, state => state.PendingActions.All(action => action.Type != "messageOfTheDay"));
+    }
+
+    [Fact]
+    public async Task WrongPasswordShowsOnTheLoginActionUntilRemoveLoginError()
+    {
+        using var controller = ControllerStub.Start(0);
+        await using ServiceRun run = await ServiceRun.StartAsync();
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+
+        CurrentStateContract state = await SignInAsync(ui, controller.ProfileUrl, "alice", "wrong", state => LoginAction(state)?.ErrorMessage != null);
+
+        Assert.Equal(DisplayMessages.InvalidPassword, LoginAction(state).ErrorMessage);
+        await ui.InvokeAsync<object>("removeLoginError");
+        await UntilAsync(ui, state => LoginAction(state) is { ErrorMessage: null });
+    }
+
+    [Theory]
+    [InlineData("fingerprint")]
+    [InlineData("identity provider")]
+    [InlineData("stopped")]
+    [InlineData("licence")]
+    public async Task RefusedSignInShowsWhy(string refusal)
+    {
+        var config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
+        config["licensedUsers"] = refusal == "licence" ? 0 : 2;
+        string configPath = Path.GetTempFileName();
+        File.WriteAllText(configPath, config.ToJsonString());
+        using var controller = ControllerStub.Start(0, configPath);
+        File.Delete(configPath);
+        string url = refusal switch
+        {
+            "fingerprint" => Regex.Replace(controller.ProfileUrl, "ca=[0-9a-f]+", "ca=" + new string('0', 64)),
+            "identity provider" => controller.ProfileUrl.Replace("idp=local", "idp=nosuch"),
+            _ => controller.ProfileUrl,
+        };
+        if (refusal == "stopped")
+        {
+            controller.Dispose();
+        }
+
+        await using ServiceRun run = await ServiceRun.StartAsync();
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        UiActionContract loginAction = LoginAction(await SignInAsync(ui, url, refusal == "licence" ? "alice" : null, "alice-password",
+            state => LoginAction(state)?.ErrorMessage != null));
+
+        Assert.Contains(refusal switch
+        {
+            "fingerprint" => DisplayMessages.InvalidCertificateError,
+            "identity provider" => DisplayMessages.InvalidIdentityProvider,
+            "stopped" => "cannot be reached",
+            _ => DisplayMessages.LicenseError,
+        }, loginAction.ErrorMessage);
+        Assert.Equal(refusal == "licence" ? 402 : 0, loginAction.ErrorCode);
+    }
+
+    [Fact]
+    public async Task RememberMeSignsInAgainAfterARestart()
+    {
+        using var controller = ControllerStub.Start(0);
+        string folder;
+        await using (ServiceRun run = await ServiceRun.StartAsync())
+        {
+            folder = run.Folder;
+            await using ServiceRun.Ui ui = await run.ConnectAsync();
+            await SignInAsync(ui, controller.ProfileUrl, "alice", "alice-password", state => state.ConnectionStatus == ConnectionStatus.Connecting, true);
+        }
+
+        await using ServiceRun restarted = await ServiceRun.StartAsync(folder);
+        await using ServiceRun.Ui restartedUi = await restarted.ConnectAsync();
+        await restartedUi.InvokeAsync<object>("ready");
+
+        CurrentStateContract state = await UntilAsync(restartedUi, state => state.ConnectionStatus == ConnectionStatus.Connecting);
+        Assert.Equal("alice", state.SessionDetails.Username);
+    }
     /// <summary>
     /// An HTTPS server on a free port whose certificate the given CA issued.
     /// </summary>

@@ -23,6 +23,12 @@ public class UiActionContract
     [JsonPropertyName("errorMessage")]
     public string ErrorMessage { get; set; }
 
+    /// <summary>
+    /// 402 for the licence error; 0 otherwise.
+    /// </summary>
+    [JsonPropertyName("errorCode")]
+    public int ErrorCode { get; set; }
+
     public static UiActionContract FromAction(IAction action)
     {
         var userAction = action as UserAction;
@@ -32,6 +38,7 @@ public class UiActionContract
             Type = userAction?.Type ?? action.PrintClassName(),
             Message = userAction?.Message,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
+            ErrorCode = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Code ?? 0,
         };
     }
 }
