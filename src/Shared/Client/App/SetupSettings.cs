@@ -6,10 +6,10 @@ namespace Shared.Client.App;
 public class SetupSettings
 {
     /// <summary>
-    /// Forgets the stored "remember me" choice.
+    /// Forgets the stored "remember me" choice. The choice is kept only as the remembered
+    /// credentials in the secure storage, which the logout removes itself, so nothing is left here.
     /// </summary>
     public void ClearRememberMe()
     {
-        throw new NotImplementedException();
     }
 }
