@@ -177,7 +177,7 @@ public class SignInTests
             context.Response.StatusCode = status;
             await context.Response.WriteAsync("{\"message\":\"refused\"}");
         });
-        using var fetcher = new RestFetcher(new Uri(server.Urls.First()), authority.CaPem, 5, null, 1);
+        using var fetcher = new RestFetcher(new Uri(server.Urls.First()), authority.CaPem, 5, () => null, 1);
 
         var exception = Assert.Throws(exceptionType, () => fetcher.Fetch<object, object>("GET:/anything", null, null, 0));
 
@@ -195,14 +195,14 @@ public class SignInTests
         await using var server = StartServer(authority, context => context.Response.WriteAsync("{\"certificate\":\"pem\"}"));
         var url = new Uri(server.Urls.First());
 
-        using var pinned = new RestFetcher(url, authority.CaPem, 5, null, 1);
+        using var pinned = new RestFetcher(url, authority.CaPem, 5, () => null, 1);
         pinned.Connect();
         Assert.Equal("pem", pinned.Fetch<Shared.Client.Logic.Components.Controller.Contracts.CertificateContract, object>("GET:/ca", null, null, 0).Certificate);
 
-        using var unpinned = new RestFetcher(url, null, 5, null, 1);
+        using var unpinned = new RestFetcher(url, null, 5, () => null, 1);
         Assert.Equal("pem", unpinned.Fetch<Shared.Client.Logic.Components.Controller.Contracts.CertificateContract, object>("GET:/ca", null, null, 0).Certificate);
 
-        using var wronglyPinned = new RestFetcher(url, otherAuthority.CaPem, 5, null, 1);
+        using var wronglyPinned = new RestFetcher(url, otherAuthority.CaPem, 5, () => null, 1);
         Assert.True(Assert.Throws<CertificateInvalidException>(() => wronglyPinned.Connect()).InvalidCa);
         Assert.True(Assert.Throws<CertificateInvalidException>(() => wronglyPinned.Fetch<object, object>("GET:/ca", null, null, 0)).InvalidCa);
     }
@@ -214,7 +214,7 @@ public class SignInTests
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        using var fetcher = new RestFetcher(new Uri($"https://127.0.0.1:{port}/"), null, 5, null, 1);
+        using var fetcher = new RestFetcher(new Uri($"https://127.0.0.1:{port}/"), null, 5, () => null, 1);
 
         var exception = Assert.Throws<IOException>(() => fetcher.Fetch<object, object>("GET:/ca", null, null, 0));
 

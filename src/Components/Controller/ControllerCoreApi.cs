@@ -80,7 +80,7 @@ public class ControllerCoreApi
     }
 
     private ControllerFetcher CreateFetcher(ControllerUrl controllerUrl, string caCertificate) =>
-        new(new RestFetcher(controllerUrl.Url, caCertificate, _connectionTimeout, _overrideSrcIpProvider.OverrideSrcIp, _apiVersion),
+        new(new RestFetcher(controllerUrl.Url, caCertificate, _connectionTimeout, () => _overrideSrcIpProvider.OverrideSrcIp, _apiVersion),
             controllerUrl.Url.Host);
 
     public ProviderNameObject GetIdentityProviderByName(string name) => _fetcher.GetProviderByName(name);

@@ -23,11 +23,14 @@ public class RestFetcher : IRestFetcher
     private readonly Uri _baseUrl;
     private readonly X509Certificate2 _caCertificate;
     private readonly int _timeoutSeconds;
-    private readonly string _sourceIp;
+    private readonly Func<string> _sourceIp;
     private readonly int _apiVersion;
     private HttpClient _client;
 
-    public RestFetcher(Uri baseUrl, string caCertificate, int timeoutSeconds, string sourceIp, int apiVersion)
+    /// <summary>
+    /// sourceIp is asked on each new connection: the local address to connect from, or null.
+    /// </summary>
+    public RestFetcher(Uri baseUrl, string caCertificate, int timeoutSeconds, Func<string> sourceIp, int apiVersion)
     {
         _baseUrl = new Uri(baseUrl.GetLeftPart(UriPartial.Authority));
         _caCertificate = caCertificate == null ? null : X509Certificate2.CreateFromPem(caCertificate);
@@ -42,23 +45,26 @@ public class RestFetcher : IRestFetcher
         var handler = new SocketsHttpHandler
         {
             ConnectTimeout = TimeSpan.FromSeconds(_timeoutSeconds),
+            ConnectCallback = (context, cancellationToken) => OpenAsync(context.DnsEndPoint, cancellationToken),
             SslOptions = { RemoteCertificateValidationCallback = ValidateServerCertificate },
         };
-        if (!string.IsNullOrEmpty(_sourceIp))
-        {
-            handler.ConnectCallback = ConnectFromSourceIpAsync;
-        }
-
         return new HttpClient(handler) { BaseAddress = _baseUrl, Timeout = Timeout.InfiniteTimeSpan };
     }
 
-    private async ValueTask<Stream> ConnectFromSourceIpAsync(SocketsHttpConnectionContext context, CancellationToken cancellationToken)
+    private async ValueTask<Stream> OpenAsync(DnsEndPoint endPoint, CancellationToken cancellationToken)
     {
-        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        var sourceIp = _sourceIp() is { Length: > 0 } address ? IPAddress.Parse(address) : null;
+        var socket = sourceIp == null
+            ? new Socket(SocketType.Stream, ProtocolType.Tcp)
+            : new Socket(sourceIp.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         try
         {
-            socket.Bind(new IPEndPoint(IPAddress.Parse(_sourceIp), 0));
-            await socket.ConnectAsync(context.DnsEndPoint, cancellationToken).ConfigureAwait(false);
+            if (sourceIp != null)
+            {
+                socket.Bind(new IPEndPoint(sourceIp, 0));
+            }
+
+            await socket.ConnectAsync(endPoint, cancellationToken).ConfigureAwait(false);
             return new NetworkStream(socket, true);
         }
         catch
@@ -103,15 +109,11 @@ public class RestFetcher : IRestFetcher
     /// </summary>
     public void Connect()
     {
-        using var client = new TcpClient();
         try
         {
-            if (!client.ConnectAsync(_baseUrl.Host, _baseUrl.Port).Wait(TimeSpan.FromSeconds(_timeoutSeconds)))
-            {
-                throw new TimeoutException("Connecting timed out.");
-            }
-
-            using var stream = new SslStream(client.GetStream(), false, ValidateServerCertificate);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(_timeoutSeconds));
+            var connection = OpenAsync(new DnsEndPoint(_baseUrl.Host, _baseUrl.Port), timeout.Token).AsTask().GetAwaiter().GetResult();
+            using var stream = new SslStream(connection, false, ValidateServerCertificate);
             stream.AuthenticateAsClient(_baseUrl.Host);
         }
         catch (Exception e)
