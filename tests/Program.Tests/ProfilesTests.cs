@@ -1,5 +1,10 @@
+using Program.Tests.TestSupport;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Exceptions;
+using StreamJsonRpc;
+using Stubs.Controller;
 using Xunit;
 
 namespace Program.Tests;
@@ -44,5 +49,69 @@ public class ProfilesTests
 
         Assert.StartsWith("The profile URL is not valid", exception.Message);
         Assert.Contains(reason, exception.Message);
+    }
+
+    /// <summary>
+    /// The run through the UI: each selection is processed by SessionCollectionLogic, which
+    /// creates the profile's session through the factory; the session waits at the login action.
+    /// </summary>
+    [Fact]
+    public async Task ProfilesAreAddedSwitchedRemovedAndComeBackAfterARestart()
+    {
+        using ControllerStub first = ControllerStub.Start(0), second = ControllerStub.Start(0);
+        string firstId = Profile.FromUrl(first.ProfileUrl).ExtractedId, secondId = Profile.FromUrl(second.ProfileUrl).ExtractedId;
+        string folder;
+        await using (ServiceRun run = await ServiceRun.StartAsync())
+        {
+            folder = run.Folder;
+            await using ServiceRun.Ui ui = await run.ConnectAsync();
+            await ui.InvokeAsync<object>("setProvidedUrl", first.ProfileUrl);
+            await ui.InvokeAsync<object>("setProvidedUrl", second.ProfileUrl);
+            CurrentStateContract state = await UntilAsync(ui, s => s.SelectedProfile == secondId && s.PendingActions.Count > 0);
+            Assert.Equal([firstId, secondId], state.Profiles.Select(p => p.Id));
+            Assert.Equal(ConnectionStatus.Disconnected, state.ConnectionStatus);
+            Assert.Equal("CredentialsLoginAction", Assert.Single(state.PendingActions).Type);
+            Assert.Null(state.PendingActions[0].ErrorMessage);
+
+            Assert.False(await ui.InvokeAsync<bool>("validateUrl", "https://127.0.0.1:1/?ca=&idp=local"));
+            var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() =>
+                ui.InvokeAsync<object>("setProvidedUrl", first.ProfileUrl.Replace("&name=", "&other=")));
+            Assert.Contains("'name' is missing", refused.Message);
+
+            await ui.InvokeAsync<object>("setProfile", firstId);
+            await UntilAsync(ui, s => s.SelectedProfile == firstId);
+
+            await ui.InvokeAsync<object>("removeProfile", secondId);
+            await UntilAsync(ui, s => s.Profiles.Count == 1);
+
+            // Adding a URL again selects it; removing the selected profile selects the one left.
+            await ui.InvokeAsync<object>("setProvidedUrl", second.ProfileUrl);
+            await ui.InvokeAsync<object>("setProvidedUrl", second.ProfileUrl);
+            await UntilAsync(ui, s => s.SelectedProfile == secondId && s.Profiles.Count == 2);
+            await ui.InvokeAsync<object>("removeProfile", secondId);
+            state = await UntilAsync(ui, s => s.SelectedProfile == firstId && s.Profiles.Count == 1);
+            Assert.Equal(firstId, state.Profiles[0].Id);
+        }
+
+        await using (ServiceRun restarted = await ServiceRun.StartAsync(folder))
+        {
+            await using ServiceRun.Ui ui = await restarted.ConnectAsync();
+            await ui.InvokeAsync<object>("ready");
+            CurrentStateContract state = await UntilAsync(ui, s => s.SelectedProfile != null);
+            Assert.Equal(firstId, state.SelectedProfile);
+            Assert.Equal([firstId], state.Profiles.Select(p => p.Id));
+        }
+    }
+
+    private static async Task<CurrentStateContract> UntilAsync(ServiceRun.Ui ui, Func<CurrentStateContract, bool> condition)
+    {
+        while (true)
+        {
+            CurrentStateContract state = await ui.NextAsync<CurrentStateContract>("currentState");
+            if (condition(state))
+            {
+                return state;
+            }
+        }
     }
 }

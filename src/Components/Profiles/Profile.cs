@@ -37,14 +37,14 @@ public class Profile
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host.Length == 0)
         {
-            throw Invalid("not an https address");
+            throw Invalid("It is not an https address.");
         }
 
         var query = HttpUtility.ParseQueryString(uri.Query);
         string ca = Required("ca").ToLowerInvariant();
         if (!Regex.IsMatch(ca, "^[0-9a-f]{64}$"))
         {
-            throw Invalid("'ca' is not a SHA-256 fingerprint");
+            throw Invalid("Its 'ca' is not a SHA-256 fingerprint.");
         }
 
         string idp = Required("idp");
@@ -54,7 +54,7 @@ public class Profile
         uint parsedWeight = 0;
         if (weight != null && (group == null || !uint.TryParse(weight, out parsedWeight)))
         {
-            throw Invalid("'weight' needs a 'group' and a whole number");
+            throw Invalid("Its 'weight' needs a 'group' and is a whole number.");
         }
 
         return new Profile
@@ -68,7 +68,7 @@ public class Profile
         };
 
         string Required(string field) =>
-            string.IsNullOrWhiteSpace(query[field]) ? throw Invalid($"'{field}' is missing") : query[field];
+            string.IsNullOrWhiteSpace(query[field]) ? throw Invalid($"Its '{field}' is missing.") : query[field];
     }
 
     public string ToUrl()
@@ -83,5 +83,5 @@ public class Profile
         return url;
     }
 
-    private static ErrorMessageException Invalid(string reason) => new($"{DisplayMessages.InvalidProfileUrl} ({reason})");
+    private static ErrorMessageException Invalid(string reason) => new($"{DisplayMessages.InvalidProfileUrl} {reason}");
 }
