@@ -7,7 +7,8 @@ public class SetupSettings
 {
     /// <summary>
     /// Forgets the stored "remember me" choice. The choice is kept only as the remembered
-    /// credentials in the secure storage, which the logout removes itself, so nothing is left here.
+    /// credentials in the secure storage, which a credential-removing logout removes with the
+    /// certificate, so nothing else is left to forget here.
     /// </summary>
     public void ClearRememberMe()
     {
