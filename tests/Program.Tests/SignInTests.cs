@@ -20,6 +20,8 @@ namespace Program.Tests;
 
 public class SignInTests
 {
+    private static readonly CertificateAuthority Authority = new();
+
     /// <summary>
     /// Adds the profile of url (signed in as user with password, when given) and returns the first
     /// currentState that matches.
@@ -142,6 +144,11 @@ public class SignInTests
 
         CurrentStateContract state = await UntilAsync(restartedUi, state => state.ConnectionStatus == ConnectionStatus.Connecting);
         Assert.Equal("alice", state.SessionDetails.Username);
+
+        // Logout forgets them.
+        await restartedUi.InvokeAsync<object>("logout");
+        await UntilAsync(restartedUi, state => LoginAction(state) != null);
+        Assert.DoesNotContain("alice-password", File.ReadAllText(Path.Combine(folder, "data", "secure-storage.json")));
     }
     /// <summary>
     /// An HTTPS server on a free port whose certificate the given CA issued.
@@ -171,13 +178,12 @@ public class SignInTests
     [InlineData(409, typeof(HttpException))]
     public async Task FetcherTurnsStatusesIntoTheirExceptions(int status, Type exceptionType)
     {
-        using var authority = new CertificateAuthority();
-        await using var server = StartServer(authority, async context =>
+        await using var server = StartServer(Authority, async context =>
         {
             context.Response.StatusCode = status;
             await context.Response.WriteAsync("{\"message\":\"refused\"}");
         });
-        using var fetcher = new RestFetcher(new Uri(server.Urls.First()), authority.CaPem, 5, () => null, 1);
+        using var fetcher = new RestFetcher(new Uri(server.Urls.First()), Authority.CaPem, 5, () => null, 1);
 
         var exception = Assert.Throws(exceptionType, () => fetcher.Fetch<object, object>("GET:/anything", null, null, 0));
 
@@ -190,12 +196,11 @@ public class SignInTests
     [Fact]
     public async Task FetcherAcceptsOnlyTheCaItIsPinnedTo()
     {
-        using var authority = new CertificateAuthority();
         using var otherAuthority = new CertificateAuthority();
-        await using var server = StartServer(authority, context => context.Response.WriteAsync("{\"certificate\":\"pem\"}"));
+        await using var server = StartServer(Authority, context => context.Response.WriteAsync("{\"certificate\":\"pem\"}"));
         var url = new Uri(server.Urls.First());
 
-        using var pinned = new RestFetcher(url, authority.CaPem, 5, () => null, 1);
+        using var pinned = new RestFetcher(url, Authority.CaPem, 5, () => null, 1);
         pinned.Connect();
         Assert.Equal("pem", pinned.Fetch<Shared.Client.Logic.Components.Controller.Contracts.CertificateContract, object>("GET:/ca", null, null, 0).Certificate);
 
