@@ -17,7 +17,9 @@ public class StartTests
         await using ServiceRun.Ui first = await run.ConnectAsync();
         await using ServiceRun.Ui second = await run.ConnectAsync();
 
+        // The second UI's ready also tells that its connection is served, whichever comes first.
         await first.InvokeAsync<object>("ready");
+        await second.InvokeAsync<object>("ready");
 
         foreach (ServiceRun.Ui ui in new[] { first, second })
         {
