@@ -2,7 +2,8 @@
 // 127.0.0.1), says READY on each, answers PING with PONG, and reads and writes the control packets
 // as VpnProxySite frames them (type 250, subtype, 16-bit big-endian length): JSON-RPC plain or
 // zlib, fragmented when large, ROUTES, EXCLUDED ROUTES and APPHEALTH. Each line on its standard
-// input is a message it sends to its connected clients (see Send). It carries no traffic.
+// input is a message it sends to its connected clients (see Send). It carries no traffic. Given
+// the controller's port, it answers the client's authorization (GatewayAuthorizer).
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -72,6 +73,11 @@ public sealed class GatewayStub : IDisposable
     public static int Run(string[] args)
     {
         using GatewayStub gateway = new(int.Parse(args[1]));
+        if (args.Length > 2)
+        {
+            _ = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(int.Parse(args[2])));
+        }
+
         Console.WriteLine($"Gateway listening on 127.0.0.1:{gateway.Port}");
         while (Console.ReadLine() is { } line)
         {

@@ -3,6 +3,7 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
@@ -32,21 +33,27 @@ public class ConnectedLogicFactory
     private readonly ControllerApi _controllerApi;
     private readonly ActionCenter _actionCenter;
     private readonly ISystemInformationProvider _systemInformationProvider;
+    private readonly IDeviceClaimsTokenConsumer _deviceClaimsTokenConsumer;
+    private readonly LogPackageHandler _logPackageHandler;
     private readonly string _driverHost;
     private readonly int _driverPort;
+    private VpnDriverClient _vpnDriver;
 
     /// <summary>
     /// The controller API and the action center are the session's own; driverHost and driverPort
     /// are the driver service's (the settings' driverHost and driverPort).
     /// </summary>
     public ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider, ControllerApi controllerApi,
-        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, string driverHost, int driverPort)
+        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
+        LogPackageHandler logPackageHandler, string driverHost, int driverPort)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _controllerApi = controllerApi;
         _actionCenter = actionCenter;
         _systemInformationProvider = systemInformationProvider;
+        _deviceClaimsTokenConsumer = deviceClaimsTokenConsumer;
+        _logPackageHandler = logPackageHandler;
         _driverHost = driverHost;
         _driverPort = driverPort;
     }
@@ -62,12 +69,12 @@ public class ConnectedLogicFactory
     }
 
     /// <summary>
-    /// Each session has a link of its own to the driver.
+    /// Each session has a link of its own to the driver; the sites' control channels go over it.
     /// </summary>
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
     {
-        VpnDriverClient vpnDriver = new(new VpnDriverCommunication(new TcpTextCommunicationFactory(_driverHost, _driverPort)));
-        return new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive),
+        _vpnDriver = new(new VpnDriverCommunication(new TcpTextCommunicationFactory(_driverHost, _driverPort)));
+        return new VpnDriverLogic(_vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive),
             siteStatusProvider, _certificateProvider);
     }
 
@@ -76,10 +83,14 @@ public class ConnectedLogicFactory
         return new UserActionLifeCycleLogic(_actionCenter);
     }
 
+    /// <summary>
+    /// After the driver logic, whose link carries the gateways' control channels.
+    /// </summary>
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider)
     {
-        return new SitesLogic(siteStatusProvider);
+        return new SitesLogic(siteStatusProvider, new GatewayLogicFactory(new VpnDriverControlChannelFactory(_vpnDriver), tokenProvider,
+            _deviceClaimsTokenConsumer, siteStatusProvider, userActionLifeCycleLogic, _logPackageHandler));
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,

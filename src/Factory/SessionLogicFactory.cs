@@ -46,7 +46,7 @@ public class SessionLogicFactory(
             deviceClaimsHandler,
             new LoginLogicFactory(profile, actionCenter, controllerLoginApi, appConfig),
             new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider,
-                driverHost, driverPort),
+                deviceClaimsHandler, statusProvider.LogPackageHandler, driverHost, driverPort),
             appConfig,
             versionUpdateLogic,
             statusProvider,

@@ -9,8 +9,8 @@ namespace Shared.Client.Logic.Provider;
 /// <summary>
 /// The site state of one session: the wanted config built from the entitlement tokens, the
 /// session's DNS and proxy settings and the certificates; the statuses from the driver; and the
-/// gateways to disconnect. The config is built again when the entitlement tokens or a certificate
-/// change.
+/// gateways to disconnect. The config is built again when the entitlement tokens, a site's
+/// gateways or a certificate change.
 /// </summary>
 public class SiteStatusProvider : ISiteStatusProvider, IDisposable
 {
@@ -26,6 +26,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdatedAsync;
+        _tokenProvider.OnGatewaysUpdated += UpdateSiteConfig;
         _certificateProvider.OnVpnCertificateUpdated += UpdateSiteConfig;
         _certificateProvider.OnCaCertificateUpdated += UpdateSiteConfig;
     }
@@ -153,6 +154,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     public void Dispose()
     {
         _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdatedAsync;
+        _tokenProvider.OnGatewaysUpdated -= UpdateSiteConfig;
         _certificateProvider.OnVpnCertificateUpdated -= UpdateSiteConfig;
         _certificateProvider.OnCaCertificateUpdated -= UpdateSiteConfig;
     }

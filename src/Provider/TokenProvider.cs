@@ -17,6 +17,8 @@ public class TokenProvider : ITokenProvider
     public event Action<ClaimsToken> OnClaimsTokenUpdated;
     public event Action OnClaimsTokenExpired;
     public event Func<AuthorizationData, Task> OnEntitlementTokensUpdated;
+    public event Action OnGatewaysUpdated;
+    public event Action<string, string, string> OnSendLogs;
 
     public ClaimsToken ClaimsToken
     {
@@ -73,7 +75,12 @@ public class TokenProvider : ITokenProvider
 
     public (string, string, string, string) SendLogs
     {
-        set => throw new NotImplementedException();
+        set
+        {
+            (string debugName, string id, string hostname, string archivePath) = value;
+            Log.Info($"Log package '{archivePath}' for '{id}' at '{hostname}' from '{debugName}' to upload.");
+            OnSendLogs?.Invoke(id, hostname, archivePath);
+        }
     }
 
     private async Task NotifyEntitlementTokensUpdatedAsync(AuthorizationData authorizationData)
@@ -93,7 +100,7 @@ public class TokenProvider : ITokenProvider
 
     public void UpdateTokenId(string tokenId, int timeLeft) => throw new NotImplementedException();
 
-    public void GatewaysUpdated() => throw new NotImplementedException();
+    public void GatewaysUpdated() => OnGatewaysUpdated?.Invoke();
 
     public void CleanUp()
     {

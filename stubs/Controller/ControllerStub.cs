@@ -2,7 +2,8 @@
 // (ControllerFetcher's paths). It is not rebuilt; it does the real work from its config file:
 // users and passwords of its identity providers, a licensed-user limit, and the sites that each
 // user's policies entitle them to. Its CA, made at start, signs its server certificate, the
-// clients' VPN certificates and (RS256) the claims and entitlement tokens.
+// clients' VPN certificates and (RS256) the claims and entitlement tokens. Log packages that
+// clients upload are stored in LogsFolder.
 using System.Buffers.Binary;
 using System.Net;
 using System.Text;
@@ -33,6 +34,11 @@ public sealed class ControllerStub : IDisposable
     }
 
     public int Port { get; private set; }
+
+    /// <summary>
+    /// Where uploaded log packages are stored, as ID.zip: controller-PORT-logs in the temp folder.
+    /// </summary>
+    public string LogsFolder => Path.Combine(Path.GetTempPath(), $"controller-{Port}-logs");
 
     /// <summary>
     /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
@@ -105,6 +111,12 @@ public sealed class ControllerStub : IDisposable
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
+        _app.MapPost("/logs/{id}", async (HttpRequest request, string id, string hostname) =>
+        {
+            using var package = new MemoryStream();
+            await request.Body.CopyToAsync(package);
+            return WithClaims(request, claims => StoreLogs(claims, Path.GetFileName(id), hostname, package.ToArray()));
+        });
 
         _app.Start();
         Port = new Uri(_app.Urls.First()).Port;
@@ -218,6 +230,15 @@ public sealed class ControllerStub : IDisposable
         var bytes = IPNetwork.Parse(site.Ipv4Network).BaseAddress.GetAddressBytes();
         BinaryPrimitives.WriteUInt32BigEndian(bytes, BinaryPrimitives.ReadUInt32BigEndian(bytes) + 2 + (uint)_config.Users.IndexOf(user));
         return new IPAddress(bytes).ToString();
+    }
+
+    private IResult StoreLogs(ClaimsTokenInfo claims, string id, string hostname, byte[] package)
+    {
+        Directory.CreateDirectory(LogsFolder);
+        var path = Path.Combine(LogsFolder, $"{id}.zip");
+        File.WriteAllBytes(path, package);
+        Console.WriteLine($"Stored the log package of '{claims.Username}' for '{id}' (host name '{hostname}'), {package.Length} bytes, at {path}");
+        return Json(new { });
     }
 
     private IResult Logout(ClaimsTokenInfo claims)

@@ -51,6 +51,7 @@ namespace Shared.Client.Logic.Components.Controller
             // before the first update.
             _tokenProvider.ClaimsTokenValidity = TokenValidity.Valid;
             _tokenProvider.EntitlementTokensValidity = TokenValidity.Valid;
+            _tokenProvider.OnSendLogs += HandleSendLogs;
 
             _controllerRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive);
             _updateDeviceClaimsRetryTimer = new RetryTimer(updateDeviceClaimsFrequencySeconds, RetryTimer.Behavior.Normal);
@@ -59,6 +60,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public async Task DisposeAsync()
         {
+            _tokenProvider.OnSendLogs -= HandleSendLogs;
             try
             {
                 Log.Info("Logging out from controller.");

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -12,17 +14,23 @@ namespace Shared.Client.Logic.Components.Sites;
 /// <summary>
 /// Follows the driver's statuses of the entitled sites (the site status provider's config) and
 /// stamps when each site went down (for the all-sites-unavailable failover); a site counts as
-/// connected once it is up.
+/// connected once it is up. A site that is up gets a gateway logic for the gateway it is up on,
+/// which keeps the control channel to it until the site is no longer entitled or is up on another
+/// gateway.
 /// </summary>
 public class SitesLogic
 {
     private readonly ISiteStatusProvider _siteStatusProvider;
+    private readonly IGatewayLogicFactory _gatewayLogicFactory;
     private readonly Dictionary<string, Time> _downSince = [];
+    private readonly Dictionary<string, (string GatewayName, IGatewayLogic Logic)> _gatewayLogics = [];
+    private readonly Dictionary<string, ClientAppSource> _clientAppSources = [];
     private Dictionary<string, SiteStatus> _statuses = [];
 
-    public SitesLogic(ISiteStatusProvider siteStatusProvider)
+    public SitesLogic(ISiteStatusProvider siteStatusProvider, IGatewayLogicFactory gatewayLogicFactory)
     {
         _siteStatusProvider = siteStatusProvider;
+        _gatewayLogicFactory = gatewayLogicFactory;
     }
 
     public event Func<Task<bool>> OnAllSitesUnavailableAsync;
@@ -34,7 +42,8 @@ public class SitesLogic
 
     /// <summary>
     /// With changed, the statuses are replaced by these; a site with none is disconnected. A site
-    /// that is not up gets a down time stamp unless it has one; a site that is up loses it.
+    /// that is not up gets a down time stamp unless it has one; a site that is up loses it. Then
+    /// the gateway logics follow the sites and each runs its pass.
     /// </summary>
     public Task SynchronizeSitesAsync(Types.Sites sites, bool changed, Time currentTime)
     {
@@ -54,8 +63,28 @@ public class SitesLogic
             }
         }
 
+        UpdateGatewayLogics();
+        foreach ((string _, IGatewayLogic logic) in _gatewayLogics.Values)
+        {
+            logic.Process(currentTime);
+        }
+
         Status = LogicStatus.Idle;
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The apps of a site, which its gateway's app updates replace.
+    /// </summary>
+    public ClientAppSource GetClientAppSource(string siteId)
+    {
+        if (!_clientAppSources.TryGetValue(siteId, out ClientAppSource clientAppSource))
+        {
+            clientAppSource = new ClientAppSource();
+            _clientAppSources[siteId] = clientAppSource;
+        }
+
+        return clientAppSource;
     }
 
     /// <summary>
@@ -99,7 +128,42 @@ public class SitesLogic
 
     public ValueTask DisposeAsync()
     {
+        foreach ((string _, IGatewayLogic logic) in _gatewayLogics.Values)
+        {
+            logic.Dispose();
+        }
+
+        _gatewayLogics.Clear();
         return ValueTask.CompletedTask;
+    }
+
+    private void UpdateGatewayLogics()
+    {
+        HashSet<string> siteIds = SiteIds().ToHashSet();
+        foreach (string siteId in _gatewayLogics.Keys.Where(siteId => !siteIds.Contains(siteId)).ToList())
+        {
+            _gatewayLogics[siteId].Logic.Dispose();
+            _gatewayLogics.Remove(siteId);
+        }
+
+        foreach (string siteId in siteIds)
+        {
+            SiteStatus status = _statuses.GetValueOrDefault(siteId);
+            if (status?.Status != SiteStatus.Up || status.GatewayId == null
+                || (_gatewayLogics.TryGetValue(siteId, out var current) && current.GatewayName == status.GatewayId))
+            {
+                continue;
+            }
+
+            current.Logic?.Dispose();
+            _gatewayLogics.Remove(siteId);
+            IGatewayLogic logic = _gatewayLogicFactory.CreateGatewayLogic(siteId, status.GatewayId, $"{siteId}/{status.GatewayId}",
+                GetClientAppSource(siteId));
+            if (logic != null)
+            {
+                _gatewayLogics[siteId] = (status.GatewayId, logic);
+            }
+        }
     }
 
     private IEnumerable<string> SiteIds()

@@ -548,6 +548,7 @@ public class StatusProvider : IActionCenterConsumer
     }
 
     private readonly LogPackageHandler _logPackageHandler;
+    public LogPackageHandler LogPackageHandler => _logPackageHandler;
     private readonly ISettingsManager _settingsManager;
     private readonly ISecureStorage _secureStorage;
 

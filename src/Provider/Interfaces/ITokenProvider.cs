@@ -12,6 +12,16 @@ public interface ITokenProvider
     event System.Action OnClaimsTokenExpired;
     event Func<AuthorizationData, Task> OnEntitlementTokensUpdated;
 
+    /// <summary>
+    /// Raised by GatewaysUpdated.
+    /// </summary>
+    event System.Action OnGatewaysUpdated;
+
+    /// <summary>
+    /// Raised with each log upload job set on SendLogs: (id, controller host name, archive path).
+    /// </summary>
+    event System.Action<string, string, string> OnSendLogs;
+
     ClaimsToken ClaimsToken { get; set; }
     AuthorizationData AuthorizationData { get; set; }
     AuthenticationData AuthenticationData { get; set; }

@@ -33,7 +33,7 @@ public sealed class DriverTestSession : IDisposable
         Certificates = new CertificateProvider(Storage, Tokens);
         Certificates.RetrieveVpnCertificate(null, Storage, "vpn");
         Certificates.CaCertificate = "ca-certificate";
-        Factory = new ConnectedLogicFactory(Tokens, Certificates, null, null, null, "127.0.0.1", Driver.Port);
+        Factory = new ConnectedLogicFactory(Tokens, Certificates, null, null, null, null, null, "127.0.0.1", Driver.Port);
         SiteStatusProvider = Factory.CreateSiteStatusProvider(null);
         VpnDriverLogic = Factory.CreateVpnDriverLogic(SiteStatusProvider);
         SitesLogic = Factory.CreateSitesLogic(Tokens, null, SiteStatusProvider);
@@ -109,6 +109,7 @@ public sealed class DriverTestSession : IDisposable
 
     public void Dispose()
     {
+        SitesLogic.DisposeAsync();
         VpnDriverLogic.Dispose();
         SiteStatusProvider.Dispose();
         Driver.Dispose();

@@ -1,7 +1,10 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Debug;
+using Shared.Extensions;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Factory;
 
@@ -34,5 +37,17 @@ public class ControlChannelFactory
         _tokenProvider = tokenProvider;
         _clientAppSource = clientAppSource;
         _logPackageHandler = logPackageHandler;
+    }
+
+    /// <summary>
+    /// A new channel over a new link to the site. The gateway's events go to a receiver of this
+    /// site, and a driver report of the site down forces the gateway logic to reconnect.
+    /// </summary>
+    public ControlChannelClient Create(IGatewayLogic gatewayLogic)
+    {
+        Log.Info(_debugName.CreateCallerLog($"Opening the control channel to '{_gatewayName}' (API version {_apiVersion})."));
+        var receiver = new ControlChannelReceiver(_siteId, _debugName, _remedyConsumer, _tokenProvider, _clientAppSource, _logPackageHandler);
+        return new ControlChannelClient(_debugName, _communicationFactory.Create(_siteId), new ControlChannelClientRpcService(receiver),
+            new ControlChannelStatusProvider(_siteId, _debugName, gatewayLogic, _siteStatusProvider), new ControlChannelRequestHandler(_debugName));
     }
 }

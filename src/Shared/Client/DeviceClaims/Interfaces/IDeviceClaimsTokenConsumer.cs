@@ -1,3 +1,5 @@
+using Shared.Client.Tokens;
+
 namespace Shared.Client.DeviceClaims.Interfaces;
 
 /// <summary>
@@ -5,4 +7,8 @@ namespace Shared.Client.DeviceClaims.Interfaces;
 /// </summary>
 public interface IDeviceClaimsTokenConsumer
 {
+    /// <summary>
+    /// Null until device claims have been evaluated.
+    /// </summary>
+    DeviceClaimsToken DeviceClaimsToken { get; }
 }
