@@ -96,7 +96,7 @@ public class ConnectedLogicFactory
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,
         UserActionLifeCycleLogic userActionLifeCycleLogic)
     {
-        return new ClientAppLogic();
+        return new ClientAppLogic(sitesLogic, _actionCenter);
     }
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,

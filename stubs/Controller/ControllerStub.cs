@@ -144,12 +144,12 @@ public sealed class ControllerStub : IDisposable
 
     /// <summary>
     /// The user's sites and, per site, the entitlements that one of the user's policies grants,
-    /// each with only those policies.
+    /// each with only those policies, and its apps.
     /// </summary>
     private List<(SiteConfig Site, List<Entitlement> Entitlements)> SitesOf(UserConfig user) =>
         _config.Sites
             .Select(site => (site, site.Entitlements
-                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList() })
+                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList(), Apps = entitlement.Apps })
                 .Where(entitlement => entitlement.PolicyNames.Count > 0)
                 .ToList()))
             .Where(site => site.Item2.Count > 0)

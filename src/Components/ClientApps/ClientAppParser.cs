@@ -1,5 +1,6 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 
 namespace Shared.Client.Logic.Components.ClientApps;
@@ -7,10 +8,13 @@ namespace Shared.Client.Logic.Components.ClientApps;
 public static class ClientAppParser
 {
     /// <summary>
-    /// Turns an app update into the site's whole app list; null entries are allowed.
+    /// Turns a site's app map into the site's whole app list; null entries are left out.
     /// </summary>
-    public static List<AppContract> ParseSiteApps(string siteName, AppsContract appsContract)
+    public static List<AppShortcut> ParseSiteApps(string siteName, AppsContract appsContract)
     {
-        throw new NotImplementedException();
+        return (appsContract.Apps ?? [])
+            .Where(app => app.Value != null)
+            .Select(app => new AppShortcut { Id = app.Key, Name = app.Value.Name ?? app.Key, Url = app.Value.Url, Site = siteName })
+            .ToList();
     }
 }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Shared.Client.Logic.Components.ControlChannel.Contracts;
+using Shared.Client.Logic.Components.ClientApps.Types;
 
 namespace Shared.Client.Logic.Components.ClientApps;
 
@@ -8,5 +8,5 @@ namespace Shared.Client.Logic.Components.ClientApps;
 /// </summary>
 public class ClientAppSource
 {
-    public List<AppContract> ClientApps { get; set; }
+    public List<AppShortcut> ClientApps { get; set; } = [];
 }

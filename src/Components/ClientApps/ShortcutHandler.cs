@@ -1,5 +1,9 @@
+// Stands in for the OS, which opens an app shortcut's URL with the program registered for it:
+// this one opens only web addresses (http and https), by reporting them to the UI as a weblink.
+// Any other URL (rdp://, ssh://, a file) it cannot open.
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.ClientApps;
 
@@ -12,6 +16,13 @@ public class ShortcutHandler : IShortcutHandler
 
     public bool HandleUrl(string uri)
     {
-        throw new NotImplementedException();
+        if (!Uri.TryCreate(uri, UriKind.Absolute, out Uri url) || (url.Scheme != Uri.UriSchemeHttp && url.Scheme != Uri.UriSchemeHttps))
+        {
+            Log.Info($"No program on this device opens '{uri}'.");
+            return false;
+        }
+
+        WeblinkActivated?.Invoke(uri);
+        return true;
     }
 }

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Text;
 using Shared.Base.Stream.Interfaces;
+using Shared.Debug;
 using StreamJsonRpc;
 using StreamJsonRpc.Protocol;
 
@@ -8,7 +9,8 @@ namespace Shared.Client.Logic.Components.ControlChannel;
 
 /// <summary>
 /// Carries JSON-RPC over a text message link: each message read is one JSON-RPC message, and each
-/// one written is sent as one line. A lost link ends the reading, which disconnects the JSON-RPC.
+/// one written is sent as one line. A lost link ends the reading, which disconnects the JSON-RPC;
+/// a message that is not JSON-RPC (such as one with null params) is dropped.
 /// </summary>
 public class ControlChannelMessageHandler : MessageHandlerBase
 {
@@ -26,17 +28,27 @@ public class ControlChannelMessageHandler : MessageHandlerBase
 
     protected override async ValueTask<JsonRpcMessage> ReadCoreAsync(CancellationToken cancellationToken)
     {
-        string message;
-        try
+        while (true)
         {
-            message = await _link.ReadMessageAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch (IOException)
-        {
-            return null;
-        }
+            string message;
+            try
+            {
+                message = await _link.ReadMessageAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (IOException)
+            {
+                return null;
+            }
 
-        return ((IJsonRpcMessageTextFormatter)Formatter).Deserialize(new ReadOnlySequence<byte>(Encoding.UTF8.GetBytes(message)), Encoding.UTF8);
+            try
+            {
+                return ((IJsonRpcMessageTextFormatter)Formatter).Deserialize(new ReadOnlySequence<byte>(Encoding.UTF8.GetBytes(message)), Encoding.UTF8);
+            }
+            catch (Exception exception)
+            {
+                Log.Warn($"Dropped a control channel message that is not JSON-RPC ({exception.Message}): {message}");
+            }
+        }
     }
 
     protected override async ValueTask WriteCoreAsync(JsonRpcMessage content, CancellationToken cancellationToken)

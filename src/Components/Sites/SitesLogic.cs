@@ -74,6 +74,11 @@ public class SitesLogic
     }
 
     /// <summary>
+    /// The sites' apps.
+    /// </summary>
+    public IEnumerable<ClientAppSource> ClientAppSources => _clientAppSources.Values;
+
+    /// <summary>
     /// The apps of a site, which its gateway's app updates replace.
     /// </summary>
     public ClientAppSource GetClientAppSource(string siteId)

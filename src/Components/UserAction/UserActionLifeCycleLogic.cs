@@ -16,13 +16,14 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsumer, IAsyncDisposable
 {
     /// <summary>
-    /// The message of the day and the password warning become their actions; the other
-    /// consumables are not written yet.
+    /// The message of the day, the password warning and an unsupported shortcut become their
+    /// actions; the other consumables are not written yet.
     /// </summary>
     public Task ConsumeAsync(IConsumable consumable) => consumable switch
     {
         MotdConsumable motd => actionCenter.RequestNewInputAsync(new MessageOfTheDayAction(motd.ControllerHost, motd.MessageOfTheDay)),
         PasswordWarningConsumable warning => actionCenter.RequestNewInputAsync(new PasswordExpirationAction(warning.Message, warning.Expires)),
+        UnsupportedShortcutConsumable unsupported => actionCenter.RequestNewInputAsync(new UnsupportedShortcutAction(unsupported.Source)),
         _ => throw new NotImplementedException(),
     };
 

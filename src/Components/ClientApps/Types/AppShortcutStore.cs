@@ -1,4 +1,4 @@
-using System;
+using System.Text.Json.Serialization;
 
 namespace Shared.Client.Logic.Components.ClientApps.Types;
 
@@ -7,8 +7,20 @@ namespace Shared.Client.Logic.Components.ClientApps.Types;
 /// </summary>
 public class AppShortcutStore
 {
+    public AppShortcutStore()
+    {
+    }
+
+    public AppShortcutStore(List<AppShortcut> shortcuts)
+    {
+        Shortcuts = shortcuts;
+    }
+
+    [JsonPropertyName("shortcuts")]
+    public List<AppShortcut> Shortcuts { get; private set; } = [];
+
     public void Clear()
     {
-        throw new NotImplementedException();
+        Shortcuts = [];
     }
 }

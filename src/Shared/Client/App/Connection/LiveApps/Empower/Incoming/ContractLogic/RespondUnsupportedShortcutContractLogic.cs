@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
@@ -11,8 +10,12 @@ public class RespondUnsupportedShortcutContractLogic : ContractLogicBase<Respond
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// The prompt goes once deactivated.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        await (statusProvider.ActionCenter?.DeactivateActionAsync(Contract.Id) ?? Task.CompletedTask).ConfigureAwait(false);
+        return null;
     }
 }

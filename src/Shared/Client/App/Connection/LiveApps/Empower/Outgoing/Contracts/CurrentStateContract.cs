@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
@@ -44,6 +45,12 @@ public class CurrentStateContract
     [JsonPropertyName("helpUrl")]
     public string HelpUrl { get; set; }
 
+    /// <summary>
+    /// The apps of the signed-in user's sites.
+    /// </summary>
+    [JsonPropertyName("appShortcuts")]
+    public List<AppShortcut> AppShortcuts { get; set; }
+
     public static CurrentStateContract FromStatusProvider(StatusProvider statusProvider, SessionCollection sessionCollection)
     {
         return new CurrentStateContract
@@ -57,6 +64,7 @@ public class CurrentStateContract
             Settings = statusProvider.AppSettings,
             ClientSettings = statusProvider.ClientSettings,
             HelpUrl = statusProvider.HelpUrl,
+            AppShortcuts = statusProvider.AppShortcutStore.Shortcuts,
         };
     }
 }
