@@ -24,6 +24,7 @@ public sealed class GatewayAuthorizer
     private readonly string _host;
     private readonly Func<string> _caCertificate;
     private string _publicKey;
+    private int _authorizations;
 
     /// <summary>
     /// caCertificate gives the PEM certificate of the CA that signs the tokens.
@@ -41,6 +42,11 @@ public sealed class GatewayAuthorizer
             }
         };
     }
+
+    /// <summary>
+    /// How many authorizations it granted.
+    /// </summary>
+    public int Authorizations => _authorizations;
 
     /// <summary>
     /// The CA certificate of the controller on 127.0.0.1:PORT, fetched with the project's fetcher.
@@ -130,6 +136,7 @@ public sealed class GatewayAuthorizer
         }
 
         Console.WriteLine($"{_name}: authorized '{claims.Username}' for site '{entitlement.Site.Name}'");
+        Interlocked.Increment(ref _authorizations);
         return null;
     }
 
