@@ -112,6 +112,7 @@ public sealed class ServiceRun : IAsyncDisposable
             _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
             _rpc.AddLocalRpcMethod("currentState", new Action<CurrentStateContract>(state => _notifications.Writer.TryWrite(("currentState", state))));
             _rpc.AddLocalRpcMethod("shutdown", new Action(() => _notifications.Writer.TryWrite(("shutdown", null))));
+            _rpc.AddLocalRpcMethod("weblink", new Action<string>(url => _notifications.Writer.TryWrite(("weblink", url))));
             _rpc.StartListening();
         }
 

@@ -8,7 +8,8 @@ namespace Program.Tests.TestSupport;
 
 /// <summary>
 /// The client service signed in as alice, with the controller, driver and gateway stand-ins
-/// in-process: the controller's one site "Office" has its gateway at the gateway stand-in.
+/// in-process: the controller's one site "Office" has its gateway at the gateway stand-in, and
+/// two apps.
 /// </summary>
 public sealed class SignedInRun : IAsyncDisposable
 {
@@ -39,7 +40,8 @@ public sealed class SignedInRun : IAsyncDisposable
              "users":[{"username":"alice","password":"pw","identityProvider":"local","policies":["staff"]}],
              "sites":[{"id":"8d2f7e41-3b6a-4f0e-b1c9-5e4a2d7c9f10","name":"Office","description":"The office",
                "gateways":[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}],
-               "routes":["10.10.0.0/16"],"ipv4Network":"10.250.1.0/24","entitlements":[{"policyNames":["staff"]}]}]}
+               "routes":["10.10.0.0/16"],"ipv4Network":"10.250.1.0/24","entitlements":[{"policyNames":["staff"],
+                 "apps":{"wiki":{"name":"Wiki","url":"https://wiki.office.test/"},"desktop":{"name":"Desktop","url":"rdp://desktop.office.test"} } }]}]}
             """);
         ControllerStub controller = ControllerStub.Start(0, configPath);
         ServiceRun service = await ServiceRun.StartAsync(driverPort: driver.Port);
