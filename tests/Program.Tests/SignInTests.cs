@@ -62,7 +62,7 @@ public class SignInTests
         await using ServiceRun.Ui ui = await run.ConnectAsync();
 
         CurrentStateContract state = await SignInAsync(ui, controller.ProfileUrl, "bob", "bob-password",
-            state => state.ConnectionStatus == ConnectionStatus.Connecting && state.PendingActions.Count == 2);
+            state => state.ConnectionStatus == ConnectionStatus.Connecting && state.PendingActions.Count == 2 && state.SessionDetails.Sites.Count == 2);
 
         Assert.Equal("bob", state.SessionDetails.Username);
         Assert.Equal(["Office", "Lab"], state.SessionDetails.Sites.Select(site => site.Name));
