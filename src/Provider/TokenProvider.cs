@@ -98,7 +98,26 @@ public class TokenProvider : ITokenProvider
     public EntitlementToken GetEntitlementToken(string siteId) =>
         _authorizationData?.Tokens.Find(token => token.SiteInfo?.Name == siteId);
 
-    public void UpdateTokenId(string tokenId, int timeLeft) => throw new NotImplementedException();
+    /// <summary>
+    /// The claims or entitlement token of that id is Expiring when it ends later, Expired when it
+    /// ends now, so that it is renewed.
+    /// </summary>
+    public void UpdateTokenId(string tokenId, int timeLeft)
+    {
+        TokenValidity validity = timeLeft > 0 ? TokenValidity.Expiring : TokenValidity.Expired;
+        if (tokenId != null && tokenId == _claimsToken?.Info?.TokenId)
+        {
+            ClaimsTokenValidity = validity;
+        }
+        else if (tokenId != null && _authorizationData?.Tokens.Any(token => token.TokenId == tokenId) == true)
+        {
+            EntitlementTokensValidity = validity;
+        }
+        else
+        {
+            Log.Info($"No token with id '{tokenId}' to update.");
+        }
+    }
 
     public void GatewaysUpdated() => OnGatewaysUpdated?.Invoke();
 

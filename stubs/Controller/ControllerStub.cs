@@ -209,6 +209,7 @@ public sealed class ControllerStub : IDisposable
             {
                 Username = claims.Username,
                 DistinguishedName = claims.DistinguishedName,
+                TokenId = Guid.NewGuid().ToString(),
                 IssuedAt = Seconds(now),
                 Expires = Seconds(now.AddMinutes(_config.EntitlementTokenMinutes)),
                 Site = site.Site,

@@ -152,7 +152,7 @@ public class ControlChannelTests
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         EntitlementToken entitlementToken = session.Tokens.GetEntitlementToken(session.SiteName);
-        //TMP entitlementToken.TokenId = "e1";
+        entitlementToken.TokenId = "e1";
         entitlementToken.Token = authority.SignJwt(new
         {
             username = "alice",

@@ -6,6 +6,7 @@ namespace Shared.Client.Tokens;
 public class EntitlementToken
 {
     public string Token { get; set; }
+    public string TokenId { get; set; }
     public SiteInfo SiteInfo { get; set; }
     public TokenInfo TokenInfo { get; set; }
     public SiteEntitlement SiteEntitlements { get; set; }

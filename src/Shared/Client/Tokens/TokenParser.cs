@@ -70,6 +70,7 @@ public static class TokenParser
             return new EntitlementToken
             {
                 Token = token,
+                TokenId = payload.TokenId,
                 SiteInfo = payload.Site,
                 TokenInfo = payload.TokenInfo,
                 SiteEntitlements = new SiteEntitlement { SiteName = payload.Site?.Name, Entitlements = payload.Entitlements },

@@ -14,6 +14,12 @@ public class EntitlementTokenContract
     public string DistinguishedName { get; set; }
 
     /// <summary>
+    /// The id a gateway's token notices name.
+    /// </summary>
+    [JsonPropertyName("tokenId")]
+    public string TokenId { get; set; }
+
+    /// <summary>
     /// Seconds since 1970-01-01 UTC, as a JWT's "iat" and "exp".
     /// </summary>
     [JsonPropertyName("iat")]
