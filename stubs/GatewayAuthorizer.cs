@@ -52,7 +52,7 @@ public sealed class GatewayAuthorizer
     /// The CA certificate of the controller on 127.0.0.1:PORT, fetched with the project's fetcher.
     /// </summary>
     public static Func<string> FromController(int port) => () =>
-        new RestFetcher(new Uri($"https://127.0.0.1:{port}/"), null, 10, null, 1)
+        new RestFetcher(new Uri($"https://127.0.0.1:{port}/"), null, 10, () => null, 1)
             .Fetch<CertificateContract, object>("GET:/certificate-authority/ca/", null, null, 0).Certificate;
 
     /// <summary>
