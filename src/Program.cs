@@ -3,6 +3,7 @@ using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ClientIdle;
@@ -26,7 +27,12 @@ public static class Program
     private static readonly TimeSpan _processingInterval = TimeSpan.FromMilliseconds(250);
     private const int ControllerConnectionTimeoutSeconds = 10;
 
-    public static async Task<int> Main(string[] args)
+    public static Task<int> Main(string[] args) => RunAsync(args, new PlatformTools(), new SystemInformationProvider());
+
+    /// <summary>
+    /// Main with the stand-ins for the operating system given.
+    /// </summary>
+    public static async Task<int> RunAsync(string[] args, PlatformTools platformTools, ISystemInformationProvider systemInformationProvider)
     {
         string settingsPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "settings.json"));
         ServiceSettings settings = File.ReadAllText(settingsPath).ToObject<ServiceSettings>();
@@ -48,21 +54,19 @@ public static class Program
         };
         var setup = new Setup(dataFolder);
         var sessionCollection = new SessionCollection();
-        var systemInformationProvider = new SystemInformationProvider();
         var versionUpdateLogic = new VersionUpdateLogic();
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
-        var tokenProvider = new TokenProvider();
-        var sessionLogicFactory = new SessionLogicFactory(tokenProvider, new DeviceClaimsHandler(),
-            new AppConfiguration(settingsManager, secureStorage, new PlatformTools()), versionUpdateLogic, statusProvider,
-            new CertificateProvider(secureStorage, tokenProvider), new ShortcutHandler(), systemInformationProvider, setup,
+        var sessionLogicFactory = new SessionLogicFactory(new DeviceClaimsHandler(),
+            new AppConfiguration(settingsManager, secureStorage, platformTools), versionUpdateLogic, statusProvider,
+            new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
-        var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic());
+        var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));
         statusProvider.SessionCollectionLogic = sessionCollectionLogic;
 
         var quit = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         statusProvider.OnShutdown += () => quit.TrySetResult();
-        await using var server = new EmpowerServer(statusProvider, sessionCollection, settings.ClientType == ClientType.Web, settings.UiPort);
+        await using var server = new EmpowerServer(statusProvider, sessionCollection, settings.ClientType == ClientType.Web, settings.UiPort, platformTools.UserInput);
         server.Start();
 
         while (!quit.Task.IsCompleted)

@@ -1,4 +1,5 @@
 using Shared.Base.Types;
+using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
@@ -32,6 +33,7 @@ public class ConnectedLogicFactory
     private readonly ControllerApi _controllerApi;
     private readonly ActionCenter _actionCenter;
     private readonly ISystemInformationProvider _systemInformationProvider;
+    private readonly ClientType _clientType;
     private readonly string _driverHost;
     private readonly int _driverPort;
 
@@ -40,13 +42,14 @@ public class ConnectedLogicFactory
     /// are the driver service's (the settings' driverHost and driverPort).
     /// </summary>
     public ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider, ControllerApi controllerApi,
-        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, string driverHost, int driverPort)
+        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, ClientType clientType, string driverHost, int driverPort)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _controllerApi = controllerApi;
         _actionCenter = actionCenter;
         _systemInformationProvider = systemInformationProvider;
+        _clientType = clientType;
         _driverHost = driverHost;
         _driverPort = driverPort;
     }
@@ -56,9 +59,14 @@ public class ConnectedLogicFactory
         return new SiteStatusProvider(_tokenProvider, _certificateProvider);
     }
 
+    /// <summary>
+    /// A web, connector or SSO client has no device network of its own to watch.
+    /// </summary>
     public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
     {
-        return new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
+        return _clientType is ClientType.Web or ClientType.Connector or ClientType.Sso
+            ? new NullDeviceNetworkLogic()
+            : new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
     }
 
     /// <summary>

@@ -13,16 +13,14 @@ using Shared.Client.Logic.Provider.Interfaces;
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Creates the session of a profile, with an action center, session details, controller APIs and
-/// factories of its own; the other parts are shared by all sessions.
+/// Creates the session of a profile, with an action center, session details, tokens, certificates,
+/// controller APIs and factories of its own; the other parts are shared by all sessions.
 /// </summary>
 public class SessionLogicFactory(
-    ITokenProvider tokenProvider,
     DeviceClaimsHandler deviceClaimsHandler,
     AppConfiguration appConfig,
     IVersionUpdateLogic versionUpdateLogic,
     StatusProvider statusProvider,
-    ICertificateProvider certificateProvider,
     IShortcutHandler shortcutHandler,
     ISystemInformationProvider systemInformationProvider,
     Components.Setup.Setup setup,
@@ -33,6 +31,8 @@ public class SessionLogicFactory(
 {
     public async Task<ISessionLogic> CreateAsync(Profile profile)
     {
+        var tokenProvider = new TokenProvider();
+        var certificateProvider = new CertificateProvider(appConfig.SecureStorage, tokenProvider);
         var controllerApi = new ControllerApi(appConfig.SecureStorage, systemInformationProvider, certificateProvider,
             tokenProvider, setup, deviceClaimsHandler, overrideSrcIpProvider, connectionTimeout);
         // The CA comes from the secure storage or the controller, never only from an OS store.
@@ -46,7 +46,7 @@ public class SessionLogicFactory(
             deviceClaimsHandler,
             new LoginLogicFactory(profile, actionCenter, controllerLoginApi, appConfig),
             new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider,
-                driverHost, driverPort),
+                statusProvider.AppSettings.ClientType, driverHost, driverPort),
             appConfig,
             versionUpdateLogic,
             statusProvider,

@@ -29,6 +29,24 @@ public class ControllerConfig
     [JsonPropertyName("entitlementTokenMinutes")]
     public int EntitlementTokenMinutes { get; set; } = 60;
 
+    /// <summary>
+    /// Minutes of inactivity after which the client signs the user out; 0 for never.
+    /// </summary>
+    [JsonPropertyName("inactivityTimeoutMinutes")]
+    public int InactivityTimeoutMinutes { get; set; }
+
+    /// <summary>
+    /// Whether idle traffic counts as inactivity too.
+    /// </summary>
+    [JsonPropertyName("networkInactivityTimeoutEnabled")]
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
+
+    /// <summary>
+    /// The DNS suffix of the trusted network, on which the client suspends.
+    /// </summary>
+    [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
+
     [JsonPropertyName("identityProviders")]
     public List<ProviderNameObject> IdentityProviders { get; set; } = [];
 

@@ -55,6 +55,22 @@ public sealed class ControllerStub : IDisposable
 
         using var controller = Start(port, args.ElementAtOrDefault(1));
         Console.WriteLine(controller.ProfileUrl);
+        Console.CancelKeyPress += (_, _) => Environment.Exit(0);
+        // "stop" and "start" on the standard input stop and resume serving, with the same CA.
+        while (Console.ReadLine() is { } line)
+        {
+            if (line.Trim() == "stop")
+            {
+                controller.StopListening();
+                Console.WriteLine("Stopped.");
+            }
+            else if (line.Trim() == "start")
+            {
+                controller.Listen(controller.Port);
+                Console.WriteLine($"Listening on 127.0.0.1:{controller.Port}.");
+            }
+        }
+
         controller._app.WaitForShutdown();
         return 0;
     }
@@ -70,6 +86,16 @@ public sealed class ControllerStub : IDisposable
         controller.Listen(port);
         return controller;
     }
+
+    public void StopListening()
+    {
+        _app.StopAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Serves again on the same port after StopListening.
+    /// </summary>
+    public void Listen() => Listen(Port);
 
     private void Listen(int port)
     {
@@ -174,6 +200,8 @@ public sealed class ControllerStub : IDisposable
             PasswordWarning = user.PasswordExpiresInDays is { } days
                 ? new PasswordWarningContract { Message = $"Your password expires in {days} day(s).", Expires = DateTime.UtcNow.AddDays(days) }
                 : null,
+            InactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            NetworkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
         });
     }
 
@@ -204,6 +232,7 @@ public sealed class ControllerStub : IDisposable
                 Entitlements = site.Entitlements,
             })).ToList(),
             MessageOfTheDay = _config.MessageOfTheDay,
+            TrustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
         });
     }
 

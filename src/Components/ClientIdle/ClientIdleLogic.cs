@@ -1,15 +1,17 @@
 using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Session;
 
 namespace Shared.Client.Logic.Components.ClientIdle;
 
-/// <summary>
-/// The user's idle time is not measured yet, so no session is signed out for being idle.
-/// </summary>
-public class ClientIdleLogic : IClientIdleLogic
+public class ClientIdleLogic(IPlatformTools platformTools) : IClientIdleLogic
 {
-    public Task ProcessAsync(Time currentTime, List<ISessionLogic> sessionLogics)
+    public async Task ProcessAsync(Time currentTime, List<ISessionLogic> sessionLogics)
     {
-        return Task.CompletedTask;
+        int userSecondsIdle = platformTools.UserSecondsIdle;
+        foreach (ISessionLogic sessionLogic in sessionLogics.ToList())
+        {
+            await sessionLogic.EvaluateIdleTimeoutAsync(userSecondsIdle, currentTime).ConfigureAwait(false);
+        }
     }
 }

@@ -11,6 +11,12 @@ public partial class ControllerLogic
     /// </summary>
     private Task InternalProcessAsync(Time currentTime)
     {
+        // A fallback session hands over to its group's primary when the user accepted that.
+        if (OnRefreshSelectedProfile?.Invoke() == true)
+        {
+            return Task.CompletedTask;
+        }
+
         if (ShouldInitialize())
         {
             _controllerApi.Initialize(_controllerUrl, _certificateProvider.CaCertificate);

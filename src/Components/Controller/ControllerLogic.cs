@@ -141,6 +141,7 @@ namespace Shared.Client.Logic.Components.Controller
             catch (IOException exception)
             {
                 Log.Error($"Connection to controller '{_controllerUrl}' has failed. Reason: {exception.Message}");
+                await AsyncEvent.InvokeAsync(OnCollectiveFailoverTriggeredAsync).ConfigureAwait(false);
             }
             catch (FormatException exception)
             {

@@ -49,4 +49,11 @@ public interface ISessionLogic : IAsyncDisposable
     Task AbortPendingUserActionsAsync(Type type);
 
     void LogExtraInfo(string systemTempDir);
+
+    /// <summary>
+    /// Null when the local network, not the controller, seems to be at fault.
+    /// </summary>
+    Task<bool?> IsControllerReachable(CancellationToken cancellationToken);
+
+    Task EvaluateIdleTimeoutAsync(int userSecondsIdle, Time currentTime);
 }

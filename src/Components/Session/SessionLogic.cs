@@ -469,7 +469,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 }
                 else
                 {
-                    _controllerLoginApi.InitializeController(_loginData.ControllerUrl, null,
+                    _controllerLoginApi.InitializeController(_loginData.ControllerUrl, Profile.CaFingerprint,
                         _loginData.IdentityProvider.Name, null, out _, out _, out _);
                 }
             }, cancellationToken);

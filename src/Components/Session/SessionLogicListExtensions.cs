@@ -1,29 +1,47 @@
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// Picks the session to use within a profile group.
+/// Picks the session to use within a profile group. The group's priority puts the fallback
+/// profile (weight 0) last and otherwise keeps the order of the list, as
+/// SessionCollection.GetFirstPrioritizedProfile does.
 /// </summary>
 public static class SessionLogicListExtensions
 {
     /// <summary>
-    /// Picks a session whose controller is reachable. Throws OperationCanceledException when the
-    /// selection is aborted.
+    /// A session found unavailable this recently is tried only when every other one was too.
     /// </summary>
-    public static Task<ISessionLogic> SelectSessionLogicAsync(this List<ISessionLogic> sessionLogics, DateTimeOffset now, CancellationToken cancellationToken)
+    private static readonly TimeSpan _unavailableRetryDelay = TimeSpan.FromMinutes(1);
+
+    /// <summary>
+    /// The first session by priority whose controller is reachable, or the one whose try found the
+    /// local network at fault. With none, the first by priority. Throws OperationCanceledException
+    /// when the selection is aborted, also while a controller is being tried.
+    /// </summary>
+    public static async Task<ISessionLogic> SelectSessionLogicAsync(this List<ISessionLogic> sessionLogics, DateTimeOffset now, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (sessionLogics.Count == 1)
         {
             // A profile of its own has nothing to choose from.
-            return Task.FromResult(sessionLogics[0]);
+            return sessionLogics[0];
         }
 
-        throw new NotImplementedException();
+        List<ISessionLogic> byPriority = sessionLogics.ByPriority().ToList();
+        List<ISessionLogic> candidates = byPriority.Where(s => now - s.UnavailableAt >= _unavailableRetryDelay).ToList();
+        foreach (ISessionLogic sessionLogic in candidates.Count > 0 ? candidates : byPriority)
+        {
+            if (await sessionLogic.IsControllerReachable(cancellationToken).WaitAsync(cancellationToken) != false)
+            {
+                return sessionLogic;
+            }
+        }
+
+        return byPriority[0];
     }
 
     /// <summary>
     /// A random pick weighted by each profile's grouping weight. With no weight above 0 the first
-    /// session is picked.
+    /// session by priority is picked.
     /// </summary>
     public static ISessionLogic SelectSessionLogicOnWeight(this List<ISessionLogic> sessionLogics, Random random)
     {
@@ -37,6 +55,9 @@ public static class SessionLogicListExtensions
             }
         }
 
-        return sessionLogics[0];
+        return sessionLogics.ByPriority().First();
     }
+
+    public static IEnumerable<ISessionLogic> ByPriority(this IEnumerable<ISessionLogic> sessionLogics) =>
+        sessionLogics.OrderBy(s => s.Profile.Grouping?.Weight == 0);
 }

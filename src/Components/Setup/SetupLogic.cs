@@ -2,6 +2,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Setup;
@@ -16,12 +17,22 @@ public class SetupLogic
     private readonly Setup _setup;
     private readonly SessionCollection _sessionCollection;
 
+    /// <summary>
+    /// How often a fallback session tries whether a profile above it is back.
+    /// </summary>
+    private static readonly TimeSpan _reconnectCheckPeriod = TimeSpan.FromSeconds(10);
+
+    private DateTimeOffset _lastReconnectCheck;
+    private ReconnectFallbackProfileAction? _reconnectOffer;
+    private bool? _reconnectAccepted;
+
     public SetupLogic(Setup setup, SessionCollection sessionCollection, ISettingsManager settingsManager)
     {
         _setup = setup;
         _sessionCollection = sessionCollection;
         _setup.Profiles.ForEach(_sessionCollection.AddProfile);
         _sessionCollection.QueueSessionSelection(GetProfile(settingsManager.Profile));
+        _sessionCollection.OnSessionChanging += _ => DropReconnectOffer();
     }
 
     public event Action? OnSetupUpdated;
@@ -104,18 +115,89 @@ public class SetupLogic
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// Asked on the fallback session's controller passes: true once the user accepted the offer to
+    /// reconnect to the primary. Until the user answers, it offers that when a profile ranked above
+    /// the current one in its group can be reached; after a refusal it stays on the fallback until
+    /// the next switch.
+    /// </summary>
     public bool ShouldTryReconnectOnTokenRenewal()
     {
-        throw new NotImplementedException();
+        if (_reconnectOffer != null)
+        {
+            // An acceptance counts once; the offer then stays answered until the next switch.
+            bool accepted = _reconnectAccepted == true;
+            _reconnectAccepted = _reconnectAccepted == null ? null : false;
+            return accepted;
+        }
+
+        if (DateTimeOffset.UtcNow - _lastReconnectCheck < _reconnectCheckPeriod ||
+            _sessionCollection.CurrentSessionLogic is not { } current ||
+            !_sessionCollection.TryGetSessionLogics(current.Profile, out List<ISessionLogic> group))
+        {
+            return false;
+        }
+
+        _lastReconnectCheck = DateTimeOffset.UtcNow;
+        if (group.ByPriority().TakeWhile(s => s != current)
+            .FirstOrDefault(s => s.IsControllerReachable(CancellationToken.None).GetAwaiter().GetResult() == true) is { } primary)
+        {
+            Log.Info($"Offering to reconnect to the {primary.Profile.ToLogString()}.");
+            _reconnectOffer = new ReconnectFallbackProfileAction(primary.Profile.Name);
+            (current.ActionCenter as Ui.ActionCenter)?.RequestNewInputAsync(_reconnectOffer).GetAwaiter().GetResult();
+        }
+
+        return false;
     }
 
+    /// <summary>
+    /// The user's answer to the offer to reconnect to the primary profile.
+    /// </summary>
+    public async Task AnswerReconnectOfferAsync(string id, bool reconnect)
+    {
+        if (_reconnectOffer is not { } offer || offer.Id != id)
+        {
+            Log.Warn($"No offer to reconnect with id '{id}'.");
+            return;
+        }
+
+        Log.Info(reconnect ? "Reconnecting to the primary profile." : "Staying on the fallback profile.");
+        _reconnectAccepted = reconnect;
+        await ((_sessionCollection.CurrentSessionLogic?.ActionCenter as Ui.ActionCenter)?.RemoveRequestAsync(offer) ?? Task.CompletedTask)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The profiles of the current group count as available again.
+    /// </summary>
     public void ResetAllUnavailableAtForCurrentProfileGroup()
     {
-        throw new NotImplementedException();
+        if (_sessionCollection.SelectedProfile is { } profile &&
+            _sessionCollection.TryGetSessionLogics(profile, out List<ISessionLogic> group))
+        {
+            group.ForEach(s => s.UnavailableAt = default);
+        }
     }
 
+    /// <summary>
+    /// Selects again within the current profile's group, the first reachable by priority.
+    /// </summary>
     public void RefreshSelectedProfile()
     {
-        throw new NotImplementedException();
+        _sessionCollection.QueueSessionSelection(_sessionCollection.GetFirstPrioritizedProfile(_sessionCollection.SelectedProfile));
+    }
+
+    /// <summary>
+    /// An offer belongs to the session it was made on; a switch withdraws it.
+    /// </summary>
+    private void DropReconnectOffer()
+    {
+        if (_reconnectOffer != null && _sessionCollection.CurrentSessionLogic?.ActionCenter is Ui.ActionCenter actionCenter)
+        {
+            _ = actionCenter.RemoveRequestAsync(_reconnectOffer, true);
+        }
+
+        _reconnectOffer = null;
+        _reconnectAccepted = null;
     }
 }

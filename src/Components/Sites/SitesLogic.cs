@@ -16,6 +16,11 @@ namespace Shared.Client.Logic.Components.Sites;
 /// </summary>
 public class SitesLogic
 {
+    /// <summary>
+    /// How long every site must have been down before the session's sites count as unavailable.
+    /// </summary>
+    private const double AllSitesDownSeconds = 60;
+
     private readonly ISiteStatusProvider _siteStatusProvider;
     private readonly Dictionary<string, Time> _downSince = [];
     private Dictionary<string, SiteStatus> _statuses = [];
@@ -34,9 +39,11 @@ public class SitesLogic
 
     /// <summary>
     /// With changed, the statuses are replaced by these; a site with none is disconnected. A site
-    /// that is not up gets a down time stamp unless it has one; a site that is up loses it.
+    /// that is not up gets a down time stamp unless it has one; a site that is up loses it. Once
+    /// every site has been down for a minute, OnAllSitesUnavailableAsync is raised, and again after
+    /// each further minute.
     /// </summary>
-    public Task SynchronizeSitesAsync(Types.Sites sites, bool changed, Time currentTime)
+    public async Task SynchronizeSitesAsync(Types.Sites sites, bool changed, Time currentTime)
     {
         if (changed)
         {
@@ -55,7 +62,13 @@ public class SitesLogic
         }
 
         Status = LogicStatus.Idle;
-        return Task.CompletedTask;
+        List<string> siteIds = SiteIds().ToList();
+        if (siteIds.Count > 0 && siteIds.All(siteId =>
+                _downSince.TryGetValue(siteId, out Time since) && currentTime.Seconds - since.Seconds >= AllSitesDownSeconds))
+        {
+            siteIds.ForEach(siteId => _downSince[siteId] = currentTime);
+            await AsyncEvent.InvokeAsync(OnAllSitesUnavailableAsync).ConfigureAwait(false);
+        }
     }
 
     /// <summary>

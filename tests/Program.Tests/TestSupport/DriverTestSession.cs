@@ -1,5 +1,6 @@
 using Xunit;
 using Shared.Base.Types;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
@@ -33,7 +34,7 @@ public sealed class DriverTestSession : IDisposable
         Certificates = new CertificateProvider(Storage, Tokens);
         Certificates.RetrieveVpnCertificate(null, Storage, "vpn");
         Certificates.CaCertificate = "ca-certificate";
-        Factory = new ConnectedLogicFactory(Tokens, Certificates, null, null, null, "127.0.0.1", Driver.Port);
+        Factory = new ConnectedLogicFactory(Tokens, Certificates, null, null, null, ClientType.Desktop, "127.0.0.1", Driver.Port);
         SiteStatusProvider = Factory.CreateSiteStatusProvider(null);
         VpnDriverLogic = Factory.CreateVpnDriverLogic(SiteStatusProvider);
         SitesLogic = Factory.CreateSitesLogic(Tokens, null, SiteStatusProvider);

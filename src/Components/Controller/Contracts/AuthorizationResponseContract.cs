@@ -21,4 +21,10 @@ public class AuthorizationResponseContract
 
     [JsonPropertyName("messageOfTheDay")]
     public string MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// While a network interface has this DNS suffix, the device is on a trusted network.
+    /// </summary>
+    [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
 }

@@ -18,14 +18,25 @@ public class SystemInformationProvider : ISystemInformationProvider
 
     public object Browser { get; private set; }
 
+    /// <summary>
+    /// The machine's network interfaces but the loopback.
+    /// </summary>
     public IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces()
     {
-        throw new NotImplementedException();
+        return NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
     }
 
+    /// <summary>
+    /// The DNS suffixes of the interfaces that are up, each once.
+    /// </summary>
     public IList<string> GetFilteredDnsSuffixes()
     {
-        throw new NotImplementedException();
+        return GetFilteredNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up)
+            .Select(n => n.GetIPProperties().DnsSuffix)
+            .Where(suffix => !string.IsNullOrEmpty(suffix))
+            .Distinct()
+            .ToList();
     }
 
     public void SetWebInformation(string locale, string os, string deviceId, object browser)

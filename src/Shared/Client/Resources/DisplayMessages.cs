@@ -35,5 +35,7 @@ public static class DisplayMessages
 
     public static string PleaseContactYourAdministrator => "Please contact your administrator.";
 
+    public static string ReconnectFallbackProfile => "The profile '{0}' can be reached again. Reconnect to it?";
+
     public static string SamlFailed => "Signing in with the identity provider failed.";
 }

@@ -81,6 +81,7 @@ public static class TokenParser
             Tokens = tokens,
             SiteEntitlements = tokens.Select(token => token.SiteEntitlements).ToList(),
             MessageOfTheDay = response.MessageOfTheDay,
+            TrustedNetworkCheckDnsSuffix = response.TrustedNetworkCheckDnsSuffix,
             ClaimsToken = response.ClaimsToken == null ? null : ParseClaimsToken(response.ClaimsToken),
         };
     }

@@ -9,5 +9,10 @@ public interface IPlatformTools
 
     bool ShouldIBeRunning { get; }
 
+    /// <summary>
+    /// How long the user has not used the device.
+    /// </summary>
+    int UserSecondsIdle { get; }
+
     void ClearCookies();
 }

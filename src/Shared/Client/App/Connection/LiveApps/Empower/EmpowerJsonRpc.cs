@@ -6,14 +6,16 @@ namespace Shared.Client.App.Connection.LiveApps.Empower;
 
 /// <summary>
 /// A UI connection that can wait until every request it took has been answered, so that the
-/// service ends only after the UI got the answer to its quit.
+/// service ends only after the UI got the answer to its quit. Each request is the user's input.
 /// </summary>
 public class EmpowerJsonRpc : JsonRpc
 {
     private readonly ConcurrentDictionary<RequestId, bool> _unanswered = new();
+    private readonly System.Action? _onUserInput;
 
-    public EmpowerJsonRpc(IJsonRpcMessageHandler messageHandler) : base(messageHandler)
+    public EmpowerJsonRpc(IJsonRpcMessageHandler messageHandler, System.Action? onUserInput = null) : base(messageHandler)
     {
+        _onUserInput = onUserInput;
     }
 
     public async Task WhenAnsweredAsync()
@@ -26,6 +28,7 @@ public class EmpowerJsonRpc : JsonRpc
 
     protected override ValueTask<JsonRpcMessage> DispatchRequestAsync(JsonRpcRequest request, TargetMethod targetMethod, CancellationToken cancellationToken)
     {
+        _onUserInput?.Invoke();
         if (request.IsResponseExpected)
         {
             _unanswered[request.RequestId] = true;

@@ -21,15 +21,17 @@ public class EmpowerServer : IAsyncDisposable
     private readonly StatusProvider _statusProvider;
     private readonly SessionCollection _sessionCollection;
     private readonly bool _isWeb;
+    private readonly System.Action? _onUserInput;
     private readonly TcpListener _listener;
     private readonly ConcurrentDictionary<EmpowerJsonRpc, bool> _connections = new();
     private readonly ConcurrentDictionary<Task, bool> _notifications = new();
 
-    public EmpowerServer(StatusProvider statusProvider, SessionCollection sessionCollection, bool isWeb, int port)
+    public EmpowerServer(StatusProvider statusProvider, SessionCollection sessionCollection, bool isWeb, int port, System.Action? onUserInput = null)
     {
         _statusProvider = statusProvider;
         _sessionCollection = sessionCollection;
         _isWeb = isWeb;
+        _onUserInput = onUserInput;
         _listener = new TcpListener(IPAddress.Loopback, port);
     }
 
@@ -78,7 +80,7 @@ public class EmpowerServer : IAsyncDisposable
     {
         Log.Info($"UI connected from {client.Client.RemoteEndPoint}.");
         NetworkStream stream = client.GetStream();
-        var rpc = new EmpowerJsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
+        var rpc = new EmpowerJsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()), _onUserInput);
         rpc.AddLocalRpcTarget(new EmpowerRpcService(_statusProvider, new EmpowerIncomingContractLogic(_statusProvider), _isWeb, Guid.NewGuid()));
 
         SendCurrentStateDelegate sendCurrentState = () => Notify(rpc, "currentState", CurrentStateContract.FromStatusProvider(_statusProvider, _sessionCollection));

@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
@@ -11,8 +10,9 @@ public class RespondCancelReconnectFallbackProfile : ContractLogicBase<RespondGe
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        await statusProvider.SetupLogic.AnswerReconnectOfferAsync(Contract.Id, false).ConfigureAwait(false);
+        return null;
     }
 }
