@@ -2,7 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
+using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
 using StreamJsonRpc;
 using ClientProgram = Shared.Client.Logic.Program;
 
@@ -36,7 +39,8 @@ public sealed class ServiceRun : IAsyncDisposable
     /// <summary>
     /// Starts the service in folder (a new temp folder when null), reusing its data folder.
     /// </summary>
-    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop")
+    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop",
+        PlatformTools platformTools = null, ISystemInformationProvider systemInformationProvider = null)
     {
         folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
         int port = FreePort();
@@ -50,7 +54,8 @@ public sealed class ServiceRun : IAsyncDisposable
             logLevel = "Debug",
             clientType,
         }));
-        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port };
+        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.RunAsync([settingsPath],
+            platformTools ?? new PlatformTools(), systemInformationProvider ?? new SystemInformationProvider()))) { Port = port };
         // Waits for the UI port to open.
         await using Ui probe = await run.ConnectAsync();
         return run;
@@ -131,6 +136,22 @@ public sealed class ServiceRun : IAsyncDisposable
                 if (name == method)
                 {
                     return (T)value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The first currentState, from now on, for which condition holds.
+        /// </summary>
+        public async Task<CurrentStateContract> StateAsync(Func<CurrentStateContract, bool> condition, int seconds = 30)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+            while (true)
+            {
+                (string name, object value) = await _notifications.Reader.ReadAsync(timeout.Token);
+                if (name == "currentState" && condition((CurrentStateContract)value))
+                {
+                    return (CurrentStateContract)value;
                 }
             }
         }

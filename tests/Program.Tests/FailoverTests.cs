@@ -1,0 +1,165 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Program.Tests.TestSupport;
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Tokens;
+using Stubs.Controller;
+using Xunit;
+
+namespace Program.Tests;
+
+public class FailoverTests
+{
+    private static bool SignedIn(CurrentStateContract state, Profile profile) =>
+        state.SelectedProfile == profile.ExtractedId && state.SessionDetails.Sites.Count > 0;
+
+    /// <summary>
+    /// A data folder with the profiles of a group (the first selected) and alice's stored
+    /// credentials for each.
+    /// </summary>
+    private static string GroupFolder(params string[] urls)
+    {
+        string folder = Directory.CreateTempSubdirectory("client-failover-").FullName;
+        string data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        var setup = new Setup(data);
+        setup.Profiles.AddRange(urls.Select(Profile.FromUrl));
+        setup.Save();
+        new FileSettingsManager(data).Profile = setup.Profiles[0].ExtractedId;
+        var storage = new FileSecureStorage(data);
+        setup.Profiles.ForEach(profile => storage.StoreCredentials(profile.ExtractedId, new Credentials { Username = "alice", Password = "alice-password" }));
+        return folder;
+    }
+
+    [Fact]
+    public async Task FallbackTakesOverWhileThePrimaryIsDownAndOffersToReconnectOnceItIsBack()
+    {
+        using ControllerStub primary = ControllerStub.Start(0), fallback = ControllerStub.Start(0);
+        Profile primaryProfile = Profile.FromUrl(primary.ProfileUrl + "&group=office&weight=1");
+        Profile fallbackProfile = Profile.FromUrl(fallback.ProfileUrl + "&group=office&weight=0");
+        string folder = GroupFolder(primaryProfile.ToUrl(), fallbackProfile.ToUrl());
+        primary.StopListening();
+
+        await using ServiceRun run = await ServiceRun.StartAsync(folder);
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        await ui.InvokeAsync<object>("ready", true);
+        await ui.StateAsync(state => SignedIn(state, fallbackProfile));
+
+        primary.Listen();
+        CurrentStateContract offered = await ui.StateAsync(state => state.PendingActions.Any(action => action.Type == "reconnectFallbackProfile"));
+        UiActionContract offer = offered.PendingActions.Single(action => action.Type == "reconnectFallbackProfile");
+        Assert.Contains(primaryProfile.Name, offer.Message);
+
+        await ui.InvokeAsync<object>("respondReconnectFallbackProfile", offer.Id);
+        await ui.StateAsync(state => SignedIn(state, primaryProfile));
+    }
+
+    [Fact]
+    public async Task AbortEndsASelectionThatWaitsOnAController()
+    {
+        // A primary that takes connections and never answers them.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using ControllerStub fallback = ControllerStub.Start(0);
+        string primaryUrl = fallback.ProfileUrl.Replace($":{fallback.Port}/", $":{((IPEndPoint)silent.LocalEndpoint).Port}/") + "&group=office&weight=1";
+        string folder = GroupFolder(primaryUrl, fallback.ProfileUrl + "&group=office&weight=0");
+
+        await using ServiceRun run = await ServiceRun.StartAsync(folder);
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        using TcpClient tried = await silent.AcceptTcpClientAsync().WaitAsync(ServiceRun.Timeout);
+        await ui.InvokeAsync<object>("abortProfileSelection");
+
+        // Well before the controller's connection timeout; without a previous profile the weighted
+        // pick keeps the primary.
+        await ui.StateAsync(state => state.SelectedProfile == Profile.FromUrl(primaryUrl).ExtractedId, 5);
+        silent.Stop();
+    }
+
+    [Theory]
+    [InlineData(true, 0, true, "primary", false)]
+    [InlineData(false, 0, true, "fallback", true)]
+    [InlineData(true, 10, true, "fallback", true)]
+    [InlineData(true, 61, true, "primary", false)]
+    [InlineData(false, 0, false, "primary", true)]
+    [InlineData(null, 0, true, "primary", false)]
+    public async Task SelectionTakesTheFirstReachableByPriorityLeavingOutOnesFoundUnavailableLately(
+        bool? primaryReachable, int primaryUnavailableSecondsAgo, bool fallbackReachable, string selected, bool fallbackTried)
+    {
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        // The fallback comes first in the list: priority, not order, puts it last.
+        ISessionLogic fallback = FakeSession.Create("fallback", 0, fallbackReachable, default);
+        ISessionLogic primary = FakeSession.Create("primary", 1, primaryReachable,
+            primaryUnavailableSecondsAgo == 0 ? default : now.AddSeconds(-primaryUnavailableSecondsAgo));
+
+        ISessionLogic result = await new List<ISessionLogic> { fallback, primary }.SelectSessionLogicAsync(now, CancellationToken.None);
+
+        Assert.Equal(selected, result.Profile.Name);
+        Assert.Equal(fallbackTried, ((FakeSession)(object)fallback).Tries > 0);
+    }
+
+    [Fact]
+    public async Task SitesCountAsUnavailableOnceAllHaveBeenDownForAMinute()
+    {
+        using DriverTestSession session = new();
+        int raised = 0;
+        session.SitesLogic.OnAllSitesUnavailableAsync += () => Task.FromResult(++raised > 0);
+        Sites Statuses(string status) => new(new Dictionary<string, SiteStatus> { [session.SiteName] = new() { Status = status } });
+
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), true, new Time(1000));
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), false, new Time(1059));
+        Assert.Equal(0, raised);
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), false, new Time(1060));
+        Assert.Equal(1, raised);
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), false, new Time(1061));
+        Assert.Equal(1, raised);
+
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Up), true, new Time(1200));
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Disconnected), true, new Time(1201));
+        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Disconnected), false, new Time(1260));
+        Assert.Equal(1, raised);
+    }
+
+    /// <summary>
+    /// A session with only a profile, an unavailable time and a controller that answers as given.
+    /// </summary>
+    public class FakeSession : DispatchProxy
+    {
+        private Profile _profile;
+        private DateTimeOffset _unavailableAt;
+        private bool? _reachable;
+
+        public int Tries { get; private set; }
+
+        public static ISessionLogic Create(string name, uint weight, bool? reachable, DateTimeOffset unavailableAt)
+        {
+            ISessionLogic session = Create<ISessionLogic, FakeSession>();
+            var fake = (FakeSession)(object)session;
+            fake._profile = new Profile { Name = name, ExtractedId = name, Grouping = new ProfileGrouping { Name = "office", Weight = weight } };
+            fake._reachable = reachable;
+            fake._unavailableAt = unavailableAt;
+            return session;
+        }
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            switch (targetMethod.Name)
+            {
+                case "get_Profile":
+                    return _profile;
+                case "get_UnavailableAt":
+                    return _unavailableAt;
+                case "IsControllerReachable":
+                    Tries++;
+                    return Task.FromResult(_reachable);
+                default:
+                    throw new NotSupportedException(targetMethod.Name);
+            }
+        }
+    }
+}
