@@ -3,13 +3,10 @@ using System.Net.Sockets;
 using System.Reflection;
 using Program.Tests.TestSupport;
 using Shared.Base.Types;
-using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Sites.Types;
-using Shared.Client.Tokens;
 using Stubs.Controller;
 using Xunit;
 
@@ -20,30 +17,13 @@ public class FailoverTests
     private static bool SignedIn(CurrentStateContract state, Profile profile) =>
         state.SelectedProfile == profile.ExtractedId && state.SessionDetails.Sites.Count > 0;
 
-    /// <summary>
-    /// A data folder with the profiles of a group (the first selected) and alice's stored
-    /// credentials for each.
-    /// </summary>
-    private static string GroupFolder(params string[] urls)
-    {
-        string folder = Directory.CreateTempSubdirectory("client-failover-").FullName;
-        string data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
-        var setup = new Setup(data);
-        setup.Profiles.AddRange(urls.Select(Profile.FromUrl));
-        setup.Save();
-        new FileSettingsManager(data).Profile = setup.Profiles[0].ExtractedId;
-        var storage = new FileSecureStorage(data);
-        setup.Profiles.ForEach(profile => storage.StoreCredentials(profile.ExtractedId, new Credentials { Username = "alice", Password = "alice-password" }));
-        return folder;
-    }
-
     [Fact]
     public async Task FallbackTakesOverWhileThePrimaryIsDownAndOffersToReconnectOnceItIsBack()
     {
         using ControllerStub primary = ControllerStub.Start(0), fallback = ControllerStub.Start(0);
         Profile primaryProfile = Profile.FromUrl(primary.ProfileUrl + "&group=office&weight=1");
         Profile fallbackProfile = Profile.FromUrl(fallback.ProfileUrl + "&group=office&weight=0");
-        string folder = GroupFolder(primaryProfile.ToUrl(), fallbackProfile.ToUrl());
+        string folder = ServiceRun.ProfilesFolder(primaryProfile.ToUrl(), fallbackProfile.ToUrl());
         primary.StopListening();
 
         await using ServiceRun run = await ServiceRun.StartAsync(folder);
@@ -68,7 +48,7 @@ public class FailoverTests
         silent.Start();
         using ControllerStub fallback = ControllerStub.Start(0);
         string primaryUrl = fallback.ProfileUrl.Replace($":{fallback.Port}/", $":{((IPEndPoint)silent.LocalEndpoint).Port}/") + "&group=office&weight=1";
-        string folder = GroupFolder(primaryUrl, fallback.ProfileUrl + "&group=office&weight=0");
+        string folder = ServiceRun.ProfilesFolder(primaryUrl, fallback.ProfileUrl + "&group=office&weight=0");
 
         await using ServiceRun run = await ServiceRun.StartAsync(folder);
         await using ServiceRun.Ui ui = await run.ConnectAsync();

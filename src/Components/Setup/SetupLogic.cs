@@ -110,9 +110,12 @@ public class SetupLogic
         throw new NotImplementedException();
     }
 
+    /// <summary>
+    /// No profile configuration is kept on disk yet (issue 16), so a sign-out has none to apply.
+    /// </summary>
     public Task ApplyProfileConfigurationsFromDiskAsync()
     {
-        throw new NotImplementedException();
+        return Task.CompletedTask;
     }
 
     /// <summary>

@@ -6,6 +6,9 @@ using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Tokens;
 using StreamJsonRpc;
 using ClientProgram = Shared.Client.Logic.Program;
 
@@ -59,6 +62,23 @@ public sealed class ServiceRun : IAsyncDisposable
         // Waits for the UI port to open.
         await using Ui probe = await run.ConnectAsync();
         return run;
+    }
+
+    /// <summary>
+    /// A folder whose data folder has these profiles (the first selected) and alice's stored
+    /// credentials for each.
+    /// </summary>
+    public static string ProfilesFolder(params string[] urls)
+    {
+        string folder = Directory.CreateTempSubdirectory("client-profiles-").FullName;
+        string data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        var setup = new Setup(data);
+        setup.Profiles.AddRange(urls.Select(Profile.FromUrl));
+        setup.Save();
+        new FileSettingsManager(data).Profile = setup.Profiles[0].ExtractedId;
+        var storage = new FileSecureStorage(data);
+        setup.Profiles.ForEach(profile => storage.StoreCredentials(profile.ExtractedId, new Credentials { Username = "alice", Password = "alice-password" }));
+        return folder;
     }
 
     /// <summary>

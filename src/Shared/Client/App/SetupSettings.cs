@@ -6,10 +6,10 @@ namespace Shared.Client.App;
 public class SetupSettings
 {
     /// <summary>
-    /// Forgets the stored "remember me" choice.
+    /// Forgets the stored "remember me" choice. The choice is kept only as the stored credentials,
+    /// which the sign-out removes itself, so there is nothing more to forget.
     /// </summary>
     public void ClearRememberMe()
     {
-        throw new NotImplementedException();
     }
 }
