@@ -111,7 +111,7 @@ public class SetupLogic
     }
 
     /// <summary>
-    /// No profile configuration is kept on disk yet (issue 16), so a sign-out has none to apply.
+    /// Nothing is kept on disk yet: HandleProfileConfiguration is not written.
     /// </summary>
     public Task ApplyProfileConfigurationsFromDiskAsync()
     {
@@ -175,19 +175,22 @@ public class SetupLogic
     /// </summary>
     public void ResetAllUnavailableAtForCurrentProfileGroup()
     {
-        if (_sessionCollection.SelectedProfile is { } profile &&
-            _sessionCollection.TryGetSessionLogics(profile, out List<ISessionLogic> group))
+        if (_sessionCollection.SelectedProfile is { } selected &&
+            _sessionCollection.TryGetSessionLogics(selected, out List<ISessionLogic> sessionLogics))
         {
-            group.ForEach(s => s.UnavailableAt = default);
+            sessionLogics.ForEach(sessionLogic => sessionLogic.UnavailableAt = default);
         }
     }
 
     /// <summary>
-    /// Selects again within the current profile's group, the first reachable by priority.
+    /// Selects the first prioritized profile of the selected one's group again.
     /// </summary>
     public void RefreshSelectedProfile()
     {
-        _sessionCollection.QueueSessionSelection(_sessionCollection.GetFirstPrioritizedProfile(_sessionCollection.SelectedProfile));
+        if (_sessionCollection.SelectedProfile is { } selected)
+        {
+            _sessionCollection.QueueSessionSelection(_sessionCollection.GetFirstPrioritizedProfile(selected));
+        }
     }
 
     /// <summary>
