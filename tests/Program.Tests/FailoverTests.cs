@@ -62,18 +62,20 @@ public class FailoverTests
     }
 
     [Theory]
-    [InlineData(true, 0, true, "primary", false)]
-    [InlineData(false, 0, true, "fallback", true)]
-    [InlineData(true, 10, true, "fallback", true)]
-    [InlineData(true, 61, true, "primary", false)]
-    [InlineData(false, 0, false, "primary", true)]
-    [InlineData(null, 0, true, "primary", false)]
-    public async Task SelectionTakesTheFirstReachableByPriorityLeavingOutOnesFoundUnavailableLately(
-        bool? primaryReachable, int primaryUnavailableSecondsAgo, bool fallbackReachable, string selected, bool fallbackTried)
+    [InlineData(true, 0, true, false, "primary", false)]
+    [InlineData(false, 0, true, false, "fallback", true)]
+    [InlineData(true, 10, true, false, "fallback", true)]
+    [InlineData(true, 61, true, false, "primary", false)]
+    [InlineData(false, 0, true, true, "fallback", true)]
+    [InlineData(false, 0, false, false, "primary", true)]
+    [InlineData(null, 0, true, false, "primary", false)]
+    public async Task SelectionTakesTheFirstReachableByPriorityTryingOnesFoundUnavailableLatelyLast(
+        bool? primaryReachable, int primaryUnavailableSecondsAgo, bool fallbackReachable, bool fallbackUnavailableLately,
+        string selected, bool fallbackTried)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
         // The fallback comes first in the list: priority, not order, puts it last.
-        ISessionLogic fallback = FakeSession.Create("fallback", 0, fallbackReachable, default);
+        ISessionLogic fallback = FakeSession.Create("fallback", 0, fallbackReachable, fallbackUnavailableLately ? now.AddSeconds(-10) : default);
         ISessionLogic primary = FakeSession.Create("primary", 1, primaryReachable,
             primaryUnavailableSecondsAgo == 0 ? default : now.AddSeconds(-primaryUnavailableSecondsAgo));
 

@@ -8,13 +8,14 @@ namespace Shared.Client.Logic.Components.Session;
 public static class SessionLogicListExtensions
 {
     /// <summary>
-    /// A session found unavailable this recently is tried only when every other one was too.
+    /// A session found unavailable this recently is tried only after the others.
     /// </summary>
     private static readonly TimeSpan _unavailableRetryDelay = TimeSpan.FromMinutes(1);
 
     /// <summary>
     /// The first session by priority whose controller is reachable, or the one whose try found the
-    /// local network at fault. With none, the first by priority. Throws OperationCanceledException
+    /// local network at fault; sessions found unavailable within the last minute are tried last.
+    /// With none, the first by priority. Throws OperationCanceledException
     /// when the selection is aborted, also while a controller is being tried.
     /// </summary>
     public static async Task<ISessionLogic> SelectSessionLogicAsync(this List<ISessionLogic> sessionLogics, DateTimeOffset now, CancellationToken cancellationToken)
@@ -27,8 +28,7 @@ public static class SessionLogicListExtensions
         }
 
         List<ISessionLogic> byPriority = sessionLogics.ByPriority().ToList();
-        List<ISessionLogic> candidates = byPriority.Where(s => now - s.UnavailableAt >= _unavailableRetryDelay).ToList();
-        foreach (ISessionLogic sessionLogic in candidates.Count > 0 ? candidates : byPriority)
+        foreach (ISessionLogic sessionLogic in byPriority.OrderBy(s => now - s.UnavailableAt < _unavailableRetryDelay))
         {
             if (await sessionLogic.IsControllerReachable(cancellationToken).WaitAsync(cancellationToken) != false)
             {
