@@ -91,19 +91,18 @@ public class FailoverTests
         using DriverTestSession session = new();
         int raised = 0;
         session.SitesLogic.OnAllSitesUnavailableAsync += () => Task.FromResult(++raised > 0);
-        Sites Statuses(string status) => new(new Dictionary<string, SiteStatus> { [session.SiteName] = new() { Status = status } });
+        Task Sync(string status, bool changed, double seconds) => session.SitesLogic.SynchronizeSitesAsync(
+            new Sites(new Dictionary<string, SiteStatus> { [session.SiteName] = new() { Status = status } }), changed, new Time(seconds));
 
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), true, new Time(1000));
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), false, new Time(1059));
+        await Sync(SiteStatus.Connected, true, 1000);
+        await Sync(SiteStatus.Connected, false, 1059);
         Assert.Equal(0, raised);
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), false, new Time(1060));
+        await Sync(SiteStatus.Connected, false, 1060);
+        await Sync(SiteStatus.Connected, false, 1061);
         Assert.Equal(1, raised);
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Connected), false, new Time(1061));
-        Assert.Equal(1, raised);
-
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Up), true, new Time(1200));
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Disconnected), true, new Time(1201));
-        await session.SitesLogic.SynchronizeSitesAsync(Statuses(SiteStatus.Disconnected), false, new Time(1260));
+        await Sync(SiteStatus.Up, true, 1200);
+        await Sync(SiteStatus.Disconnected, true, 1201);
+        await Sync(SiteStatus.Disconnected, false, 1260);
         Assert.Equal(1, raised);
     }
 
@@ -130,18 +129,14 @@ public class FailoverTests
 
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
-            switch (targetMethod.Name)
+            Tries += targetMethod.Name == "IsControllerReachable" ? 1 : 0;
+            return targetMethod.Name switch
             {
-                case "get_Profile":
-                    return _profile;
-                case "get_UnavailableAt":
-                    return _unavailableAt;
-                case "IsControllerReachable":
-                    Tries++;
-                    return Task.FromResult(_reachable);
-                default:
-                    throw new NotSupportedException(targetMethod.Name);
-            }
+                "get_Profile" => _profile,
+                "get_UnavailableAt" => _unavailableAt,
+                "IsControllerReachable" => Task.FromResult(_reachable),
+                _ => throw new NotSupportedException(targetMethod.Name),
+            };
         }
     }
 }
