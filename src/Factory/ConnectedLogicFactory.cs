@@ -73,7 +73,7 @@ public class ConnectedLogicFactory
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
     {
-        return new UserActionLifeCycleLogic(_actionCenter);
+        return new UserActionLifeCycleLogic(_actionCenter, _controllerApi, loginData.IdentityProvider);
     }
 
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,

@@ -1,20 +1,32 @@
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
+using Shared.Debug;
+using Shared.Fido2;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
 /// <summary>
 /// Turns consumables (events from the controller, the gateways and the session) into prompts in
-/// the action center and follows them until they are answered or removed.
+/// the action center and follows them until they are answered or removed. A submitted answer to a
+/// remedy is checked with the controller in the background; once it is accepted, the prompt goes
+/// with every prompt of its one-of groups, and a refused one waits again with the error message.
 /// </summary>
-public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsumer, IAsyncDisposable
+public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, IdentityProvider identityProvider)
+    : IRemedyConsumer, IAsyncDisposable
 {
+    private readonly Dictionary<Ui.ProviderActions.UserAction, Task<ErrorMessage?>> _checks = [];
+
     /// <summary>
     /// The message of the day and the password warning become their actions; the other
     /// consumables are not written yet.
@@ -34,9 +46,51 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsum
         }
     }
 
-    public Task ConsumeAsync(Remedy remedy, ConsumableProperties consumableProperties)
+    /// <summary>
+    /// A gateway repeats its remedies on each authorization: one whose prompt is pending only adds
+    /// its group to it.
+    /// </summary>
+    public async Task ConsumeAsync(Remedy remedy, ConsumableProperties consumableProperties)
     {
-        throw new NotImplementedException();
+        if (actionCenter.GetUserActionFromId(remedy.ActionIdentifier) is { } pending)
+        {
+            if (remedy.GroupId is not null && !pending.GroupIds.Contains(remedy.GroupId))
+            {
+                pending.GroupIds.Add(remedy.GroupId);
+            }
+
+            return;
+        }
+
+        Ui.ProviderActions.UserAction? action = remedy switch
+        {
+            RemedyDisplayMessage => new DisplayMessageAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId),
+            RemedyReason reason => new ReasonAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, reason.RemedyProperties),
+            RemedyEnterPassword password => new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, password.RemedyProperties),
+            RemedyOtp otp => CreateOtpAction(otp),
+            _ => null,
+        };
+
+        if (action is not null)
+        {
+            await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+        }
+    }
+
+    private OtpAction? CreateOtpAction(RemedyOtp remedy)
+    {
+        if (!remedyActionHandler.InitializeOtpSeed(identityProvider, remedy.RemedyProperties.ProviderId, out IOtpSeed seed))
+        {
+            Log.Warn($"The OTP of '{remedy.RemedyProperties}' could not be initialized; the gateway asks again.");
+            return null;
+        }
+
+        return seed switch
+        {
+            PushOtp => new MfaPushAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, remedy.RemedyProperties, seed),
+            FIDO2Otp => new MfaFido2Action(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, remedy.RemedyProperties, seed),
+            _ => new MfaCodeAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, remedy.RemedyProperties, seed),
+        };
     }
 
     /// <summary>
@@ -51,9 +105,113 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsum
     }
 
     /// <summary>
-    /// Nothing to follow yet: the message of the day and the password warning wait for the user.
+    /// Starts the check of each newly submitted answer and applies the checks that ended.
     /// </summary>
-    public Task ProcessAsync() => Task.CompletedTask;
+    public async Task ProcessAsync()
+    {
+        foreach (var action in actionCenter.GetPendingConsumerActions().OfType<Ui.ProviderActions.UserAction>())
+        {
+            if (action.State == ActionState.SUBMITTED && !_checks.ContainsKey(action) && CreateCheck(action) is { } check)
+            {
+                _checks[action] = Task.Run(() => RunCheckAsync(check));
+            }
+        }
+
+        foreach (var (action, check) in _checks.Where(entry => entry.Value.IsCompleted).ToList())
+        {
+            _checks.Remove(action);
+            ErrorMessage? errorMessage = await check.ConfigureAwait(false);
+            // Answering another prompt of its group has removed it already.
+            if (action.State == ActionState.FINISHED)
+            {
+                continue;
+            }
+
+            if (errorMessage is null)
+            {
+                await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+            }
+            else
+            {
+                action.ErrorMessage = errorMessage;
+                await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+            }
+        }
+    }
+
+    private Func<Task<ErrorMessage?>>? CreateCheck(Ui.ProviderActions.UserAction action) => action switch
+    {
+        DisplayMessageAction => () => Task.FromResult<ErrorMessage?>(null),
+        OtpAction otp => () => CheckOtpAsync(otp),
+        EnterPasswordCredentialsAction password => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = password.RemedyProperties, Password = password.Password }),
+        EnterPasswordCertificateAction certificate => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = certificate.RemedyProperties, SignedData = certificate.CreateSignedDataFunction() }),
+        EnterPasswordCertificatePinAction certificate => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = certificate.RemedyProperties, SignedData = certificate.CreateSignedDataFunction(certificate.Pin) }),
+        _ => null,
+    };
+
+    private static async Task<ErrorMessage?> RunCheckAsync(Func<Task<ErrorMessage?>> check)
+    {
+        try
+        {
+            return await check().ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Log.Error($"Checking the answer failed: {e}");
+            return new ErrorMessage(DisplayMessages.InternalError);
+        }
+    }
+
+    private Task<ErrorMessage?> CheckPasswordAsync(EnterPasswordInfo info) =>
+        Task.FromResult(remedyActionHandler.ValidateEnterPassword(info, out ErrorMessage errorMessage) ? null : errorMessage);
+
+    private async Task<ErrorMessage?> CheckOtpAsync(OtpAction action)
+    {
+        string otp;
+        switch (action)
+        {
+            case MfaCodeAction code:
+                otp = code.Otp;
+                break;
+            case MfaFido2Action fido2:
+                try
+                {
+                    var seed = (FIDO2Otp)fido2.Seed;
+                    otp = Fido2Authenticator.Answer(seed.Challenge, seed.IsRegistrationFlow, fido2.Pin);
+                }
+                catch (Fido2Exception e)
+                {
+                    Log.Info($"The security key refused: {e.Message}");
+                    fido2.PinRequired |= e.PinRequired;
+                    return new ErrorMessage(e.PinRequired ? DisplayMessages.Fido2PinRequired : DisplayMessages.Fido2Failed);
+                }
+
+                break;
+            default:
+                otp = "push";
+                break;
+        }
+
+        try
+        {
+            await remedyActionHandler.ValidateOtpAsync(identityProvider, action.CreateRequestInformation(otp), () => action.Stopped).ConfigureAwait(false);
+            return null;
+        }
+        catch (ErrorMessageException e)
+        {
+            return new ErrorMessage(e.Message);
+        }
+        catch (RadiusReinitializeException)
+        {
+            Log.Info("The RADIUS challenge has expired; asking for a new one.");
+            if (remedyActionHandler.InitializeOtpSeed(identityProvider, action.RemedyProperties.ProviderId, out IOtpSeed seed))
+            {
+                action.Seed = seed;
+            }
+
+            return new ErrorMessage(ControllerOtp.GetOtpErrorMessage(false, false, true));
+        }
+    }
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool isLogin)
     {
@@ -68,5 +226,16 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter) : IRemedyConsum
         throw new NotImplementedException();
     }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    /// <summary>
+    /// The answers still being checked are dropped.
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var action in _checks.Keys.OfType<OtpAction>())
+        {
+            await action.StopTaskAsync().ConfigureAwait(false);
+        }
+
+        _checks.Clear();
+    }
 }

@@ -5,6 +5,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCertificateAction : UserAction
 {
+    public EnterPasswordCertificateAction(string id, string message, string? groupId, RemedyProperties remedyProperties,
+        Func<SignedData> createSignedDataFunction)
+        : base(id, message, null, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     /// <summary>

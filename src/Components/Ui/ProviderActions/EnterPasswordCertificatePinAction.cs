@@ -5,6 +5,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCertificatePinAction : UserAction
 {
+    public EnterPasswordCertificatePinAction(string id, string message, string? groupId, RemedyProperties remedyProperties,
+        Func<string?, SignedData> createSignedDataFunction)
+        : base(id, message, null, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     /// <summary>

@@ -4,6 +4,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCredentialsAction : UserAction
 {
+    public EnterPasswordCredentialsAction(string id, string message, string? groupId, RemedyProperties remedyProperties)
+        : base(id, message, null, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     public string? Password { get; set; }

@@ -35,13 +35,13 @@ public abstract class UserAction : Action, IUserAction
 
     public abstract string Type { get; }
 
-    public virtual Task ActivateAsync()
-    {
-        throw new NotImplementedException();
-    }
+    /// <summary>
+    /// The UI shows the prompt; nothing to do unless a prompt needs it.
+    /// </summary>
+    public virtual Task ActivateAsync() => Task.CompletedTask;
 
-    public virtual Task DeactivateAsync()
-    {
-        throw new NotImplementedException();
-    }
+    /// <summary>
+    /// The UI stops showing the prompt; it stays pending unless the action center drops it.
+    /// </summary>
+    public virtual Task DeactivateAsync() => Task.CompletedTask;
 }

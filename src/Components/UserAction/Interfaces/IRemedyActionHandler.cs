@@ -1,3 +1,8 @@
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.IdentityProviders;
+
 namespace Shared.Client.Logic.Components.UserAction.Interfaces;
 
 /// <summary>
@@ -5,4 +10,9 @@ namespace Shared.Client.Logic.Components.UserAction.Interfaces;
 /// </summary>
 public interface IRemedyActionHandler
 {
+    bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed);
+
+    Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled);
+
+    bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage);
 }

@@ -13,9 +13,15 @@ public static class DisplayMessages
 
     public static string InternalError => "An internal error occurred.";
 
+    public static string Fido2Failed => "Verifying with the security key failed.";
+
+    public static string Fido2PinRequired => "Enter the PIN of your security key.";
+
     public static string InvalidCertificateError => "The controller's certificate is not trusted.";
 
     public static string InvalidClaimsToken => "Your sign-in is no longer valid. Please sign in again.";
+
+    public static string InvalidOtp => "The one-time password is not valid.";
 
     public static string InvalidProfileUrl => "The profile URL is not valid.";
 
@@ -33,7 +39,11 @@ public static class DisplayMessages
 
     public static string OnBoardingFailedError => "Setting up the second factor failed.";
 
+    public static string OtpFailed => "Checking the one-time password failed.";
+
     public static string PleaseContactYourAdministrator => "Please contact your administrator.";
+
+    public static string PushOtpFailed => "The push request was not approved.";
 
     public static string SamlFailed => "Signing in with the identity provider failed.";
 }

@@ -1,7 +1,7 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +11,13 @@ public class RespondMfaPushContractLogic : ContractLogicBase<UserActionContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetUserActionFromId(Contract.Id) is MfaPushAction action)
+        {
+            await action.SubmitAsync().ConfigureAwait(false);
+        }
+
+        return null;
     }
 }

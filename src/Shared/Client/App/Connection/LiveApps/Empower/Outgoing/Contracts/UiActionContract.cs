@@ -23,6 +23,13 @@ public class UiActionContract
     [JsonPropertyName("errorMessage")]
     public string ErrorMessage { get; set; }
 
+    /// <summary>
+    /// What the controller's OTP initialization gave a one-time-password prompt: a new secret to
+    /// enrol, a RADIUS challenge's message, a push's timeout or a FIDO2 challenge.
+    /// </summary>
+    [JsonPropertyName("seed")]
+    public object Seed { get; set; }
+
     public static UiActionContract FromAction(IAction action)
     {
         var userAction = action as UserAction;
@@ -32,6 +39,7 @@ public class UiActionContract
             Type = userAction?.Type ?? action.PrintClassName(),
             Message = userAction?.Message,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
+            Seed = (action as OtpAction)?.Seed,
         };
     }
 }
