@@ -32,6 +32,12 @@ public class ControllerConfig
     [JsonPropertyName("identityProviders")]
     public List<ProviderNameObject> IdentityProviders { get; set; } = [];
 
+    /// <summary>
+    /// The second-factor providers that gateways' OTP remedies and users' sign-ins name.
+    /// </summary>
+    [JsonPropertyName("mfaProviders")]
+    public List<MfaProviderConfig> MfaProviders { get; set; } = [];
+
     [JsonPropertyName("users")]
     public List<UserConfig> Users { get; set; } = [];
 

@@ -19,7 +19,7 @@ using Shared.Utility.Json;
 
 namespace Stubs.Controller;
 
-public sealed class ControllerStub : IDisposable
+public sealed partial class ControllerStub : IDisposable
 {
     private readonly ControllerConfig _config;
     private readonly CertificateAuthority _authority = new();
@@ -55,6 +55,7 @@ public sealed class ControllerStub : IDisposable
 
         using var controller = Start(port, args.ElementAtOrDefault(1));
         Console.WriteLine(controller.ProfileUrl);
+        controller.ReadCommands();
         controller._app.WaitForShutdown();
         return 0;
     }
@@ -105,6 +106,7 @@ public sealed class ControllerStub : IDisposable
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
+        MapSecondFactor();
 
         _app.Start();
         Port = new Uri(_app.Urls.First()).Port;
@@ -165,9 +167,15 @@ public sealed class ControllerStub : IDisposable
             return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
         }
 
+        return SecondFactorRequired(user, login.OnBoardingCookie) ?? Authenticated(user, null);
+    }
+
+    private IResult Authenticated(UserConfig user, string onBoardingCookie)
+    {
         var sites = SitesOf(user).Select(site => site.Site).ToList();
         return Json(new AuthenticationResponseContract
         {
+            OnBoardingCookie = onBoardingCookie,
             ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
             DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
             DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
@@ -235,7 +243,10 @@ public sealed class ControllerStub : IDisposable
     /// Answers with 401 unless the bearer value (base64 of an AuthTokenContract's JSON) holds a
     /// claims token this controller signed, unexpired, not logged out, of a user it still has.
     /// </summary>
-    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer)
+    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer) =>
+        ClaimsOf(request) is { } claims ? answer(claims) : Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
+
+    private ClaimsTokenInfo ClaimsOf(HttpRequest request)
     {
         ClaimsTokenInfo claims = null;
         string header = request.Headers.Authorization;
@@ -253,13 +264,10 @@ public sealed class ControllerStub : IDisposable
 
         lock (_licensedUsers)
         {
-            if (claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null)
-            {
-                return Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
-            }
+            return claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null
+                ? null
+                : claims;
         }
-
-        return answer(claims);
     }
 
     public void Dispose()

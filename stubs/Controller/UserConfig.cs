@@ -27,4 +27,10 @@ public class UserConfig
     /// </summary>
     [JsonPropertyName("passwordExpiresInDays")]
     public int? PasswordExpiresInDays { get; set; }
+
+    /// <summary>
+    /// When set, the name of the second-factor provider that signing in on a new device needs.
+    /// </summary>
+    [JsonPropertyName("mfaProvider")]
+    public string MfaProvider { get; set; }
 }

@@ -1,16 +1,20 @@
 using Shared.Base.Types;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Resources.AuthenticationDisplayStrategy;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.Fido2;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -19,7 +23,9 @@ namespace Shared.Client.Logic.Components.Login;
 /// provider (checking the CA on the way), then shows the login action for it, and once the UI
 /// submits it, signs in to the controller. The controller calls run in the background; a failure
 /// goes to the login action as its error message. With auto sign-in on, the remembered
-/// credentials are submitted without asking.
+/// credentials are submitted without asking. A user whose sign-in on this device needs a second
+/// factor gets its action next, for the seed of the controller's on-boarding OTP; going back from
+/// it, or its first step expiring, returns to the password.
 /// </summary>
 public class LoginLogic : IAsyncDisposable
 {
@@ -31,6 +37,7 @@ public class LoginLogic : IAsyncDisposable
     private readonly ISecureStorage _secureStorage;
     private readonly ISettingsManager _settingsManager;
     private CredentialsLoginAction _loginAction;
+    private LoginMfaAction _mfaAction;
     private ErrorMessage _logoutError;
     private Task _initializeTask;
     private Task _loginTask;
@@ -70,6 +77,23 @@ public class LoginLogic : IAsyncDisposable
         if (_loginTask != null)
         {
             return _loginTask.IsCompleted && await FinishLoginAsync().ConfigureAwait(false);
+        }
+
+        if (_mfaAction != null)
+        {
+            if (_mfaAction.State == ActionState.SUBMITTED)
+            {
+                if (_mfaAction.GoToLogin)
+                {
+                    await ShowPasswordAsync(null).ConfigureAwait(false);
+                }
+                else
+                {
+                    StartSecondFactor();
+                }
+            }
+
+            return false;
         }
 
         if (!_autoLoginTried && !removeCredentials && _shouldAutoLogin() && _loginAction.State == ActionState.WAITING)
@@ -158,25 +182,108 @@ public class LoginLogic : IAsyncDisposable
             credentialProvider.RememberMe = _loginAction.RememberMe;
         }
 
-        await _controllerLoginApi.LoginAsync(_loginData,
-            new AuthenticationDisplayMessages { AuthenticationFailed = DisplayMessages.InvalidPassword }).ConfigureAwait(false);
+        try
+        {
+            await _controllerLoginApi.LoginAsync(_loginData,
+                new AuthenticationDisplayMessages { AuthenticationFailed = DisplayMessages.InvalidPassword }).ConfigureAwait(false);
+        }
+        catch (OnBoardingOtpException)
+        {
+            _loginData.OnBoardingOtpSeed = _controllerLoginApi.InitializeOnBoardingOtpSeed();
+            throw;
+        }
+    }
+
+    private void StartSecondFactor()
+    {
+        _canceled = false;
+        var action = _mfaAction;
+        _loginTask = Task.Run(() => LoginWithSecondFactorAsync(action));
+        action.Authenticating = true;
+    }
+
+    private async Task LoginWithSecondFactorAsync(LoginMfaAction action)
+    {
+        try
+        {
+            string otp = action switch
+            {
+                LoginMfaCodeAction code => code.Otp,
+                LoginMfaFido2Action fido2 when action.Seed is FIDO2Otp seed => Fido2Authenticator.Answer(seed.Challenge, seed.IsRegistrationFlow, fido2.Pin),
+                _ => "push",
+            };
+            await _controllerLoginApi.LoginWithOnBoardingOtpAsync(_loginData, otp, () => _canceled).ConfigureAwait(false);
+        }
+        catch (Fido2Exception e)
+        {
+            Log.Info($"The security key refused: {e.Message}");
+            ((LoginMfaFido2Action)action).PinRequired |= e.PinRequired;
+            throw new ErrorMessageException(e.PinRequired ? DisplayMessages.Fido2PinRequired : DisplayMessages.Fido2Failed);
+        }
+        catch (RadiusReinitializeException)
+        {
+            Log.Info("The RADIUS challenge has expired; asking for a new one.");
+            action.Seed = _loginData.OnBoardingOtpSeed = _controllerLoginApi.InitializeOnBoardingOtpSeed();
+            throw new ErrorMessageException(ControllerOtp.GetOtpErrorMessage(false, false, true));
+        }
+    }
+
+    private async Task ShowSecondFactorAsync(string otpMessage)
+    {
+        Log.Info($"Sign-in needs a second factor ({_loginData.OnBoardingOtpSeed?.GetType().Name}).");
+        _mfaAction = _loginData.OnBoardingOtpSeed switch
+        {
+            PushOtp => new LoginMfaPushAction(otpMessage, _loginData.OnBoardingOtpSeed),
+            FIDO2Otp => new LoginMfaFido2Action(otpMessage, _loginData.OnBoardingOtpSeed),
+            _ => new LoginMfaCodeAction(otpMessage, _loginData.OnBoardingOtpSeed),
+        };
+        _mfaAction.OnProcessingDone += HandleProcessingDone;
+        await _actionCenter.RemoveRequestAsync(_loginAction, true).ConfigureAwait(false);
+        await _actionCenter.RequestNewInputAsync(_mfaAction).ConfigureAwait(false);
+    }
+
+    private async Task ShowPasswordAsync(ErrorMessage errorMessage)
+    {
+        _mfaAction.OnProcessingDone -= HandleProcessingDone;
+        await _actionCenter.RemoveRequestAsync(_mfaAction, true).ConfigureAwait(false);
+        _mfaAction = null;
+        _loginData.OnBoardingOtpSeed = null;
+        _loginAction.ErrorMessage = errorMessage;
+        await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
     }
 
     private async Task<bool> FinishLoginAsync()
     {
         var loginTask = _loginTask;
         _loginTask = null;
-        _loginAction.Authenticating = false;
+        LoginAction action = (LoginAction)_mfaAction ?? _loginAction;
+        action.Authenticating = false;
         _loginAction.AutoLoginOngoing = false;
 
         try
         {
             await loginTask.ConfigureAwait(false);
         }
-        catch (Exception e)
+        catch (OnBoardingOtpException e) when (!_canceled)
         {
-            _loginAction.ErrorMessage = _canceled ? null : ToErrorMessage(e);
-            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+            await ShowSecondFactorAsync(e.OtpMessage).ConfigureAwait(false);
+            return false;
+        }
+        catch (OnBoardingLoginException) when (!_canceled)
+        {
+            await ShowPasswordAsync(new ErrorMessage(DisplayMessages.LoginFailed)).ConfigureAwait(false);
+            return false;
+        }
+        catch (Exception e) when (_mfaAction == null || !_canceled)
+        {
+            action.ErrorMessage = _canceled ? null : ToErrorMessage(e);
+            await _actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+            return false;
+        }
+        catch (Exception)
+        {
+            // The user canceled the second factor: an answer still arriving is dropped.
+            await ShowPasswordAsync(null).ConfigureAwait(false);
             return false;
         }
 
@@ -184,13 +291,19 @@ public class LoginLogic : IAsyncDisposable
         {
             Log.Info("Sign-in canceled after it succeeded; signing out of the controller.");
             _controllerLoginApi.CleanUp();
-            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+            await (_mfaAction != null ? ShowPasswordAsync(null) : _actionCenter.RequestNewInputAsync(_loginAction)).ConfigureAwait(false);
             return false;
         }
 
         RememberCredentials();
         _loginAction.OnProcessingDone -= HandleProcessingDone;
         await _actionCenter.RemoveRequestAsync(_loginAction).ConfigureAwait(false);
+        if (_mfaAction != null)
+        {
+            _mfaAction.OnProcessingDone -= HandleProcessingDone;
+            await _actionCenter.RemoveRequestAsync(_mfaAction).ConfigureAwait(false);
+        }
+
         return true;
     }
 
@@ -238,6 +351,12 @@ public class LoginLogic : IAsyncDisposable
         {
             _loginAction.OnProcessingDone -= HandleProcessingDone;
             await _actionCenter.RemoveRequestAsync(_loginAction, true).ConfigureAwait(false);
+        }
+
+        if (_mfaAction != null)
+        {
+            _mfaAction.OnProcessingDone -= HandleProcessingDone;
+            await _actionCenter.RemoveRequestAsync(_mfaAction, true).ConfigureAwait(false);
         }
     }
 }

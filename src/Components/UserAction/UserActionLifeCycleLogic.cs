@@ -173,10 +173,9 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
             case MfaCodeAction code:
                 otp = code.Otp;
                 break;
-            case MfaFido2Action fido2:
+            case MfaFido2Action fido2 when fido2.Seed is FIDO2Otp seed:
                 try
                 {
-                    var seed = (FIDO2Otp)fido2.Seed;
                     otp = Fido2Authenticator.Answer(seed.Challenge, seed.IsRegistrationFlow, fido2.Pin);
                 }
                 catch (Fido2Exception e)

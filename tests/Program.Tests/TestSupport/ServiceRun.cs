@@ -135,6 +135,21 @@ public sealed class ServiceRun : IAsyncDisposable
             }
         }
 
+        /// <summary>
+        /// The next currentState that meets the condition.
+        /// </summary>
+        public async Task<CurrentStateContract> WaitForStateAsync(Func<CurrentStateContract, bool> condition)
+        {
+            while (true)
+            {
+                var state = await NextAsync<CurrentStateContract>("currentState");
+                if (condition(state))
+                {
+                    return state;
+                }
+            }
+        }
+
         public ValueTask DisposeAsync()
         {
             _rpc.Dispose();

@@ -1,7 +1,8 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +12,14 @@ public class LoginMfaCodeContractLogic : ContractLogicBase<LoginMfaCodeContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is LoginMfaCodeAction action)
+        {
+            action.Otp = Contract.Pin;
+            await action.SubmitWithLinksAsync().ConfigureAwait(false);
+        }
+
+        return null;
     }
 }

@@ -1,7 +1,8 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +12,14 @@ public class LoginMfaFido2PinContractLogic : ContractLogicBase<LoginMfaCodeContr
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is LoginMfaFido2Action action)
+        {
+            action.Pin = Contract.Pin;
+            await action.SubmitWithLinksAsync().ConfigureAwait(false);
+        }
+
+        return null;
     }
 }

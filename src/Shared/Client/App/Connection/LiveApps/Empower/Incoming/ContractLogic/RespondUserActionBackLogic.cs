@@ -1,7 +1,8 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +12,21 @@ public class RespondUserActionBackLogic : ContractLogicBase<RespondGenericContra
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Back from the second factor of a sign-in returns to its password; any other prompt is
+    /// deactivated.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is LoginMfaAction action)
+        {
+            await action.SubmitWithLinksAsync(true).ConfigureAwait(false);
+        }
+        else
+        {
+            await (statusProvider.ActionCenter?.DeactivateActionAsync(Contract.Id) ?? Task.CompletedTask).ConfigureAwait(false);
+        }
+
+        return null;
     }
 }

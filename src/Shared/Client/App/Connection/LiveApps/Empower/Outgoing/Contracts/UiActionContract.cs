@@ -6,8 +6,8 @@ using Shared.Extensions;
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 
 /// <summary>
-/// A pending action as the UI shows it. Login actions have no id, type or message of their own:
-/// their type is their class name.
+/// A pending action as the UI shows it. Login actions have no id or type of their own: their type
+/// is their class name, and only a second factor's has a message, the controller's.
 /// </summary>
 public class UiActionContract
 {
@@ -37,9 +37,9 @@ public class UiActionContract
         {
             Id = (action as IUserAction)?.Id,
             Type = userAction?.Type ?? action.PrintClassName(),
-            Message = userAction?.Message,
+            Message = userAction?.Message ?? (action as LoginMfaAction)?.OtpMessage,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
-            Seed = (action as OtpAction)?.Seed,
+            Seed = (action as OtpAction)?.Seed ?? (action as LoginMfaAction)?.Seed,
         };
     }
 }

@@ -1,0 +1,101 @@
+using System.Text.Json;
+using OtpNet;
+using Program.Tests.TestSupport;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Stubs.Controller;
+using Xunit;
+
+namespace Program.Tests;
+
+public class SecondFactorSignInTests
+{
+    private static UiActionContract Pending(CurrentStateContract state, string type) => state.PendingActions.FirstOrDefault(action => action.Type == type);
+
+    /// <summary>
+    /// The service, started the README's way on a controller stand-in, with the user's password
+    /// submitted: the second factor's action of the given type is pending.
+    /// </summary>
+    private static async Task<(ServiceRun Run, ServiceRun.Ui Ui, UiActionContract Action)> SignInAsync(ControllerStub controller, string username, string type)
+    {
+        var run = await ServiceRun.StartAsync();
+        var ui = await run.ConnectAsync();
+        await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
+        await ui.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        await ui.InvokeAsync<object>("loginCredentials", username, username + "-password", false, false);
+        var state = await ui.WaitForStateAsync(state => Pending(state, type) != null);
+        return (run, ui, Pending(state, type));
+    }
+
+    [Fact]
+    public async Task CodeSignsInAndTheNextSignInOnThisDeviceAsksForNone()
+    {
+        using var controller = ControllerStub.Start(0);
+        var (run, ui, action) = await SignInAsync(controller, "dave", "LoginMfaCodeAction");
+        await using (run)
+        {
+            Assert.Equal("Enter the second factor of 'authenticator'.", action.Message);
+            await ui.InvokeAsync<object>("loginMfaCode", "000000");
+            var refused = await ui.WaitForStateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null);
+            Assert.Equal("The one-time password is not valid.", Pending(refused, "LoginMfaCodeAction").ErrorMessage);
+
+            string secret = ((JsonElement)action.Seed).GetProperty("Secret").GetString();
+            await ui.InvokeAsync<object>("loginMfaCode", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp());
+            await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn());
+            await ui.DisposeAsync();
+        }
+
+        await using var again = await ServiceRun.StartAsync(run.Folder);
+        await using var secondUi = await again.ConnectAsync();
+        await secondUi.InvokeAsync<object>("ready", false);
+        await secondUi.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        await secondUi.InvokeAsync<object>("loginCredentials", "dave", "dave-password", false, false);
+        var signedIn = await secondUi.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn() || Pending(state, "LoginMfaCodeAction") != null);
+        Assert.Null(Pending(signedIn, "LoginMfaCodeAction"));
+    }
+
+    [Fact]
+    public async Task PushSignsInOnceTheControllerIsToldToApprove()
+    {
+        using var controller = ControllerStub.Start(0);
+        var (run, ui, _) = await SignInAsync(controller, "erin", "LoginMfaPushAction");
+        await using var _run = run;
+        await using var _ui = ui;
+
+        await ui.InvokeAsync<object>("loginMfaPush");
+        Assert.True(controller.ApprovePush("erin"));
+        await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn());
+    }
+
+    [Fact]
+    public async Task Fido2SignsInWithTheSecurityKeysPin()
+    {
+        using var controller = ControllerStub.Start(0);
+        var (run, ui, _) = await SignInAsync(controller, "grace", "LoginMfaFido2Action");
+        await using var _run = run;
+        await using var _ui = ui;
+
+        await ui.InvokeAsync<object>("loginMfaFido2");
+        await ui.WaitForStateAsync(state => Pending(state, "LoginMfaFido2Action")?.ErrorMessage == "Enter the PIN of your security key.");
+        await ui.InvokeAsync<object>("loginMfaFido2Pin", "1234");
+        await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn());
+    }
+
+    [Fact]
+    public async Task RefusedRadiusCodeGetsANewChallengeAndBackReturnsToThePassword()
+    {
+        using var controller = ControllerStub.Start(0);
+        var (run, ui, action) = await SignInAsync(controller, "frank", "LoginMfaCodeAction");
+        await using var _run = run;
+        await using var _ui = ui;
+
+        await ui.InvokeAsync<object>("loginMfaCode", "wrong");
+        var refused = Pending(await ui.WaitForStateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null), "LoginMfaCodeAction");
+        Assert.Equal("The one-time password is not valid.", refused.ErrorMessage);
+        Assert.NotEqual(((JsonElement)action.Seed).GetProperty("State").GetString(), ((JsonElement)refused.Seed).GetProperty("State").GetString());
+
+        await ui.InvokeAsync<object>("triggerUserActionBack", (string)null);
+        var back = await ui.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        Assert.Null(Pending(back, "LoginMfaCodeAction"));
+    }
+}
