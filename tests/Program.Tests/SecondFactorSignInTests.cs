@@ -68,6 +68,27 @@ public class SecondFactorSignInTests
     }
 
     [Fact]
+    public async Task CanceledPushIsDroppedWhenApprovedButItsCookieKept()
+    {
+        using var controller = ControllerStub.Start(0);
+        var (run, ui, _) = await SignInAsync(controller, "erin", "LoginMfaPushAction");
+        await using var _run = run;
+        await using var _ui = ui;
+
+        await ui.InvokeAsync<object>("loginMfaPush");
+        // The processing loop (four passes a second) sends the push's answer before the cancel.
+        await Task.Delay(750);
+        await ui.InvokeAsync<object>("cancelLogin");
+        Assert.True(controller.ApprovePush("erin"));
+        var back = await ui.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        Assert.False(back.ConnectionStatus.IsLoggedIn());
+
+        await ui.InvokeAsync<object>("loginCredentials", "erin", "erin-password", false, false);
+        var signedIn = await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn() || Pending(state, "LoginMfaPushAction") != null);
+        Assert.Null(Pending(signedIn, "LoginMfaPushAction"));
+    }
+
+    [Fact]
     public async Task Fido2SignsInWithTheSecurityKeysPin()
     {
         using var controller = ControllerStub.Start(0);
