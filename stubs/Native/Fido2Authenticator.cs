@@ -1,8 +1,8 @@
 // Stand-in for a FIDO2 security key, a device the client asks to answer a controller's challenge.
-// It holds one P-256 key, made at first use, and asks for its PIN on every use; the first
-// registration sets the PIN. It signs the challenge's UTF-8 bytes (ECDSA, SHA-256) and, for a
-// registration, hands out its public key too. Attestation, credential ids and touch are not
-// rebuilt, and the key lives only as long as the program.
+// It holds one P-256 key, made at first use, and asks for its PIN (1234) on every use. It signs
+// the challenge's UTF-8 bytes (ECDSA, SHA-256) and, for a registration, hands out its public key
+// too. Attestation, credential ids and touch are not rebuilt, and the key lives only as long as
+// the program.
 using System.Security.Cryptography;
 using System.Text;
 using Shared.Utility.Json;
@@ -11,32 +11,26 @@ namespace Shared.Fido2;
 
 public static class Fido2Authenticator
 {
+    private const string Pin = "1234";
     private static readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private static readonly object _lock = new();
-    private static string _pin;
 
     /// <summary>
     /// The JSON of a Fido2Answer, sent to the controller as the one-time password.
     /// </summary>
     public static string Answer(string challenge, bool isRegistrationFlow, string pin)
     {
-        lock (_lock)
+        if (string.IsNullOrEmpty(pin))
         {
-            if (string.IsNullOrEmpty(pin))
-            {
-                throw new Fido2Exception("The security key asks for its PIN.", true);
-            }
+            throw new Fido2Exception("The security key asks for its PIN.", true);
+        }
 
-            if (isRegistrationFlow)
-            {
-                _pin ??= pin;
-            }
+        if (pin != Pin)
+        {
+            throw new Fido2Exception("The PIN of the security key is wrong.", false);
+        }
 
-            if (pin != _pin)
-            {
-                throw new Fido2Exception("The PIN of the security key is wrong.", false);
-            }
-
+        lock (_key)
+        {
             return new Fido2Answer
             {
                 PublicKey = isRegistrationFlow ? Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()) : null,
