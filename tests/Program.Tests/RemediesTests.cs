@@ -1,3 +1,4 @@
+using OtpNet;
 using Program.Tests.TestSupport;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -13,6 +14,7 @@ public class RemediesTests
     // The second-factor providers of stubs/controller.json.
     private const string Authenticator = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c01";
     private const string Radius = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c02";
+    private const string Push = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c03";
     private const string SecurityKey = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c04";
 
     private static RemedyOtp Otp(string id, string providerId, string groupId = null) =>
@@ -25,6 +27,62 @@ public class RemediesTests
     {
         answer(action);
         return action.SubmitAsync();
+    }
+
+    [Fact]
+    public async Task MessageIsShownUntilTheUserDismissesIt()
+    {
+        await using var session = await RemedySession.StartAsync();
+        await session.ConsumeAsync(new RemedyDisplayMessage("The printer is offline.", "message", null));
+        var message = session.Pending<DisplayMessageAction>("message");
+        Assert.Equal(("displayMessage", ActionState.WAITING), (message.Type, message.State));
+
+        await message.SubmitAsync();
+        await session.ProcessUntilAsync(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
+    }
+
+    [Fact]
+    public async Task ReasonIsCarriedByTheUntrustedClaims()
+    {
+        await using var session = await RemedySession.StartAsync();
+        await session.ConsumeAsync(new RemedyReason("Why do you need the lab?", new RemedyProperties("lab", Guid.Empty, "Reason"), "reason", null));
+
+        await SubmitAsync(session.Pending<ReasonAction>("reason"), action => action.Reason = "Fixing the printer");
+        await session.ProcessUntilAsync(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
+
+        Assert.Equal("Fixing the printer", session.DeviceClaims.DeviceClaimsToken.Reasons["lab"]);
+    }
+
+    [Theory]
+    [InlineData(Authenticator)]
+    [InlineData(Push)]
+    [InlineData(SecurityKey)]
+    public async Task AcceptedOtpBringsANewClaimsTokenAndRemovesThePrompt(string providerId)
+    {
+        await using var session = await RemedySession.StartAsync();
+        await session.ConsumeAsync(Otp("otp", providerId));
+        var claimsToken = session.Tokens.ClaimsToken;
+
+        var action = session.Pending<OtpAction>("otp");
+        await SubmitAsync(action, otp =>
+        {
+            switch (otp)
+            {
+                case MfaCodeAction code:
+                    code.Otp = new Totp(Base32Encoding.ToBytes(((SecretOtp)code.Seed).Secret)).ComputeTotp();
+                    break;
+                case MfaFido2Action key:
+                    key.Pin = "1234";
+                    break;
+            }
+        });
+        if (action is MfaPushAction)
+        {
+            Assert.True(session.Controller.ApprovePush("alice"));
+        }
+
+        await session.ProcessUntilAsync(() => action.State == ActionState.FINISHED);
+        Assert.NotSame(claimsToken, session.Tokens.ClaimsToken);
     }
 
     [Fact]

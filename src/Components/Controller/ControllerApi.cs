@@ -656,6 +656,8 @@ namespace Shared.Client.Logic.Components.Controller
             return false;
         }
 
+        public void AddReason(string claimSuffix, string reason) => deviceClaimsHandler.AddReason(claimSuffix, reason);
+
         public async Task UploadLogsAsync(string id, string hostname, string zipPath)
         {
             try

@@ -142,6 +142,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     private Func<Task<ErrorMessage?>>? CreateCheck(Ui.ProviderActions.UserAction action) => action switch
     {
         DisplayMessageAction => () => Task.FromResult<ErrorMessage?>(null),
+        ReasonAction reason => () => AddReasonAsync(reason),
         OtpAction otp => () => CheckOtpAsync(otp),
         EnterPasswordCredentialsAction password => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = password.RemedyProperties, Password = password.Password }),
         EnterPasswordCertificateAction certificate => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = certificate.RemedyProperties, SignedData = certificate.CreateSignedDataFunction() }),
@@ -160,6 +161,12 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
             Log.Error($"Checking the answer failed: {e}");
             return new ErrorMessage(DisplayMessages.InternalError);
         }
+    }
+
+    private Task<ErrorMessage?> AddReasonAsync(ReasonAction action)
+    {
+        remedyActionHandler.AddReason(action.RemedyProperties.ClaimSuffix, action.Reason);
+        return Task.FromResult<ErrorMessage?>(null);
     }
 
     private Task<ErrorMessage?> CheckPasswordAsync(EnterPasswordInfo info) =>

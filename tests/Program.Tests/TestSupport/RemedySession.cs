@@ -25,16 +25,18 @@ namespace Program.Tests.TestSupport;
 /// </summary>
 public sealed class RemedySession : IAsyncDisposable
 {
-    private RemedySession(ControllerStub controller, TokenProvider tokens, ActionCenter actionCenter, UserActionLifeCycleLogic logic)
+    private RemedySession(ControllerStub controller, TokenProvider tokens, DeviceClaimsHandler deviceClaims, ActionCenter actionCenter, UserActionLifeCycleLogic logic)
     {
         Controller = controller;
         Tokens = tokens;
+        DeviceClaims = deviceClaims;
         ActionCenter = actionCenter;
         Logic = logic;
     }
 
     public ControllerStub Controller { get; }
     public TokenProvider Tokens { get; }
+    public DeviceClaimsHandler DeviceClaims { get; }
     public ActionCenter ActionCenter { get; }
     public UserActionLifeCycleLogic Logic { get; }
 
@@ -44,9 +46,10 @@ public sealed class RemedySession : IAsyncDisposable
         var profile = Profile.FromUrl(controller.ProfileUrl);
         var storage = new TestSecureStorage();
         var tokens = new TokenProvider();
+        var deviceClaims = new DeviceClaimsHandler();
         var certificates = new Shared.Client.Logic.Provider.CertificateProvider(storage, tokens);
         var controllerApi = new ControllerApi(storage, new SystemInformationProvider(), certificates, tokens,
-            new Setup(Directory.CreateTempSubdirectory("remedies-").FullName), new DeviceClaimsHandler(), new OverrideSrcIpProvider(), 10);
+            new Setup(Directory.CreateTempSubdirectory("remedies-").FullName), deviceClaims, new OverrideSrcIpProvider(), 10);
         var loginApi = new ControllerLoginApi(controllerApi, certificates, storage, tokens, false);
         loginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProvider.Name, null, out var identityProvider, out _, out _);
         ((CredentialProvider)identityProvider).Credentials = new Credentials { Username = username, Password = username + "-password" };
@@ -56,7 +59,7 @@ public sealed class RemedySession : IAsyncDisposable
 
         var actionCenter = new ActionCenter(new ShortcutHandler());
         var factory = new ConnectedLogicFactory(tokens, certificates, controllerApi, actionCenter, null, "127.0.0.1", 0);
-        return new RemedySession(controller, tokens, actionCenter, factory.CreateUserActionLifeCycleLogic(loginData));
+        return new RemedySession(controller, tokens, deviceClaims, actionCenter, factory.CreateUserActionLifeCycleLogic(loginData));
     }
 
     public Task ConsumeAsync(Remedy remedy) => Logic.ConsumeAsync(remedy, new ConsumableProperties());

@@ -15,4 +15,9 @@ public interface IRemedyActionHandler
     Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled);
 
     bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage);
+
+    /// <summary>
+    /// The untrusted claims of the next authorizations carry the reason.
+    /// </summary>
+    void AddReason(string claimSuffix, string reason);
 }

@@ -25,6 +25,14 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
         Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) =>
         onDemandClaims is not { Count: > 0 } ? Task.CompletedTask : throw new NotImplementedException();
 
+    /// <summary>
+    /// The token is replaced, not changed, as its readers run on other threads.
+    /// </summary>
+    public void AddReason(string claimSuffix, string reason)
+    {
+        DeviceClaimsToken = new DeviceClaimsToken { Reasons = new(DeviceClaimsToken?.Reasons ?? []) { [claimSuffix] = reason } };
+    }
+
     public void CleanUp()
     {
         DeviceClaimsToken = null;

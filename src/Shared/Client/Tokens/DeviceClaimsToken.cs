@@ -1,8 +1,16 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Tokens;
 
 /// <summary>
-/// The device claims sent with /authorization/ as the untrusted claims token.
+/// The device claims sent with /authorization/ and a gateway's authorization as the untrusted
+/// claims token.
 /// </summary>
 public class DeviceClaimsToken
 {
+    /// <summary>
+    /// The reasons the user gave for gateways' reason remedies, by the remedies' claim suffixes.
+    /// </summary>
+    [JsonPropertyName("reasons")]
+    public Dictionary<string, string> Reasons { get; init; } = [];
 }

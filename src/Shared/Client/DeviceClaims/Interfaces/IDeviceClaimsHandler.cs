@@ -14,5 +14,10 @@ public interface IDeviceClaimsHandler
         List<DeviceScriptChecksumContract> deviceScriptChecksums,
         Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction);
 
+    /// <summary>
+    /// The reason the user gave for a gateway's reason remedy, carried from then on.
+    /// </summary>
+    void AddReason(string claimSuffix, string reason);
+
     void CleanUp();
 }
