@@ -2,6 +2,8 @@ using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -12,12 +14,18 @@ public class CancelLoginContractLogic : ContractLogicBase<EmptyContract>
     }
 
     /// <summary>
-    /// Ends the processing of the login action; the login logic drops the sign-in under way.
+    /// Ends the processing of the login action; the login logic drops the sign-in under way. A
+    /// second factor that is not under way is abandoned for the password.
     /// </summary>
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is LoginMfaAction { Processing: false } secondFactor)
+        {
+            await secondFactor.SubmitWithLinksAsync(true).ConfigureAwait(false);
+        }
+
         statusProvider.ActionCenter?.ResetLoginActionProcessing();
         statusProvider.SendCurrentState();
-        return Task.FromResult<object>(null);
+        return null;
     }
 }
