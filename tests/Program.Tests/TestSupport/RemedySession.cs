@@ -58,7 +58,7 @@ public sealed class RemedySession : IAsyncDisposable
         await loginApi.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
         var actionCenter = new ActionCenter(new ShortcutHandler());
-        var factory = new ConnectedLogicFactory(tokens, certificates, controllerApi, actionCenter, null, "127.0.0.1", 0);
+        var factory = new ConnectedLogicFactory(tokens, certificates, controllerApi, actionCenter, null, deviceClaims, null, "127.0.0.1", 0);
         return new RemedySession(controller, tokens, deviceClaims, actionCenter, factory.CreateUserActionLifeCycleLogic(loginData));
     }
 
