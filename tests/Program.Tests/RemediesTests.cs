@@ -1,144 +1,171 @@
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using OtpNet;
 using Program.Tests.TestSupport;
-using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Xunit;
 
 namespace Program.Tests;
 
 public class RemediesTests
 {
-    // The second-factor providers of stubs/controller.json.
+    // The second-factor providers of the controller stand-in.
     private const string Authenticator = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c01";
     private const string Radius = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c02";
     private const string Push = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c03";
     private const string SecurityKey = "0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c04";
 
-    private static RemedyOtp Otp(string id, string providerId, string groupId = null) =>
-        new("Enter your code.", new RemedyProperties("otp", new Guid(providerId), "Second factor"), id, groupId);
+    private static string Remedy(string method, object parameters) => JsonSerializer.Serialize(new { jsonrpc = "2.0", method, @params = parameters });
 
-    private static RemedyEnterPassword Password(string id, string groupId = null) =>
-        new("Enter your password.", new RemedyProperties("password", (string)null, "Password"), id, groupId);
+    private static object Otp(string id, string providerId) =>
+        new { type = "otp-authentication", message = "Enter your code.", providerId, claimSuffix = "otp", actionIdentifier = id };
 
-    private static Task SubmitAsync<T>(T action, Action<T> answer) where T : UserAction
+    private static object Password(string id) =>
+        new { type = "password-authentication", message = "Enter your password.", claimSuffix = "password", actionIdentifier = id };
+
+    private static object Message(string id) => new { type = "display-message", message = "Or call the help desk.", actionIdentifier = id };
+
+    private static string OneOf(string groupId, params object[] actions) => Remedy("remedy-actions-one-of", new { groupId, displayName = "Check", actions });
+
+    private static UiActionContract Pending(CurrentStateContract state, string id) => state.PendingActions.FirstOrDefault(action => action.Id == id);
+
+    /// <summary>
+    /// The gateway stand-in sends the remedies; the first currentState with all the prompts.
+    /// </summary>
+    private static async Task<CurrentStateContract> AskAsync(SignedInRun run, string[] ids, params string[] remedies)
     {
-        answer(action);
-        return action.SubmitAsync();
+        foreach (var remedy in remedies)
+        {
+            Assert.Equal(1, run.Gateway.Send(remedy));
+        }
+
+        return await run.NextStateAsync(state => ids.All(id => Pending(state, id) != null));
+    }
+
+    /// <summary>
+    /// The tokens of each authorization the gateway gets from now on.
+    /// </summary>
+    private static ConcurrentQueue<JsonNode> Authorizations(SignedInRun run)
+    {
+        ConcurrentQueue<JsonNode> authorizations = [];
+        run.Gateway.OnMessage += (_, message) =>
+        {
+            if (JsonNode.Parse(message) is JsonObject request && request["method"]?.ToString() == "authorize")
+            {
+                authorizations.Enqueue(request["params"]);
+            }
+        };
+        return authorizations;
+    }
+
+    private static async Task WaitAsync(Func<bool> condition)
+    {
+        for (var end = DateTime.UtcNow + ServiceRun.Timeout; !condition(); await Task.Delay(50))
+        {
+            Assert.True(DateTime.UtcNow < end, "Timed out");
+        }
     }
 
     [Fact]
     public async Task MessageIsShownUntilTheUserDismissesIt()
     {
-        await using var session = await RemedySession.StartAsync();
-        await session.ConsumeAsync(new RemedyDisplayMessage("The printer is offline.", "message", null));
-        var message = session.Pending<DisplayMessageAction>("message");
-        Assert.Equal(("displayMessage", ActionState.WAITING), (message.Type, message.State));
+        await using var run = await SignedInRun.StartAsync();
+        var state = await AskAsync(run, ["m1"], Remedy("display-message", new { message = "The printer is offline.", actionIdentifier = "m1" }));
+        Assert.Equal(("displayMessage", "The printer is offline."), (Pending(state, "m1").Type, Pending(state, "m1").Message));
 
-        await message.SubmitAsync();
-        await session.ProcessUntilAsync(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
+        await run.Ui.InvokeAsync<object>("respondMessage", "m1");
+        await run.NextStateAsync(state => Pending(state, "m1") == null);
     }
 
     [Fact]
-    public async Task ReasonIsCarriedByTheUntrustedClaims()
+    public async Task ReasonIsCarriedByTheGatewaysNextAuthorization()
     {
-        await using var session = await RemedySession.StartAsync();
-        await session.ConsumeAsync(new RemedyReason("Why do you need the lab?", new RemedyProperties("lab", Guid.Empty, "Reason"), "reason", null));
+        await using var run = await SignedInRun.StartAsync();
+        var authorizations = Authorizations(run);
+        await AskAsync(run, ["r1"], Remedy("reason", new { message = "Why the lab?", claimSuffix = "lab", actionIdentifier = "r1" }));
 
-        await SubmitAsync(session.Pending<ReasonAction>("reason"), action => action.Reason = "Fixing the printer");
-        await session.ProcessUntilAsync(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
-
-        Assert.Equal("Fixing the printer", session.DeviceClaims.DeviceClaimsToken.Reasons["lab"]);
+        await run.Ui.InvokeAsync<object>("respondReason", "r1", "Fixing the printer");
+        await run.NextStateAsync(state => Pending(state, "r1") == null);
+        await WaitAsync(() => authorizations.Any(tokens => tokens["untrustedClaimsToken"]?.ToString().Split('.') is [_, var claims, _]
+            && JsonNode.Parse(Base64Url.DecodeFromChars(claims))?["reasons"]?["lab"]?.ToString() == "Fixing the printer"));
     }
 
     [Theory]
-    [InlineData(Authenticator)]
-    [InlineData(Push)]
-    [InlineData(SecurityKey)]
-    public async Task AcceptedOtpBringsANewClaimsTokenAndRemovesThePrompt(string providerId)
+    [InlineData(Authenticator, "mfaCode")]
+    [InlineData(Push, "mfaPush")]
+    [InlineData(SecurityKey, "mfaFido2")]
+    [InlineData(null, "enterPasswordCredentials")]
+    public async Task AcceptedOtpOrPasswordMakesTheGatewayAuthorizeAgain(string providerId, string type)
     {
-        await using var session = await RemedySession.StartAsync();
-        await session.ConsumeAsync(Otp("otp", providerId));
-        var claimsToken = session.Tokens.ClaimsToken;
+        await using var run = await SignedInRun.StartAsync();
+        var remedy = providerId == null ? Remedy("password-authentication", Password("o1")) : Remedy("otp-authentication", Otp("o1", providerId));
+        var prompt = Pending(await AskAsync(run, ["o1"], remedy), "o1");
+        Assert.Equal(type, prompt.Type);
+        var authorizations = Authorizations(run);
 
-        var action = session.Pending<OtpAction>("otp");
-        await SubmitAsync(action, otp =>
+        switch (type)
         {
-            switch (otp)
-            {
-                case MfaCodeAction code:
-                    code.Otp = new Totp(Base32Encoding.ToBytes(((SecretOtp)code.Seed).Secret)).ComputeTotp();
-                    break;
-                case MfaFido2Action key:
-                    key.Pin = "1234";
-                    break;
-            }
-        });
-        if (action is MfaPushAction)
-        {
-            Assert.True(session.Controller.ApprovePush("alice"));
+            case "mfaCode":
+                string secret = ((JsonElement)prompt.Seed).GetProperty("Secret").GetString();
+                await run.Ui.InvokeAsync<object>("respondMfaCode", "o1", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp());
+                break;
+            case "mfaPush":
+                await run.Ui.InvokeAsync<object>("respondMfaPush", "o1");
+                Assert.True(run.Controller.ApprovePush("alice"));
+                break;
+            case "mfaFido2":
+                await run.Ui.InvokeAsync<object>("respondMfaFido2", "o1");
+                await run.NextStateAsync(state => Pending(state, "o1")?.Type == "mfaFido2Pin");
+                await run.Ui.InvokeAsync<object>("respondMfaFido2Pin", "o1", "1234");
+                break;
+            default:
+                await run.Ui.InvokeAsync<object>("respondEnterPassword", "o1", "pw");
+                break;
         }
 
-        await session.ProcessUntilAsync(() => action.State == ActionState.FINISHED);
-        Assert.NotSame(claimsToken, session.Tokens.ClaimsToken);
+        await run.NextStateAsync(state => Pending(state, "o1") == null);
+        await WaitAsync(() => !authorizations.IsEmpty);
     }
 
     [Fact]
     public async Task AnsweringOnePromptOfAOneOfGroupRemovesItsGroupsOnly()
     {
-        await using var session = await RemedySession.StartAsync();
-        await session.ConsumeAsync(Otp("code", Authenticator, "gateway-1"));
-        await session.ConsumeAsync(Password("password", "gateway-1"));
-        await session.ConsumeAsync(new RemedyDisplayMessage("Or ask the help desk.", "message", "gateway-1"));
-        // Another gateway's group with the same password prompt, and a prompt of a third group.
-        await session.ConsumeAsync(Password("password", "gateway-2"));
-        await session.ConsumeAsync(new RemedyDisplayMessage("Both gateways ask.", "other", "gateway-2"));
-        await session.ConsumeAsync(new RemedyReason("Why?", new RemedyProperties("why", Guid.Empty, "Reason"), "reason", "gateway-3"));
-        Assert.Equal(5, session.ActionCenter.GetPendingConsumerActions().Count);
-        var claimsToken = session.Tokens.ClaimsToken;
+        await using var run = await SignedInRun.StartAsync();
+        // A second group with the same password prompt, and a prompt of a third group.
+        await AskAsync(run, ["o1", "p1", "m1", "m2", "r1"],
+            OneOf("gateway-1", Otp("o1", Authenticator), Password("p1"), Message("m1")),
+            OneOf("gateway-2", Password("p1"), Message("m2")),
+            OneOf("gateway-3", new { type = "reason", message = "Why?", claimSuffix = "why", actionIdentifier = "r1" }));
 
-        var password = session.Pending<EnterPasswordCredentialsAction>("password");
-        await SubmitAsync(password, action => action.Password = "alice-password");
-        await session.ProcessUntilAsync(() => password.State == ActionState.FINISHED);
-
-        Assert.Equal(["reason"], session.ActionCenter.GetPendingConsumerActions().Cast<IUserAction>().Select(action => action.Id));
-        Assert.NotSame(claimsToken, session.Tokens.ClaimsToken);
+        await run.Ui.InvokeAsync<object>("respondEnterPassword", "p1", "pw");
+        var state = await run.NextStateAsync(state => Pending(state, "p1") == null);
+        Assert.Equal(["r1"], state.PendingActions.Select(action => action.Id).Where(id => id != "message-of-the-day"));
     }
 
     [Fact]
     public async Task WrongAnswersLeaveTheirPromptsWithTheirMessages()
     {
-        await using var session = await RemedySession.StartAsync();
-        await session.ConsumeAsync(Otp("code", Authenticator));
-        await session.ConsumeAsync(Otp("radius", Radius));
-        await session.ConsumeAsync(Otp("key", SecurityKey));
-        await session.ConsumeAsync(Password("password"));
-        var claimsToken = session.Tokens.ClaimsToken;
-        var code = session.Pending<MfaCodeAction>("code");
-        var radius = session.Pending<MfaCodeAction>("radius");
-        var radiusState = ((RadiusChallenge)radius.Seed).State;
-        var key = session.Pending<MfaFido2Action>("key");
-        var password = session.Pending<EnterPasswordCredentialsAction>("password");
+        await using var run = await SignedInRun.StartAsync();
+        var asked = await AskAsync(run, ["o1", "o2", "o3", "p1"],
+            OneOf("g1", Otp("o1", Authenticator)), OneOf("g2", Otp("o2", Radius)), OneOf("g3", Otp("o3", SecurityKey)), OneOf("g4", Password("p1")));
+        string State(CurrentStateContract state) => ((JsonElement)Pending(state, "o2").Seed).GetProperty("State").GetString();
 
-        await SubmitAsync(code, action => action.Otp = "000000");
-        await SubmitAsync(radius, action => action.Otp = "wrong");
-        await SubmitAsync(key, _ => { });
-        await SubmitAsync(password, action => action.Password = "wrong");
-        UserAction[] actions = [code, radius, key, password];
-        await session.ProcessUntilAsync(() => actions.All(action => action.State == ActionState.WAITING && action.ErrorMessage != null));
+        await run.Ui.InvokeAsync<object>("respondMfaCode", "o1", "000000");
+        await run.Ui.InvokeAsync<object>("respondMfaCode", "o2", "wrong");
+        await run.Ui.InvokeAsync<object>("respondMfaFido2", "o3");
+        await run.Ui.InvokeAsync<object>("respondEnterPassword", "p1", "wrong");
+        var refused = await run.NextStateAsync(state => new[] { "o1", "o2", "o3", "p1" }.All(id => Pending(state, id)?.ErrorMessage != null));
 
-        Assert.Equal("The one-time password is not valid.", code.ErrorMessage.Message);
+        Assert.Equal("The one-time password is not valid.", Pending(refused, "o1").ErrorMessage);
         // A refused RADIUS answer brings a new challenge.
-        Assert.Equal("The one-time password is not valid.", radius.ErrorMessage.Message);
-        Assert.NotEqual(radiusState, ((RadiusChallenge)radius.Seed).State);
-        Assert.Equal(("mfaFido2Pin", "Enter the PIN of your security key."), (key.Type, key.ErrorMessage.Message));
-        Assert.Equal("Invalid user name or password.", password.ErrorMessage.Message);
+        Assert.Equal("The one-time password is not valid.", Pending(refused, "o2").ErrorMessage);
+        Assert.NotEqual(State(asked), State(refused));
+        Assert.Equal(("mfaFido2Pin", "Enter the PIN of your security key."), (Pending(refused, "o3").Type, Pending(refused, "o3").ErrorMessage));
+        Assert.Equal("Invalid user name or password.", Pending(refused, "p1").ErrorMessage);
 
-        await SubmitAsync(key, action => (action.Pin, action.ErrorMessage) = ("0000", null));
-        await session.ProcessUntilAsync(() => key.State == ActionState.WAITING && key.ErrorMessage != null);
-        Assert.Equal("Verifying with the security key failed.", key.ErrorMessage.Message);
-        Assert.Same(claimsToken, session.Tokens.ClaimsToken);
+        await run.Ui.InvokeAsync<object>("respondMfaFido2Pin", "o3", "0000");
+        await run.NextStateAsync(state => Pending(state, "o3")?.ErrorMessage == "Verifying with the security key failed.");
     }
 }

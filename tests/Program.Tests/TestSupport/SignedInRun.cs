@@ -8,21 +8,22 @@ namespace Program.Tests.TestSupport;
 
 /// <summary>
 /// The client service signed in as alice, with the controller, driver and gateway stand-ins
-/// in-process: the controller's one site "Office" has its gateway at the gateway stand-in.
+/// in-process: the controller's one site "Office" has its gateway at the gateway stand-in, which
+/// authorizes with the controller's tokens, and the controller has the second-factor providers
+/// of stubs/controller.json.
 /// </summary>
 public sealed class SignedInRun : IAsyncDisposable
 {
-    private readonly ControllerStub _controller;
-
     private SignedInRun(ControllerStub controller, GatewayStub gateway, DriverStub driver, ServiceRun service, ServiceRun.Ui ui)
     {
-        _controller = controller;
+        Controller = controller;
         Gateway = gateway;
         Driver = driver;
         Service = service;
         Ui = ui;
     }
 
+    public ControllerStub Controller { get; }
     public GatewayStub Gateway { get; }
     public DriverStub Driver { get; }
     public ServiceRun Service { get; }
@@ -36,12 +37,17 @@ public sealed class SignedInRun : IAsyncDisposable
         File.WriteAllText(configPath, $$"""
             {"profileName":"Test","licensedUsers":5,"claimsTokenMinutes":60,"entitlementTokenMinutes":60,
              "identityProviders":[{"id":"3f0b8c52-6d0e-4c2a-9a55-0d5a3c1e7b01","name":"local","type":"Credentials"}],
+             "mfaProviders":[{"id":"0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c01","name":"authenticator","type":"Secret"},
+               {"id":"0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c02","name":"radius","type":"RadiusChallenge"},
+               {"id":"0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c03","name":"push","type":"Push"},
+               {"id":"0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c04","name":"security-key","type":"Fido2"}],
              "users":[{"username":"alice","password":"pw","identityProvider":"local","policies":["staff"]}],
              "sites":[{"id":"8d2f7e41-3b6a-4f0e-b1c9-5e4a2d7c9f10","name":"Office","description":"The office",
                "gateways":[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}],
                "routes":["10.10.0.0/16"],"ipv4Network":"10.250.1.0/24","entitlements":[{"policyNames":["staff"]}]}]}
             """);
         ControllerStub controller = ControllerStub.Start(0, configPath);
+        _ = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(controller.Port));
         ServiceRun service = await ServiceRun.StartAsync(driverPort: driver.Port);
         ServiceRun.Ui ui = await service.ConnectAsync();
         SignedInRun run = new(controller, gateway, driver, service, ui);
@@ -77,6 +83,6 @@ public sealed class SignedInRun : IAsyncDisposable
         await Service.DisposeAsync();
         Driver.Dispose();
         Gateway.Dispose();
-        _controller.Dispose();
+        Controller.Dispose();
     }
 }
