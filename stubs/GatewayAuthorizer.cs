@@ -129,7 +129,8 @@ public sealed class GatewayAuthorizer
             return Refuse(AuthorizeError.InvalidDeviceClaims, "The device claims cannot be read.", null);
         }
 
-        Console.WriteLine($"{_name}: authorized '{claims.Username}' for site '{entitlement.Site.Name}'");
+        Console.WriteLine($"{_name}: authorized '{claims.Username}' for site '{entitlement.Site.Name}'" +
+            (tokens.UntrustedClaimsToken != null ? $" with untrusted claims {Payload(tokens.UntrustedClaimsToken).ToJsonString()}" : ""));
         return null;
     }
 
