@@ -121,8 +121,8 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         {
             _checks.Remove(action);
             ErrorMessage? errorMessage = await check.ConfigureAwait(false);
-            // Answering another prompt of its group has removed it already.
-            if (action.State == ActionState.FINISHED)
+            // Answering another prompt of one of its groups has removed it already.
+            if (!actionCenter.GetPendingConsumerActions().Contains(action))
             {
                 continue;
             }
