@@ -24,6 +24,12 @@ public class UiActionContract
     public string ErrorMessage { get; set; }
 
     /// <summary>
+    /// 402 for the licence error; 0 otherwise.
+    /// </summary>
+    [JsonPropertyName("errorCode")]
+    public int ErrorCode { get; set; }
+
+    /// <summary>
     /// What the controller's OTP initialization gave a one-time-password prompt: a new secret to
     /// enrol, a RADIUS challenge's message, a push's timeout or a FIDO2 challenge.
     /// </summary>
@@ -39,6 +45,7 @@ public class UiActionContract
             Type = userAction?.Type ?? action.PrintClassName(),
             Message = userAction?.Message ?? (action as LoginMfaAction)?.OtpMessage,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
+            ErrorCode = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Code ?? 0,
             Seed = (action as OtpAction)?.Seed ?? (action as LoginMfaAction)?.Seed,
         };
     }
