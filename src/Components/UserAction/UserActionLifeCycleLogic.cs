@@ -28,13 +28,14 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     private readonly Dictionary<Ui.ProviderActions.UserAction, Task<ErrorMessage?>> _checks = [];
 
     /// <summary>
-    /// The message of the day and the password warning become their actions; the other
-    /// consumables are not written yet.
+    /// The message of the day, the password warning and an unsupported shortcut become their
+    /// actions; the other consumables are not written yet.
     /// </summary>
     public Task ConsumeAsync(IConsumable consumable) => consumable switch
     {
         MotdConsumable motd => actionCenter.RequestNewInputAsync(new MessageOfTheDayAction(motd.ControllerHost, motd.MessageOfTheDay)),
         PasswordWarningConsumable warning => actionCenter.RequestNewInputAsync(new PasswordExpirationAction(warning.Message, warning.Expires)),
+        UnsupportedShortcutConsumable unsupported => actionCenter.RequestNewInputAsync(new UnsupportedShortcutAction(unsupported.Source)),
         _ => throw new NotImplementedException(),
     };
 
