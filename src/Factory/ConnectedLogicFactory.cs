@@ -1,4 +1,5 @@
 using Shared.Base.Types;
+using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
@@ -35,6 +36,7 @@ public class ConnectedLogicFactory
     private readonly ISystemInformationProvider _systemInformationProvider;
     private readonly IDeviceClaimsTokenConsumer _deviceClaimsTokenConsumer;
     private readonly LogPackageHandler _logPackageHandler;
+    private readonly ClientType _clientType;
     private readonly string _driverHost;
     private readonly int _driverPort;
     private VpnDriverClient _vpnDriver;
@@ -45,7 +47,7 @@ public class ConnectedLogicFactory
     /// </summary>
     public ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider, ControllerApi controllerApi,
         ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
-        LogPackageHandler logPackageHandler, string driverHost, int driverPort)
+        LogPackageHandler logPackageHandler, ClientType clientType, string driverHost, int driverPort)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
@@ -54,6 +56,7 @@ public class ConnectedLogicFactory
         _systemInformationProvider = systemInformationProvider;
         _deviceClaimsTokenConsumer = deviceClaimsTokenConsumer;
         _logPackageHandler = logPackageHandler;
+        _clientType = clientType;
         _driverHost = driverHost;
         _driverPort = driverPort;
     }
@@ -63,9 +66,14 @@ public class ConnectedLogicFactory
         return new SiteStatusProvider(_tokenProvider, _certificateProvider);
     }
 
+    /// <summary>
+    /// A web, connector or SSO client has no device network of its own to watch.
+    /// </summary>
     public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
     {
-        return new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
+        return _clientType is ClientType.Web or ClientType.Connector or ClientType.Sso
+            ? new NullDeviceNetworkLogic()
+            : new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
     }
 
     /// <summary>

@@ -21,9 +21,9 @@ public class SecondFactorSignInTests
         var run = await ServiceRun.StartAsync();
         var ui = await run.ConnectAsync();
         await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
-        await ui.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        await ui.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
         await ui.InvokeAsync<object>("loginCredentials", username, username + "-password", false, false);
-        var state = await ui.WaitForStateAsync(state => Pending(state, type) != null);
+        var state = await ui.StateAsync(state => Pending(state, type) != null);
         return (run, ui, Pending(state, type));
     }
 
@@ -36,21 +36,21 @@ public class SecondFactorSignInTests
         {
             Assert.Equal("Enter the second factor of 'authenticator'.", action.Message);
             await ui.InvokeAsync<object>("loginMfaCode", "000000");
-            var refused = await ui.WaitForStateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null);
+            var refused = await ui.StateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null);
             Assert.Equal("The one-time password is not valid.", Pending(refused, "LoginMfaCodeAction").ErrorMessage);
 
             string secret = ((JsonElement)action.Seed).GetProperty("Secret").GetString();
             await ui.InvokeAsync<object>("loginMfaCode", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp());
-            await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn());
+            await ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn());
             await ui.DisposeAsync();
         }
 
         await using var again = await ServiceRun.StartAsync(run.Folder);
         await using var secondUi = await again.ConnectAsync();
         await secondUi.InvokeAsync<object>("ready", false);
-        await secondUi.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        await secondUi.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
         await secondUi.InvokeAsync<object>("loginCredentials", "dave", "dave-password", false, false);
-        var signedIn = await secondUi.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn() || Pending(state, "LoginMfaCodeAction") != null);
+        var signedIn = await secondUi.StateAsync(state => state.ConnectionStatus.IsLoggedIn() || Pending(state, "LoginMfaCodeAction") != null);
         Assert.Null(Pending(signedIn, "LoginMfaCodeAction"));
     }
 
@@ -64,7 +64,7 @@ public class SecondFactorSignInTests
 
         await ui.InvokeAsync<object>("loginMfaPush");
         Assert.True(controller.ApprovePush("erin"));
-        await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn());
+        await ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn());
     }
 
     [Fact]
@@ -80,11 +80,11 @@ public class SecondFactorSignInTests
         await Task.Delay(750);
         await ui.InvokeAsync<object>("cancelLogin");
         Assert.True(controller.ApprovePush("erin"));
-        var back = await ui.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        var back = await ui.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
         Assert.False(back.ConnectionStatus.IsLoggedIn());
 
         await ui.InvokeAsync<object>("loginCredentials", "erin", "erin-password", false, false);
-        var signedIn = await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn() || Pending(state, "LoginMfaPushAction") != null);
+        var signedIn = await ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn() || Pending(state, "LoginMfaPushAction") != null);
         Assert.Null(Pending(signedIn, "LoginMfaPushAction"));
     }
 
@@ -97,9 +97,9 @@ public class SecondFactorSignInTests
         await using var _ui = ui;
 
         await ui.InvokeAsync<object>("loginMfaFido2");
-        await ui.WaitForStateAsync(state => Pending(state, "LoginMfaFido2Action")?.ErrorMessage == "Enter the PIN of your security key.");
+        await ui.StateAsync(state => Pending(state, "LoginMfaFido2Action")?.ErrorMessage == "Enter the PIN of your security key.");
         await ui.InvokeAsync<object>("loginMfaFido2Pin", "1234");
-        await ui.WaitForStateAsync(state => state.ConnectionStatus.IsLoggedIn());
+        await ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn());
     }
 
     [Fact]
@@ -111,12 +111,12 @@ public class SecondFactorSignInTests
         await using var _ui = ui;
 
         await ui.InvokeAsync<object>("loginMfaCode", "wrong");
-        var refused = Pending(await ui.WaitForStateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null), "LoginMfaCodeAction");
+        var refused = Pending(await ui.StateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null), "LoginMfaCodeAction");
         Assert.Equal("The one-time password is not valid.", refused.ErrorMessage);
         Assert.NotEqual(((JsonElement)action.Seed).GetProperty("State").GetString(), ((JsonElement)refused.Seed).GetProperty("State").GetString());
 
         await ui.InvokeAsync<object>("triggerUserActionBack", (string)null);
-        var back = await ui.WaitForStateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        var back = await ui.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
         Assert.Null(Pending(back, "LoginMfaCodeAction"));
     }
 }

@@ -45,5 +45,7 @@ public static class DisplayMessages
 
     public static string PushOtpFailed => "The push request was not approved.";
 
+    public static string ReconnectFallbackProfile => "The profile '{0}' can be reached again. Reconnect to it?";
+
     public static string SamlFailed => "Signing in with the identity provider failed.";
 }
