@@ -20,7 +20,7 @@ using Shared.Utility.Json;
 
 namespace Stubs.Controller;
 
-public sealed class ControllerStub : IDisposable
+public sealed partial class ControllerStub : IDisposable
 {
     private readonly ControllerConfig _config;
     private readonly CertificateAuthority _authority = new();
@@ -62,7 +62,8 @@ public sealed class ControllerStub : IDisposable
         using var controller = Start(port, args.ElementAtOrDefault(1));
         Console.WriteLine(controller.ProfileUrl);
         Console.CancelKeyPress += (_, _) => Environment.Exit(0);
-        // "stop" and "start" on the standard input stop and resume serving, with the same CA.
+        // "stop" and "start" on the standard input stop and resume serving, with the same CA;
+        // "approve USER" approves the user's waiting push.
         while (Console.ReadLine() is { } line)
         {
             if (line.Trim() == "stop")
@@ -74,6 +75,10 @@ public sealed class ControllerStub : IDisposable
             {
                 controller.Listen(controller.Port);
                 Console.WriteLine($"Listening on 127.0.0.1:{controller.Port}.");
+            }
+            else if (line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is ["approve", var username])
+            {
+                Console.WriteLine(controller.ApprovePush(username) ? $"Push of {username} approved." : $"No push of {username} is waiting.");
             }
         }
 
@@ -143,6 +148,7 @@ public sealed class ControllerStub : IDisposable
             await request.Body.CopyToAsync(package);
             return WithClaims(request, claims => StoreLogs(claims, Path.GetFileName(id), hostname, package.ToArray()));
         });
+        MapSecondFactor();
 
         _app.Start();
         Port = new Uri(_app.Urls.First()).Port;
@@ -203,9 +209,15 @@ public sealed class ControllerStub : IDisposable
             return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
         }
 
+        return SecondFactorRequired(user, login.OnBoardingCookie) ?? Authenticated(user, null);
+    }
+
+    private IResult Authenticated(UserConfig user, string onBoardingCookie)
+    {
         var sites = SitesOf(user).Select(site => site.Site).ToList();
         return Json(new AuthenticationResponseContract
         {
+            OnBoardingCookie = onBoardingCookie,
             ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
             DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
             DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
@@ -286,7 +298,10 @@ public sealed class ControllerStub : IDisposable
     /// Answers with 401 unless the bearer value (base64 of an AuthTokenContract's JSON) holds a
     /// claims token this controller signed, unexpired, not logged out, of a user it still has.
     /// </summary>
-    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer)
+    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer) =>
+        ClaimsOf(request) is { } claims ? answer(claims) : Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
+
+    private ClaimsTokenInfo ClaimsOf(HttpRequest request)
     {
         ClaimsTokenInfo claims = null;
         string header = request.Headers.Authorization;
@@ -304,13 +319,10 @@ public sealed class ControllerStub : IDisposable
 
         lock (_licensedUsers)
         {
-            if (claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null)
-            {
-                return Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
-            }
+            return claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null
+                ? null
+                : claims;
         }
-
-        return answer(claims);
     }
 
     public void Dispose()
