@@ -25,6 +25,8 @@ public class TokenProvider : ITokenProvider
     public event Action<ClaimsToken> OnClaimsTokenUpdated;
     public event Action OnClaimsTokenExpired;
     public event Func<AuthorizationData, Task> OnEntitlementTokensUpdated;
+    public event Action OnGatewaysUpdated;
+    public event Action<string, string, string> OnSendLogs;
 
     public ClaimsToken ClaimsToken
     {
@@ -112,7 +114,12 @@ public class TokenProvider : ITokenProvider
 
     public (string, string, string, string) SendLogs
     {
-        set => throw new NotImplementedException();
+        set
+        {
+            (string debugName, string id, string hostname, string archivePath) = value;
+            Log.Info($"Log package '{archivePath}' for '{id}' at '{hostname}' from '{debugName}' to upload.");
+            OnSendLogs?.Invoke(id, hostname, archivePath);
+        }
     }
 
     private async Task NotifyEntitlementTokensUpdatedAsync(AuthorizationData authorizationData)
@@ -130,10 +137,14 @@ public class TokenProvider : ITokenProvider
     public EntitlementToken GetEntitlementToken(string siteId) =>
         _authorizationData?.Tokens.Find(token => token.SiteInfo?.Name == siteId);
 
+    /// <summary>
+    /// The claims or entitlement token of that id is Expiring from now, and Expired once timeLeft
+    /// has passed, so that it is renewed.
+    /// </summary>
     public void UpdateTokenId(string tokenId, int timeLeft)
     {
         var expires = DateTime.UtcNow.AddSeconds(timeLeft);
-        if (tokenId != null && tokenId == _claimsToken?.Info.TokenId)
+        if (tokenId != null && tokenId == _claimsToken?.Info?.TokenId)
         {
             _claimsTokenEnd = (DateTime.UtcNow, expires < _claimsTokenEnd.Expires ? expires : _claimsTokenEnd.Expires);
         }
@@ -147,7 +158,7 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    public void GatewaysUpdated() => throw new NotImplementedException();
+    public void GatewaysUpdated() => OnGatewaysUpdated?.Invoke();
 
     public void CleanUp()
     {

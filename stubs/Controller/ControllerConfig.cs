@@ -62,8 +62,32 @@ public class ControllerConfig
     [JsonPropertyName("profileSettings")]
     public ProfileSettingsContract ProfileSettings { get; set; }
 
+    /// <summary>
+    /// Minutes of inactivity after which the client signs the user out; 0 for never.
+    /// </summary>
+    [JsonPropertyName("inactivityTimeoutMinutes")]
+    public int InactivityTimeoutMinutes { get; set; }
+
+    /// <summary>
+    /// Whether idle traffic counts as inactivity too.
+    /// </summary>
+    [JsonPropertyName("networkInactivityTimeoutEnabled")]
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
+
+    /// <summary>
+    /// The DNS suffix of the trusted network, on which the client suspends.
+    /// </summary>
+    [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
+
     [JsonPropertyName("identityProviders")]
     public List<ProviderNameObject> IdentityProviders { get; set; } = [];
+
+    /// <summary>
+    /// The second-factor providers that gateways' OTP remedies and users' sign-ins name.
+    /// </summary>
+    [JsonPropertyName("mfaProviders")]
+    public List<MfaProviderConfig> MfaProviders { get; set; } = [];
 
     [JsonPropertyName("users")]
     public List<UserConfig> Users { get; set; } = [];

@@ -4,7 +4,8 @@
 // user's policies entitle them to, token lifetimes, client and profile settings. Its CA, made at
 // start, signs its server certificate, the clients' VPN certificates and (RS256) the claims and
 // entitlement tokens; with a next CA configured, `next-ca` on its standard input switches to it,
-// and `revoke USER` revokes the user's claims tokens.
+// and `revoke USER` revokes the user's claims tokens. Log packages that clients upload are stored
+// in LogsFolder.
 using System.Buffers.Binary;
 using System.Buffers.Text;
 using System.Net;
@@ -22,7 +23,7 @@ using Shared.Utility.Json;
 
 namespace Stubs.Controller;
 
-public sealed class ControllerStub : IDisposable
+public sealed partial class ControllerStub : IDisposable
 {
     private readonly ControllerConfig _config;
     private readonly HashSet<string> _licensedUsers = [];
@@ -48,6 +49,11 @@ public sealed class ControllerStub : IDisposable
     public System.Collections.Concurrent.ConcurrentQueue<string> Requests { get; } = new();
 
     /// <summary>
+    /// Where uploaded log packages are stored, as ID.zip: controller-PORT-logs in the temp folder.
+    /// </summary>
+    public string LogsFolder => Path.Combine(Path.GetTempPath(), $"controller-{Port}-logs");
+
+    /// <summary>
     /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
     /// </summary>
     public string ProfileUrl =>
@@ -68,20 +74,33 @@ public sealed class ControllerStub : IDisposable
 
         using var controller = Start(port, args.ElementAtOrDefault(1));
         Console.WriteLine(controller.ProfileUrl);
+        Console.CancelKeyPress += (_, _) => Environment.Exit(0);
+        // "stop" and "start" on the standard input stop and resume serving, with the same CA;
+        // "approve USER" approves the user's waiting push.
         while (Console.ReadLine() is { } line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            switch (words.FirstOrDefault())
+            if (line.Trim() == "stop")
             {
-                case "next-ca":
-                    controller.SwitchToNextCa();
-                    break;
-                case "revoke" when words.Length == 2:
-                    controller.Revoke(words[1]);
-                    break;
-                case not null:
-                    Console.Error.WriteLine("commands: next-ca | revoke USER");
-                    break;
+                controller.StopListening();
+                Console.WriteLine("Stopped.");
+            }
+            else if (line.Trim() == "start")
+            {
+                controller.Listen(controller.Port);
+                Console.WriteLine($"Listening on 127.0.0.1:{controller.Port}.");
+            }
+            else if (words is ["approve", var username])
+            {
+                Console.WriteLine(controller.ApprovePush(username) ? $"Push of {username} approved." : $"No push of {username} is waiting.");
+            }
+            else if (words is ["next-ca"])
+            {
+                controller.SwitchToNextCa();
+            }
+            else if (words is ["revoke", var revoked])
+            {
+                controller.Revoke(revoked);
             }
         }
 
@@ -143,6 +162,16 @@ public sealed class ControllerStub : IDisposable
         return controller;
     }
 
+    public void StopListening()
+    {
+        _app.StopAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Serves again on the same port after StopListening.
+    /// </summary>
+    public void Listen() => Listen(Port);
+
     private void Listen(int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
@@ -180,6 +209,13 @@ public sealed class ControllerStub : IDisposable
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
+        _app.MapPost("/logs/{id}", async (HttpRequest request, string id, string hostname) =>
+        {
+            using var package = new MemoryStream();
+            await request.Body.CopyToAsync(package);
+            return WithClaims(request, claims => StoreLogs(claims, Path.GetFileName(id), hostname, package.ToArray()));
+        });
+        MapSecondFactor();
 
         _app.Start();
         Port = new Uri(_app.Urls.First()).Port;
@@ -207,12 +243,12 @@ public sealed class ControllerStub : IDisposable
 
     /// <summary>
     /// The user's sites and, per site, the entitlements that one of the user's policies grants,
-    /// each with only those policies.
+    /// each with only those policies, and its apps.
     /// </summary>
     private List<(SiteConfig Site, List<Entitlement> Entitlements)> SitesOf(UserConfig user) =>
         _config.Sites
             .Select(site => (site, site.Entitlements
-                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList() })
+                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList(), Apps = entitlement.Apps })
                 .Where(entitlement => entitlement.PolicyNames.Count > 0)
                 .ToList()))
             .Where(site => site.Item2.Count > 0)
@@ -246,9 +282,15 @@ public sealed class ControllerStub : IDisposable
             return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
         }
 
+        return SecondFactorRequired(user, login.OnBoardingCookie) ?? Authenticated(user, null);
+    }
+
+    private IResult Authenticated(UserConfig user, string onBoardingCookie)
+    {
         var sites = SitesOf(user).Select(site => site.Site).ToList();
         return Json(new AuthenticationResponseContract
         {
+            OnBoardingCookie = onBoardingCookie,
             ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
             DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
             DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
@@ -256,6 +298,8 @@ public sealed class ControllerStub : IDisposable
             PasswordWarning = user.PasswordExpiresInDays is { } days
                 ? new PasswordWarningContract { Message = $"Your password expires in {days} day(s).", Expires = DateTime.UtcNow.AddDays(days) }
                 : null,
+            InactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            NetworkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
         });
     }
 
@@ -303,6 +347,7 @@ public sealed class ControllerStub : IDisposable
                     .Select(profile => profile.StartsWith("https://") ? profile : $"https://127.0.0.1:{Port}/?ca={_authority.CaFingerprint}&{profile}")
                     .ToList(),
             },
+            TrustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
         });
     }
 
@@ -317,6 +362,15 @@ public sealed class ControllerStub : IDisposable
         var bytes = IPNetwork.Parse(site.Ipv4Network).BaseAddress.GetAddressBytes();
         BinaryPrimitives.WriteUInt32BigEndian(bytes, BinaryPrimitives.ReadUInt32BigEndian(bytes) + 2 + (uint)_config.Users.IndexOf(user));
         return new IPAddress(bytes).ToString();
+    }
+
+    private IResult StoreLogs(ClaimsTokenInfo claims, string id, string hostname, byte[] package)
+    {
+        Directory.CreateDirectory(LogsFolder);
+        var path = Path.Combine(LogsFolder, $"{id}.zip");
+        File.WriteAllBytes(path, package);
+        Console.WriteLine($"Stored the log package of '{claims.Username}' for '{id}' (host name '{hostname}'), {package.Length} bytes, at {path}");
+        return Json(new { });
     }
 
     private IResult Logout(ClaimsTokenInfo claims)
@@ -334,20 +388,20 @@ public sealed class ControllerStub : IDisposable
     /// Answers with 401 unless the bearer value (base64 of an AuthTokenContract's JSON) holds a
     /// claims token this controller signed, unexpired, not logged out, of a user it still has.
     /// </summary>
-    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer)
+    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer) =>
+        ClaimsOf(request) is { } claims ? answer(claims) : Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
+
+    private ClaimsTokenInfo ClaimsOf(HttpRequest request)
     {
         string claimsToken = ReadAuthToken(request)?.ClaimsToken;
         var claims = _authority.VerifyJwt<ClaimsTokenInfo>(claimsToken) ?? _previousAuthority?.VerifyJwt<ClaimsTokenInfo>(claimsToken);
 
         lock (_licensedUsers)
         {
-            if (claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null)
-            {
-                return Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
-            }
+            return claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null
+                ? null
+                : claims;
         }
-
-        return answer(claims);
     }
 
     private static AuthTokenContract ReadAuthToken(HttpRequest request)

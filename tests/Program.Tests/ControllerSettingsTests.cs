@@ -65,8 +65,7 @@ public class ControllerSettingsTests
 
         await run.Ui.InvokeAsync<object>("respondProfileConfigurationUpdate", prompt.Id);
 
-        await run.WaitForAsync(state => HasProfiles(state, "Office"));
-        Assert.DoesNotContain(run.State.PendingActions, action => action.Type == "profileConfigurationUpdate");
+        await run.WaitForAsync(state => HasProfiles(state, "Office") && state.PendingActions.All(action => action.Type != "profileConfigurationUpdate"));
     }
 
     [Fact]

@@ -21,6 +21,12 @@ public partial class ControllerLogic
     /// </summary>
     private async Task InternalProcessAsync(Time currentTime)
     {
+        // A fallback session hands over to its group's primary when the user accepted that.
+        if (OnRefreshSelectedProfile?.Invoke() == true)
+        {
+            return;
+        }
+
         if (ShouldInitialize())
         {
             _controllerApi.Initialize(_controllerUrl, _certificateProvider.CaCertificate);
@@ -116,7 +122,6 @@ public partial class ControllerLogic
 
         _tokenUpdateStatus = TokenUpdateStatus.UpdateEntitlement;
         _checkNextCaCertificate = true;
-        OnRefreshSelectedProfile?.Invoke();
     }
 
     private async Task UpdateClaimsTokenAsync()
@@ -142,7 +147,6 @@ public partial class ControllerLogic
 
         await _userActionLifeCycleLogic.TokenRenewalResultAsync(null).ConfigureAwait(false);
         await HandleNewClaimsTokenAsync(response).ConfigureAwait(false);
-        OnRefreshSelectedProfile?.Invoke();
     }
 
     /// <summary>

@@ -2,7 +2,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
+using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Tokens;
 using StreamJsonRpc;
 using ClientProgram = Shared.Client.Logic.Program;
 
@@ -37,7 +43,8 @@ public sealed class ServiceRun : IAsyncDisposable
     /// Starts the service in folder (a new temp folder when null), reusing its data folder; the
     /// driver is looked for at driverPort (a free port when null).
     /// </summary>
-    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop", int? driverPort = null)
+    public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop", int? driverPort = null,
+        PlatformTools platformTools = null, ISystemInformationProvider systemInformationProvider = null)
     {
         folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
         int port = FreePort();
@@ -51,10 +58,28 @@ public sealed class ServiceRun : IAsyncDisposable
             logLevel = "Debug",
             clientType,
         }));
-        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.Main([settingsPath]))) { Port = port };
+        var run = new ServiceRun(folder, Task.Run(() => ClientProgram.RunAsync([settingsPath],
+            platformTools ?? new PlatformTools(), systemInformationProvider ?? new SystemInformationProvider()))) { Port = port };
         // Waits for the UI port to open.
         await using Ui probe = await run.ConnectAsync();
         return run;
+    }
+
+    /// <summary>
+    /// A folder whose data folder has these profiles (the first selected) and alice's stored
+    /// credentials for each.
+    /// </summary>
+    public static string ProfilesFolder(params string[] urls)
+    {
+        string folder = Directory.CreateTempSubdirectory("client-profiles-").FullName;
+        string data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        var setup = new Setup(data);
+        setup.Profiles.AddRange(urls.Select(Profile.FromUrl));
+        setup.Save();
+        new FileSettingsManager(data).Profile = setup.Profiles[0].ExtractedId;
+        var storage = new FileSecureStorage(data);
+        setup.Profiles.ForEach(profile => storage.StoreCredentials(profile.ExtractedId, new Credentials { Username = "alice", Password = "alice-password" }));
+        return folder;
     }
 
     /// <summary>
@@ -112,6 +137,7 @@ public sealed class ServiceRun : IAsyncDisposable
             _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
             _rpc.AddLocalRpcMethod("currentState", new Action<CurrentStateContract>(state => _notifications.Writer.TryWrite(("currentState", state))));
             _rpc.AddLocalRpcMethod("shutdown", new Action(() => _notifications.Writer.TryWrite(("shutdown", null))));
+            _rpc.AddLocalRpcMethod("weblink", new Action<string>(url => _notifications.Writer.TryWrite(("weblink", url))));
             _rpc.StartListening();
         }
 
@@ -132,6 +158,22 @@ public sealed class ServiceRun : IAsyncDisposable
                 if (name == method)
                 {
                     return (T)value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The first currentState, from now on, for which condition holds.
+        /// </summary>
+        public async Task<CurrentStateContract> StateAsync(Func<CurrentStateContract, bool> condition, int seconds = 30)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+            while (true)
+            {
+                (string name, object value) = await _notifications.Reader.ReadAsync(timeout.Token);
+                if (name == "currentState" && condition((CurrentStateContract)value))
+                {
+                    return (CurrentStateContract)value;
                 }
             }
         }

@@ -1,4 +1,4 @@
-using System;
+using System.Text.Json.Serialization;
 
 namespace Shared.Client.Logic.Components.ClientApps.Types;
 
@@ -7,10 +7,20 @@ namespace Shared.Client.Logic.Components.ClientApps.Types;
 /// </summary>
 public class AppShortcutStore
 {
-    /// <summary>
-    /// Forgets the shortcuts. None are kept yet: the apps of the entitlements are not read.
-    /// </summary>
+    public AppShortcutStore()
+    {
+    }
+
+    public AppShortcutStore(List<AppShortcut> shortcuts)
+    {
+        Shortcuts = shortcuts;
+    }
+
+    [JsonPropertyName("shortcuts")]
+    public List<AppShortcut> Shortcuts { get; private set; } = [];
+
     public void Clear()
     {
+        Shortcuts = [];
     }
 }

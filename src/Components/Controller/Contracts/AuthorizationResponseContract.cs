@@ -33,4 +33,10 @@ public class AuthorizationResponseContract
 
     [JsonPropertyName("helpUrl")]
     public string HelpUrl { get; set; }
+
+    /// <summary>
+    /// While a network interface has this DNS suffix, the device is on a trusted network.
+    /// </summary>
+    [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
 }

@@ -31,7 +31,7 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
             return Task.CompletedTask;
         }
 
-        var token = new DeviceClaimsToken();
+        var token = new DeviceClaimsToken { Reasons = DeviceClaimsToken?.Reasons ?? [] };
         foreach (var claim in onDemandClaims)
         {
             if (Evaluate(claim) is { } value)
@@ -65,6 +65,18 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
                 Log.Warn($"On-demand claim '{claim.Name}' with command '{claim.Command}' is not supported.");
                 return null;
         }
+    }
+
+    /// <summary>
+    /// The token is replaced, not changed, as its readers run on other threads.
+    /// </summary>
+    public void AddReason(string claimSuffix, string reason)
+    {
+        DeviceClaimsToken = new DeviceClaimsToken
+        {
+            Claims = DeviceClaimsToken?.Claims ?? [],
+            Reasons = new(DeviceClaimsToken?.Reasons ?? []) { [claimSuffix] = reason },
+        };
     }
 
     public void CleanUp()

@@ -87,6 +87,7 @@ public static class TokenParser
             ClientSettings = response.ClientSettings,
             ProfileSettings = response.ProfileSettings,
             HelpUrl = response.HelpUrl,
+            TrustedNetworkCheckDnsSuffix = response.TrustedNetworkCheckDnsSuffix,
             ClaimsToken = response.ClaimsToken == null ? null : ParseClaimsToken(response.ClaimsToken),
         };
     }
