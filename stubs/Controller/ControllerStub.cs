@@ -127,13 +127,19 @@ public sealed partial class ControllerStub : IDisposable
     }
 
     /// <summary>
-    /// The claims tokens issued to the user so far are refused from now on.
+    /// The claims tokens issued to the user so far are refused from now on, and the user's devices
+    /// need the second factor again.
     /// </summary>
     public void Revoke(string username)
     {
         lock (_licensedUsers)
         {
             _revokedTokenIds.UnionWith(_tokenIdsByUser.GetValueOrDefault(username) ?? []);
+        }
+
+        lock (_otpLock)
+        {
+            _onBoardingCookies.RemoveWhere(cookie => cookie.User == username);
         }
 
         Console.WriteLine($"Revoked the claims tokens of '{username}'.");

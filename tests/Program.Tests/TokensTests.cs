@@ -1,4 +1,6 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using OtpNet;
 using Program.Tests.TestSupport;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -62,6 +64,61 @@ public class TokensTests
 
         await SignedInRun.UntilAsync(() => run.Answered(Authentication) == 2);
         Assert.Contains("GET /authentication/refresh-token -> 401", run.Controller.Requests);
+    }
+
+    /// <summary>
+    /// Mia signs in with her second factor (push approved, or the TOTP code of her enrolment),
+    /// then the controller revokes her, so that renewing the claims token needs it again.
+    /// </summary>
+    private static async Task<(SignedInRun Run, string Secret)> RevokedWithSecondFactorAsync(string mfaProvider)
+    {
+        var run = await SignedInRun.StartAsync(config =>
+        {
+            ShortLived(config);
+            ((JsonArray)config["mfaProviders"]!).Add(new JsonObject { ["id"] = Guid.NewGuid(), ["name"] = "short-push", ["type"] = "Push", ["timeout"] = 2 });
+            ((JsonArray)config["users"]!).Add(new JsonObject
+            {
+                ["username"] = "mia", ["password"] = "pw", ["identityProvider"] = "local", ["policies"] = new JsonArray("staff"), ["mfaProvider"] = mfaProvider,
+            });
+        }, "mia", untilSiteUp: false);
+        var login = (await run.WaitForAsync(state => state.PendingActions.Any(action => action.Type.StartsWith("LoginMfa"))))
+            .PendingActions.Single(action => action.Type.StartsWith("LoginMfa"));
+        string secret = (login.Seed as JsonElement?)?.TryGetProperty("Secret", out var value) == true ? value.GetString() : null;
+        await run.Ui.InvokeAsync<object>(secret == null ? "loginMfaPush" : "loginMfaCode", secret == null ? [] : [Code(secret)]);
+        if (secret == null)
+        {
+            await SignedInRun.UntilAsync(() => run.Controller.ApprovePush("mia"));
+        }
+
+        await run.NextStateAsync(state => run.SiteStatus(state) == "up");
+        run.Controller.Revoke("mia");
+        return (run, secret);
+    }
+
+    private static string Code(string secret) => new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+
+    [Fact]
+    public async Task SecondFactorAskedForDuringRenewalRenewsTheClaimsToken()
+    {
+        var (run, secret) = await RevokedWithSecondFactorAsync("authenticator");
+        await using var _ = run;
+
+        await run.WaitForAsync(state => state.PendingActions.Any(action => action is { Id: "renewal-mfa", Type: "mfaCode" }));
+        await run.Ui.InvokeAsync<object>("respondMfaCode", "renewal-mfa", Code(secret));
+
+        await run.WaitForAsync(state => state.PendingActions.All(action => action.Id != "renewal-mfa"));
+        await SignedInRun.UntilAsync(() => run.Answered("POST /authentication/on-boarding/otp/ -> 200") == 2 && run.Answered(Authorization) >= 2);
+    }
+
+    [Fact]
+    public async Task SecondFactorUnansweredDuringRenewalSignsOutWithTheInternalError()
+    {
+        var (run, _) = await RevokedWithSecondFactorAsync("short-push");
+        await using var _run = run;
+
+        await run.WaitForAsync(state => state.PendingActions.Any(action => action is { Id: "renewal-mfa", Type: "mfaPush" }));
+
+        await run.WaitForAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction" && action.ErrorMessage == DisplayMessages.InternalError));
     }
 
     [Fact]

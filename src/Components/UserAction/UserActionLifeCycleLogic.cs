@@ -26,6 +26,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     : IRemedyConsumer, IAsyncDisposable
 {
     private readonly Dictionary<Ui.ProviderActions.UserAction, Task<ErrorMessage?>> _checks = [];
+    private readonly Dictionary<OtpAction, (RenewalMfaConsumable Renewal, DateTime Deadline)> _renewalMfas = [];
     private ProviderHandler? _providerHandler;
 
     /// <summary>
@@ -40,6 +41,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         UnsupportedShortcutConsumable unsupported => actionCenter.RequestNewInputAsync(new UnsupportedShortcutAction(unsupported.Source)),
         ProfileConfigurationUpdateConsumable update => actionCenter.RequestNewInputAsync(new ProfileConfigurationUpdateAction(update.ApplyProfileConfiguration)),
         TokenRenewalConsumable renewal => _providerHandler!.StartRenewalAsync(renewal.OnDone),
+        RenewalMfaConsumable renewalMfa => RequestRenewalMfaAsync(renewalMfa),
         _ => throw new NotImplementedException(),
     };
 
@@ -82,6 +84,36 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         }
     }
 
+    /// <summary>
+    /// The second factor of a claims token's renewal; a seed that cannot be had is the
+    /// generating timeout, and no good answer within the seed's timeout the prompt's.
+    /// </summary>
+    private async Task RequestRenewalMfaAsync(RenewalMfaConsumable renewal)
+    {
+        IOtpSeed seed;
+        try
+        {
+            seed = remedyActionHandler.InitializeOnBoardingOtpSeed(identityProvider);
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Warn($"The second factor of the claims token's renewal could not be initialized: {e.Message}");
+            await renewal.OnOtpGeneratingTimeout().ConfigureAwait(false);
+            renewal.OnTimeout();
+            return;
+        }
+
+        OtpAction action = seed switch
+        {
+            PushOtp => new MfaPushAction("renewal-mfa", renewal.OtpMessage, null, null, seed),
+            FIDO2Otp => new MfaFido2Action("renewal-mfa", renewal.OtpMessage, null, null, seed),
+            _ => new MfaCodeAction("renewal-mfa", renewal.OtpMessage, null, null, seed),
+        };
+        int timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0;
+        _renewalMfas[action] = (renewal, timeout > 0 ? DateTime.UtcNow.AddSeconds(timeout) : DateTime.MaxValue);
+        await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+    }
+
     private OtpAction? CreateOtpAction(RemedyOtp remedy)
     {
         if (!remedyActionHandler.InitializeOtpSeed(identityProvider, remedy.RemedyProperties.ProviderId, out IOtpSeed seed))
@@ -114,6 +146,22 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     /// </summary>
     public async Task ProcessAsync()
     {
+        var pending = actionCenter.GetPendingConsumerActions();
+        foreach (var (action, (renewal, deadline)) in _renewalMfas.ToList())
+        {
+            if (!pending.Contains(action) || DateTime.UtcNow > deadline)
+            {
+                _renewalMfas.Remove(action);
+            }
+
+            if (pending.Contains(action) && DateTime.UtcNow > deadline && !_checks.ContainsKey(action))
+            {
+                Log.Warn("The second factor of the claims token's renewal was not answered in time.");
+                await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
+                renewal.OnTimeout();
+            }
+        }
+
         foreach (var action in actionCenter.GetPendingConsumerActions().OfType<Ui.ProviderActions.UserAction>())
         {
             if (action.State == ActionState.SUBMITTED && !_checks.ContainsKey(action) && CreateCheck(action) is { } check)
@@ -149,6 +197,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         DisplayMessageAction => () => Task.FromResult<ErrorMessage?>(null),
         ProfileConfigurationUpdateAction update => () => ApplyProfileConfigurationAsync(update),
         ReasonAction reason => () => AddReasonAsync(reason),
+        OtpAction otp when _renewalMfas.TryGetValue(otp, out var renewalMfa) => () => CheckRenewalOtpAsync(otp, renewalMfa.Renewal),
         OtpAction otp => () => CheckOtpAsync(otp),
         EnterPasswordCredentialsAction password => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = password.RemedyProperties, Password = password.Password }),
         EnterPasswordCertificateAction certificate => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = certificate.RemedyProperties, SignedData = certificate.CreateSignedDataFunction() }),
@@ -169,6 +218,42 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         }
     }
 
+    /// <summary>
+    /// An expired first step ends the prompt, and the claims token is updated anew.
+    /// </summary>
+    private async Task<ErrorMessage?> CheckRenewalOtpAsync(OtpAction action, RenewalMfaConsumable renewal)
+    {
+        if (Answer(action, out string otp) is { } refused)
+        {
+            return refused;
+        }
+
+        try
+        {
+            if (await remedyActionHandler.ValidateOnBoardingOtpAsync(identityProvider, action.Seed, otp, () => action.Stopped).ConfigureAwait(false) is { } response)
+            {
+                await renewal.OnFinished(response).ConfigureAwait(false);
+            }
+
+            return null;
+        }
+        catch (OnBoardingLoginException)
+        {
+            renewal.OnExpired();
+            return null;
+        }
+        catch (ErrorMessageException e)
+        {
+            return new ErrorMessage(e.Message);
+        }
+        catch (RadiusReinitializeException)
+        {
+            Log.Info("The RADIUS challenge has expired; asking for a new one.");
+            action.Seed = remedyActionHandler.InitializeOnBoardingOtpSeed(identityProvider);
+            return new ErrorMessage(ControllerOtp.GetOtpErrorMessage(false, false, true));
+        }
+    }
+
     private static async Task<ErrorMessage?> ApplyProfileConfigurationAsync(ProfileConfigurationUpdateAction action)
     {
         await action.ApplyProfileConfiguration().ConfigureAwait(false);
@@ -184,9 +269,12 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     private Task<ErrorMessage?> CheckPasswordAsync(EnterPasswordInfo info) =>
         Task.FromResult(remedyActionHandler.ValidateEnterPassword(info, out ErrorMessage errorMessage) ? null : errorMessage);
 
-    private async Task<ErrorMessage?> CheckOtpAsync(OtpAction action)
+    /// <summary>
+    /// The one-time password the prompt's answer gives, or the error of a security key's refusal.
+    /// </summary>
+    private static ErrorMessage? Answer(OtpAction action, out string otp)
     {
-        string otp;
+        otp = "push";
         switch (action)
         {
             case MfaCodeAction code:
@@ -205,9 +293,16 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
                 }
 
                 break;
-            default:
-                otp = "push";
-                break;
+        }
+
+        return null;
+    }
+
+    private async Task<ErrorMessage?> CheckOtpAsync(OtpAction action)
+    {
+        if (Answer(action, out string otp) is { } refused)
+        {
+            return refused;
         }
 
         try

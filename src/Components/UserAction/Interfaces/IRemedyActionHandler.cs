@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -6,7 +7,8 @@ using Shared.Client.Logic.IdentityProviders;
 namespace Shared.Client.Logic.Components.UserAction.Interfaces;
 
 /// <summary>
-/// Checks the user's answers to remedies with the controller.
+/// Checks the user's answers to remedies, and to the second factor of a claims token's renewal,
+/// with the controller.
 /// </summary>
 public interface IRemedyActionHandler
 {
@@ -20,4 +22,11 @@ public interface IRemedyActionHandler
     /// The untrusted claims of the next authorizations carry the reason.
     /// </summary>
     void AddReason(string claimSuffix, string reason);
+
+    IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider provider);
+
+    /// <summary>
+    /// Null when the answer came after isCanceled.
+    /// </summary>
+    Task<PostAuthenticationResponse> ValidateOnBoardingOtpAsync(IdentityProvider identityProvider, IOtpSeed seed, string otp, Func<bool> isCanceled);
 }
