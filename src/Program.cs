@@ -49,13 +49,14 @@ public static class Program
         var setup = new Setup(dataFolder);
         var sessionCollection = new SessionCollection();
         var systemInformationProvider = new SystemInformationProvider();
-        var versionUpdateLogic = new VersionUpdateLogic();
+        var tokenProvider = new TokenProvider();
+        var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
+        var versionUpdateLogic = new VersionUpdateLogic(dataFolder, certificateProvider, new PackageInstaller(), ControllerConnectionTimeoutSeconds);
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
-        var tokenProvider = new TokenProvider();
         var sessionLogicFactory = new SessionLogicFactory(tokenProvider, new DeviceClaimsHandler(),
-            new AppConfiguration(settingsManager, secureStorage, new PlatformTools()), versionUpdateLogic, statusProvider,
-            new CertificateProvider(secureStorage, tokenProvider), new ShortcutHandler(), systemInformationProvider, setup,
+            new AppConfiguration(settingsManager, secureStorage, new PlatformTools(), new FileCertificateStore(dataFolder)), versionUpdateLogic, statusProvider,
+            certificateProvider, new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
         var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic());
         statusProvider.SessionCollectionLogic = sessionCollectionLogic;

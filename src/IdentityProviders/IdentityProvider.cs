@@ -29,6 +29,8 @@ public class IdentityProvider(string name)
         providerNameObject.Type switch
         {
             "Credentials" => new CredentialProvider(providerNameObject.Name),
+            "Saml" => new SamlProvider(providerNameObject.Name),
+            "Certificate" => new CertificateProvider(providerNameObject.Name) { Challenge = providerNameObject.Challenge },
             _ => throw new ProviderNotSupportedException($"Identity provider '{providerNameObject.Name}' of type '{providerNameObject.Type}' is not supported"),
         };
 

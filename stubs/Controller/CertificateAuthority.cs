@@ -76,7 +76,16 @@ public sealed class CertificateAuthority : IDisposable
         return request.Create(_ca, DateTimeOffset.UtcNow.AddMinutes(-5), notAfter < _ca.NotAfter ? notAfter : _ca.NotAfter, serial);
     }
 
-    public string SignJwt(object payload)
+    public bool Issued(X509Certificate2 certificate)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(_ca);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(certificate);
+    }
+
+        public string SignJwt(object payload)
     {
         var signed = _jwtHeader + "." + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload.ToJson()));
         var signature = _key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

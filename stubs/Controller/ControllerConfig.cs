@@ -37,4 +37,14 @@ public class ControllerConfig
 
     [JsonPropertyName("sites")]
     public List<SiteConfig> Sites { get; set; } = [];
+
+    /// <summary>
+    /// A client update package, relative to the config file; its file name holds its version
+    /// (client-2.0.0.zip). Authorizations then carry its URL, also when the file is missing.
+    /// </summary>
+    [JsonPropertyName("clientUpdatePackage")]
+    public string ClientUpdatePackage { get; set; }
+
+    [JsonPropertyName("forceClientUpdate")]
+    public bool ForceClientUpdate { get; set; }
 }

@@ -2,7 +2,9 @@
 // (ControllerFetcher's paths). It is not rebuilt; it does the real work from its config file:
 // users and passwords of its identity providers, a licensed-user limit, and the sites that each
 // user's policies entitle them to. Its CA, made at start, signs its server certificate, the
-// clients' VPN certificates and (RS256) the claims and entitlement tokens.
+// clients' VPN certificates and (RS256) the claims and entitlement tokens. It also plays the
+// external identity provider (a sign-in page, ControllerStub.SignIn.cs) and checks certificate
+// sign-ins, and serves a client update package when its config names one.
 using System.Buffers.Binary;
 using System.Net;
 using System.Text;
@@ -19,7 +21,7 @@ using Shared.Utility.Json;
 
 namespace Stubs.Controller;
 
-public sealed class ControllerStub : IDisposable
+public sealed partial class ControllerStub : IDisposable
 {
     private readonly ControllerConfig _config;
     private readonly CertificateAuthority _authority = new();
@@ -37,24 +39,35 @@ public sealed class ControllerStub : IDisposable
     /// <summary>
     /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
     /// </summary>
-    public string ProfileUrl =>
+    public string ProfileUrl => ProfileUrlOf(_config.IdentityProviders.FirstOrDefault()?.Name);
+
+    public string ProfileUrlOf(string identityProvider) =>
         $"https://127.0.0.1:{Port}/?ca={_authority.CaFingerprint}" +
-        $"&idp={Uri.EscapeDataString(_config.IdentityProviders.FirstOrDefault()?.Name ?? "")}" +
+        $"&idp={Uri.EscapeDataString(identityProvider ?? "")}" +
         $"&name={Uri.EscapeDataString(_config.ProfileName ?? "")}";
 
     /// <summary>
-    /// `controller PORT [config.json]`: serves until the process is stopped.
+    /// `controller PORT [config.json] [CERTIFICATE_FOLDER]`: serves until the process is stopped.
     /// </summary>
     public static int Run(string[] args)
     {
         if (args.Length < 1 || !int.TryParse(args[0], out var port))
         {
-            Console.Error.WriteLine("usage: dotnet run --project stubs -- controller PORT [config.json]");
+            Console.Error.WriteLine("usage: dotnet run --project stubs -- controller PORT [config.json] [CERTIFICATE_FOLDER]");
             return 2;
         }
 
         using var controller = Start(port, args.ElementAtOrDefault(1));
-        Console.WriteLine(controller.ProfileUrl);
+        if (args.ElementAtOrDefault(2) is { } certificateFolder)
+        {
+            controller.WriteUserCertificates(certificateFolder);
+        }
+
+        foreach (var provider in controller._config.IdentityProviders)
+        {
+            Console.WriteLine(controller.ProfileUrlOf(provider.Name));
+        }
+
         controller._app.WaitForShutdown();
         return 0;
     }
@@ -65,7 +78,13 @@ public sealed class ControllerStub : IDisposable
     /// </summary>
     public static ControllerStub Start(int port, string configPath = null)
     {
-        var config = File.ReadAllText(configPath ?? Path.Combine(AppContext.BaseDirectory, "controller.json")).ToObject<ControllerConfig>();
+        configPath ??= Path.Combine(AppContext.BaseDirectory, "controller.json");
+        var config = File.ReadAllText(configPath).ToObject<ControllerConfig>();
+        if (config.ClientUpdatePackage != null)
+        {
+            config.ClientUpdatePackage = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(configPath))!, config.ClientUpdatePackage);
+        }
+
         var controller = new ControllerStub(config);
         controller.Listen(port);
         return controller;
@@ -105,6 +124,11 @@ public sealed class ControllerStub : IDisposable
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
+        MapExternalSignIn();
+        _app.MapGet("/client-update/{file}", (string file) =>
+            file == Path.GetFileName(_config.ClientUpdatePackage) && File.Exists(_config.ClientUpdatePackage)
+                ? Results.File(_config.ClientUpdatePackage, "application/octet-stream")
+                : Error(StatusCodes.Status404NotFound, "No such update package."));
 
         _app.Start();
         Port = new Uri(_app.Urls.First()).Port;
@@ -121,8 +145,10 @@ public sealed class ControllerStub : IDisposable
     private static IResult Error(int statusCode, string message) =>
         Results.Content(new RestErrorContract { Message = message }.ToJson(), "application/json", Encoding.UTF8, statusCode);
 
-    private static IResult IdentityProvider(ProviderNameObject provider) =>
-        provider == null ? Error(StatusCodes.Status404NotFound, "No such identity provider.") : Json(provider);
+    private IResult IdentityProvider(ProviderNameObject provider) =>
+        provider == null ? Error(StatusCodes.Status404NotFound, "No such identity provider.")
+        : provider.Type == "Certificate" ? Json(new ProviderNameObject { Id = provider.Id, Name = provider.Name, Type = provider.Type, Challenge = IssueChallenge() })
+        : Json(provider);
 
     private UserConfig FindUser(string username) => _config.Users.Find(user => user.Username == username);
 
@@ -159,8 +185,19 @@ public sealed class ControllerStub : IDisposable
     private IResult Authenticate(LoginContract login)
     {
         var provider = _config.IdentityProviders.Find(provider => provider.Name == login.ProviderName);
-        var user = FindUser(login.Username);
-        if (provider?.Type != "Credentials" || user?.IdentityProvider != provider.Name || user.Password != login.Password)
+        if (provider?.Type == "Saml" && login.SamlResponse == null)
+        {
+            return SignInLink(provider, login.SwitchUser);
+        }
+
+        var user = provider?.Type switch
+        {
+            "Credentials" => FindUser(login.Username) is { } named && named.Password == login.Password ? named : null,
+            "Saml" => UserOfSamlResponse(login.SamlResponse),
+            "Certificate" => UserOfSignedData(login.SignedData),
+            _ => null,
+        };
+        if (user == null || user.IdentityProvider != provider.Name)
         {
             return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
         }
@@ -204,6 +241,8 @@ public sealed class ControllerStub : IDisposable
                 Entitlements = site.Entitlements,
             })).ToList(),
             MessageOfTheDay = _config.MessageOfTheDay,
+            ClientUpdateUrl = _config.ClientUpdatePackage == null ? null : $"https://127.0.0.1:{Port}/client-update/{Path.GetFileName(_config.ClientUpdatePackage)}",
+            ForceClientUpdate = _config.ForceClientUpdate,
         });
     }
 

@@ -27,4 +27,11 @@ public class UserConfig
     /// </summary>
     [JsonPropertyName("passwordExpiresInDays")]
     public int? PasswordExpiresInDays { get; set; }
+
+    /// <summary>
+    /// For a user of a certificate provider: the PIN that protects the key of the certificate
+    /// written for them; none when null.
+    /// </summary>
+    [JsonPropertyName("certificatePin")]
+    public string CertificatePin { get; set; }
 }

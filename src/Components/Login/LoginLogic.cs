@@ -1,7 +1,10 @@
 using Shared.Base.Types;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -11,6 +14,7 @@ using Shared.Client.Resources;
 using Shared.Client.Resources.AuthenticationDisplayStrategy;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -19,7 +23,10 @@ namespace Shared.Client.Logic.Components.Login;
 /// provider (checking the CA on the way), then shows the login action for it, and once the UI
 /// submits it, signs in to the controller. The controller calls run in the background; a failure
 /// goes to the login action as its error message. With auto sign-in on, the remembered
-/// credentials are submitted without asking.
+/// credentials are submitted without asking (with auto SAML on, the external sign-in starts).
+/// An external provider's first answer is its sign-in link, sent to the UI; the callback's token
+/// submits the action again. A certificate is asked for its PIN before signing in when its key
+/// needs one and none is cached. Once signed in, the profile holds the controller's provider.
 /// </summary>
 public class LoginLogic : IAsyncDisposable
 {
@@ -30,7 +37,9 @@ public class LoginLogic : IAsyncDisposable
     private readonly IControllerLoginApi _controllerLoginApi;
     private readonly ISecureStorage _secureStorage;
     private readonly ISettingsManager _settingsManager;
-    private CredentialsLoginAction _loginAction;
+    private readonly FileCertificateStore _certificateStore;
+    private readonly Profile _profile;
+    private AuthenticationLoginAction _loginAction;
     private ErrorMessage _logoutError;
     private Task _initializeTask;
     private Task _loginTask;
@@ -39,7 +48,8 @@ public class LoginLogic : IAsyncDisposable
     private bool _canceled;
 
     public LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, string caFingerprint, ActionCenter actionCenter,
-        IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ISettingsManager settingsManager)
+        IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ISettingsManager settingsManager,
+        FileCertificateStore certificateStore, Profile profile)
     {
         _loginData = loginData;
         _shouldAutoLogin = shouldAutoLogin;
@@ -48,6 +58,8 @@ public class LoginLogic : IAsyncDisposable
         _controllerLoginApi = controllerLoginApi;
         _secureStorage = secureStorage;
         _settingsManager = settingsManager;
+        _certificateStore = certificateStore;
+        _profile = profile;
     }
 
     /// <summary>
@@ -72,7 +84,8 @@ public class LoginLogic : IAsyncDisposable
             return _loginTask.IsCompleted && await FinishLoginAsync().ConfigureAwait(false);
         }
 
-        if (!_autoLoginTried && !removeCredentials && _shouldAutoLogin() && _loginAction.State == ActionState.WAITING)
+        if (!_autoLoginTried && !removeCredentials && _loginAction.State == ActionState.WAITING &&
+            (_loginAction is ExternalLoginAction ? _settingsManager.AutoSaml : _loginAction is CredentialsLoginAction && _shouldAutoLogin()))
         {
             _autoLoginTried = true;
             await AutoLoginAsync().ConfigureAwait(false);
@@ -80,6 +93,12 @@ public class LoginLogic : IAsyncDisposable
 
         if (_loginAction.State == ActionState.SUBMITTED)
         {
+            if (_loginAction is CertificateLoginAction certificateAction && !IsCertificateReady(certificateAction))
+            {
+                await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+                return false;
+            }
+
             StartLogin();
         }
 
@@ -97,22 +116,27 @@ public class LoginLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// Credentials are the one kind of identity provider so far
-    /// (IdentityProvider.CreateDefaultProviderFromContract), and the form shown when the
-    /// controller could not tell the kind.
+    /// The credentials form is also the one shown when the controller could not tell the kind.
     /// </summary>
     private async Task ShowLoginActionAsync()
     {
-        _loginAction = new CredentialsLoginAction();
+        ErrorMessage errorMessage = _logoutError;
         try
         {
             await _initializeTask.ConfigureAwait(false);
-            _loginAction.ErrorMessage = _logoutError;
         }
         catch (Exception e)
         {
-            _loginAction.ErrorMessage = ToErrorMessage(e);
+            errorMessage = ToErrorMessage(e);
         }
+
+        _loginAction = _loginData.IdentityProvider switch
+        {
+            SamlProvider provider => new ExternalLoginAction { Provider = provider.Name },
+            CertificateProvider => new CertificateLoginAction { Certificates = _certificateStore.ReadCertificates() },
+            _ => new CredentialsLoginAction(),
+        };
+        _loginAction.ErrorMessage = errorMessage;
 
         _loginAction.OnProcessingDone += HandleProcessingDone;
         await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
@@ -120,6 +144,13 @@ public class LoginLogic : IAsyncDisposable
 
     private async Task AutoLoginAsync()
     {
+        if (_loginAction is not CredentialsLoginAction credentialsAction)
+        {
+            Log.Info("Starting the external sign-in without asking (auto SAML).");
+            await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
+            return;
+        }
+
         var credentials = _secureStorage.FetchCredentials(_settingsManager.Profile);
         if (credentials == null)
         {
@@ -127,23 +158,61 @@ public class LoginLogic : IAsyncDisposable
         }
 
         Log.Info($"Signing in with the remembered credentials of '{credentials.Username}'.");
-        _loginAction.Username = credentials.Username;
+        credentialsAction.Username = credentials.Username;
         _loginAction.UseStoredCredentials = true;
         _loginAction.RememberMe = true;
         _loginAction.AutoLoginOngoing = true;
         await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// False when the action must wait for the UI again: after a refresh of the certificates, a
+    /// withdrawn PIN prompt, without a certificate, or to ask for the PIN.
+    /// </summary>
+    private bool IsCertificateReady(CertificateLoginAction action)
+    {
+        if (action.CleanPin)
+        {
+            action.CleanPin = false;
+            action.Pin = null;
+        }
+
+        if (action.Refresh)
+        {
+            action.Refresh = false;
+            action.Certificates = _certificateStore.ReadCertificates();
+            action.SetCertificateThumbprint(action.SelectedCertificate?.Id);
+            return false;
+        }
+
+        if (action.CancelPinUi)
+        {
+            action.CancelPinUi = false;
+            action.ShowPinUi = false;
+            return false;
+        }
+
+        if (action.SelectedCertificate == null)
+        {
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.CertificateFailed);
+            return false;
+        }
+
+        action.ShowPinUi = action.SelectedCertificate.RequiresPin && action.Pin == null && action.SelectedCertificate.Pin == null;
+        return !action.ShowPinUi;
+    }
+
     private void StartLogin()
     {
         _canceled = false;
+        var credentialsAction = _loginAction as CredentialsLoginAction;
         _credentials = _loginAction.UseStoredCredentials
             ? _secureStorage.FetchCredentials(_settingsManager.Profile)
             : new Credentials
             {
-                Username = _loginAction.Username,
-                SecurePassword = _loginAction.Password,
-                Password = _loginAction.Password?.ToPlainText(),
+                Username = credentialsAction?.Username,
+                SecurePassword = credentialsAction?.Password,
+                Password = credentialsAction?.Password?.ToPlainText(),
             };
         _loginTask = Task.Run(LoginAsync);
         _loginAction.Authenticating = true;
@@ -157,9 +226,26 @@ public class LoginLogic : IAsyncDisposable
             credentialProvider.Credentials = _credentials;
             credentialProvider.RememberMe = _loginAction.RememberMe;
         }
+        else if (_loginData.IdentityProvider is SamlProvider samlProvider && _loginAction is ExternalLoginAction externalAction)
+        {
+            samlProvider.SamlResponse = externalAction.SamlResponse;
+            samlProvider.SwitchUser = externalAction.SwitchUser;
+            externalAction.SamlResponse = null;
+        }
+        else if (_loginData.IdentityProvider is CertificateProvider certificateProvider && _loginAction is CertificateLoginAction certificateAction)
+        {
+            certificateProvider.SecureCertificate = certificateAction.SelectedCertificate;
+            certificateProvider.Pin = certificateAction.Pin;
+        }
 
+        string authenticationFailed = _loginData.IdentityProvider switch
+        {
+            SamlProvider => DisplayMessages.SamlFailed,
+            CertificateProvider => DisplayMessages.CertificateFailed,
+            _ => DisplayMessages.InvalidPassword,
+        };
         await _controllerLoginApi.LoginAsync(_loginData,
-            new AuthenticationDisplayMessages { AuthenticationFailed = DisplayMessages.InvalidPassword }).ConfigureAwait(false);
+            new AuthenticationDisplayMessages { AuthenticationFailed = authenticationFailed }).ConfigureAwait(false);
     }
 
     private async Task<bool> FinishLoginAsync()
@@ -173,9 +259,26 @@ public class LoginLogic : IAsyncDisposable
         {
             await loginTask.ConfigureAwait(false);
         }
+        catch (HttpSeeOtherException e) when (_loginAction is ExternalLoginAction externalAction && !_canceled)
+        {
+            Log.Info("Sending the external identity provider's sign-in link to the UI.");
+            externalAction.LoginInProgress = true;
+            _actionCenter.SendSamlLink(SeeOtherRestErrorContract.FromBody(e.Body).Location, externalAction.LiveAppInstance);
+            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+            return false;
+        }
         catch (Exception e)
         {
             _loginAction.ErrorMessage = _canceled ? null : ToErrorMessage(e);
+            if (_loginAction is ExternalLoginAction externalAction)
+            {
+                externalAction.LoginInProgress = false;
+            }
+            else if (_loginAction is CertificateLoginAction certificateAction)
+            {
+                certificateAction.Pin = null;
+            }
+
             await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
             return false;
         }
@@ -189,6 +292,12 @@ public class LoginLogic : IAsyncDisposable
         }
 
         RememberCredentials();
+        if (_loginAction is CertificateLoginAction { Pin: not null, UsePinCaching: true } pinAction)
+        {
+            pinAction.SelectedCertificate.Pin = pinAction.Pin;
+        }
+
+        _profile.IdentityProvider = _loginData.IdentityProvider;
         _loginAction.OnProcessingDone -= HandleProcessingDone;
         await _actionCenter.RemoveRequestAsync(_loginAction).ConfigureAwait(false);
         return true;

@@ -4,5 +4,10 @@ public enum UpdateClientState
 {
     Idle,
     Downloading,
-    Error
+    Error,
+
+    /// <summary>
+    /// Downloaded and handed to the installer.
+    /// </summary>
+    Ready
 }

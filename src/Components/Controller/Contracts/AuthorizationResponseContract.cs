@@ -21,4 +21,13 @@ public class AuthorizationResponseContract
 
     [JsonPropertyName("messageOfTheDay")]
     public string MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// Where a newer client can be downloaded; its file name holds its version.
+    /// </summary>
+    [JsonPropertyName("clientUpdateUrl")]
+    public string ClientUpdateUrl { get; set; }
+
+    [JsonPropertyName("forceClientUpdate")]
+    public bool ForceClientUpdate { get; set; }
 }

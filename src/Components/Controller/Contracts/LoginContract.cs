@@ -21,4 +21,20 @@ public class LoginContract
 
     [JsonPropertyName("otp")]
     public OnBoardingOtp Otp { get; set; }
+
+    /// <summary>
+    /// The external provider's token from the sign-in callback; without it the controller answers
+    /// 303 with the provider's sign-in link.
+    /// </summary>
+    [JsonPropertyName("samlResponse")]
+    public string SamlResponse { get; set; }
+
+    /// <summary>
+    /// Asks the external provider to sign in another user rather than reuse its session.
+    /// </summary>
+    [JsonPropertyName("switchUser")]
+    public bool SwitchUser { get; set; }
+
+    [JsonPropertyName("signedData")]
+    public SignedData SignedData { get; set; }
 }

@@ -14,8 +14,15 @@ public class ProviderNameObject
     public string Name { get; set; }
 
     /// <summary>
-    /// "Credentials" for a user name and password.
+    /// "Credentials" for a user name and password, "Saml" for an external provider, "Certificate"
+    /// for a certificate of the device.
     /// </summary>
     [JsonPropertyName("type")]
     public string Type { get; set; }
+
+    /// <summary>
+    /// For a certificate provider: a fresh challenge that the certificate's key signs.
+    /// </summary>
+    [JsonPropertyName("challenge")]
+    public string Challenge { get; set; }
 }

@@ -19,4 +19,9 @@ public class ExternalLoginAction : AuthenticationLoginAction
     public bool SwitchUser { get; set; }
 
     public Guid? LiveAppInstance { get; set; }
+
+    /// <summary>
+    /// The token of the sign-in callback, until the login logic takes it.
+    /// </summary>
+    public string? SamlResponse { get; set; }
 }

@@ -9,7 +9,7 @@ namespace Shared.Client.App;
 /// </summary>
 public class AppSettings
 {
-    [JsonPropertyName("updateClientData")]
+    [JsonPropertyName("updateClientData"), JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public UpdateClientData UpdateClientData { get; } = new();
 
     [JsonPropertyName("lastProfileSwitch")]

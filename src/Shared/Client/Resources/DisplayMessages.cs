@@ -9,6 +9,8 @@ public static class DisplayMessages
 
     public static string CertificateFailed => "Signing in with the certificate failed.";
 
+    public static string ClientUpdateFailed => "Downloading the client update failed.";
+
     public static string ControllerConnectionError => "The controller cannot be reached. Please check your network connection.";
 
     public static string InternalError => "An internal error occurred.";

@@ -81,6 +81,8 @@ public static class TokenParser
             Tokens = tokens,
             SiteEntitlements = tokens.Select(token => token.SiteEntitlements).ToList(),
             MessageOfTheDay = response.MessageOfTheDay,
+            ClientUpdateUrl = response.ClientUpdateUrl,
+            ForceClientUpdate = response.ForceClientUpdate,
             ClaimsToken = response.ClaimsToken == null ? null : ParseClaimsToken(response.ClaimsToken),
         };
     }

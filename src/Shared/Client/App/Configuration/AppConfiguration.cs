@@ -7,11 +7,13 @@ namespace Shared.Client.App.Configuration;
 /// </summary>
 public class AppConfiguration
 {
-    public AppConfiguration(ISettingsManager settingsManager, ISecureStorage secureStorage, IPlatformTools platformTools)
+    public AppConfiguration(ISettingsManager settingsManager, ISecureStorage secureStorage, IPlatformTools platformTools,
+        FileCertificateStore certificateStore)
     {
         SettingsManager = settingsManager;
         SecureStorage = secureStorage;
         PlatformTools = platformTools;
+        CertificateStore = certificateStore;
     }
 
     public ISettingsManager SettingsManager { get; }
@@ -19,4 +21,6 @@ public class AppConfiguration
     public ISecureStorage SecureStorage { get; }
 
     public IPlatformTools PlatformTools { get; }
+
+    public FileCertificateStore CertificateStore { get; }
 }

@@ -140,6 +140,34 @@ public class RestFetcher : IRestFetcher
         }
     }
 
+    /// <summary>
+    /// Writes the answer's body to filePath; a status that is not a success throws HttpException.
+    /// </summary>
+    public async Task DownloadAsync(string uri, string filePath)
+    {
+        HttpResponseMessage response;
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(_timeoutSeconds));
+            response = await _client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
+        }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException)
+        {
+            throw ToIOException(e);
+        }
+
+        using (response)
+        {
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new HttpException((int)response.StatusCode, $"{(int)response.StatusCode} {response.ReasonPhrase}", null);
+            }
+
+            await using var file = File.Create(filePath);
+            await response.Content.CopyToAsync(file).ConfigureAwait(false);
+        }
+    }
+
     public async Task UploadAsync(string uri, string filePath, AuthorizationHeader header)
     {
         await using var file = File.OpenRead(filePath);

@@ -2,6 +2,9 @@ using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +14,20 @@ public class LoginCertificateContractLogic : ContractLogicBase<LoginCertificateC
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Selects the certificate of the thumbprint and submits; the login logic asks for its PIN
+    /// when it needs one.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is not CertificateLoginAction action)
+        {
+            Log.Warn("No certificate login is pending.");
+            return null;
+        }
+
+        action.SetCertificateThumbprint(Contract.Thumbprint);
+        await action.SubmitWithLinksAsync().ConfigureAwait(false);
+        return null;
     }
 }

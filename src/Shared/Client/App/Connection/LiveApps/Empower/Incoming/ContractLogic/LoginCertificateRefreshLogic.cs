@@ -2,6 +2,9 @@ using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +14,19 @@ public class LoginCertificateRefreshLogic : ContractLogicBase<LoginCertificateCo
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// The login logic reads the certificates again and waits for a selection.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is not CertificateLoginAction action)
+        {
+            Log.Warn("No certificate login is pending.");
+            return null;
+        }
+
+        action.Refresh = true;
+        await action.SubmitWithLinksAsync().ConfigureAwait(false);
+        return null;
     }
 }

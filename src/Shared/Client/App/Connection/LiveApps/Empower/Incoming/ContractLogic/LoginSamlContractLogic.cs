@@ -2,6 +2,9 @@ using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -11,8 +14,22 @@ public class LoginSamlContractLogic : ContractLogicBase<LoginSamlContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Submits the pending external login action; the login logic sends the provider's sign-in
+    /// link to this UI instance.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is not ExternalLoginAction action)
+        {
+            Log.Warn("No external login is pending.");
+            return null;
+        }
+
+        action.SwitchUser = Contract.SwitchUser;
+        action.LiveAppInstance = Contract.LiveAppInstance;
+        action.LoginInProgress = true;
+        await action.SubmitWithLinksAsync().ConfigureAwait(false);
+        return null;
     }
 }

@@ -11,8 +11,13 @@ public class RespondClientUpdateContractLogic : ContractLogicBase<EmptyContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    /// <summary>
+    /// Downloads the offered update and hands it to the installer; the progress and any error
+    /// show in the update data of the current state.
+    /// </summary>
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        throw new NotImplementedException();
+        await statusProvider.StartUpdatingAsync().ConfigureAwait(false);
+        return null;
     }
 }

@@ -23,6 +23,24 @@ public class UiActionContract
     [JsonPropertyName("errorMessage")]
     public string ErrorMessage { get; set; }
 
+    /// <summary>
+    /// A certificate login's certificates: the name of each by its id (thumbprint), to select one.
+    /// </summary>
+    [JsonPropertyName("certificates"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public Dictionary<string, string> Certificates { get; set; }
+
+    /// <summary>
+    /// A certificate login asks for the PIN of the selected certificate.
+    /// </summary>
+    [JsonPropertyName("showPinUi")]
+    public bool ShowPinUi { get; set; }
+
+    /// <summary>
+    /// An external login waits for the browser's sign-in.
+    /// </summary>
+    [JsonPropertyName("loginInProgress")]
+    public bool LoginInProgress { get; set; }
+
     public static UiActionContract FromAction(IAction action)
     {
         var userAction = action as UserAction;
@@ -32,6 +50,9 @@ public class UiActionContract
             Type = userAction?.Type ?? action.PrintClassName(),
             Message = userAction?.Message,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
+            Certificates = (action as CertificateLoginAction)?.Certificates?.ToDictionary(certificate => certificate.Id, certificate => certificate.Name),
+            ShowPinUi = (action as CertificateLoginAction)?.ShowPinUi ?? false,
+            LoginInProgress = (action as ExternalLoginAction)?.LoginInProgress ?? false,
         };
     }
 }

@@ -1,4 +1,4 @@
-using System;
+using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
@@ -8,8 +8,22 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 /// </summary>
 public class UiControllerSettingsContract
 {
-    public static UiControllerSettingsContract FromControllerSettings(ControllerDefinedClientSettings settings)
+    [JsonPropertyName("keepMeSignedIn")]
+    public Toggle KeepMeSignedIn { get; set; }
+
+    [JsonPropertyName("samlAutoSignIn")]
+    public Toggle SamlAutoSignIn { get; set; }
+
+    [JsonPropertyName("autoStart")]
+    public Toggle AutoStart { get; set; }
+
+    /// <summary>
+    /// Without settings from the controller every toggle is Uninitialized.
+    /// </summary>
+    public static UiControllerSettingsContract FromControllerSettings(ControllerDefinedClientSettings settings) => new()
     {
-        throw new NotImplementedException();
-    }
+        KeepMeSignedIn = settings?.KeepMeSignedIn ?? Toggle.Uninitialized,
+        SamlAutoSignIn = settings?.SamlAutoSignIn ?? Toggle.Uninitialized,
+        AutoStart = settings?.AutoStart ?? Toggle.Uninitialized,
+    };
 }
