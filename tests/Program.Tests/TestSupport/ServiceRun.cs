@@ -111,6 +111,7 @@ public sealed class ServiceRun : IAsyncDisposable
             _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
             _rpc.AddLocalRpcMethod("currentState", new Action<CurrentStateContract>(state => _notifications.Writer.TryWrite(("currentState", state))));
             _rpc.AddLocalRpcMethod("shutdown", new Action(() => _notifications.Writer.TryWrite(("shutdown", null))));
+            _rpc.AddLocalRpcMethod("samlLink", new Action<string, Guid?>((url, _) => _notifications.Writer.TryWrite(("samlLink", url))));
             _rpc.StartListening();
         }
 
@@ -131,6 +132,21 @@ public sealed class ServiceRun : IAsyncDisposable
                 if (name == method)
                 {
                     return (T)value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The next currentState that matches, skipping others.
+        /// </summary>
+        public async Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> matches)
+        {
+            while (true)
+            {
+                CurrentStateContract state = await NextAsync<CurrentStateContract>("currentState");
+                if (matches(state))
+                {
+                    return state;
                 }
             }
         }
