@@ -59,17 +59,7 @@ public sealed class SignedInRun : IAsyncDisposable
     /// <summary>
     /// The first currentState from now on for which the condition holds.
     /// </summary>
-    public async Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> condition)
-    {
-        while (true)
-        {
-            CurrentStateContract state = await Ui.NextAsync<CurrentStateContract>("currentState");
-            if (condition(state))
-            {
-                return state;
-            }
-        }
-    }
+    public Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> condition) => Ui.NextStateAsync(condition);
 
     public async ValueTask DisposeAsync()
     {
