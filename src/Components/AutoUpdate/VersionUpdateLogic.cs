@@ -69,7 +69,7 @@ public class VersionUpdateLogic(string dataFolder, ICertificateProvider certific
         try
         {
             Directory.CreateDirectory(_folder);
-            using var fetcher = new RestFetcher(uri, _caCertificate, timeoutSeconds, null, 1);
+            using var fetcher = new RestFetcher(uri, _caCertificate, timeoutSeconds, () => null, 1);
             await fetcher.DownloadAsync(uri.PathAndQuery, path).ConfigureAwait(false);
         }
         catch (Exception e) when (e is IOException or HttpException or UnauthorizedAccessException)

@@ -24,6 +24,12 @@ public class UiActionContract
     public string ErrorMessage { get; set; }
 
     /// <summary>
+    /// 402 for the licence error; 0 otherwise.
+    /// </summary>
+    [JsonPropertyName("errorCode")]
+    public int ErrorCode { get; set; }
+
+    /// <summary>
     /// A certificate login's certificates: the name of each by its id (thumbprint), to select one.
     /// </summary>
     [JsonPropertyName("certificates"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
@@ -50,6 +56,7 @@ public class UiActionContract
             Type = userAction?.Type ?? action.PrintClassName(),
             Message = userAction?.Message,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
+            ErrorCode = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Code ?? 0,
             Certificates = (action as CertificateLoginAction)?.Certificates?.ToDictionary(certificate => certificate.Id, certificate => certificate.Name),
             ShowPinUi = (action as CertificateLoginAction)?.ShowPinUi ?? false,
             LoginInProgress = (action as ExternalLoginAction)?.LoginInProgress ?? false,
