@@ -8,7 +8,8 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// <summary>
 /// Sign-in with a certificate from the device's store (not the certificate store
 /// Shared.Client.Logic.Provider.CertificateProvider): its key signs the challenge of the
-/// controller's provider description, which is used once.
+/// controller's provider description (ControllerCoreApi.GetClaimsToken fetches it), which is used
+/// once.
 /// </summary>
 public class CertificateProvider(string name) : IdentityProvider(name)
 {

@@ -30,7 +30,7 @@ public class IdentityProvider(string name)
         {
             "Credentials" => new CredentialProvider(providerNameObject.Name),
             "Saml" => new SamlProvider(providerNameObject.Name),
-            "Certificate" => new CertificateProvider(providerNameObject.Name) { Challenge = providerNameObject.Challenge },
+            "Certificate" => new CertificateProvider(providerNameObject.Name),
             _ => throw new ProviderNotSupportedException($"Identity provider '{providerNameObject.Name}' of type '{providerNameObject.Type}' is not supported"),
         };
 

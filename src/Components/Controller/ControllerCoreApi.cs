@@ -90,8 +90,19 @@ public class ControllerCoreApi
     public List<DeviceScriptFileContract> DownloadScripts(ClaimsToken claimsToken, IEnumerable<string> scriptsToDownload) =>
         _fetcher.DownloadScripts(claimsToken, scriptsToDownload);
 
-    public AuthenticationData GetClaimsToken(IdentityProvider provider, DeviceInfo deviceInfo, ClaimsToken claimsToken, string onBoardingCookie) =>
-        _fetcher.GetClaimsToken(provider, deviceInfo, claimsToken, onBoardingCookie);
+    /// <summary>
+    /// A certificate provider whose challenge is used signs a fresh one from the provider's
+    /// description, as a renewal needs.
+    /// </summary>
+    public AuthenticationData GetClaimsToken(IdentityProvider provider, DeviceInfo deviceInfo, ClaimsToken claimsToken, string onBoardingCookie)
+    {
+        if (provider is IdentityProviders.CertificateProvider { Challenge: null } certificateProvider)
+        {
+            certificateProvider.Challenge = _fetcher.GetProviderByName(provider.Name).Challenge;
+        }
+
+        return _fetcher.GetClaimsToken(provider, deviceInfo, claimsToken, onBoardingCookie);
+    }
 
     public AuthorizationData Authorize(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken) =>
         _fetcher.Authorize(claimsToken, deviceClaimsToken);
