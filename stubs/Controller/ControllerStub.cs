@@ -68,6 +68,22 @@ public sealed partial class ControllerStub : IDisposable
             Console.WriteLine(controller.ProfileUrlOf(provider.Name));
         }
 
+        Console.CancelKeyPress += (_, _) => Environment.Exit(0);
+        // "stop" and "start" on the standard input stop and resume serving, with the same CA.
+        while (Console.ReadLine() is { } line)
+        {
+            if (line.Trim() == "stop")
+            {
+                controller.StopListening();
+                Console.WriteLine("Stopped.");
+            }
+            else if (line.Trim() == "start")
+            {
+                controller.Listen(controller.Port);
+                Console.WriteLine($"Listening on 127.0.0.1:{controller.Port}.");
+            }
+        }
+
         controller._app.WaitForShutdown();
         return 0;
     }
@@ -89,6 +105,16 @@ public sealed partial class ControllerStub : IDisposable
         controller.Listen(port);
         return controller;
     }
+
+    public void StopListening()
+    {
+        _app.StopAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Serves again on the same port after StopListening.
+    /// </summary>
+    public void Listen() => Listen(Port);
 
     private void Listen(int port)
     {
@@ -211,6 +237,8 @@ public sealed partial class ControllerStub : IDisposable
             PasswordWarning = user.PasswordExpiresInDays is { } days
                 ? new PasswordWarningContract { Message = $"Your password expires in {days} day(s).", Expires = DateTime.UtcNow.AddDays(days) }
                 : null,
+            InactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            NetworkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
         });
     }
 
@@ -241,6 +269,7 @@ public sealed partial class ControllerStub : IDisposable
                 Entitlements = site.Entitlements,
             })).ToList(),
             MessageOfTheDay = _config.MessageOfTheDay,
+            TrustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
             ClientUpdateUrl = _config.ClientUpdatePackage == null ? null : $"https://127.0.0.1:{Port}/client-update/{Path.GetFileName(_config.ClientUpdatePackage)}",
             ForceClientUpdate = _config.ForceClientUpdate,
         });

@@ -1,7 +1,6 @@
 using Shared.Client.App;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Debug;
@@ -13,11 +12,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 /// <summary>
 /// Client updates offered by the controller: download and hand-over to the installer. An update
 /// is pending when the file name of its URL holds a newer version than the running one; the
-/// download trusts the CA of the controller that offered it and lands in the data folder's
-/// "updates". A forced update starts at once.
+/// download trusts the CA of the controller that offered it (SessionVersionUpdateLogic tells it)
+/// and lands in the data folder's "updates". A forced update starts at once.
 /// </summary>
-public class VersionUpdateLogic(string dataFolder, ICertificateProvider certificateProvider, PackageInstaller installer,
-    int timeoutSeconds) : IVersionUpdateLogic
+public class VersionUpdateLogic(string dataFolder, PackageInstaller installer, int timeoutSeconds) : IVersionUpdateLogic
 {
     private readonly string _folder = Path.Combine(dataFolder, "updates");
     private string _url;
@@ -25,7 +23,9 @@ public class VersionUpdateLogic(string dataFolder, ICertificateProvider certific
 
     public event Func<UpdateClientResult, Task> UpdateStateChangedAsync;
 
-    public async Task<bool> TriggerVersionUpdateAsync(string url, bool force)
+    public Task<bool> TriggerVersionUpdateAsync(string url, bool force) => TriggerVersionUpdateAsync(url, force, null);
+
+    public async Task<bool> TriggerVersionUpdateAsync(string url, bool force, string caCertificate)
     {
         ApplicationVersion version = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) ? ApplicationVersion.Find(Path.GetFileName(uri.AbsolutePath)) : null;
         if (version == null)
@@ -48,7 +48,7 @@ public class VersionUpdateLogic(string dataFolder, ICertificateProvider certific
 
         Log.Info($"Client update {version} is offered; running {current}.");
         _url = url;
-        _caCertificate = certificateProvider.CaCertificate;
+        _caCertificate = caCertificate;
         await RaiseAsync(UpdateClientState.Idle).ConfigureAwait(false);
         return !force || (await StartUpdatingAsync().ConfigureAwait(false)).success;
     }
@@ -69,7 +69,8 @@ public class VersionUpdateLogic(string dataFolder, ICertificateProvider certific
         try
         {
             Directory.CreateDirectory(_folder);
-            using var fetcher = new RestFetcher(uri, _caCertificate, timeoutSeconds, () => null, 1);
+            using var fetcher = new RestFetcher(uri, _caCertificate ?? throw new IOException("The CA of the controller that offered it is unknown."),
+                timeoutSeconds, () => null, 1);
             await fetcher.DownloadAsync(uri.PathAndQuery, path).ConfigureAwait(false);
         }
         catch (Exception e) when (e is IOException or HttpException or UnauthorizedAccessException)

@@ -44,12 +44,12 @@ public sealed class ControllerSignIn : IAsyncDisposable
     /// </summary>
     public async Task<UiActionContract> LoginActionAsync(Func<UiActionContract, bool> matches)
     {
-        CurrentStateContract state = await Ui.NextStateAsync(state => state.PendingActions.Exists(action => action.Type.EndsWith("LoginAction") && matches(action)));
+        CurrentStateContract state = await Ui.StateAsync(state => state.PendingActions.Exists(action => action.Type.EndsWith("LoginAction") && matches(action)));
         return state.PendingActions.Find(action => action.Type.EndsWith("LoginAction"));
     }
 
     public async Task<string> SignedInUserAsync() =>
-        (await Ui.NextStateAsync(state => state.SessionDetails?.Username != null)).SessionDetails.Username;
+        (await Ui.StateAsync(state => state.SessionDetails?.Username != null)).SessionDetails.Username;
 
     public async ValueTask DisposeAsync()
     {

@@ -59,7 +59,17 @@ public sealed class SignedInRun : IAsyncDisposable
     /// <summary>
     /// The first currentState from now on for which the condition holds.
     /// </summary>
-    public Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> condition) => Ui.NextStateAsync(condition);
+    public async Task<CurrentStateContract> NextStateAsync(Func<CurrentStateContract, bool> condition)
+    {
+        while (true)
+        {
+            CurrentStateContract state = await Ui.NextAsync<CurrentStateContract>("currentState");
+            if (condition(state))
+            {
+                return state;
+            }
+        }
+    }
 
     public async ValueTask DisposeAsync()
     {

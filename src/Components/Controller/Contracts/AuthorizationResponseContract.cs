@@ -23,6 +23,12 @@ public class AuthorizationResponseContract
     public string MessageOfTheDay { get; set; }
 
     /// <summary>
+    /// While a network interface has this DNS suffix, the device is on a trusted network.
+    /// </summary>
+    [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
+
+    /// <summary>
     /// Where a newer client can be downloaded; its file name holds its version.
     /// </summary>
     [JsonPropertyName("clientUpdateUrl")]
