@@ -4,6 +4,7 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
@@ -34,15 +35,19 @@ public class ConnectedLogicFactory
     private readonly ActionCenter _actionCenter;
     private readonly ISystemInformationProvider _systemInformationProvider;
     private readonly ClientType _clientType;
+    private readonly IDeviceClaimsTokenConsumer _deviceClaimsTokenConsumer;
+    private readonly LogPackageHandler _logPackageHandler;
     private readonly string _driverHost;
     private readonly int _driverPort;
+    private VpnDriverClient _vpnDriver;
 
     /// <summary>
     /// The controller API and the action center are the session's own; driverHost and driverPort
     /// are the driver service's (the settings' driverHost and driverPort).
     /// </summary>
     public ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider, ControllerApi controllerApi,
-        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, ClientType clientType, string driverHost, int driverPort)
+        ActionCenter actionCenter, ISystemInformationProvider systemInformationProvider, ClientType clientType,
+        IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer, LogPackageHandler logPackageHandler, string driverHost, int driverPort)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
@@ -50,6 +55,8 @@ public class ConnectedLogicFactory
         _actionCenter = actionCenter;
         _systemInformationProvider = systemInformationProvider;
         _clientType = clientType;
+        _deviceClaimsTokenConsumer = deviceClaimsTokenConsumer;
+        _logPackageHandler = logPackageHandler;
         _driverHost = driverHost;
         _driverPort = driverPort;
     }
@@ -70,30 +77,34 @@ public class ConnectedLogicFactory
     }
 
     /// <summary>
-    /// Each session has a link of its own to the driver.
+    /// Each session has a link of its own to the driver; the sites' control channels go over it.
     /// </summary>
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
     {
-        VpnDriverClient vpnDriver = new(new VpnDriverCommunication(new TcpTextCommunicationFactory(_driverHost, _driverPort)));
-        return new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive),
+        _vpnDriver = new(new VpnDriverCommunication(new TcpTextCommunicationFactory(_driverHost, _driverPort)));
+        return new VpnDriverLogic(_vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive),
             siteStatusProvider, _certificateProvider);
     }
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
     {
-        return new UserActionLifeCycleLogic(_actionCenter);
+        return new UserActionLifeCycleLogic(_actionCenter, _controllerApi, loginData.IdentityProvider);
     }
 
+    /// <summary>
+    /// After the driver logic, whose link carries the gateways' control channels.
+    /// </summary>
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider)
     {
-        return new SitesLogic(siteStatusProvider);
+        return new SitesLogic(siteStatusProvider, new GatewayLogicFactory(new VpnDriverControlChannelFactory(_vpnDriver), tokenProvider,
+            _deviceClaimsTokenConsumer, siteStatusProvider, userActionLifeCycleLogic, _logPackageHandler));
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,
         UserActionLifeCycleLogic userActionLifeCycleLogic)
     {
-        return new ClientAppLogic();
+        return new ClientAppLogic(sitesLogic, _actionCenter);
     }
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,

@@ -46,7 +46,7 @@ public class SessionLogicFactory(
             deviceClaimsHandler,
             new LoginLogicFactory(profile, actionCenter, controllerLoginApi, appConfig),
             new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider,
-                statusProvider.AppSettings.ClientType, driverHost, driverPort),
+                statusProvider.AppSettings.ClientType, deviceClaimsHandler, statusProvider.LogPackageHandler, driverHost, driverPort),
             appConfig,
             new SessionVersionUpdateLogic(versionUpdateLogic, certificateProvider),
             statusProvider,

@@ -17,6 +17,8 @@ public class TokenProvider : ITokenProvider
     public event Action<ClaimsToken> OnClaimsTokenUpdated;
     public event Action OnClaimsTokenExpired;
     public event Func<AuthorizationData, Task> OnEntitlementTokensUpdated;
+    public event Action OnGatewaysUpdated;
+    public event Action<string, string, string> OnSendLogs;
 
     public ClaimsToken ClaimsToken
     {
@@ -73,7 +75,12 @@ public class TokenProvider : ITokenProvider
 
     public (string, string, string, string) SendLogs
     {
-        set => throw new NotImplementedException();
+        set
+        {
+            (string debugName, string id, string hostname, string archivePath) = value;
+            Log.Info($"Log package '{archivePath}' for '{id}' at '{hostname}' from '{debugName}' to upload.");
+            OnSendLogs?.Invoke(id, hostname, archivePath);
+        }
     }
 
     private async Task NotifyEntitlementTokensUpdatedAsync(AuthorizationData authorizationData)
@@ -91,9 +98,28 @@ public class TokenProvider : ITokenProvider
     public EntitlementToken GetEntitlementToken(string siteId) =>
         _authorizationData?.Tokens.Find(token => token.SiteInfo?.Name == siteId);
 
-    public void UpdateTokenId(string tokenId, int timeLeft) => throw new NotImplementedException();
+    /// <summary>
+    /// The claims or entitlement token of that id is Expiring when it ends later, Expired when it
+    /// ends now, so that it is renewed.
+    /// </summary>
+    public void UpdateTokenId(string tokenId, int timeLeft)
+    {
+        TokenValidity validity = timeLeft > 0 ? TokenValidity.Expiring : TokenValidity.Expired;
+        if (tokenId != null && tokenId == _claimsToken?.Info?.TokenId)
+        {
+            ClaimsTokenValidity = validity;
+        }
+        else if (tokenId != null && _authorizationData?.Tokens.Any(token => token.TokenId == tokenId) == true)
+        {
+            EntitlementTokensValidity = validity;
+        }
+        else
+        {
+            Log.Info($"No token with id '{tokenId}' to update.");
+        }
+    }
 
-    public void GatewaysUpdated() => throw new NotImplementedException();
+    public void GatewaysUpdated() => OnGatewaysUpdated?.Invoke();
 
     public void CleanUp()
     {

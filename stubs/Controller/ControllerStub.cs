@@ -2,9 +2,10 @@
 // (ControllerFetcher's paths). It is not rebuilt; it does the real work from its config file:
 // users and passwords of its identity providers, a licensed-user limit, and the sites that each
 // user's policies entitle them to. Its CA, made at start, signs its server certificate, the
-// clients' VPN certificates and (RS256) the claims and entitlement tokens. It also plays the
-// external identity provider (a sign-in page, ControllerStub.SignIn.cs) and checks certificate
-// sign-ins, and serves a client update package when its config names one.
+// clients' VPN certificates and (RS256) the claims and entitlement tokens. Log packages that
+// clients upload are stored in LogsFolder. It also plays the external identity provider (a
+// sign-in page, ControllerStub.SignIn.cs) and checks certificate sign-ins, and serves a client
+// update package when its config names one.
 using System.Buffers.Binary;
 using System.Net;
 using System.Text;
@@ -35,6 +36,11 @@ public sealed partial class ControllerStub : IDisposable
     }
 
     public int Port { get; private set; }
+
+    /// <summary>
+    /// Where uploaded log packages are stored, as ID.zip: controller-PORT-logs in the temp folder.
+    /// </summary>
+    public string LogsFolder => Path.Combine(Path.GetTempPath(), $"controller-{Port}-logs");
 
     /// <summary>
     /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
@@ -69,7 +75,8 @@ public sealed partial class ControllerStub : IDisposable
         }
 
         Console.CancelKeyPress += (_, _) => Environment.Exit(0);
-        // "stop" and "start" on the standard input stop and resume serving, with the same CA.
+        // "stop" and "start" on the standard input stop and resume serving, with the same CA;
+        // "approve USER" approves the user's waiting push.
         while (Console.ReadLine() is { } line)
         {
             if (line.Trim() == "stop")
@@ -81,6 +88,10 @@ public sealed partial class ControllerStub : IDisposable
             {
                 controller.Listen(controller.Port);
                 Console.WriteLine($"Listening on 127.0.0.1:{controller.Port}.");
+            }
+            else if (line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is ["approve", var username])
+            {
+                Console.WriteLine(controller.ApprovePush(username) ? $"Push of {username} approved." : $"No push of {username} is waiting.");
             }
         }
 
@@ -150,6 +161,13 @@ public sealed partial class ControllerStub : IDisposable
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
+        _app.MapPost("/logs/{id}", async (HttpRequest request, string id, string hostname) =>
+        {
+            using var package = new MemoryStream();
+            await request.Body.CopyToAsync(package);
+            return WithClaims(request, claims => StoreLogs(claims, Path.GetFileName(id), hostname, package.ToArray()));
+        });
+        MapSecondFactor();
         MapExternalSignIn();
         _app.MapGet("/client-update/{file}", (string file) =>
             file == Path.GetFileName(_config.ClientUpdatePackage) && File.Exists(_config.ClientUpdatePackage)
@@ -184,12 +202,12 @@ public sealed partial class ControllerStub : IDisposable
 
     /// <summary>
     /// The user's sites and, per site, the entitlements that one of the user's policies grants,
-    /// each with only those policies.
+    /// each with only those policies, and its apps.
     /// </summary>
     private List<(SiteConfig Site, List<Entitlement> Entitlements)> SitesOf(UserConfig user) =>
         _config.Sites
             .Select(site => (site, site.Entitlements
-                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList() })
+                .Select(entitlement => new Entitlement { PolicyNames = entitlement.PolicyNames.Intersect(user.Policies).ToList(), Apps = entitlement.Apps })
                 .Where(entitlement => entitlement.PolicyNames.Count > 0)
                 .ToList()))
             .Where(site => site.Item2.Count > 0)
@@ -228,9 +246,15 @@ public sealed partial class ControllerStub : IDisposable
             return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
         }
 
+        return SecondFactorRequired(user, login.OnBoardingCookie) ?? Authenticated(user, null);
+    }
+
+    private IResult Authenticated(UserConfig user, string onBoardingCookie)
+    {
         var sites = SitesOf(user).Select(site => site.Site).ToList();
         return Json(new AuthenticationResponseContract
         {
+            OnBoardingCookie = onBoardingCookie,
             ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
             DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
             DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
@@ -262,6 +286,7 @@ public sealed partial class ControllerStub : IDisposable
             {
                 Username = claims.Username,
                 DistinguishedName = claims.DistinguishedName,
+                TokenId = Guid.NewGuid().ToString(),
                 IssuedAt = Seconds(now),
                 Expires = Seconds(now.AddMinutes(_config.EntitlementTokenMinutes)),
                 Site = site.Site,
@@ -288,6 +313,15 @@ public sealed partial class ControllerStub : IDisposable
         return new IPAddress(bytes).ToString();
     }
 
+    private IResult StoreLogs(ClaimsTokenInfo claims, string id, string hostname, byte[] package)
+    {
+        Directory.CreateDirectory(LogsFolder);
+        var path = Path.Combine(LogsFolder, $"{id}.zip");
+        File.WriteAllBytes(path, package);
+        Console.WriteLine($"Stored the log package of '{claims.Username}' for '{id}' (host name '{hostname}'), {package.Length} bytes, at {path}");
+        return Json(new { });
+    }
+
     private IResult Logout(ClaimsTokenInfo claims)
     {
         lock (_licensedUsers)
@@ -303,7 +337,10 @@ public sealed partial class ControllerStub : IDisposable
     /// Answers with 401 unless the bearer value (base64 of an AuthTokenContract's JSON) holds a
     /// claims token this controller signed, unexpired, not logged out, of a user it still has.
     /// </summary>
-    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer)
+    private IResult WithClaims(HttpRequest request, Func<ClaimsTokenInfo, IResult> answer) =>
+        ClaimsOf(request) is { } claims ? answer(claims) : Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
+
+    private ClaimsTokenInfo ClaimsOf(HttpRequest request)
     {
         ClaimsTokenInfo claims = null;
         string header = request.Headers.Authorization;
@@ -321,13 +358,10 @@ public sealed partial class ControllerStub : IDisposable
 
         lock (_licensedUsers)
         {
-            if (claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null)
-            {
-                return Error(StatusCodes.Status401Unauthorized, "The claims token is missing, invalid or expired.");
-            }
+            return claims == null || claims.Expires < Seconds(DateTimeOffset.UtcNow) || _revokedTokenIds.Contains(claims.TokenId) || FindUser(claims.Username) == null
+                ? null
+                : claims;
         }
-
-        return answer(claims);
     }
 
     public void Dispose()

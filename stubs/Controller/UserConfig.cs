@@ -29,6 +29,12 @@ public class UserConfig
     public int? PasswordExpiresInDays { get; set; }
 
     /// <summary>
+    /// When set, the name of the second-factor provider that signing in on a new device needs.
+    /// </summary>
+    [JsonPropertyName("mfaProvider")]
+    public string MfaProvider { get; set; }
+
+    /// <summary>
     /// For a user of a certificate provider: the PIN that protects the key of the certificate
     /// written for them; none when null.
     /// </summary>

@@ -20,31 +20,31 @@ public class CertificateSignInTests
         await using var signIn = await ControllerSignIn.StartAsync("smartcard");
         UiActionContract action = await signIn.LoginActionAsync(action => action.Certificates?.Count == 2);
 
-        await signIn.Ui.InvokeAsync<object>("loginCertificate", ThumbprintOf(action, "frank"));
+        await signIn.Ui.InvokeAsync<object>("loginCertificate", ThumbprintOf(action, "judy"));
 
-        Assert.Equal("frank", await signIn.SignedInUserAsync());
+        Assert.Equal("judy", await signIn.SignedInUserAsync());
     }
 
     [Fact]
     public async Task PinIsAskedForCanBeWithdrawnAndAWrongOneIsRefused()
     {
         await using var signIn = await ControllerSignIn.StartAsync("smartcard");
-        string erin = ThumbprintOf(await signIn.LoginActionAsync(action => action.Certificates?.Count == 2), "erin");
+        string ivan = ThumbprintOf(await signIn.LoginActionAsync(action => action.Certificates?.Count == 2), "ivan");
 
-        await signIn.Ui.InvokeAsync<object>("loginCertificate", erin);
+        await signIn.Ui.InvokeAsync<object>("loginCertificate", ivan);
         await signIn.LoginActionAsync(action => action.ShowPinUi);
         await signIn.Ui.InvokeAsync<object>("loginCertificatePinCancel");
         await signIn.LoginActionAsync(action => !action.ShowPinUi);
 
-        await signIn.Ui.InvokeAsync<object>("loginCertificate", erin);
+        await signIn.Ui.InvokeAsync<object>("loginCertificate", ivan);
         await signIn.LoginActionAsync(action => action.ShowPinUi);
         await signIn.Ui.InvokeAsync<object>("loginCertificatePin", "0000");
         Assert.Contains("PIN", (await signIn.LoginActionAsync(action => action.ErrorMessage != null)).ErrorMessage);
 
-        await signIn.Ui.InvokeAsync<object>("loginCertificate", erin);
+        await signIn.Ui.InvokeAsync<object>("loginCertificate", ivan);
         await signIn.LoginActionAsync(action => action.ShowPinUi);
         await signIn.Ui.InvokeAsync<object>("loginCertificatePin", "1234");
-        Assert.Equal("erin", await signIn.SignedInUserAsync());
+        Assert.Equal("ivan", await signIn.SignedInUserAsync());
     }
 
     [Fact]
@@ -69,10 +69,10 @@ public class CertificateSignInTests
         }
 
         var store = new FileCertificateStore(dataFolder);
-        store.ReadCertificates().Single(certificate => certificate.Name.StartsWith("CN=erin,")).Pin = new NetworkCredential("", "1234").SecurePassword;
+        store.ReadCertificates().Single(certificate => certificate.Name.StartsWith("CN=ivan,")).Pin = new NetworkCredential("", "1234").SecurePassword;
         var provider = new CertificateProvider("smartcard")
         {
-            SecureCertificate = store.ReadCertificates().Single(certificate => certificate.Name.StartsWith("CN=erin,")),
+            SecureCertificate = store.ReadCertificates().Single(certificate => certificate.Name.StartsWith("CN=ivan,")),
             Challenge = "challenge",
         };
 

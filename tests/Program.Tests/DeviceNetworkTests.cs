@@ -43,7 +43,7 @@ public class DeviceNetworkTests
         using DriverTestSession session = new();
         var network = new GivenNetwork();
         session.Tokens.AuthorizationData.TrustedNetworkCheckDnsSuffix = "corp.test";
-        var factory = new ConnectedLogicFactory(session.Tokens, session.Certificates, null, null, network, ClientType.Desktop, "127.0.0.1", 0);
+        var factory = new ConnectedLogicFactory(session.Tokens, session.Certificates, null, null, network, ClientType.Desktop, null, null, "127.0.0.1", 0);
         using IDeviceNetworkLogic logic = factory.CreateDeviceNetworkLogic(session.SiteStatusProvider);
         int suspended = 0, resumed = 0, addressChanges = 0;
         logic.OnSuspendAsync += () => Task.FromResult(++suspended);
@@ -64,6 +64,6 @@ public class DeviceNetworkTests
         Assert.Equal((1, 1, 1), (suspended, resumed, addressChanges));
 
         Assert.IsType<NullDeviceNetworkLogic>(
-            new ConnectedLogicFactory(session.Tokens, null, null, null, network, ClientType.Web, "127.0.0.1", 0).CreateDeviceNetworkLogic(session.SiteStatusProvider));
+            new ConnectedLogicFactory(session.Tokens, null, null, null, network, ClientType.Web, null, null, "127.0.0.1", 0).CreateDeviceNetworkLogic(session.SiteStatusProvider));
     }
 }

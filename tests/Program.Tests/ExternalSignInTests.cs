@@ -22,14 +22,14 @@ public class ExternalSignInTests
             AllowAutoRedirect = false,
             ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
         });
-        using var signedIn = await browser.PostAsync(link, new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "dave" }));
+        using var signedIn = await browser.PostAsync(link, new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "heidi" }));
         string callback = signedIn.Headers.Location!.ToString();
 
         await signIn.Ui.InvokeAsync<object>("setMimeUrl", callback.Replace("samlResponse=", "samlResponse=x"), false);
         Assert.Equal(DisplayMessages.SamlFailed, (await signIn.LoginActionAsync(action => action.ErrorMessage != null)).ErrorMessage);
 
         await signIn.Ui.InvokeAsync<object>("setMimeUrl", callback, false);
-        Assert.Equal("dave", await signIn.SignedInUserAsync());
+        Assert.Equal("heidi", await signIn.SignedInUserAsync());
     }
 
     [Fact]

@@ -6,8 +6,8 @@ using Shared.Extensions;
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 
 /// <summary>
-/// A pending action as the UI shows it. Login actions have no id, type or message of their own:
-/// their type is their class name.
+/// A pending action as the UI shows it. Login actions have no id or type of their own: their type
+/// is their class name, and only a second factor's has a message, the controller's.
 /// </summary>
 public class UiActionContract
 {
@@ -28,6 +28,13 @@ public class UiActionContract
     /// </summary>
     [JsonPropertyName("errorCode")]
     public int ErrorCode { get; set; }
+
+    /// <summary>
+    /// What the controller's OTP initialization gave a one-time-password prompt: a new secret to
+    /// enrol, a RADIUS challenge's message, a push's timeout or a FIDO2 challenge.
+    /// </summary>
+    [JsonPropertyName("seed")]
+    public object Seed { get; set; }
 
     /// <summary>
     /// A certificate login's certificates: the name of each by its id (thumbprint), to select one.
@@ -54,9 +61,12 @@ public class UiActionContract
         {
             Id = (action as IUserAction)?.Id,
             Type = userAction?.Type ?? action.PrintClassName(),
-            Message = userAction?.Message,
+            Message = userAction?.Message ?? (action as LoginMfaAction)?.OtpMessage,
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
             ErrorCode = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Code ?? 0,
+            Seed = (action as OtpAction)?.Seed ?? (action as LoginMfaAction)?.Seed,
+
+    /// <summary>
             Certificates = (action as CertificateLoginAction)?.Certificates?.ToDictionary(certificate => certificate.Id, certificate => certificate.Name),
             ShowPinUi = (action as CertificateLoginAction)?.ShowPinUi ?? false,
             LoginInProgress = (action as ExternalLoginAction)?.LoginInProgress ?? false,
