@@ -1,9 +1,13 @@
 using System.Net;
 using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Program.Tests.TestSupport;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Proxy;
+using Stubs;
 using Stubs.Controller;
 using Xunit;
 
@@ -57,6 +61,40 @@ public class CertificateSignInTests
         await signIn.Ui.InvokeAsync<object>("loginCertificateRefresh");
 
         await signIn.LoginActionAsync(action => action.Certificates?.Count == 2);
+    }
+
+    [Theory]
+    [InlineData("judy", null, "enterPasswordCertificate")]
+    [InlineData("ivan", "1234", "enterPasswordCertificatePin")]
+    public async Task GatewaysPasswordRemedyIsAnsweredWithTheCertificatesSignature(string user, string pin, string type)
+    {
+        using var gateway = new GatewayStub(0);
+        using var driver = new DriverStub(0, new ProxyVpnDevice(null, "127.0.0.1"));
+        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
+        JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
+        config["sites"]![0]!["gateways"] = JsonNode.Parse($$"""[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}]""");
+        File.WriteAllText(configPath, config.ToJsonString());
+        await using var signIn = await ControllerSignIn.StartAsync("smartcard", configPath, driverPort: driver.Port);
+        _ = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(signIn.Controller.Port));
+        await signIn.Ui.InvokeAsync<object>("loginCertificate", ThumbprintOf(await signIn.LoginActionAsync(action => action.Certificates?.Count == 2), user));
+        if (pin != null)
+        {
+            await signIn.LoginActionAsync(action => action.ShowPinUi);
+            await signIn.Ui.InvokeAsync<object>("loginCertificatePin", pin);
+        }
+
+        await signIn.Ui.StateAsync(state => state.SessionDetails?.Sites.FirstOrDefault()?.Status == "up");
+        gateway.Send(JsonSerializer.Serialize(new
+        {
+            jsonrpc = "2.0",
+            method = "password-authentication",
+            @params = new { type = "password-authentication", message = "Sign again.", claimSuffix = "password", actionIdentifier = "p1" },
+        }));
+        await signIn.Ui.StateAsync(state => state.PendingActions.Exists(action => action.Id == "p1" && action.Type == type));
+
+        await signIn.Ui.InvokeAsync<object>("respondEnterPasswordCertificate", pin == null ? ["p1"] : ["p1", pin]);
+
+        await signIn.Ui.StateAsync(state => !state.PendingActions.Exists(action => action.Id == "p1"));
     }
 
     [Fact]

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Security;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
@@ -11,6 +14,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Fido2;
 
@@ -67,6 +71,8 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         {
             RemedyDisplayMessage => new DisplayMessageAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId),
             RemedyReason reason => new ReasonAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, reason.RemedyProperties),
+            RemedyEnterPassword password when identityProvider is CertificateProvider { SecureCertificate: { } certificate } =>
+                CreateCertificateAction(password, certificate),
             RemedyEnterPassword password => new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, password.RemedyProperties),
             RemedyOtp otp => CreateOtpAction(otp),
             _ => null,
@@ -76,6 +82,21 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         {
             await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// The signed-in certificate answers with its signature of a fresh challenge, asking for the
+    /// PIN when its key needs one and none is cached.
+    /// </summary>
+    private Ui.ProviderActions.UserAction CreateCertificateAction(RemedyEnterPassword remedy, SecureCertificate certificate)
+    {
+        SignedData Sign(SecureString pin) => certificate.Sign(remedyActionHandler.FetchIdentityProviderByName(identityProvider.Name).Challenge, pin);
+
+        return certificate.RequiresPin && certificate.Pin == null
+            ? new EnterPasswordCertificatePinAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, remedy.RemedyProperties,
+                pin => Sign(new NetworkCredential(string.Empty, pin).SecurePassword))
+            : new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, remedy.RemedyProperties,
+                () => Sign(certificate.Pin));
     }
 
     private OtpAction? CreateOtpAction(RemedyOtp remedy)
@@ -156,6 +177,11 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         try
         {
             return await check().ConfigureAwait(false);
+        }
+        catch (System.Security.Cryptography.CryptographicException e)
+        {
+            // A certificate's key that the PIN does not open.
+            return new ErrorMessage(e.Message);
         }
         catch (Exception e)
         {

@@ -25,10 +25,11 @@ public sealed class ControllerSignIn : IAsyncDisposable
 
     public string CertificateFolder => Path.Combine(Run.DataFolder, "certificates");
 
-    public static async Task<ControllerSignIn> StartAsync(string identityProvider, string configPath = null, bool writeCertificates = true)
+    public static async Task<ControllerSignIn> StartAsync(string identityProvider, string configPath = null, bool writeCertificates = true,
+        int? driverPort = null)
     {
         var controller = ControllerStub.Start(0, configPath);
-        ServiceRun run = await ServiceRun.StartAsync();
+        ServiceRun run = await ServiceRun.StartAsync(driverPort: driverPort);
         var signIn = new ControllerSignIn(controller, run, await run.ConnectAsync());
         if (writeCertificates)
         {

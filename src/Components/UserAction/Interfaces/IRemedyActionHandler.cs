@@ -1,3 +1,4 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -15,6 +16,11 @@ public interface IRemedyActionHandler
     Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled);
 
     bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage);
+
+    /// <summary>
+    /// A certificate provider's description carries a fresh challenge to sign.
+    /// </summary>
+    ProviderNameObject FetchIdentityProviderByName(string name);
 
     /// <summary>
     /// The untrusted claims of the next authorizations carry the reason.
