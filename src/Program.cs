@@ -57,7 +57,7 @@ public static class Program
         var versionUpdateLogic = new VersionUpdateLogic(dataFolder, new PackageInstaller(), ControllerConnectionTimeoutSeconds);
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
-        var sessionLogicFactory = new SessionLogicFactory(new DeviceClaimsHandler(),
+        var sessionLogicFactory = new SessionLogicFactory(
             new AppConfiguration(settingsManager, secureStorage, platformTools, new FileCertificateStore(dataFolder)), versionUpdateLogic, statusProvider,
             new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);

@@ -14,10 +14,9 @@ namespace Shared.Client.Logic.Factory;
 
 /// <summary>
 /// Creates the session of a profile, with an action center, session details, tokens, certificates,
-/// controller APIs and factories of its own; the other parts are shared by all sessions.
+/// device claims, controller APIs and factories of its own; the other parts are shared by all sessions.
 /// </summary>
 public class SessionLogicFactory(
-    DeviceClaimsHandler deviceClaimsHandler,
     AppConfiguration appConfig,
     VersionUpdateLogic versionUpdateLogic,
     StatusProvider statusProvider,
@@ -31,6 +30,7 @@ public class SessionLogicFactory(
 {
     public async Task<ISessionLogic> CreateAsync(Profile profile)
     {
+        var deviceClaimsHandler = new DeviceClaimsHandler();
         var tokenProvider = new TokenProvider();
         var certificateProvider = new CertificateProvider(appConfig.SecureStorage, tokenProvider);
         var controllerApi = new ControllerApi(appConfig.SecureStorage, systemInformationProvider, certificateProvider,

@@ -150,7 +150,7 @@ public sealed partial class ControllerStub
         foreach (var user in _config.Users.Where(user => _config.IdentityProviders.Exists(provider => provider.Name == user.IdentityProvider && provider.Type == "Certificate")))
         {
             using var key = RSA.Create(2048);
-            var certificate = _authority.SignClientCertificate(key.ExportSubjectPublicKeyInfoPem(), DistinguishedName(user), 365);
+            var certificate = _authority.SignClientCertificate(key.ExportSubjectPublicKeyInfoPem(), DistinguishedName(user), TimeSpan.FromDays(365));
             var keyPem = user.CertificatePin == null
                 ? key.ExportPkcs8PrivateKeyPem()
                 : key.ExportEncryptedPkcs8PrivateKeyPem(user.CertificatePin, new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000));

@@ -1,12 +1,15 @@
 // Stands in for the controller: the sign-in service that a profile's session talks to over HTTPS
 // (ControllerFetcher's paths). It is not rebuilt; it does the real work from its config file:
-// users and passwords of its identity providers, a licensed-user limit, and the sites that each
-// user's policies entitle them to. Its CA, made at start, signs its server certificate, the
-// clients' VPN certificates and (RS256) the claims and entitlement tokens. Log packages that
-// clients upload are stored in LogsFolder. It also plays the external identity provider (a
-// sign-in page, ControllerStub.SignIn.cs) and checks certificate sign-ins, and serves a client
-// update package when its config names one.
+// users and passwords of its identity providers, a licensed-user limit, the sites that each
+// user's policies entitle them to, token lifetimes, client and profile settings. Its CA, made at
+// start, signs its server certificate, the clients' VPN certificates and (RS256) the claims and
+// entitlement tokens; with a next CA configured, `next-ca` on its standard input switches to it,
+// and `revoke USER` revokes the user's claims tokens. Log packages that clients upload are stored
+// in LogsFolder. It also plays the external identity provider (a sign-in page,
+// ControllerStub.SignIn.cs) and checks certificate sign-ins, and serves a client update package
+// when its config names one.
 using System.Buffers.Binary;
+using System.Buffers.Text;
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -25,17 +28,27 @@ namespace Stubs.Controller;
 public sealed partial class ControllerStub : IDisposable
 {
     private readonly ControllerConfig _config;
-    private readonly CertificateAuthority _authority = new();
     private readonly HashSet<string> _licensedUsers = [];
     private readonly HashSet<string> _revokedTokenIds = [];
+    private readonly Dictionary<string, List<string>> _tokenIdsByUser = [];
+    private readonly Dictionary<string, string> _deviceClaimsByUser = [];
+    private CertificateAuthority _authority = new();
+    private CertificateAuthority _nextAuthority;
+    private CertificateAuthority _previousAuthority;
     private WebApplication _app;
 
     private ControllerStub(ControllerConfig config)
     {
         _config = config;
+        _nextAuthority = config.NextCa ? new CertificateAuthority() : null;
     }
 
     public int Port { get; private set; }
+
+    /// <summary>
+    /// Each request answered, as it prints it: "METHOD PATH -> STATUS".
+    /// </summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> Requests { get; } = new();
 
     /// <summary>
     /// Where uploaded log packages are stored, as ID.zip: controller-PORT-logs in the temp folder.
@@ -79,6 +92,7 @@ public sealed partial class ControllerStub : IDisposable
         // "approve USER" approves the user's waiting push.
         while (Console.ReadLine() is { } line)
         {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (line.Trim() == "stop")
             {
                 controller.StopListening();
@@ -89,14 +103,64 @@ public sealed partial class ControllerStub : IDisposable
                 controller.Listen(controller.Port);
                 Console.WriteLine($"Listening on 127.0.0.1:{controller.Port}.");
             }
-            else if (line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is ["approve", var username])
+            else if (words is ["approve", var username])
             {
                 Console.WriteLine(controller.ApprovePush(username) ? $"Push of {username} approved." : $"No push of {username} is waiting.");
+            }
+            else if (words is ["next-ca"])
+            {
+                controller.SwitchToNextCa();
+            }
+            else if (words is ["revoke", var revoked])
+            {
+                controller.Revoke(revoked);
             }
         }
 
         controller._app.WaitForShutdown();
         return 0;
+    }
+
+    /// <summary>
+    /// Serves with a certificate of the next CA from now on, and signs with it; the connections
+    /// open so far are closed.
+    /// </summary>
+    public void SwitchToNextCa()
+    {
+        if (_nextAuthority == null)
+        {
+            Console.WriteLine("There is no next CA.");
+            return;
+        }
+
+        _app.StopAsync().GetAwaiter().GetResult();
+        (_previousAuthority, _authority, _nextAuthority) = (_authority, _nextAuthority, null);
+        Listen(Port);
+        Console.WriteLine($"Switched to the next CA {_authority.CaFingerprint}.");
+    }
+
+    /// <summary>
+    /// The claims tokens issued to the user so far are refused from now on.
+    /// </summary>
+    public void Revoke(string username)
+    {
+        lock (_licensedUsers)
+        {
+            _revokedTokenIds.UnionWith(_tokenIdsByUser.GetValueOrDefault(username) ?? []);
+        }
+
+        Console.WriteLine($"Revoked the claims tokens of '{username}'.");
+    }
+
+    /// <summary>
+    /// The payload of the device claims the user's client last sent with an authorization.
+    /// </summary>
+    public string DeviceClaimsOf(string username)
+    {
+        lock (_licensedUsers)
+        {
+            return _deviceClaimsByUser.GetValueOrDefault(username);
+        }
     }
 
     /// <summary>
@@ -139,11 +203,14 @@ public sealed partial class ControllerStub : IDisposable
         _app.Use(async (context, next) =>
         {
             await next(context);
-            Console.WriteLine($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
+            string request = $"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}";
+            Requests.Enqueue(request);
+            Console.WriteLine(request);
         });
         _app.MapGet("/certificate-authority/ca/", () => Json(new CertificateContract { Certificate = _authority.CaPem }));
-        _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) =>
-            WithClaims(request, _ => Error(StatusCodes.Status404NotFound, "There is no next CA certificate.")));
+        _app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => WithClaims(request, _ => _nextAuthority == null
+            ? Error(StatusCodes.Status404NotFound, "There is no next CA certificate.")
+            : Json(new CertificateContract { Certificate = _nextAuthority.CaPem })));
         _app.MapGet("/identity-providers/by-id/{id}", (string id) =>
             IdentityProvider(_config.IdentityProviders.Find(provider => provider.Id.ToString() == id)));
         _app.MapGet("/identity-providers/{name}", (string name) =>
@@ -151,13 +218,13 @@ public sealed partial class ControllerStub : IDisposable
         _app.MapPost("/authentication/", async (HttpRequest request) => Authenticate(await ReadAsync<LoginContract>(request)));
         _app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
             WithClaims(request, claims => Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(claims.Username, claims.DistinguishedName, claims.TokenId) })));
-        _app.MapGet("/authorization/", (HttpRequest request) => WithClaims(request, Authorize));
+        _app.MapGet("/authorization/", (HttpRequest request) => WithClaims(request, claims => Authorize(claims, ReadAuthToken(request))));
         _app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
         {
             var publicKey = await ReadAsync<PublicKeyContract>(request);
             return WithClaims(request, claims => Json(new CertificateContract
             {
-                Certificate = _authority.SignClientCertificate(publicKey.PublicKey, claims.DistinguishedName, 30),
+                Certificate = _authority.SignClientCertificate(publicKey.PublicKey, claims.DistinguishedName, TimeSpan.FromMinutes(_config.VpnCertificateMinutes)),
             }));
         });
         _app.MapPost("/authentication/logout/", (HttpRequest request) => WithClaims(request, Logout));
@@ -216,6 +283,12 @@ public sealed partial class ControllerStub : IDisposable
     private string CreateClaimsToken(string username, string distinguishedName, string tokenId)
     {
         var now = DateTimeOffset.UtcNow;
+        lock (_licensedUsers)
+        {
+            _tokenIdsByUser.TryAdd(username, []);
+            _tokenIdsByUser[username].Add(tokenId);
+        }
+
         return _authority.SignJwt(new ClaimsTokenInfo
         {
             Username = username,
@@ -258,6 +331,7 @@ public sealed partial class ControllerStub : IDisposable
             ClaimsToken = CreateClaimsToken(user.Username, DistinguishedName(user), Guid.NewGuid().ToString()),
             DnsServers = sites.SelectMany(site => site.DnsServers).Distinct().ToList(),
             DnsSearchDomains = sites.SelectMany(site => site.DnsSearchDomains).Distinct().ToList(),
+            OnDemandClaims = _config.OnDemandClaims,
             PasswordWarning = user.PasswordExpiresInDays is { } days
                 ? new PasswordWarningContract { Message = $"Your password expires in {days} day(s).", Expires = DateTime.UtcNow.AddDays(days) }
                 : null,
@@ -266,10 +340,16 @@ public sealed partial class ControllerStub : IDisposable
         });
     }
 
-    private IResult Authorize(ClaimsTokenInfo claims)
+    private IResult Authorize(ClaimsTokenInfo claims, AuthTokenContract authToken)
     {
         lock (_licensedUsers)
         {
+            if (authToken.UntrustedClaimsToken?.Split('.') is [_, var payload, _])
+            {
+                _deviceClaimsByUser[claims.Username] = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(payload));
+                Console.WriteLine($"Device claims of '{claims.Username}': {_deviceClaimsByUser[claims.Username]}");
+            }
+
             if (!_licensedUsers.Contains(claims.Username) && _licensedUsers.Count >= _config.LicensedUsers)
             {
                 return Error(StatusCodes.Status402PaymentRequired, $"The licensed-user limit ({_config.LicensedUsers}) is reached.");
@@ -294,6 +374,16 @@ public sealed partial class ControllerStub : IDisposable
                 Entitlements = site.Entitlements,
             })).ToList(),
             MessageOfTheDay = _config.MessageOfTheDay,
+            ClientSettings = _config.ClientSettings,
+            HelpUrl = _config.HelpUrl,
+            ProfileSettings = _config.ProfileSettings == null ? null : new ProfileSettingsContract
+            {
+                ControlledByAdmin = _config.ProfileSettings.ControlledByAdmin,
+                Force = _config.ProfileSettings.Force,
+                Profiles = _config.ProfileSettings.Profiles
+                    .Select(profile => profile.StartsWith("https://") ? profile : $"https://127.0.0.1:{Port}/?ca={_authority.CaFingerprint}&{profile}")
+                    .ToList(),
+            },
             TrustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
             ClientUpdateUrl = _config.ClientUpdatePackage == null ? null : $"https://127.0.0.1:{Port}/client-update/{Path.GetFileName(_config.ClientUpdatePackage)}",
             ForceClientUpdate = _config.ForceClientUpdate,
@@ -342,19 +432,8 @@ public sealed partial class ControllerStub : IDisposable
 
     private ClaimsTokenInfo ClaimsOf(HttpRequest request)
     {
-        ClaimsTokenInfo claims = null;
-        string header = request.Headers.Authorization;
-        if (header != null && header.StartsWith("Bearer "))
-        {
-            try
-            {
-                var authToken = Encoding.UTF8.GetString(Convert.FromBase64String(header["Bearer ".Length..])).ToObject<AuthTokenContract>();
-                claims = _authority.VerifyJwt<ClaimsTokenInfo>(authToken?.ClaimsToken);
-            }
-            catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
-            {
-            }
-        }
+        string claimsToken = ReadAuthToken(request)?.ClaimsToken;
+        var claims = _authority.VerifyJwt<ClaimsTokenInfo>(claimsToken) ?? _previousAuthority?.VerifyJwt<ClaimsTokenInfo>(claimsToken);
 
         lock (_licensedUsers)
         {
@@ -364,9 +443,26 @@ public sealed partial class ControllerStub : IDisposable
         }
     }
 
+    private static AuthTokenContract ReadAuthToken(HttpRequest request)
+    {
+        string header = request.Headers.Authorization;
+        try
+        {
+            return header != null && header.StartsWith("Bearer ")
+                ? Encoding.UTF8.GetString(Convert.FromBase64String(header["Bearer ".Length..])).ToObject<AuthTokenContract>()
+                : null;
+        }
+        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
     public void Dispose()
     {
         _app?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _authority.Dispose();
+        _nextAuthority?.Dispose();
+        _previousAuthority?.Dispose();
     }
 }

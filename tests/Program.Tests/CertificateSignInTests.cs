@@ -97,6 +97,27 @@ public class CertificateSignInTests
         await signIn.Ui.StateAsync(state => !state.PendingActions.Exists(action => action.Id == "p1"));
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task RenewalSignsWithTheCachedPinOrAsksForIt(bool pinCaching)
+    {
+        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
+        JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
+        config["claimsTokenMinutes"] = 0.1;
+        File.WriteAllText(configPath, config.ToJsonString());
+        await using var signIn = await ControllerSignIn.StartAsync("smartcard", configPath);
+        await signIn.Ui.InvokeAsync<object>("setPinCaching", pinCaching);
+        await signIn.Ui.InvokeAsync<object>("loginCertificate", ThumbprintOf(await signIn.LoginActionAsync(action => action.Certificates?.Count == 2), "ivan"));
+        await signIn.LoginActionAsync(action => action.ShowPinUi);
+        await signIn.Ui.InvokeAsync<object>("loginCertificatePin", "1234");
+
+        await signIn.Ui.StateAsync(state => state.PendingActions.Exists(action => action is { Id: "token-renewal", Type: "renewCertificate" }));
+        await signIn.Ui.InvokeAsync<object>(pinCaching ? "respondRenewCertificate" : "respondRenewCertificatePin", pinCaching ? ["token-renewal"] : ["token-renewal", "1234"]);
+
+        await signIn.Ui.StateAsync(state => !state.PendingActions.Exists(action => action.Id == "token-renewal"));
+    }
+
     [Fact]
     public void CachedPinSignsUntilRemovedAndOutlastsAReadOfTheStore()
     {

@@ -67,7 +67,7 @@ public class SignInTests
         Assert.Equal("bob", state.SessionDetails.Username);
         Assert.Equal(["Office", "Lab"], state.SessionDetails.Sites.Select(site => site.Name));
         Assert.Equal(["messageOfTheDay", "passwordExpiration"], state.PendingActions.Select(action => action.Type).Order());
-        Assert.Contains("New VPN certificate for 'CN=bob,OU=local' is retrieved", File.ReadAllText(Path.Combine(run.DataFolder, "client.log")));
+        Assert.Contains("POST /certificate-authority/csr/client/ -> 200", controller.Requests);
 
         await ui.InvokeAsync<object>("respondMotd", "message-of-the-day");
         await UntilAsync(ui, state => state.PendingActions.All(action => action.Type != "messageOfTheDay"));

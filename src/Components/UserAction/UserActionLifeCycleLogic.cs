@@ -30,16 +30,20 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     : IRemedyConsumer, IAsyncDisposable
 {
     private readonly Dictionary<Ui.ProviderActions.UserAction, Task<ErrorMessage?>> _checks = [];
+    private ProviderHandler? _providerHandler;
 
     /// <summary>
-    /// The message of the day, the password warning and an unsupported shortcut become their
-    /// actions; the other consumables are not written yet.
+    /// The message of the day, the password warning, an unsupported shortcut and the profile
+    /// configuration become their actions; a token renewal is the provider handler's prompt. The
+    /// other consumables are not written yet.
     /// </summary>
     public Task ConsumeAsync(IConsumable consumable) => consumable switch
     {
         MotdConsumable motd => actionCenter.RequestNewInputAsync(new MessageOfTheDayAction(motd.ControllerHost, motd.MessageOfTheDay)),
         PasswordWarningConsumable warning => actionCenter.RequestNewInputAsync(new PasswordExpirationAction(warning.Message, warning.Expires)),
         UnsupportedShortcutConsumable unsupported => actionCenter.RequestNewInputAsync(new UnsupportedShortcutAction(unsupported.Source)),
+        ProfileConfigurationUpdateConsumable update => actionCenter.RequestNewInputAsync(new ProfileConfigurationUpdateAction(update.ApplyProfileConfiguration)),
+        TokenRenewalConsumable renewal => _providerHandler!.StartRenewalAsync(renewal.OnDone),
         _ => throw new NotImplementedException(),
     };
 
@@ -164,6 +168,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     private Func<Task<ErrorMessage?>>? CreateCheck(Ui.ProviderActions.UserAction action) => action switch
     {
         DisplayMessageAction => () => Task.FromResult<ErrorMessage?>(null),
+        ProfileConfigurationUpdateAction update => () => ApplyProfileConfigurationAsync(update),
         ReasonAction reason => () => AddReasonAsync(reason),
         OtpAction otp => () => CheckOtpAsync(otp),
         EnterPasswordCredentialsAction password => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = password.RemedyProperties, Password = password.Password }),
@@ -188,6 +193,12 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
             Log.Error($"Checking the answer failed: {e}");
             return new ErrorMessage(DisplayMessages.InternalError);
         }
+    }
+
+    private static async Task<ErrorMessage?> ApplyProfileConfigurationAsync(ProfileConfigurationUpdateAction action)
+    {
+        await action.ApplyProfileConfiguration().ConfigureAwait(false);
+        return null;
     }
 
     private Task<ErrorMessage?> AddReasonAsync(ReasonAction action)
@@ -248,7 +259,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool isLogin)
     {
-        throw new NotImplementedException();
+        return _providerHandler = new ProviderHandler(identityProvider, actionCenter);
     }
 
     /// <summary>
@@ -256,7 +267,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     /// </summary>
     public Task TokenRenewalResultAsync(ErrorMessage? errorMessage)
     {
-        throw new NotImplementedException();
+        return _providerHandler?.RenewalResultAsync(errorMessage) ?? Task.CompletedTask;
     }
 
     /// <summary>

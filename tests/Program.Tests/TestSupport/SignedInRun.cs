@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Proxy;
 using Stubs;
@@ -10,7 +11,7 @@ namespace Program.Tests.TestSupport;
 /// The client service signed in as alice, with the controller, driver and gateway stand-ins
 /// in-process: the controller's one site "Office" has its gateway at the gateway stand-in, which
 /// authorizes with the controller's tokens, and two apps; the controller has the second-factor
-/// providers of stubs/controller.json.
+/// providers of stubs/controller.json. Each user's password is "pw".
 /// </summary>
 public sealed class SignedInRun : IAsyncDisposable
 {
@@ -29,12 +30,22 @@ public sealed class SignedInRun : IAsyncDisposable
     public ServiceRun Service { get; }
     public ServiceRun.Ui Ui { get; }
 
-    public static async Task<SignedInRun> StartAsync()
+    /// <summary>
+    /// The last currentState seen.
+    /// </summary>
+    public CurrentStateContract State { get; private set; }
+
+    /// <summary>
+    /// configure changes the controller's config; without untilSiteUp, returns once the
+    /// credentials are sent.
+    /// </summary>
+    public static async Task<SignedInRun> StartAsync(Action<JsonObject> configure = null, string user = "alice", bool rememberMe = true,
+        bool untilSiteUp = true)
     {
         GatewayStub gateway = new(0);
         DriverStub driver = new(0, new ProxyVpnDevice(null, "127.0.0.1"));
         string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
-        File.WriteAllText(configPath, $$"""
+        JsonObject config = JsonNode.Parse($$"""
             {"profileName":"Test","licensedUsers":5,"claimsTokenMinutes":60,"entitlementTokenMinutes":60,
              "identityProviders":[{"id":"3f0b8c52-6d0e-4c2a-9a55-0d5a3c1e7b01","name":"local","type":"Credentials"}],
              "mfaProviders":[{"id":"0b6a1c2d-3e4f-4a5b-8c6d-7e8f9a0b1c01","name":"authenticator","type":"Secret"},
@@ -46,7 +57,9 @@ public sealed class SignedInRun : IAsyncDisposable
                "gateways":[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}],
                "routes":["10.10.0.0/16"],"ipv4Network":"10.250.1.0/24","entitlements":[{"policyNames":["staff"],
                  "apps":{"wiki":{"name":"Wiki","url":"https://wiki.office.test/"},"desktop":{"name":"Desktop","url":"rdp://desktop.office.test"} } }]}]}
-            """);
+            """)!.AsObject();
+        configure?.Invoke(config);
+        File.WriteAllText(configPath, config.ToJsonString());
         ControllerStub controller = ControllerStub.Start(0, configPath);
         _ = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(controller.Port));
         ServiceRun service = await ServiceRun.StartAsync(driverPort: driver.Port);
@@ -55,8 +68,12 @@ public sealed class SignedInRun : IAsyncDisposable
         await ui.InvokeAsync<object>("ready");
         await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
         await run.NextStateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
-        await ui.InvokeAsync<object>("loginCredentials", "alice", "pw", true);
-        await run.NextStateAsync(state => run.SiteStatus(state) == "up");
+        await ui.InvokeAsync<object>("loginCredentials", user, "pw", rememberMe);
+        if (untilSiteUp)
+        {
+            await run.NextStateAsync(state => run.SiteStatus(state) == "up");
+        }
+
         return run;
     }
 
@@ -70,13 +87,38 @@ public sealed class SignedInRun : IAsyncDisposable
     {
         while (true)
         {
-            CurrentStateContract state = await Ui.NextAsync<CurrentStateContract>("currentState");
+            CurrentStateContract state = State = await Ui.NextAsync<CurrentStateContract>("currentState");
             if (condition(state))
             {
                 return state;
             }
         }
     }
+
+    /// <summary>
+    /// The last currentState when the condition holds for it, else the next one for which it does.
+    /// </summary>
+    public async Task<CurrentStateContract> WaitForAsync(Func<CurrentStateContract, bool> condition) =>
+        State != null && condition(State) ? State : await NextStateAsync(condition);
+
+    /// <summary>
+    /// Polls what only the stand-ins or the data folder show.
+    /// </summary>
+    public static async Task UntilAsync(Func<bool> condition)
+    {
+        DateTime end = DateTime.UtcNow + ServiceRun.Timeout;
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end)
+            {
+                throw new TimeoutException("The condition did not come true.");
+            }
+
+            await Task.Delay(100);
+        }
+    }
+
+    public int Answered(string request) => Controller.Requests.Count(answered => answered == request);
 
     public async ValueTask DisposeAsync()
     {

@@ -45,9 +45,13 @@ public static class DisplayMessages
 
     public static string PleaseContactYourAdministrator => "Please contact your administrator.";
 
+    public static string ProfileConfigurationUpdate => "Your administrator has changed the profiles of this controller. Apply the change?";
+
     public static string PushOtpFailed => "The push request was not approved.";
 
     public static string ReconnectFallbackProfile => "The profile '{0}' can be reached again. Reconnect to it?";
 
     public static string SamlFailed => "Signing in with the identity provider failed.";
+
+    public static string TokenRenewal => "Your sign-in ends soon. Please sign in again to stay connected.";
 }

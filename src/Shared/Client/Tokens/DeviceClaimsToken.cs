@@ -9,6 +9,12 @@ namespace Shared.Client.Tokens;
 public class DeviceClaimsToken
 {
     /// <summary>
+    /// Each on-demand claim's name and what it evaluated to.
+    /// </summary>
+    [JsonPropertyName("claims")]
+    public Dictionary<string, string> Claims { get; set; } = [];
+
+    /// <summary>
     /// The reasons the user gave for gateways' reason remedies, by the remedies' claim suffixes.
     /// </summary>
     [JsonPropertyName("reasons")]

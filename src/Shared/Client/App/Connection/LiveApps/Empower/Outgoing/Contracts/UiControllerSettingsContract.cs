@@ -4,7 +4,8 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 
 /// <summary>
-/// The UI's view of the client settings that the controller hands down.
+/// The UI's view of the client settings that the controller hands down, kept in the settings so
+/// that it outlasts the session.
 /// </summary>
 public class UiControllerSettingsContract
 {
@@ -18,12 +19,15 @@ public class UiControllerSettingsContract
     public Toggle AutoStart { get; set; }
 
     /// <summary>
-    /// Without settings from the controller every toggle is Uninitialized.
+    /// Null without settings.
     /// </summary>
-    public static UiControllerSettingsContract FromControllerSettings(ControllerDefinedClientSettings settings) => new()
-    {
-        KeepMeSignedIn = settings?.KeepMeSignedIn ?? Toggle.Uninitialized,
-        SamlAutoSignIn = settings?.SamlAutoSignIn ?? Toggle.Uninitialized,
-        AutoStart = settings?.AutoStart ?? Toggle.Uninitialized,
-    };
+    public static UiControllerSettingsContract FromControllerSettings(ControllerDefinedClientSettings settings) =>
+        settings == null
+            ? null
+            : new UiControllerSettingsContract
+            {
+                KeepMeSignedIn = settings.KeepMeSignedIn,
+                SamlAutoSignIn = settings.SamlAutoSignIn,
+                AutoStart = settings.AutoStart,
+            };
 }
