@@ -113,6 +113,12 @@ public class CertificateSignInTests
         await signIn.Ui.InvokeAsync<object>("loginCertificatePin", "1234");
 
         await signIn.Ui.StateAsync(state => state.PendingActions.Exists(action => action is { Id: "token-renewal", Type: "renewCertificate" }));
+        if (!pinCaching)
+        {
+            await signIn.Ui.InvokeAsync<object>("respondRenewCertificatePin", "token-renewal", "0000");
+            await signIn.Ui.StateAsync(state => state.PendingActions.Exists(action => action.Id == "token-renewal" && action.ErrorMessage?.Contains("PIN") == true));
+        }
+
         await signIn.Ui.InvokeAsync<object>(pinCaching ? "respondRenewCertificate" : "respondRenewCertificatePin", pinCaching ? ["token-renewal"] : ["token-renewal", "1234"]);
 
         await signIn.Ui.StateAsync(state => !state.PendingActions.Exists(action => action.Id == "token-renewal"));

@@ -144,6 +144,14 @@ public partial class ControllerLogic
             _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
             return;
         }
+        catch (System.Security.Cryptography.CryptographicException exception)
+        {
+            Log.Warn($"Signing for a new claims token has failed: {exception.Message}");
+            _identityProvider.DiscardToken();
+            await _userActionLifeCycleLogic.TokenRenewalResultAsync(new ErrorMessage(exception.Message)).ConfigureAwait(false);
+            _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
+            return;
+        }
 
         await _userActionLifeCycleLogic.TokenRenewalResultAsync(null).ConfigureAwait(false);
         await HandleNewClaimsTokenAsync(response).ConfigureAwait(false);
