@@ -54,11 +54,11 @@ public static class Program
         };
         var setup = new Setup(dataFolder);
         var sessionCollection = new SessionCollection();
-        var versionUpdateLogic = new VersionUpdateLogic();
+        var versionUpdateLogic = new VersionUpdateLogic(dataFolder, new PackageInstaller(), ControllerConnectionTimeoutSeconds);
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
         var sessionLogicFactory = new SessionLogicFactory(
-            new AppConfiguration(settingsManager, secureStorage, platformTools), versionUpdateLogic, statusProvider,
+            new AppConfiguration(settingsManager, secureStorage, platformTools, new FileCertificateStore(dataFolder)), versionUpdateLogic, statusProvider,
             new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
         var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));

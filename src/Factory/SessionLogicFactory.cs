@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class SessionLogicFactory(
     AppConfiguration appConfig,
-    IVersionUpdateLogic versionUpdateLogic,
+    VersionUpdateLogic versionUpdateLogic,
     StatusProvider statusProvider,
     IShortcutHandler shortcutHandler,
     ISystemInformationProvider systemInformationProvider,
@@ -48,7 +48,7 @@ public class SessionLogicFactory(
             new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter, systemInformationProvider,
                 statusProvider.AppSettings.ClientType, deviceClaimsHandler, statusProvider.LogPackageHandler, driverHost, driverPort),
             appConfig,
-            versionUpdateLogic,
+            new SessionVersionUpdateLogic(versionUpdateLogic, certificateProvider),
             statusProvider,
             new SessionDetailsHandler(),
             certificateProvider,

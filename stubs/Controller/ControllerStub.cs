@@ -5,7 +5,9 @@
 // start, signs its server certificate, the clients' VPN certificates and (RS256) the claims and
 // entitlement tokens; with a next CA configured, `next-ca` on its standard input switches to it,
 // and `revoke USER` revokes the user's claims tokens. Log packages that clients upload are stored
-// in LogsFolder.
+// in LogsFolder. It also plays the external identity provider (a sign-in page,
+// ControllerStub.SignIn.cs) and checks certificate sign-ins, and serves a client update package
+// when its config names one.
 using System.Buffers.Binary;
 using System.Buffers.Text;
 using System.Net;
@@ -56,24 +58,35 @@ public sealed partial class ControllerStub : IDisposable
     /// <summary>
     /// https://127.0.0.1:PORT/?ca=FINGERPRINT&amp;idp=FIRST_IDENTITY_PROVIDER&amp;name=PROFILE_NAME
     /// </summary>
-    public string ProfileUrl =>
+    public string ProfileUrl => ProfileUrlOf(_config.IdentityProviders.FirstOrDefault()?.Name);
+
+    public string ProfileUrlOf(string identityProvider) =>
         $"https://127.0.0.1:{Port}/?ca={_authority.CaFingerprint}" +
-        $"&idp={Uri.EscapeDataString(_config.IdentityProviders.FirstOrDefault()?.Name ?? "")}" +
+        $"&idp={Uri.EscapeDataString(identityProvider ?? "")}" +
         $"&name={Uri.EscapeDataString(_config.ProfileName ?? "")}";
 
     /// <summary>
-    /// `controller PORT [config.json]`: serves until the process is stopped.
+    /// `controller PORT [config.json] [CERTIFICATE_FOLDER]`: serves until the process is stopped.
     /// </summary>
     public static int Run(string[] args)
     {
         if (args.Length < 1 || !int.TryParse(args[0], out var port))
         {
-            Console.Error.WriteLine("usage: dotnet run --project stubs -- controller PORT [config.json]");
+            Console.Error.WriteLine("usage: dotnet run --project stubs -- controller PORT [config.json] [CERTIFICATE_FOLDER]");
             return 2;
         }
 
         using var controller = Start(port, args.ElementAtOrDefault(1));
-        Console.WriteLine(controller.ProfileUrl);
+        if (args.ElementAtOrDefault(2) is { } certificateFolder)
+        {
+            controller.WriteUserCertificates(certificateFolder);
+        }
+
+        foreach (var provider in controller._config.IdentityProviders)
+        {
+            Console.WriteLine(controller.ProfileUrlOf(provider.Name));
+        }
+
         Console.CancelKeyPress += (_, _) => Environment.Exit(0);
         // "stop" and "start" on the standard input stop and resume serving, with the same CA;
         // "approve USER" approves the user's waiting push.
@@ -162,7 +175,13 @@ public sealed partial class ControllerStub : IDisposable
     /// </summary>
     public static ControllerStub Start(int port, string configPath = null)
     {
-        var config = File.ReadAllText(configPath ?? Path.Combine(AppContext.BaseDirectory, "controller.json")).ToObject<ControllerConfig>();
+        configPath ??= Path.Combine(AppContext.BaseDirectory, "controller.json");
+        var config = File.ReadAllText(configPath).ToObject<ControllerConfig>();
+        if (config.ClientUpdatePackage != null)
+        {
+            config.ClientUpdatePackage = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(configPath))!, config.ClientUpdatePackage);
+        }
+
         var controller = new ControllerStub(config);
         controller.Listen(port);
         return controller;
@@ -222,6 +241,11 @@ public sealed partial class ControllerStub : IDisposable
             return WithClaims(request, claims => StoreLogs(claims, Path.GetFileName(id), hostname, package.ToArray()));
         });
         MapSecondFactor();
+        MapExternalSignIn();
+        _app.MapGet("/client-update/{file}", (string file) =>
+            file == Path.GetFileName(_config.ClientUpdatePackage) && File.Exists(_config.ClientUpdatePackage)
+                ? Results.File(_config.ClientUpdatePackage, "application/octet-stream")
+                : Error(StatusCodes.Status404NotFound, "No such update package."));
 
         _app.Start();
         Port = new Uri(_app.Urls.First()).Port;
@@ -238,8 +262,10 @@ public sealed partial class ControllerStub : IDisposable
     private static IResult Error(int statusCode, string message) =>
         Results.Content(new RestErrorContract { Message = message }.ToJson(), "application/json", Encoding.UTF8, statusCode);
 
-    private static IResult IdentityProvider(ProviderNameObject provider) =>
-        provider == null ? Error(StatusCodes.Status404NotFound, "No such identity provider.") : Json(provider);
+    private IResult IdentityProvider(ProviderNameObject provider) =>
+        provider == null ? Error(StatusCodes.Status404NotFound, "No such identity provider.")
+        : provider.Type == "Certificate" ? Json(new ProviderNameObject { Id = provider.Id, Name = provider.Name, Type = provider.Type, Challenge = IssueChallenge() })
+        : Json(provider);
 
     private UserConfig FindUser(string username) => _config.Users.Find(user => user.Username == username);
 
@@ -269,21 +295,34 @@ public sealed partial class ControllerStub : IDisposable
             _tokenIdsByUser[username].Add(tokenId);
         }
 
-        return _authority.SignJwt(new ClaimsTokenInfo
+        // The ClaimsTokenInfo fields and a "jti" of its own, so that no two tokens are the same.
+        return _authority.SignJwt(new
         {
-            Username = username,
-            DistinguishedName = distinguishedName,
-            TokenId = tokenId,
-            IssuedAt = Seconds(now),
-            Expires = Seconds(now.AddMinutes(_config.ClaimsTokenMinutes)),
+            username,
+            distinguishedName,
+            tokenId,
+            iat = Seconds(now),
+            exp = Seconds(now.AddMinutes(_config.ClaimsTokenMinutes)),
+            jti = Guid.NewGuid(),
         });
     }
 
     private IResult Authenticate(LoginContract login)
     {
         var provider = _config.IdentityProviders.Find(provider => provider.Name == login.ProviderName);
-        var user = FindUser(login.Username);
-        if (provider?.Type != "Credentials" || user?.IdentityProvider != provider.Name || user.Password != login.Password)
+        if (provider?.Type == "Saml" && login.SamlResponse == null)
+        {
+            return SignInLink(provider, login.SwitchUser);
+        }
+
+        var user = provider?.Type switch
+        {
+            "Credentials" => FindUser(login.Username) is { } named && named.Password == login.Password ? named : null,
+            "Saml" => UserOfSamlResponse(login.SamlResponse),
+            "Certificate" => UserOfSignedData(login.SignedData),
+            _ => null,
+        };
+        if (user == null || user.IdentityProvider != provider.Name)
         {
             return Error(StatusCodes.Status401Unauthorized, "Invalid user name or password.");
         }
@@ -354,6 +393,8 @@ public sealed partial class ControllerStub : IDisposable
                     .ToList(),
             },
             TrustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
+            ClientUpdateUrl = _config.ClientUpdatePackage == null ? null : $"https://127.0.0.1:{Port}/client-update/{Path.GetFileName(_config.ClientUpdatePackage)}",
+            ForceClientUpdate = _config.ForceClientUpdate,
         });
     }
 

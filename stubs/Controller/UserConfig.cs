@@ -33,4 +33,11 @@ public class UserConfig
     /// </summary>
     [JsonPropertyName("mfaProvider")]
     public string MfaProvider { get; set; }
+
+    /// <summary>
+    /// For a user of a certificate provider: the PIN that protects the key of the certificate
+    /// written for them; none when null.
+    /// </summary>
+    [JsonPropertyName("certificatePin")]
+    public string CertificatePin { get; set; }
 }

@@ -1,9 +1,12 @@
 using Shared.Base.Types;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -15,6 +18,7 @@ using Shared.Client.Resources.AuthenticationDisplayStrategy;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Fido2;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -23,9 +27,13 @@ namespace Shared.Client.Logic.Components.Login;
 /// provider (checking the CA on the way), then shows the login action for it, and once the UI
 /// submits it, signs in to the controller. The controller calls run in the background; a failure
 /// goes to the login action as its error message. With auto sign-in on, the remembered
-/// credentials are submitted without asking. A user whose sign-in on this device needs a second
-/// factor gets its action next, for the seed of the controller's on-boarding OTP; going back from
-/// it, or its first step expiring, returns to the password.
+/// credentials are submitted without asking (with auto SAML on, the external sign-in starts). A
+/// user whose sign-in on this device needs a second factor gets its action next, for the seed of
+/// the controller's on-boarding OTP; going back from it, or its first step expiring, returns to
+/// the password. An external provider's first answer is its sign-in link, sent to the UI; the
+/// callback's token submits the action again. A certificate is asked for its PIN before signing in
+/// when its key needs one and none is cached. Once signed in, the profile holds the controller's
+/// provider.
 /// </summary>
 public class LoginLogic : IAsyncDisposable
 {
@@ -36,7 +44,9 @@ public class LoginLogic : IAsyncDisposable
     private readonly IControllerLoginApi _controllerLoginApi;
     private readonly ISecureStorage _secureStorage;
     private readonly ISettingsManager _settingsManager;
-    private CredentialsLoginAction _loginAction;
+    private readonly FileCertificateStore _certificateStore;
+    private readonly Profile _profile;
+    private AuthenticationLoginAction _loginAction;
     private LoginMfaAction _mfaAction;
     private ErrorMessage _logoutError;
     private Task _initializeTask;
@@ -46,7 +56,8 @@ public class LoginLogic : IAsyncDisposable
     private bool _canceled;
 
     public LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, string caFingerprint, ActionCenter actionCenter,
-        IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ISettingsManager settingsManager)
+        IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ISettingsManager settingsManager,
+        FileCertificateStore certificateStore, Profile profile)
     {
         _loginData = loginData;
         _shouldAutoLogin = shouldAutoLogin;
@@ -55,6 +66,8 @@ public class LoginLogic : IAsyncDisposable
         _controllerLoginApi = controllerLoginApi;
         _secureStorage = secureStorage;
         _settingsManager = settingsManager;
+        _certificateStore = certificateStore;
+        _profile = profile;
     }
 
     /// <summary>
@@ -96,7 +109,8 @@ public class LoginLogic : IAsyncDisposable
             return false;
         }
 
-        if (!_autoLoginTried && !removeCredentials && _shouldAutoLogin() && _loginAction.State == ActionState.WAITING)
+        if (!_autoLoginTried && !removeCredentials && _loginAction.State == ActionState.WAITING &&
+            (_loginAction is ExternalLoginAction ? _settingsManager.AutoSaml : _loginAction is CredentialsLoginAction && _shouldAutoLogin()))
         {
             _autoLoginTried = true;
             await AutoLoginAsync().ConfigureAwait(false);
@@ -104,6 +118,12 @@ public class LoginLogic : IAsyncDisposable
 
         if (_loginAction.State == ActionState.SUBMITTED)
         {
+            if (_loginAction is CertificateLoginAction certificateAction && !IsCertificateReady(certificateAction))
+            {
+                await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+                return false;
+            }
+
             StartLogin();
         }
 
@@ -121,22 +141,27 @@ public class LoginLogic : IAsyncDisposable
     }
 
     /// <summary>
-    /// Credentials are the one kind of identity provider so far
-    /// (IdentityProvider.CreateDefaultProviderFromContract), and the form shown when the
-    /// controller could not tell the kind.
+    /// The credentials form is also the one shown when the controller could not tell the kind.
     /// </summary>
     private async Task ShowLoginActionAsync()
     {
-        _loginAction = new CredentialsLoginAction();
+        ErrorMessage errorMessage = _logoutError;
         try
         {
             await _initializeTask.ConfigureAwait(false);
-            _loginAction.ErrorMessage = _logoutError;
         }
         catch (Exception e)
         {
-            _loginAction.ErrorMessage = ToErrorMessage(e);
+            errorMessage = ToErrorMessage(e);
         }
+
+        _loginAction = _loginData.IdentityProvider switch
+        {
+            SamlProvider provider => new ExternalLoginAction { Provider = provider.Name },
+            CertificateProvider => new CertificateLoginAction { Certificates = _certificateStore.ReadCertificates() },
+            _ => new CredentialsLoginAction(),
+        };
+        _loginAction.ErrorMessage = errorMessage;
 
         _loginAction.OnProcessingDone += HandleProcessingDone;
         await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
@@ -144,6 +169,13 @@ public class LoginLogic : IAsyncDisposable
 
     private async Task AutoLoginAsync()
     {
+        if (_loginAction is not CredentialsLoginAction credentialsAction)
+        {
+            Log.Info("Starting the external sign-in without asking (auto SAML).");
+            await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
+            return;
+        }
+
         var credentials = _secureStorage.FetchCredentials(_settingsManager.Profile);
         if (credentials == null)
         {
@@ -151,23 +183,61 @@ public class LoginLogic : IAsyncDisposable
         }
 
         Log.Info($"Signing in with the remembered credentials of '{credentials.Username}'.");
-        _loginAction.Username = credentials.Username;
+        credentialsAction.Username = credentials.Username;
         _loginAction.UseStoredCredentials = true;
         _loginAction.RememberMe = true;
         _loginAction.AutoLoginOngoing = true;
         await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// False when the action must wait for the UI again: after a refresh of the certificates, a
+    /// withdrawn PIN prompt, without a certificate, or to ask for the PIN.
+    /// </summary>
+    private bool IsCertificateReady(CertificateLoginAction action)
+    {
+        if (action.CleanPin)
+        {
+            action.CleanPin = false;
+            action.Pin = null;
+        }
+
+        if (action.Refresh)
+        {
+            action.Refresh = false;
+            action.Certificates = _certificateStore.ReadCertificates();
+            action.SetCertificateThumbprint(action.SelectedCertificate?.Id);
+            return false;
+        }
+
+        if (action.CancelPinUi)
+        {
+            action.CancelPinUi = false;
+            action.ShowPinUi = false;
+            return false;
+        }
+
+        if (action.SelectedCertificate == null)
+        {
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.CertificateFailed);
+            return false;
+        }
+
+        action.ShowPinUi = action.SelectedCertificate.RequiresPin && action.Pin == null && action.SelectedCertificate.Pin == null;
+        return !action.ShowPinUi;
+    }
+
     private void StartLogin()
     {
         _canceled = false;
+        var credentialsAction = _loginAction as CredentialsLoginAction;
         _credentials = _loginAction.UseStoredCredentials
             ? _secureStorage.FetchCredentials(_settingsManager.Profile)
             : new Credentials
             {
-                Username = _loginAction.Username,
-                SecurePassword = _loginAction.Password,
-                Password = _loginAction.Password?.ToPlainText(),
+                Username = credentialsAction?.Username,
+                SecurePassword = credentialsAction?.Password,
+                Password = credentialsAction?.Password?.ToPlainText(),
             };
         _loginTask = Task.Run(LoginAsync);
         _loginAction.Authenticating = true;
@@ -181,11 +251,28 @@ public class LoginLogic : IAsyncDisposable
             credentialProvider.Credentials = _credentials;
             credentialProvider.RememberMe = _loginAction.RememberMe;
         }
+        else if (_loginData.IdentityProvider is SamlProvider samlProvider && _loginAction is ExternalLoginAction externalAction)
+        {
+            samlProvider.SamlResponse = externalAction.SamlResponse;
+            samlProvider.SwitchUser = externalAction.SwitchUser;
+            externalAction.SamlResponse = null;
+        }
+        else if (_loginData.IdentityProvider is CertificateProvider certificateProvider && _loginAction is CertificateLoginAction certificateAction)
+        {
+            certificateProvider.SecureCertificate = certificateAction.SelectedCertificate;
+            certificateProvider.Pin = certificateAction.Pin;
+        }
 
+        string authenticationFailed = _loginData.IdentityProvider switch
+        {
+            SamlProvider => DisplayMessages.SamlFailed,
+            CertificateProvider => DisplayMessages.CertificateFailed,
+            _ => DisplayMessages.InvalidPassword,
+        };
         try
         {
             await _controllerLoginApi.LoginAsync(_loginData,
-                new AuthenticationDisplayMessages { AuthenticationFailed = DisplayMessages.InvalidPassword }).ConfigureAwait(false);
+                new AuthenticationDisplayMessages { AuthenticationFailed = authenticationFailed }).ConfigureAwait(false);
         }
         catch (OnBoardingOtpException)
         {
@@ -264,6 +351,14 @@ public class LoginLogic : IAsyncDisposable
         {
             await loginTask.ConfigureAwait(false);
         }
+        catch (HttpSeeOtherException e) when (_loginAction is ExternalLoginAction externalAction && !_canceled)
+        {
+            Log.Info("Sending the external identity provider's sign-in link to the UI.");
+            externalAction.LoginInProgress = true;
+            _actionCenter.SendSamlLink(SeeOtherRestErrorContract.FromBody(e.Body).Location, externalAction.LiveAppInstance);
+            await _actionCenter.RequestNewInputAsync(_loginAction).ConfigureAwait(false);
+            return false;
+        }
         catch (OnBoardingOtpException e) when (!_canceled)
         {
             await ShowSecondFactorAsync(e.OtpMessage).ConfigureAwait(false);
@@ -277,6 +372,15 @@ public class LoginLogic : IAsyncDisposable
         catch (Exception e) when (_mfaAction == null || !_canceled)
         {
             action.ErrorMessage = _canceled ? null : ToErrorMessage(e);
+            if (action is ExternalLoginAction externalAction)
+            {
+                externalAction.LoginInProgress = false;
+            }
+            else if (action is CertificateLoginAction certificateAction)
+            {
+                certificateAction.Pin = null;
+            }
+
             await _actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
             return false;
         }
@@ -296,6 +400,12 @@ public class LoginLogic : IAsyncDisposable
         }
 
         RememberCredentials();
+        if (_loginAction is CertificateLoginAction { Pin: not null, UsePinCaching: true } pinAction)
+        {
+            pinAction.SelectedCertificate.Pin = pinAction.Pin;
+        }
+
+        _profile.IdentityProvider = _loginData.IdentityProvider;
         _loginAction.OnProcessingDone -= HandleProcessingDone;
         await _actionCenter.RemoveRequestAsync(_loginAction).ConfigureAwait(false);
         if (_mfaAction != null)

@@ -64,6 +64,10 @@ public class ProviderHandler(IdentityProvider identityProvider, ActionCenter act
         {
             credentialProvider.Credentials = new Credentials { Username = credentialProvider.Credentials?.Username, Password = _action.Password };
         }
+        else if (identityProvider is CertificateProvider certificateProvider && _action.Pin != null)
+        {
+            certificateProvider.Pin = new System.Net.NetworkCredential(string.Empty, _action.Pin).SecurePassword;
+        }
 
         _onAnswered?.Invoke();
     }

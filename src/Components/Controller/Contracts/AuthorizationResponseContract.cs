@@ -39,4 +39,13 @@ public class AuthorizationResponseContract
     /// </summary>
     [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
     public string TrustedNetworkCheckDnsSuffix { get; set; }
+
+    /// <summary>
+    /// Where a newer client can be downloaded; its file name holds its version.
+    /// </summary>
+    [JsonPropertyName("clientUpdateUrl")]
+    public string ClientUpdateUrl { get; set; }
+
+    [JsonPropertyName("forceClientUpdate")]
+    public bool ForceClientUpdate { get; set; }
 }

@@ -88,6 +88,8 @@ public static class TokenParser
             ProfileSettings = response.ProfileSettings,
             HelpUrl = response.HelpUrl,
             TrustedNetworkCheckDnsSuffix = response.TrustedNetworkCheckDnsSuffix,
+            ClientUpdateUrl = response.ClientUpdateUrl,
+            ForceClientUpdate = response.ForceClientUpdate,
             ClaimsToken = response.ClaimsToken == null ? null : ParseClaimsToken(response.ClaimsToken),
         };
     }

@@ -36,6 +36,24 @@ public class UiActionContract
     [JsonPropertyName("seed")]
     public object Seed { get; set; }
 
+    /// <summary>
+    /// A certificate login's certificates: the name of each by its id (thumbprint), to select one.
+    /// </summary>
+    [JsonPropertyName("certificates"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public Dictionary<string, string> Certificates { get; set; }
+
+    /// <summary>
+    /// A certificate login asks for the PIN of the selected certificate.
+    /// </summary>
+    [JsonPropertyName("showPinUi")]
+    public bool ShowPinUi { get; set; }
+
+    /// <summary>
+    /// An external login waits for the browser's sign-in.
+    /// </summary>
+    [JsonPropertyName("loginInProgress")]
+    public bool LoginInProgress { get; set; }
+
     public static UiActionContract FromAction(IAction action)
     {
         var userAction = action as UserAction;
@@ -47,6 +65,11 @@ public class UiActionContract
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
             ErrorCode = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Code ?? 0,
             Seed = (action as OtpAction)?.Seed ?? (action as LoginMfaAction)?.Seed,
+
+    /// <summary>
+            Certificates = (action as CertificateLoginAction)?.Certificates?.ToDictionary(certificate => certificate.Id, certificate => certificate.Name),
+            ShowPinUi = (action as CertificateLoginAction)?.ShowPinUi ?? false,
+            LoginInProgress = (action as ExternalLoginAction)?.LoginInProgress ?? false,
         };
     }
 }
