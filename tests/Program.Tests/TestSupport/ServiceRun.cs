@@ -109,7 +109,14 @@ public sealed class ServiceRun : IAsyncDisposable
         if (!Exit.IsCompleted)
         {
             await using Ui ui = await ConnectAsync();
-            await ui.InvokeAsync<object>("quit");
+            try
+            {
+                await ui.InvokeAsync<object>("quit");
+            }
+            catch (ConnectionLostException)
+            {
+                // The service may end before its answer to quit is sent; its exit is checked below.
+            }
         }
 
         await Exit.WaitAsync(Timeout);
