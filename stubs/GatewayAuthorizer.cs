@@ -3,7 +3,8 @@
 // (its certificate from the controller's GET /certificate-authority/ca/), unexpired and of the
 // same user, and the entitlement token's site must have this gateway (127.0.0.1:PORT); device
 // claims, when sent, must be a readable JWT. A refusal is the JSON-RPC error of the refused token
-// (AuthorizeError) with the token's id as its data.
+// (AuthorizeError) with the token's id as its data. A claims token whose signature does not verify
+// makes it read the CA again for the next authorization: the controller may have switched CAs.
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -103,6 +104,7 @@ public sealed class GatewayAuthorizer
         }
         catch (Exception exception) when (exception is CryptographicException or FormatException)
         {
+            _publicKey = null;
             return Refuse(AuthorizeError.ClaimsTokenInvalid, $"The claims token is invalid: {exception.Message}", tokens?.ClaimsToken);
         }
 

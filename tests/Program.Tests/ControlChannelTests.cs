@@ -65,6 +65,22 @@ public class ControlChannelTests
         await session.ProcessUntilAsync(() => gateway.Authorizations == 1);
     }
 
+    [Fact]
+    public async Task ClaimsTokenOfTheControllersNextCaRefusedByTheGatewayBringsANewSignInThatItAuthorizes()
+    {
+        await using var run = await SignedInRun.StartAsync(config =>
+        {
+            config["claimsTokenMinutes"] = 0.1;
+            config["nextCa"] = true;
+        });
+        await SignedInRun.UntilAsync(() => run.Answered("GET /certificate-authority/ca/next -> 200") >= 1 && run.Authorizer.Authorizations >= 1);
+
+        run.Controller.SwitchToNextCa();
+        int authorizations = run.Authorizer.Authorizations;
+
+        await SignedInRun.UntilAsync(() => run.Answered("POST /authentication/ -> 200") == 2 && run.Authorizer.Authorizations > authorizations);
+    }
+
     [Theory]
     [InlineData("token-renewal-notification", "{\"id\":\"c1\",\"timeLeft\":600}", TokenValidity.Expiring)]
     [InlineData("token-revocation", "{\"id\":\"c1\",\"reason\":\"revoked\",\"timeLeft\":0}", TokenValidity.Expired)]

@@ -26,6 +26,7 @@ public sealed class SignedInRun : IAsyncDisposable
 
     public ControllerStub Controller { get; }
     public GatewayStub Gateway { get; }
+    public GatewayAuthorizer Authorizer { get; private init; }
     public DriverStub Driver { get; }
     public ServiceRun Service { get; }
     public ServiceRun.Ui Ui { get; }
@@ -61,10 +62,10 @@ public sealed class SignedInRun : IAsyncDisposable
         configure?.Invoke(config);
         File.WriteAllText(configPath, config.ToJsonString());
         ControllerStub controller = ControllerStub.Start(0, configPath);
-        _ = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(controller.Port));
+        GatewayAuthorizer authorizer = new(gateway, GatewayAuthorizer.FromController(controller.Port));
         ServiceRun service = await ServiceRun.StartAsync(driverPort: driver.Port);
         ServiceRun.Ui ui = await service.ConnectAsync();
-        SignedInRun run = new(controller, gateway, driver, service, ui);
+        SignedInRun run = new(controller, gateway, driver, service, ui) { Authorizer = authorizer };
         await ui.InvokeAsync<object>("ready");
         await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
         await run.NextStateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
