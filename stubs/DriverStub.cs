@@ -31,6 +31,7 @@ public sealed class DriverStub : IDisposable
     private readonly TcpListener _listener;
     private readonly IVpnDevice _device;
     private readonly List<JsonRpc> _clients = [];
+    private readonly object _logoutLock = new();
     /// <summary>
     /// Notifications leave in the order the device raised them.
     /// </summary>
@@ -143,6 +144,11 @@ public sealed class DriverStub : IDisposable
         {
             try
             {
+                // A logout under way (the last client gone) would otherwise clear the sites deployed now.
+                lock (_logoutLock)
+                {
+                }
+
                 _device.Deploy(deploymentJson, p12, ca);
             }
             catch (Exception exception)
@@ -180,6 +186,14 @@ public sealed class DriverStub : IDisposable
         }
     }
 
+    private void Logout()
+    {
+        lock (_logoutLock)
+        {
+            _device.Logout();
+        }
+    }
+
     private void HandleClientGone(JsonRpc client)
     {
         bool last;
@@ -192,7 +206,7 @@ public sealed class DriverStub : IDisposable
         Log.Info("Client gone");
         if (last)
         {
-            _device.Logout();
+            Logout();
         }
     }
 
@@ -254,7 +268,7 @@ public sealed class DriverStub : IDisposable
         public void UnDeploy()
         {
             Log.Info("Undeploy");
-            driver._device.Logout();
+            driver.Logout();
         }
 
         [JsonRpcMethod("disconnect")]

@@ -41,6 +41,22 @@ public class FailoverTests
     }
 
     [Fact]
+    public async Task FallbackTakesOverWhenThePrimaryStopsWhileSignedIn()
+    {
+        using ControllerStub primary = ControllerStub.Start(0, ControllerConfigs.With("claimsTokenMinutes", 0.1)), fallback = ControllerStub.Start(0);
+        Profile primaryProfile = Profile.FromUrl(primary.ProfileUrl + "&group=office&weight=1");
+        Profile fallbackProfile = Profile.FromUrl(fallback.ProfileUrl + "&group=office&weight=0");
+        await using ServiceRun run = await ServiceRun.StartAsync(ServiceRun.ProfilesFolder(primaryProfile.ToUrl(), fallbackProfile.ToUrl()));
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        await ui.InvokeAsync<object>("ready", true);
+        await ui.StateAsync(state => SignedIn(state, primaryProfile));
+
+        // The refresh of the six-second claims token finds the primary gone.
+        primary.StopListening();
+        await ui.StateAsync(state => SignedIn(state, fallbackProfile));
+    }
+
+    [Fact]
     public async Task AbortEndsASelectionThatWaitsOnAController()
     {
         // A primary that takes connections and never answers them.
