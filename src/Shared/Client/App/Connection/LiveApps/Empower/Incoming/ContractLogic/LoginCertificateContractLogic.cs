@@ -1,33 +1,20 @@
-using System;
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class LoginCertificateContractLogic : ContractLogicBase<LoginCertificateContract>
+public class LoginCertificateContractLogic : LoginActionContractLogic<LoginCertificateContract, CertificateLoginAction>
 {
     public LoginCertificateContractLogic(LoginCertificateContract contract) : base(contract)
     {
     }
 
     /// <summary>
-    /// Selects the certificate of the thumbprint and submits; the login logic asks for its PIN
-    /// when it needs one.
+    /// The login logic asks for the certificate's PIN when it needs one.
     /// </summary>
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(CertificateLoginAction action, StatusProvider statusProvider)
     {
-        if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is not CertificateLoginAction action)
-        {
-            Log.Warn("No certificate login is pending.");
-            return null;
-        }
-
         action.SetCertificateThumbprint(Contract.Thumbprint);
-        await action.SubmitWithLinksAsync().ConfigureAwait(false);
-        return null;
     }
 }

@@ -1,24 +1,16 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondEnterPasswordCertificatePinContractLogic : ContractLogicBase<RespondCertificatePinContract>
+public class RespondEnterPasswordCertificatePinContractLogic : UserActionContractLogic<RespondCertificatePinContract, EnterPasswordCertificatePinAction>
 {
     public RespondEnterPasswordCertificatePinContractLogic(RespondCertificatePinContract contract) : base(contract)
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(EnterPasswordCertificatePinAction action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is EnterPasswordCertificatePinAction action)
-        {
-            action.Pin = Contract.Pin;
-            await action.SubmitAsync().ConfigureAwait(false);
-        }
-
-        return null;
+        action.Pin = Contract.Pin;
     }
 }

@@ -1,24 +1,16 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondEnterPasswordContractLogic : ContractLogicBase<RespondCredentialsContract>
+public class RespondEnterPasswordContractLogic : UserActionContractLogic<RespondCredentialsContract, EnterPasswordCredentialsAction>
 {
     public RespondEnterPasswordContractLogic(RespondCredentialsContract contract) : base(contract)
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(EnterPasswordCredentialsAction action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is EnterPasswordCredentialsAction action)
-        {
-            action.Password = Contract.Password;
-            await action.SubmitAsync().ConfigureAwait(false);
-        }
-
-        return null;
+        action.Password = Contract.Password;
     }
 }

@@ -1,24 +1,16 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondMfaContractLogic : ContractLogicBase<RespondMfaContract>
+public class RespondMfaContractLogic : UserActionContractLogic<RespondMfaContract, MfaCodeAction>
 {
     public RespondMfaContractLogic(RespondMfaContract contract) : base(contract)
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(MfaCodeAction action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is MfaCodeAction action)
-        {
-            action.Otp = Contract.Pin;
-            await action.SubmitAsync().ConfigureAwait(false);
-        }
-
-        return null;
+        action.Otp = Contract.Pin;
     }
 }

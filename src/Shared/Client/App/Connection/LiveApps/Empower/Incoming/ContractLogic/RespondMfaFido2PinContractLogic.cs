@@ -1,24 +1,16 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondMfaFido2PinContractLogic : ContractLogicBase<RespondMfaContract>
+public class RespondMfaFido2PinContractLogic : UserActionContractLogic<RespondMfaContract, MfaFido2Action>
 {
     public RespondMfaFido2PinContractLogic(RespondMfaContract contract) : base(contract)
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(MfaFido2Action action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is MfaFido2Action action)
-        {
-            action.Pin = Contract.Pin;
-            await action.SubmitAsync().ConfigureAwait(false);
-        }
-
-        return null;
+        action.Pin = Contract.Pin;
     }
 }

@@ -1,23 +1,11 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondMfaPushContractLogic : ContractLogicBase<UserActionContract>
+public class RespondMfaPushContractLogic : UserActionContractLogic<UserActionContract, MfaPushAction>
 {
     public RespondMfaPushContractLogic(UserActionContract contract) : base(contract)
     {
-    }
-
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
-    {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is MfaPushAction action)
-        {
-            await action.SubmitAsync().ConfigureAwait(false);
-        }
-
-        return null;
     }
 }

@@ -1,24 +1,16 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondReasonContractLogic : ContractLogicBase<RespondReasonContract>
+public class RespondReasonContractLogic : UserActionContractLogic<RespondReasonContract, ReasonAction>
 {
     public RespondReasonContractLogic(RespondReasonContract contract) : base(contract)
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(ReasonAction action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is ReasonAction action)
-        {
-            action.Reason = Contract.Reason;
-            await action.SubmitAsync().ConfigureAwait(false);
-        }
-
-        return null;
+        action.Reason = Contract.Reason;
     }
 }

@@ -1,27 +1,16 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondRenewCertificatePinContractLogic : ContractLogicBase<RespondCertificatePinContract>
+public class RespondRenewCertificatePinContractLogic : UserActionContractLogic<RespondCertificatePinContract, TokenRenewalAction>
 {
     public RespondRenewCertificatePinContractLogic(RespondCertificatePinContract contract) : base(contract)
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(TokenRenewalAction action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is not TokenRenewalAction action)
-        {
-            Log.Warn($"No token renewal '{Contract.Id}' is pending.");
-            return null;
-        }
-
         action.Pin = Contract.Pin;
-        await action.SubmitAsync().ConfigureAwait(false);
-        return null;
     }
 }

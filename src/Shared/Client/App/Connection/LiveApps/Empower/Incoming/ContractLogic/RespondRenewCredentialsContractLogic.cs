@@ -1,12 +1,9 @@
-using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
-public class RespondRenewCredentialsContractLogic : ContractLogicBase<RespondCredentialsContract>
+public class RespondRenewCredentialsContractLogic : UserActionContractLogic<RespondCredentialsContract, TokenRenewalAction>
 {
     public RespondRenewCredentialsContractLogic(RespondCredentialsContract contract) : base(contract)
     {
@@ -15,16 +12,8 @@ public class RespondRenewCredentialsContractLogic : ContractLogicBase<RespondCre
     /// <summary>
     /// Submitting the renewal prompt renews the claims token with the password.
     /// </summary>
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    protected override void Fill(TokenRenewalAction action)
     {
-        if (statusProvider.GetUserActionFromId(Contract.Id) is not TokenRenewalAction action)
-        {
-            Log.Warn($"No token renewal '{Contract.Id}' is pending.");
-            return null;
-        }
-
         action.Password = Contract.Password;
-        await action.SubmitAsync().ConfigureAwait(false);
-        return null;
     }
 }

@@ -1,7 +1,6 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 
-public class RespondCredentialsContract
+public class RespondCredentialsContract : RespondGenericContract
 {
-    public string Id { get; set; }
     public string Password { get; set; }
 }

@@ -1,7 +1,6 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 
-public class RespondMfaContract
+public class RespondMfaContract : RespondGenericContract
 {
-    public string Id { get; set; }
     public string Pin { get; set; }
 }

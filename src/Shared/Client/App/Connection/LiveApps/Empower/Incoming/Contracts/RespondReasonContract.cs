@@ -1,7 +1,6 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 
-public class RespondReasonContract
+public class RespondReasonContract : RespondGenericContract
 {
-    public string Id { get; set; }
     public string Reason { get; set; }
 }

@@ -1,6 +1,3 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 
-public class UserActionContract
-{
-    public string Id { get; set; }
-}
+public class UserActionContract : RespondGenericContract;
