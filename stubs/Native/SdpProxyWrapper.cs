@@ -1,8 +1,9 @@
 // Stand-in for the native SdpProxy library: the local HTTP proxy and PAC server that carries
-// application traffic through the site tunnels. It keeps the gateways, routes, DNS and proxy
-// settings it is given and logs each, reads each gateway tunnel (through the SslWrapper stand-in)
+// application traffic through the site tunnels. It keeps the gateways, routes, DNS settings and PAC
+// script it is given and logs each, reads each gateway tunnel (through the SslWrapper stand-in)
 // and calls the control and close callbacks. It listens on no port, serves no PAC file (so the PAC
-// callback is never called) and carries no application traffic.
+// callback is never called), only logs the default and no-proxy settings and carries no
+// application traffic.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,8 +37,6 @@ public static class SdpProxyWrapper
     {
         public long Id;
         public string Name;
-        public string Ip4;
-        public string Ip6;
         public uint Tunnel;
         public VpnCtrlCallback CtrlCb;
         public IntPtr CtrlParam;
@@ -47,20 +46,10 @@ public static class SdpProxyWrapper
 
     private sealed class Proxy
     {
-        public string ListenHost;
-        public string PacListenHost;
-        public ushort ListenPort;
-        public sbyte ListenPortCount;
-        public ushort PacListenPort;
-        public sbyte PacListenPortCount;
         public ProxyLogCallback LogCb;
-        public int LogLevel;
         public ProxyErrorCallback ErrorCb;
         public IntPtr ErrorParam;
-        public ProxyPacCallback PacCb;
         public string CurrentPacScript = "";
-        public string DefaultProxy;
-        public readonly List<string> NoProxyRegexps = new();
         public readonly Dictionary<long, Gateway> Gateways = new();
         public readonly List<(string Addr, string Prefix, long Id)> Routes = new();
         public readonly List<(string Addr, string Prefix, long Id)> ExcludedRoutes = new();
@@ -152,36 +141,26 @@ public static class SdpProxyWrapper
 
     public static void sdp_proxy_set_listen_host(IntPtr proxy, string host)
     {
-        Get(proxy).ListenHost = host;
     }
 
     public static void sdp_proxy_set_pac_listen_host(IntPtr proxy, string host)
     {
-        Get(proxy).PacListenHost = host;
     }
 
     public static void sdp_proxy_set_listen_port_range(IntPtr proxy, ushort firstPort, sbyte count)
     {
-        Proxy p = Get(proxy);
-        p.ListenPort = firstPort;
-        p.ListenPortCount = count;
     }
 
     public static void sdp_proxy_set_pac_listen_port_range(IntPtr proxy, ushort firstPort, sbyte count)
     {
-        Proxy p = Get(proxy);
-        p.PacListenPort = firstPort;
-        p.PacListenPortCount = count;
     }
 
     /// <summary>
-    /// level is the caller's log level; the callback's own logging filters, so it is only kept.
+    /// level is the caller's log level; the callback's own logging filters.
     /// </summary>
     public static void sdp_proxy_set_logcallback(IntPtr proxy, ProxyLogCallback cb, int level)
     {
-        Proxy p = Get(proxy);
-        p.LogCb = cb;
-        p.LogLevel = level;
+        Get(proxy).LogCb = cb;
     }
 
     public static void sdp_proxy_set_errorcallback(IntPtr proxy, ProxyErrorCallback cb, IntPtr param)
@@ -193,51 +172,26 @@ public static class SdpProxyWrapper
 
     public static void sdp_proxy_set_paccallback(IntPtr proxy, ProxyPacCallback cb)
     {
-        Get(proxy).PacCb = cb;
     }
 
     public static void sdp_proxy_set_current_pac_script(IntPtr proxy, string script)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.CurrentPacScript = script;
-        }
-
-        Info(p, $"Current PAC script set ({script?.Length ?? 0} characters)");
+        Change(proxy, p => p.CurrentPacScript = script, $"Current PAC script set ({script?.Length ?? 0} characters)");
     }
 
     public static void sdp_proxy_update_current_pac_script(IntPtr proxy, string script)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.CurrentPacScript = script;
-        }
-
-        Info(p, $"Current PAC script updated ({script?.Length ?? 0} characters)");
+        Change(proxy, p => p.CurrentPacScript = script, $"Current PAC script updated ({script?.Length ?? 0} characters)");
     }
 
     public static void sdp_proxy_set_default_proxy(IntPtr proxy, string hostColonPort)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.DefaultProxy = hostColonPort;
-        }
-
-        Info(p, "Default proxy: " + hostColonPort);
+        Info(Get(proxy), "Default proxy: " + hostColonPort);
     }
 
     public static void sdp_proxy_add_noproxy_regexp(IntPtr proxy, string regexp)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.NoProxyRegexps.Add(regexp);
-        }
-
-        Info(p, "No-proxy regexp added: " + regexp);
+        Info(Get(proxy), "No-proxy regexp added: " + regexp);
     }
 
     /// <summary>
@@ -274,8 +228,6 @@ public static class SdpProxyWrapper
         {
             Id = Interlocked.Increment(ref _lastGatewayId),
             Name = name,
-            Ip4 = ip4,
-            Ip6 = ip6,
             Tunnel = tunnel,
             CtrlCb = ctrlCb,
             CtrlParam = ctrlParam,
@@ -339,68 +291,32 @@ public static class SdpProxyWrapper
 
     public static void sdp_proxy_add_route(IntPtr proxy, string addr, string prefixLen, long id)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.Routes.Add((addr, prefixLen, id));
-        }
-
-        Info(p, $"Route {addr}/{prefixLen} added through gateway {id}");
+        Change(proxy, p => p.Routes.Add((addr, prefixLen, id)), $"Route {addr}/{prefixLen} added through gateway {id}");
     }
 
     public static void sdp_proxy_del_route(IntPtr proxy, string addr, string prefixLen, long id)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.Routes.Remove((addr, prefixLen, id));
-        }
-
-        Info(p, $"Route {addr}/{prefixLen} removed from gateway {id}");
+        Change(proxy, p => p.Routes.Remove((addr, prefixLen, id)), $"Route {addr}/{prefixLen} removed from gateway {id}");
     }
 
     public static void sdp_proxy_add_excluded_route(IntPtr proxy, string addr, string prefixLen, long id)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.ExcludedRoutes.Add((addr, prefixLen, id));
-        }
-
-        Info(p, $"Excluded route {addr}/{prefixLen} added for gateway {id}");
+        Change(proxy, p => p.ExcludedRoutes.Add((addr, prefixLen, id)), $"Excluded route {addr}/{prefixLen} added for gateway {id}");
     }
 
     public static void sdp_proxy_del_excluded_route(IntPtr proxy, string addr, string prefixLen, long id)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.ExcludedRoutes.Remove((addr, prefixLen, id));
-        }
-
-        Info(p, $"Excluded route {addr}/{prefixLen} removed from gateway {id}");
+        Change(proxy, p => p.ExcludedRoutes.Remove((addr, prefixLen, id)), $"Excluded route {addr}/{prefixLen} removed from gateway {id}");
     }
 
     public static void sdp_proxy_add_dns_server(IntPtr proxy, string server)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.DnsServers.Add(server);
-        }
-
-        Info(p, "DNS server added: " + server);
+        Change(proxy, p => p.DnsServers.Add(server), "DNS server added: " + server);
     }
 
     public static void sdp_proxy_add_dns_search_domain(IntPtr proxy, string domain)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.DnsSearchDomains.Add(domain);
-        }
-
-        Info(p, "DNS search domain added: " + domain);
+        Change(proxy, p => p.DnsSearchDomains.Add(domain), "DNS search domain added: " + domain);
     }
 
     /// <summary>
@@ -409,19 +325,24 @@ public static class SdpProxyWrapper
     /// </summary>
     public static void sdp_proxy_setup_dns_rewriter(IntPtr proxy, string serversCsv, string encodedDomainsCsv)
     {
-        Proxy p = Get(proxy);
-        lock (p)
-        {
-            p.DnsRewriterServers = serversCsv;
-            p.DnsRewriterDomains = encodedDomainsCsv;
-        }
-
-        Info(p, $"DNS rewriter set up: servers '{serversCsv}', domains '{encodedDomainsCsv}'");
+        Change(proxy, p => (p.DnsRewriterServers, p.DnsRewriterDomains) = (serversCsv, encodedDomainsCsv),
+            $"DNS rewriter set up: servers '{serversCsv}', domains '{encodedDomainsCsv}'");
     }
 
     private static Proxy Get(IntPtr proxy)
     {
         return (Proxy)GCHandle.FromIntPtr(proxy).Target;
+    }
+
+    private static void Change(IntPtr proxy, Action<Proxy> change, string message)
+    {
+        Proxy p = Get(proxy);
+        lock (p)
+        {
+            change(p);
+        }
+
+        Info(p, message);
     }
 
     private static void Info(Proxy proxy, string message)
