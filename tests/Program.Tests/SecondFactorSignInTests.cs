@@ -3,7 +3,6 @@ using OtpNet;
 using Program.Tests.TestSupport;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Ui;
-using Stubs.Controller;
 using Xunit;
 
 namespace Program.Tests;
@@ -13,39 +12,33 @@ public class SecondFactorSignInTests
     private static UiActionContract Pending(CurrentStateContract state, string type) => state.PendingActions.FirstOrDefault(action => action.Type == type);
 
     /// <summary>
-    /// The service, started the README's way on a controller stand-in, with the user's password
-    /// submitted: the second factor's action of the given type is pending.
+    /// The user's password submitted: the second factor's action of the given type is pending.
     /// </summary>
-    private static async Task<(ServiceRun Run, ServiceRun.Ui Ui, UiActionContract Action)> SignInAsync(ControllerStub controller, string username, string type)
+    private static async Task<(ControllerSignIn SignIn, UiActionContract Action)> SignInAsync(string username, string type)
     {
-        var run = await ServiceRun.StartAsync();
-        var ui = await run.ConnectAsync();
-        await ui.InvokeAsync<object>("setProvidedUrl", controller.ProfileUrl);
-        await ui.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
-        await ui.InvokeAsync<object>("loginCredentials", username, username + "-password", false, false);
-        var state = await ui.StateAsync(state => Pending(state, type) != null);
-        return (run, ui, Pending(state, type));
+        var signIn = await ControllerSignIn.StartAsync("local", writeCertificates: false);
+        await signIn.Ui.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
+        await signIn.Ui.InvokeAsync<object>("loginCredentials", username, username + "-password", false, false);
+        var state = await signIn.Ui.StateAsync(state => Pending(state, type) != null);
+        return (signIn, Pending(state, type));
     }
 
     [Fact]
     public async Task CodeSignsInAndTheNextSignInOnThisDeviceAsksForNone()
     {
-        using var controller = ControllerStub.Start(0);
-        var (run, ui, action) = await SignInAsync(controller, "dave", "LoginMfaCodeAction");
-        await using (run)
-        {
-            Assert.Equal("Enter the second factor of 'authenticator'.", action.Message);
-            await ui.InvokeAsync<object>("loginMfaCode", "000000");
-            var refused = await ui.StateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null);
-            Assert.Equal("The one-time password is not valid.", Pending(refused, "LoginMfaCodeAction").ErrorMessage);
+        var (signIn, action) = await SignInAsync("dave", "LoginMfaCodeAction");
+        await using var _ = signIn;
+        Assert.Equal("Enter the second factor of 'authenticator'.", action.Message);
+        await signIn.Ui.InvokeAsync<object>("loginMfaCode", "000000");
+        var refused = await signIn.Ui.StateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null);
+        Assert.Equal("The one-time password is not valid.", Pending(refused, "LoginMfaCodeAction").ErrorMessage);
 
-            string secret = ((JsonElement)action.Seed).GetProperty("Secret").GetString();
-            await ui.InvokeAsync<object>("loginMfaCode", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp());
-            await ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn());
-            await ui.DisposeAsync();
-        }
+        string secret = ((JsonElement)action.Seed).GetProperty("Secret").GetString();
+        await signIn.Ui.InvokeAsync<object>("loginMfaCode", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp());
+        await signIn.Ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn());
+        await signIn.Run.DisposeAsync();
 
-        await using var again = await ServiceRun.StartAsync(run.Folder);
+        await using var again = await ServiceRun.StartAsync(signIn.Run.Folder);
         await using var secondUi = await again.ConnectAsync();
         await secondUi.InvokeAsync<object>("ready", false);
         await secondUi.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
@@ -57,29 +50,25 @@ public class SecondFactorSignInTests
     [Fact]
     public async Task PushSignsInOnceTheControllerIsToldToApprove()
     {
-        using var controller = ControllerStub.Start(0);
-        var (run, ui, _) = await SignInAsync(controller, "erin", "LoginMfaPushAction");
-        await using var _run = run;
-        await using var _ui = ui;
+        await using var signIn = (await SignInAsync("erin", "LoginMfaPushAction")).SignIn;
+        var ui = signIn.Ui;
 
         await ui.InvokeAsync<object>("loginMfaPush");
-        Assert.True(controller.ApprovePush("erin"));
+        Assert.True(signIn.Controller.ApprovePush("erin"));
         await ui.StateAsync(state => state.ConnectionStatus.IsLoggedIn());
     }
 
     [Fact]
     public async Task CanceledPushIsDroppedWhenApprovedButItsCookieKept()
     {
-        using var controller = ControllerStub.Start(0);
-        var (run, ui, _) = await SignInAsync(controller, "erin", "LoginMfaPushAction");
-        await using var _run = run;
-        await using var _ui = ui;
+        await using var signIn = (await SignInAsync("erin", "LoginMfaPushAction")).SignIn;
+        var ui = signIn.Ui;
 
         await ui.InvokeAsync<object>("loginMfaPush");
         // The processing loop (four passes a second) sends the push's answer before the cancel.
         await Task.Delay(750);
         await ui.InvokeAsync<object>("cancelLogin");
-        Assert.True(controller.ApprovePush("erin"));
+        Assert.True(signIn.Controller.ApprovePush("erin"));
         var back = await ui.StateAsync(state => Pending(state, "CredentialsLoginAction") != null);
         Assert.False(back.ConnectionStatus.IsLoggedIn());
 
@@ -91,10 +80,8 @@ public class SecondFactorSignInTests
     [Fact]
     public async Task Fido2SignsInWithTheSecurityKeysPin()
     {
-        using var controller = ControllerStub.Start(0);
-        var (run, ui, _) = await SignInAsync(controller, "grace", "LoginMfaFido2Action");
-        await using var _run = run;
-        await using var _ui = ui;
+        await using var signIn = (await SignInAsync("grace", "LoginMfaFido2Action")).SignIn;
+        var ui = signIn.Ui;
 
         await ui.InvokeAsync<object>("loginMfaFido2");
         await ui.StateAsync(state => Pending(state, "LoginMfaFido2Action")?.ErrorMessage == "Enter the PIN of your security key.");
@@ -105,10 +92,9 @@ public class SecondFactorSignInTests
     [Fact]
     public async Task RefusedRadiusCodeGetsANewChallengeAndBackReturnsToThePassword()
     {
-        using var controller = ControllerStub.Start(0);
-        var (run, ui, action) = await SignInAsync(controller, "frank", "LoginMfaCodeAction");
-        await using var _run = run;
-        await using var _ui = ui;
+        var (signIn, action) = await SignInAsync("frank", "LoginMfaCodeAction");
+        await using var _ = signIn;
+        var ui = signIn.Ui;
 
         await ui.InvokeAsync<object>("loginMfaCode", "wrong");
         var refused = Pending(await ui.StateAsync(state => Pending(state, "LoginMfaCodeAction")?.ErrorMessage != null), "LoginMfaCodeAction");
