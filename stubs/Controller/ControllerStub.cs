@@ -31,7 +31,6 @@ public sealed partial class ControllerStub : IDisposable
     private readonly HashSet<string> _licensedUsers = [];
     private readonly HashSet<string> _revokedTokenIds = [];
     private readonly Dictionary<string, List<string>> _tokenIdsByUser = [];
-    private readonly Dictionary<string, string> _deviceClaimsByUser = [];
     private CertificateAuthority _authority = new();
     private CertificateAuthority _nextAuthority;
     private CertificateAuthority _previousAuthority;
@@ -156,17 +155,6 @@ public sealed partial class ControllerStub : IDisposable
         }
 
         Console.WriteLine($"Revoked the claims tokens of '{username}'.");
-    }
-
-    /// <summary>
-    /// The payload of the device claims the user's client last sent with an authorization.
-    /// </summary>
-    public string DeviceClaimsOf(string username)
-    {
-        lock (_licensedUsers)
-        {
-            return _deviceClaimsByUser.GetValueOrDefault(username);
-        }
     }
 
     /// <summary>
@@ -354,8 +342,7 @@ public sealed partial class ControllerStub : IDisposable
         {
             if (authToken.UntrustedClaimsToken?.Split('.') is [_, var payload, _])
             {
-                _deviceClaimsByUser[claims.Username] = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(payload));
-                Console.WriteLine($"Device claims of '{claims.Username}': {_deviceClaimsByUser[claims.Username]}");
+                Console.WriteLine($"Device claims of '{claims.Username}': {Encoding.UTF8.GetString(Base64Url.DecodeFromChars(payload))}");
             }
 
             if (!_licensedUsers.Contains(claims.Username) && _licensedUsers.Count >= _config.LicensedUsers)

@@ -57,8 +57,6 @@ public static class Log
         }
     }
 
-    public static string LogFilePath => _logFolder == null ? null : Path.Combine(_logFolder, LogFileName);
-
     public static bool IsDebugEnabled => IsEnabled(LogLevel.Debug);
 
     public static bool IsTraceEnabled => IsEnabled(LogLevel.Trace);

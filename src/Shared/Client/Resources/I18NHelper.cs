@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace Shared.Client.Resources;
 
 /// <summary>
-/// Looks up texts by key. Only English texts exist, so the language follows the locale but every
-/// lookup gives the English text.
+/// Looks up texts by key.
 /// </summary>
 public static class I18NHelper
 {
@@ -12,11 +11,6 @@ public static class I18NHelper
     {
         ["Warning.SignOutAfterIdle"] = "You have been signed out because you were inactive for too long.",
     };
-
-    /// <summary>
-    /// The two-letter language of the last locale set, such as "en".
-    /// </summary>
-    public static string Language { get; private set; } = "en";
 
     /// <summary>
     /// The text for key; an unknown key gives the key itself.
@@ -27,14 +21,9 @@ public static class I18NHelper
     }
 
     /// <summary>
-    /// Takes the language part of a locale such as "de-AT" or "en_US".
+    /// Only English texts exist, so the locale changes no text.
     /// </summary>
     public static void SetLanguageFromLocale(string locale)
     {
-        if (string.IsNullOrWhiteSpace(locale))
-        {
-            return;
-        }
-        Language = locale.Split('-', '_')[0].ToLowerInvariant();
     }
 }
