@@ -170,7 +170,6 @@ public class TokensTests
         tokens.UpdateTokenId(tokenId, timeLeft);
 
         Assert.Equal((claims, entitlements), (tokens.ClaimsTokenValidity, tokens.EntitlementTokensValidity));
-        Assert.Equal(claims, tokens.ClaimsTokenValidity);
         Assert.Equal(expiredEvents, expired);
     }
 }
