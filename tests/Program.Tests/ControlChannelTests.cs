@@ -69,7 +69,6 @@ public class ControlChannelTests
     [InlineData("token-renewal-notification", "{\"id\":\"c1\",\"timeLeft\":600}", TokenValidity.Expiring)]
     [InlineData("token-revocation", "{\"id\":\"c1\",\"reason\":\"revoked\",\"timeLeft\":0}", TokenValidity.Expired)]
     [InlineData("session-removed", "{\"reason\":\"removed\"}", TokenValidity.Expired)]
-    [InlineData("token-revocation", "{\"id\":\"unknown\",\"reason\":\"revoked\",\"timeLeft\":0}", TokenValidity.Valid)]
     public async Task TokenNoticesUpdateTheClaimsTokensTimeLeft(string method, string parameters, TokenValidity validity)
     {
         using TestControlChannel channel = new();

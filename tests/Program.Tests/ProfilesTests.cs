@@ -67,7 +67,7 @@ public class ProfilesTests
             await using ServiceRun.Ui ui = await run.ConnectAsync();
             await ui.InvokeAsync<object>("setProvidedUrl", first.ProfileUrl);
             await ui.InvokeAsync<object>("setProvidedUrl", second.ProfileUrl);
-            CurrentStateContract state = await UntilAsync(ui, s => s.SelectedProfile == secondId && s.PendingActions.Count > 0);
+            CurrentStateContract state = await ui.StateAsync(s => s.SelectedProfile == secondId && s.PendingActions.Count > 0);
             Assert.Equal([firstId, secondId], state.Profiles.Select(p => p.Id));
             Assert.Equal(ConnectionStatus.Disconnected, state.ConnectionStatus);
             Assert.Equal("CredentialsLoginAction", Assert.Single(state.PendingActions).Type);
@@ -79,17 +79,17 @@ public class ProfilesTests
             Assert.Contains("'name' is missing", refused.Message);
 
             await ui.InvokeAsync<object>("setProfile", firstId);
-            await UntilAsync(ui, s => s.SelectedProfile == firstId);
+            await ui.StateAsync(s => s.SelectedProfile == firstId);
 
             await ui.InvokeAsync<object>("removeProfile", secondId);
-            await UntilAsync(ui, s => s.Profiles.Count == 1);
+            await ui.StateAsync(s => s.Profiles.Count == 1);
 
             // Adding a URL again selects it; removing the selected profile selects the one left.
             await ui.InvokeAsync<object>("setProvidedUrl", second.ProfileUrl);
             await ui.InvokeAsync<object>("setProvidedUrl", second.ProfileUrl);
-            await UntilAsync(ui, s => s.SelectedProfile == secondId && s.Profiles.Count == 2);
+            await ui.StateAsync(s => s.SelectedProfile == secondId && s.Profiles.Count == 2);
             await ui.InvokeAsync<object>("removeProfile", secondId);
-            state = await UntilAsync(ui, s => s.SelectedProfile == firstId && s.Profiles.Count == 1);
+            state = await ui.StateAsync(s => s.SelectedProfile == firstId && s.Profiles.Count == 1);
             Assert.Equal(firstId, state.Profiles[0].Id);
         }
 
@@ -97,21 +97,9 @@ public class ProfilesTests
         {
             await using ServiceRun.Ui ui = await restarted.ConnectAsync();
             await ui.InvokeAsync<object>("ready");
-            CurrentStateContract state = await UntilAsync(ui, s => s.SelectedProfile != null);
+            CurrentStateContract state = await ui.StateAsync(s => s.SelectedProfile != null);
             Assert.Equal(firstId, state.SelectedProfile);
             Assert.Equal([firstId], state.Profiles.Select(p => p.Id));
-        }
-    }
-
-    private static async Task<CurrentStateContract> UntilAsync(ServiceRun.Ui ui, Func<CurrentStateContract, bool> condition)
-    {
-        while (true)
-        {
-            CurrentStateContract state = await ui.NextAsync<CurrentStateContract>("currentState");
-            if (condition(state))
-            {
-                return state;
-            }
         }
     }
 }

@@ -60,14 +60,6 @@ public class RemediesTests
         return authorizations;
     }
 
-    private static async Task WaitAsync(Func<bool> condition)
-    {
-        for (var end = DateTime.UtcNow + ServiceRun.Timeout; !condition(); await Task.Delay(50))
-        {
-            Assert.True(DateTime.UtcNow < end, "Timed out");
-        }
-    }
-
     [Fact]
     public async Task MessageIsShownUntilTheUserDismissesIt()
     {
@@ -88,7 +80,7 @@ public class RemediesTests
 
         await run.Ui.InvokeAsync<object>("respondReason", "r1", "Fixing the printer");
         await run.NextStateAsync(state => Pending(state, "r1") == null);
-        await WaitAsync(() => authorizations.Any(tokens => tokens["untrustedClaimsToken"]?.ToString().Split('.') is [_, var claims, _]
+        await SignedInRun.UntilAsync(() => authorizations.Any(tokens => tokens["untrustedClaimsToken"]?.ToString().Split('.') is [_, var claims, _]
             && JsonNode.Parse(Base64Url.DecodeFromChars(claims))?["reasons"]?["lab"]?.ToString() == "Fixing the printer"));
     }
 
@@ -126,7 +118,7 @@ public class RemediesTests
         }
 
         await run.NextStateAsync(state => Pending(state, "o1") == null);
-        await WaitAsync(() => !authorizations.IsEmpty);
+        await SignedInRun.UntilAsync(() => !authorizations.IsEmpty);
     }
 
     [Fact]

@@ -33,22 +33,11 @@ public class SignInTests
         await ui.InvokeAsync<object>("setProvidedUrl", url);
         if (user != null)
         {
-            await UntilAsync(ui, state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
+            await ui.StateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
             await ui.InvokeAsync<object>("loginCredentials", user, password, rememberMe, false);
         }
 
-        return await UntilAsync(ui, until);
-    }
-
-    private static async Task<CurrentStateContract> UntilAsync(ServiceRun.Ui ui, Func<CurrentStateContract, bool> until)
-    {
-        CurrentStateContract state;
-        do
-        {
-            state = await ui.NextAsync<CurrentStateContract>("currentState");
-        } while (!until(state));
-
-        return state;
+        return await ui.StateAsync(until);
     }
 
     private static UiActionContract LoginAction(CurrentStateContract state) =>
@@ -70,7 +59,7 @@ public class SignInTests
         Assert.Contains("POST /certificate-authority/csr/client/ -> 200", controller.Requests);
 
         await ui.InvokeAsync<object>("respondMotd", "message-of-the-day");
-        await UntilAsync(ui, state => state.PendingActions.All(action => action.Type != "messageOfTheDay"));
+        await ui.StateAsync(state => state.PendingActions.All(action => action.Type != "messageOfTheDay"));
     }
 
     [Fact]
@@ -84,7 +73,7 @@ public class SignInTests
 
         Assert.Equal(DisplayMessages.InvalidPassword, LoginAction(state).ErrorMessage);
         await ui.InvokeAsync<object>("removeLoginError");
-        await UntilAsync(ui, state => LoginAction(state) is { ErrorMessage: null });
+        await ui.StateAsync(state => LoginAction(state) is { ErrorMessage: null });
     }
 
     [Theory]
@@ -142,12 +131,12 @@ public class SignInTests
         await using ServiceRun.Ui restartedUi = await restarted.ConnectAsync();
         await restartedUi.InvokeAsync<object>("ready");
 
-        CurrentStateContract state = await UntilAsync(restartedUi, state => state.ConnectionStatus == ConnectionStatus.Connecting);
+        CurrentStateContract state = await restartedUi.StateAsync(state => state.ConnectionStatus == ConnectionStatus.Connecting);
         Assert.Equal("alice", state.SessionDetails.Username);
 
         // Logout forgets them.
         await restartedUi.InvokeAsync<object>("logout");
-        await UntilAsync(restartedUi, state => LoginAction(state) != null);
+        await restartedUi.StateAsync(state => LoginAction(state) != null);
         Assert.DoesNotContain("alice-password", File.ReadAllText(Path.Combine(folder, "data", "secure-storage.json")));
     }
     /// <summary>

@@ -60,7 +60,7 @@ public class SitesTests
 
         await run.Ui.InvokeAsync<object>("suspend");
         await run.NextStateAsync(state => state.Suspended && run.SiteStatus(state) == SiteStatus.Disconnected);
-        await WaitAsync(() => run.Gateway.TunnelCount == 0);
+        await SignedInRun.UntilAsync(() => run.Gateway.TunnelCount == 0);
 
         await run.Ui.InvokeAsync<object>("resume");
         await run.NextStateAsync(state => !state.Suspended && run.SiteStatus(state) == SiteStatus.Up);
@@ -76,7 +76,7 @@ public class SitesTests
         await run.Ui.InvokeAsync<object>("logout");
 
         await run.NextStateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
-        await WaitAsync(() => run.Gateway.TunnelCount == 0);
+        await SignedInRun.UntilAsync(() => run.Gateway.TunnelCount == 0);
         Assert.DoesNotContain("credentials/", File.ReadAllText(storage));
         Assert.DoesNotContain("clientCertificate/", File.ReadAllText(storage));
     }
@@ -141,7 +141,7 @@ public class SitesTests
         Assert.Equal(1, fakeDriver.Deploys);
         Assert.False(driver.OutOfSync);
         driver.SynchronizeSiteConfig(new SiteConfig { Sites = [] });
-        await WaitAsync(() => fakeDriver.Undeploys == 1);
+        await SignedInRun.UntilAsync(() => fakeDriver.Undeploys == 1);
 
         fakeDriver.DeployError = (int)VpnErrorCode.BadClientCertificate;
         RpcException rpcException = Assert.Throws<RpcException>(() => driver.SynchronizeSiteConfig(siteConfig));
@@ -153,19 +153,9 @@ public class SitesTests
         Assert.Throws<OperationFailedException>(() => driver.SetLogLevel(LogLevel.Info));
 
         fakeDriver.Dispose();
-        await WaitAsync(() => connected == false);
+        await SignedInRun.UntilAsync(() => connected == false);
         Assert.Throws<IOException>(() => driver.SynchronizeSiteConfig(siteConfig));
         Assert.Throws<IOException>(() => new VpnDriverCommunication(new TcpTextCommunicationFactory("127.0.0.1", fakeDriver.Port)).Connect());
-    }
-
-    private static async Task WaitAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 200 && !condition(); i++)
-        {
-            await Task.Delay(25);
-        }
-
-        Assert.True(condition());
     }
 
     /// <summary>
