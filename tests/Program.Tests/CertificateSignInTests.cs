@@ -70,10 +70,8 @@ public class CertificateSignInTests
     {
         using var gateway = new GatewayStub(0);
         using var driver = new DriverStub(0, new ProxyVpnDevice(null, "127.0.0.1"));
-        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
-        JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
-        config["sites"]![0]!["gateways"] = JsonNode.Parse($$"""[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}]""");
-        File.WriteAllText(configPath, config.ToJsonString());
+        string configPath = ControllerConfigs.With(config =>
+            config["sites"]![0]!["gateways"] = JsonNode.Parse($$"""[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}]"""));
         await using var signIn = await ControllerSignIn.StartAsync("smartcard", configPath, driverPort: driver.Port);
         _ = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(signIn.Controller.Port));
         await signIn.Ui.InvokeAsync<object>("loginCertificate", ThumbprintOf(await signIn.LoginActionAsync(action => action.Certificates?.Count == 2), user));
@@ -102,11 +100,7 @@ public class CertificateSignInTests
     [InlineData(false)]
     public async Task RenewalSignsWithTheCachedPinOrAsksForIt(bool pinCaching)
     {
-        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
-        JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
-        config["claimsTokenMinutes"] = 0.1;
-        File.WriteAllText(configPath, config.ToJsonString());
-        await using var signIn = await ControllerSignIn.StartAsync("smartcard", configPath);
+        await using var signIn = await ControllerSignIn.StartAsync("smartcard", ControllerConfigs.With("claimsTokenMinutes", 0.1));
         await signIn.Ui.InvokeAsync<object>("setPinCaching", pinCaching);
         await signIn.Ui.InvokeAsync<object>("loginCertificate", ThumbprintOf(await signIn.LoginActionAsync(action => action.Certificates?.Count == 2), "ivan"));
         await signIn.LoginActionAsync(action => action.ShowPinUi);

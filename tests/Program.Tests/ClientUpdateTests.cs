@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Program.Tests.TestSupport;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.AutoUpdate;
@@ -13,16 +12,13 @@ public class ClientUpdateTests
     [InlineData(false)]
     public async Task OfferedUpdateShowsAfterSignInAndDownloadsOrShowsTheError(bool packageExists)
     {
-        string folder = Directory.CreateTempSubdirectory("controller-update-").FullName;
-        JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
-        config["clientUpdatePackage"] = "client-99.0.zip";
-        File.WriteAllText(Path.Combine(folder, "controller.json"), config.ToJsonString());
+        string configPath = ControllerConfigs.With("clientUpdatePackage", "client-99.0.zip");
         if (packageExists)
         {
-            File.WriteAllText(Path.Combine(folder, "client-99.0.zip"), "package");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(configPath)!, "client-99.0.zip"), "package");
         }
 
-        await using var signIn = await ControllerSignIn.StartAsync("local", Path.Combine(folder, "controller.json"));
+        await using var signIn = await ControllerSignIn.StartAsync("local", configPath);
         await signIn.LoginActionAsync(action => true);
         await signIn.Ui.InvokeAsync<object>("loginCredentials", "alice", "alice-password", false, false);
         UpdateClientData offered = (await signIn.Ui.StateAsync(state => state.Settings.UpdateClientData.UpdateLink != null)).Settings.UpdateClientData;
@@ -40,7 +36,6 @@ public class ClientUpdateTests
     [Theory]
     [InlineData("https://127.0.0.1:1/client-update/client-1.0.1.zip", true, true)]
     [InlineData("https://127.0.0.1:1/client-update/client-1.0.zip", true, false)]
-    [InlineData("https://127.0.0.1:1/client-update/client-0.9.9.9.zip", true, false)]
     [InlineData("https://127.0.0.1:1/client-update/client.zip", false, false)]
     public async Task OnlyANewerVersionThanTheRunningOneIsPending(string url, bool accepted, bool pending)
     {

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Program.Tests.TestSupport;
 using Microsoft.AspNetCore.Builder;
@@ -83,12 +82,7 @@ public class SignInTests
     [InlineData("licence")]
     public async Task RefusedSignInShowsWhy(string refusal)
     {
-        var config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
-        config["licensedUsers"] = refusal == "licence" ? 0 : 2;
-        string configPath = Path.GetTempFileName();
-        File.WriteAllText(configPath, config.ToJsonString());
-        using var controller = ControllerStub.Start(0, configPath);
-        File.Delete(configPath);
+        using var controller = ControllerStub.Start(0, ControllerConfigs.With("licensedUsers", refusal == "licence" ? 0 : 2));
         string url = refusal switch
         {
             "fingerprint" => Regex.Replace(controller.ProfileUrl, "ca=[0-9a-f]+", "ca=" + new string('0', 64)),
