@@ -42,8 +42,10 @@ public static class Program
         Log.Level = settings.LogLevel;
         Log.Info($"Starting with '{settingsPath}', data in '{dataFolder}'.");
 
+        bool web = settings.ClientType == ClientType.Web;
         var settingsManager = new FileSettingsManager(dataFolder);
-        var secureStorage = new FileSecureStorage(dataFolder);
+        var secureStorage = new FileSecureStorage(dataFolder, web ? [FileSettingsManager.FileName, Setup.FileName] : []);
+        secureStorage.OnReload += settingsManager.Reload;
         var appSettings = new AppSettings
         {
             AutoStart = settingsManager.AutoStart,
@@ -63,10 +65,26 @@ public static class Program
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
         var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));
         statusProvider.SessionCollectionLogic = sessionCollectionLogic;
+        if (web)
+        {
+            // The web UI keeps the stored data: it gets the blob on each change.
+            string sentBlob = null;
+            System.Action sendBlob = () =>
+            {
+                string blob = secureStorage.ToBlob();
+                if (Interlocked.Exchange(ref sentBlob, blob) != blob)
+                {
+                    statusProvider.SendStoredSettings(blob);
+                }
+            };
+            secureStorage.OnSaved += sendBlob;
+            settingsManager.OnSaved += sendBlob;
+            setup.OnSaved += sendBlob;
+        }
 
         var quit = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         statusProvider.OnShutdown += () => quit.TrySetResult();
-        await using var server = new EmpowerServer(statusProvider, sessionCollection, settings.ClientType == ClientType.Web, settings.UiPort, platformTools.UserInput);
+        await using var server = new EmpowerServer(statusProvider, sessionCollection, web, settings.UiPort, platformTools.UserInput);
         server.Start();
 
         while (!quit.Task.IsCompleted)

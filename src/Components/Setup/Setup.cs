@@ -10,22 +10,31 @@ namespace Shared.Client.Logic.Components.Setup;
 /// </summary>
 public class Setup
 {
+    public const string FileName = "profiles.json";
+
     private readonly string _filePath;
     private readonly string _configurationsPath;
 
     public Setup(string dataFolder)
     {
-        _filePath = Path.Combine(dataFolder, "profiles.json");
+        _filePath = Path.Combine(dataFolder, FileName);
         _configurationsPath = Path.Combine(dataFolder, "profile-configurations.json");
-        Profiles = File.Exists(_filePath)
-            ? File.ReadAllText(_filePath).ToObject<List<string>>().Select(Profile.FromUrl).ToList()
-            : [];
+        Profiles = LoadProfiles();
         ProfileConfigurations = File.Exists(_configurationsPath)
             ? File.ReadAllText(_configurationsPath).ToObject<Dictionary<string, ProfileSettingsContract>>()
             : [];
     }
 
     public List<Profile> Profiles { get; }
+
+    public event Action OnSaved;
+
+    /// <summary>
+    /// The profiles as the file holds them now.
+    /// </summary>
+    public List<Profile> LoadProfiles() => File.Exists(_filePath)
+        ? File.ReadAllText(_filePath).ToObject<List<string>>().Select(Profile.FromUrl).ToList()
+        : [];
 
     /// <summary>
     /// By the CA fingerprint of the collective that sent them.
@@ -36,6 +45,7 @@ public class Setup
     {
         File.WriteAllText(_filePath, Profiles.Select(p => p.ToUrl()).ToList().ToJson(Serializer.IndentedJson));
         File.WriteAllText(_configurationsPath, ProfileConfigurations.ToJson(Serializer.IndentedJson));
+        OnSaved?.Invoke();
     }
 
     /// <summary>

@@ -74,9 +74,30 @@ public class SetupLogic
         return Task.CompletedTask;
     }
 
-    public Task ReloadProfilesForWebAsync()
+    /// <summary>
+    /// Makes the profiles those stored (a web client's storage blob replaces the file), and
+    /// selects the stored selected one.
+    /// </summary>
+    public async Task ReloadProfilesForWebAsync()
     {
-        throw new NotImplementedException();
+        List<Profile> stored = _setup.LoadProfiles();
+        List<Profile> current;
+        lock (_setup)
+        {
+            current = _setup.Profiles.ToList();
+        }
+
+        foreach (Profile profile in current.Where(p => stored.All(s => s.ExtractedId != p.ExtractedId)))
+        {
+            await RemoveProfileAsync(profile);
+        }
+
+        foreach (Profile profile in stored.Where(s => GetProfile(s.ExtractedId) == null))
+        {
+            await AddProfileAsync(profile);
+        }
+
+        _sessionCollection.QueueSessionSelection(GetProfile(_settingsManager.Profile));
     }
 
     public Task SetProfileAsync(string id)

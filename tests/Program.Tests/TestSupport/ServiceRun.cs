@@ -145,6 +145,7 @@ public sealed class ServiceRun : IAsyncDisposable
             _rpc.AddLocalRpcMethod("currentState", new Action<CurrentStateContract>(state => _notifications.Writer.TryWrite(("currentState", state))));
             _rpc.AddLocalRpcMethod("shutdown", new Action(() => _notifications.Writer.TryWrite(("shutdown", null))));
             _rpc.AddLocalRpcMethod("weblink", new Action<string>(url => _notifications.Writer.TryWrite(("weblink", url))));
+            _rpc.AddLocalRpcMethod("storedSettings", new Action<string>(blob => _notifications.Writer.TryWrite(("storedSettings", blob))));
             _rpc.AddLocalRpcMethod("samlLink", new Action<string, Guid?>((url, _) => _notifications.Writer.TryWrite(("samlLink", url))));
             _rpc.StartListening();
         }

@@ -10,7 +10,8 @@ namespace Shared.Client.App;
 
 /// <summary>
 /// Entries are kept by kind and name ("clientCertificate/NAME", ...). The blob of SaveFromBlob is
-/// the file's JSON.
+/// the file's JSON; with blob files (a web client's, whose UI keeps the blob between runs) it also
+/// carries those files of the data folder as "file/NAME" entries.
 /// </summary>
 public class FileSecureStorage : ISecureStorage
 {
@@ -22,18 +23,25 @@ public class FileSecureStorage : ISecureStorage
     private const string OnBoardingCookieKind = "onBoardingCookie/";
     private const string CredentialsKind = "credentials/";
     private const string OidcRefreshTokenKind = "oidcRefreshToken/";
+    private const string FileKind = "file/";
 
     private readonly object _lock = new();
     private readonly string _path;
+    private readonly string _dataFolder;
+    private readonly string[] _blobFiles;
     private Dictionary<string, string> _entries;
 
-    public FileSecureStorage(string dataFolder)
+    public FileSecureStorage(string dataFolder, params string[] blobFiles)
     {
         _path = Path.Combine(dataFolder, FileName);
+        _dataFolder = dataFolder;
+        _blobFiles = blobFiles;
         _entries = File.Exists(_path) ? File.ReadAllText(_path).ToObject<Dictionary<string, string>>() : [];
     }
 
     public event Action OnReload;
+
+    public event Action OnSaved;
 
     /// <summary>
     /// A CA certificate is here only when one was migrated from a next CA certificate; the caller
@@ -101,14 +109,41 @@ public class FileSecureStorage : ISecureStorage
 
     public void RemoveOidcRefreshToken(string identityProviderName) => Remove(OidcRefreshTokenKind + identityProviderName);
 
+    public string ToBlob()
+    {
+        lock (_lock)
+        {
+            Dictionary<string, string> blob = new(_entries);
+            foreach (string file in _blobFiles.Where(file => File.Exists(Path.Combine(_dataFolder, file))))
+            {
+                blob[FileKind + file] = File.ReadAllText(Path.Combine(_dataFolder, file));
+            }
+
+            return blob.ToJson();
+        }
+    }
+
     /// <summary>
-    /// Replaces every entry with the blob's and raises OnReload.
+    /// Replaces every entry and blob file with the blob's and raises OnReload.
     /// </summary>
     public void SaveFromBlob(string blob)
     {
         lock (_lock)
         {
             _entries = blob.ToObject<Dictionary<string, string>>();
+            foreach (string file in _blobFiles)
+            {
+                string path = Path.Combine(_dataFolder, file);
+                if (_entries.Remove(FileKind + file, out string content))
+                {
+                    File.WriteAllText(path, content);
+                }
+                else
+                {
+                    File.Delete(path);
+                }
+            }
+
             Save();
         }
 
@@ -152,5 +187,9 @@ public class FileSecureStorage : ISecureStorage
         }
     }
 
-    private void Save() => File.WriteAllText(_path, _entries.ToJson());
+    private void Save()
+    {
+        File.WriteAllText(_path, _entries.ToJson());
+        OnSaved?.Invoke();
+    }
 }

@@ -14,13 +14,15 @@ public class FileSettingsManager : ISettingsManager
 
     private readonly object _lock = new();
     private readonly string _path;
-    private readonly JsonObject _values;
+    private JsonObject _values;
 
     public FileSettingsManager(string dataFolder)
     {
         _path = Path.Combine(dataFolder, FileName);
-        _values = File.Exists(_path) ? JsonNode.Parse(File.ReadAllText(_path))!.AsObject() : new JsonObject();
+        Reload();
     }
+
+    public event Action OnSaved;
 
     public string Profile
     {
@@ -90,6 +92,17 @@ public class FileSettingsManager : ISettingsManager
         }
     }
 
+    /// <summary>
+    /// Reads the file again: a web client's storage blob may have replaced it.
+    /// </summary>
+    public void Reload()
+    {
+        lock (_lock)
+        {
+            _values = File.Exists(_path) ? JsonNode.Parse(File.ReadAllText(_path))!.AsObject() : new JsonObject();
+        }
+    }
+
     private T Get<T>(string key)
     {
         lock (_lock)
@@ -105,5 +118,7 @@ public class FileSettingsManager : ISettingsManager
             _values[key] = JsonSerializer.SerializeToNode(value);
             File.WriteAllText(_path, _values.ToJsonString());
         }
+
+        OnSaved?.Invoke();
     }
 }
