@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Program.Tests.TestSupport;
 using Microsoft.AspNetCore.Builder;
@@ -33,22 +32,11 @@ public class SignInTests
         await ui.InvokeAsync<object>("setProvidedUrl", url);
         if (user != null)
         {
-            await UntilAsync(ui, state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
+            await ui.StateAsync(state => state.PendingActions.Any(action => action.Type == "CredentialsLoginAction"));
             await ui.InvokeAsync<object>("loginCredentials", user, password, rememberMe, false);
         }
 
-        return await UntilAsync(ui, until);
-    }
-
-    private static async Task<CurrentStateContract> UntilAsync(ServiceRun.Ui ui, Func<CurrentStateContract, bool> until)
-    {
-        CurrentStateContract state;
-        do
-        {
-            state = await ui.NextAsync<CurrentStateContract>("currentState");
-        } while (!until(state));
-
-        return state;
+        return await ui.StateAsync(until);
     }
 
     private static UiActionContract LoginAction(CurrentStateContract state) =>
@@ -70,7 +58,7 @@ public class SignInTests
         Assert.Contains("POST /certificate-authority/csr/client/ -> 200", controller.Requests);
 
         await ui.InvokeAsync<object>("respondMotd", "message-of-the-day");
-        await UntilAsync(ui, state => state.PendingActions.All(action => action.Type != "messageOfTheDay"));
+        await ui.StateAsync(state => state.PendingActions.All(action => action.Type != "messageOfTheDay"));
     }
 
     [Fact]
@@ -84,7 +72,7 @@ public class SignInTests
 
         Assert.Equal(DisplayMessages.InvalidPassword, LoginAction(state).ErrorMessage);
         await ui.InvokeAsync<object>("removeLoginError");
-        await UntilAsync(ui, state => LoginAction(state) is { ErrorMessage: null });
+        await ui.StateAsync(state => LoginAction(state) is { ErrorMessage: null });
     }
 
     [Theory]
@@ -94,12 +82,7 @@ public class SignInTests
     [InlineData("licence")]
     public async Task RefusedSignInShowsWhy(string refusal)
     {
-        var config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
-        config["licensedUsers"] = refusal == "licence" ? 0 : 2;
-        string configPath = Path.GetTempFileName();
-        File.WriteAllText(configPath, config.ToJsonString());
-        using var controller = ControllerStub.Start(0, configPath);
-        File.Delete(configPath);
+        using var controller = ControllerStub.Start(0, ControllerConfigs.With("licensedUsers", refusal == "licence" ? 0 : 2));
         string url = refusal switch
         {
             "fingerprint" => Regex.Replace(controller.ProfileUrl, "ca=[0-9a-f]+", "ca=" + new string('0', 64)),
@@ -142,12 +125,12 @@ public class SignInTests
         await using ServiceRun.Ui restartedUi = await restarted.ConnectAsync();
         await restartedUi.InvokeAsync<object>("ready");
 
-        CurrentStateContract state = await UntilAsync(restartedUi, state => state.ConnectionStatus == ConnectionStatus.Connecting);
+        CurrentStateContract state = await restartedUi.StateAsync(state => state.ConnectionStatus == ConnectionStatus.Connecting);
         Assert.Equal("alice", state.SessionDetails.Username);
 
         // Logout forgets them.
         await restartedUi.InvokeAsync<object>("logout");
-        await UntilAsync(restartedUi, state => LoginAction(state) != null);
+        await restartedUi.StateAsync(state => LoginAction(state) != null);
         Assert.DoesNotContain("alice-password", File.ReadAllText(Path.Combine(folder, "data", "secure-storage.json")));
     }
     /// <summary>
