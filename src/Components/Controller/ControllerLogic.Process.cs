@@ -3,6 +3,7 @@ using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -136,11 +137,20 @@ public partial class ControllerLogic
             await HandleLoginMfaAsync(contract).ConfigureAwait(false);
             return;
         }
+        catch (HttpSeeOtherException exception)
+        {
+            Log.Info("Sending the external identity provider's sign-in link for the renewal to the UI.");
+            InitializeProviderHandler();
+            _providerHandler.SendSamlLink(SeeOtherRestErrorContract.FromBody(exception.Body).Location);
+            _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
+            return;
+        }
         catch (HttpUnauthorizedException exception)
         {
             Log.Warn($"Authentication at '{_controllerUrl}' for a new claims token has failed: {exception.Message}");
             _identityProvider.DiscardToken();
-            await _userActionLifeCycleLogic.TokenRenewalResultAsync(new ErrorMessage(DisplayMessages.InvalidPassword)).ConfigureAwait(false);
+            await _userActionLifeCycleLogic.TokenRenewalResultAsync(
+                new ErrorMessage(_identityProvider is SamlProvider ? DisplayMessages.SamlFailed : DisplayMessages.InvalidPassword)).ConfigureAwait(false);
             _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
             return;
         }

@@ -7,7 +7,8 @@ namespace Shared.Client.Logic.IdentityProviders.Handler;
 
 /// <summary>
 /// Runs the interactive part of an identity provider's sign-in, for background token renewal:
-/// the renewal prompt, whose answer goes into the provider before the claims token is updated.
+/// the renewal prompt, whose answer goes into the provider before the claims token is updated. An
+/// external provider's first answer is its sign-in link; the callback's token answers the prompt again.
 /// Created by UserActionLifeCycleLogic.CreateProviderHandler.
 /// </summary>
 public class ProviderHandler(IdentityProvider identityProvider, ActionCenter actionCenter)
@@ -52,6 +53,8 @@ public class ProviderHandler(IdentityProvider identityProvider, ActionCenter act
         _action = null;
     }
 
+    public void SendSamlLink(string url) => actionCenter.SendSamlLink(url, null);
+
     private void HandleStateChange(ActionState state)
     {
         if (state != ActionState.SUBMITTED)
@@ -67,6 +70,11 @@ public class ProviderHandler(IdentityProvider identityProvider, ActionCenter act
         else if (identityProvider is CertificateProvider certificateProvider && _action.Pin != null)
         {
             certificateProvider.Pin = new System.Net.NetworkCredential(string.Empty, _action.Pin).SecurePassword;
+        }
+        else if (identityProvider is SamlProvider samlProvider)
+        {
+            samlProvider.SamlResponse = _action.SamlResponse;
+            _action.SamlResponse = null;
         }
 
         _onAnswered?.Invoke();

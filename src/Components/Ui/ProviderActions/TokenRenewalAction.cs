@@ -25,4 +25,9 @@ public class TokenRenewalAction : UserAction
     public string? Password { get; set; }
 
     public string? Pin { get; set; }
+
+    /// <summary>
+    /// The token of the external sign-in's callback, until the provider handler takes it.
+    /// </summary>
+    public string? SamlResponse { get; set; }
 }

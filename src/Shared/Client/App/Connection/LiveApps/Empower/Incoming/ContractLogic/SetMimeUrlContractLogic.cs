@@ -18,20 +18,27 @@ public class SetMimeUrlContractLogic : ContractLogicBase<UrlContract>
 
     /// <summary>
     /// An external sign-in's callback URL (with a samlResponse) submits its token on the pending
-    /// external login action. Any other URL adds the profile of the URL and selects it. A URL that
+    /// external login action, or else on the pending external token renewal. Any other URL adds the profile of the URL and selects it. A URL that
     /// is not a profile URL is refused with ErrorMessageException and changes nothing.
     /// </summary>
     public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
         if (Uri.TryCreate(Contract.Url, UriKind.Absolute, out Uri uri) && HttpUtility.ParseQueryString(uri.Query)["samlResponse"] is { } samlResponse)
         {
-            if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is not ExternalLoginAction action)
+            if (statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is ExternalLoginAction action)
+            {
+                action.SamlResponse = samlResponse;
+                await action.SubmitWithLinksAsync().ConfigureAwait(false);
+                return null;
+            }
+
+            if (statusProvider.GetUserActionFromId("token-renewal") is not TokenRenewalAction { Type: "renewExternal" } renewal)
             {
                 throw new ErrorMessageException(DisplayMessages.SamlFailed);
             }
 
-            action.SamlResponse = samlResponse;
-            await action.SubmitWithLinksAsync().ConfigureAwait(false);
+            renewal.SamlResponse = samlResponse;
+            await renewal.SubmitAsync().ConfigureAwait(false);
             return null;
         }
 
