@@ -42,7 +42,7 @@ public static class Program
         Log.Level = settings.LogLevel;
         Log.Info($"Starting with '{settingsPath}', data in '{dataFolder}'.");
 
-        var settingsManager = new FileSettingsManager(dataFolder);
+        var settingsManager = new FileSettingsManager(dataFolder, settings.GetCredentials() != null);
         var secureStorage = new FileSecureStorage(dataFolder);
         var appSettings = new AppSettings
         {
@@ -58,7 +58,7 @@ public static class Program
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
         var sessionLogicFactory = new SessionLogicFactory(
-            new AppConfiguration(settingsManager, secureStorage, platformTools, new FileCertificateStore(dataFolder)), versionUpdateLogic, statusProvider,
+            new AppConfiguration(settingsManager, secureStorage, platformTools, new FileCertificateStore(dataFolder), settings), versionUpdateLogic, statusProvider,
             new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
         var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));

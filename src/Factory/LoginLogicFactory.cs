@@ -17,6 +17,6 @@ public class LoginLogicFactory(Profile profile, ActionCenter actionCenter, ICont
     public LoginLogic Create(LoginData loginData, Func<bool> shouldAutoLogin, bool isSso)
     {
         return new LoginLogic(loginData, shouldAutoLogin, profile.CaFingerprint, actionCenter, controllerLoginApi,
-            appConfig.SecureStorage, appConfig.SettingsManager, appConfig.CertificateStore, profile);
+            appConfig.SecureStorage, appConfig.SettingsManager, appConfig.CertificateStore, appConfig.ConfiguratorManager, profile);
     }
 }

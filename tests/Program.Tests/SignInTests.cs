@@ -74,6 +74,18 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task ServiceSignsInWithItsSettingsCredentialsWithoutTheUi()
+    {
+        using var controller = ControllerStub.Start(0);
+        string folder = ServiceRun.ProfilesFolder(controller.ProfileUrl);
+        await using ServiceRun run = await ServiceRun.StartAsync(folder, serviceUser: ("bob", "bob-password"));
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        await ui.InvokeAsync<object>("ready", false);
+
+        Assert.Equal("bob", (await UntilAsync(ui, state => state.SessionDetails?.Username != null)).SessionDetails.Username);
+    }
+
+    [Fact]
     public async Task WrongPasswordShowsOnTheLoginActionUntilRemoveLoginError()
     {
         using var controller = ControllerStub.Start(0);

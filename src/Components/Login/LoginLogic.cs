@@ -19,6 +19,7 @@ using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Fido2;
 using Shared.Http.Exceptions;
+using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -33,7 +34,8 @@ namespace Shared.Client.Logic.Components.Login;
 /// the password. An external provider's first answer is its sign-in link, sent to the UI; the
 /// callback's token submits the action again. A certificate is asked for its PIN before signing in
 /// when its key needs one and none is cached. Once signed in, the profile holds the controller's
-/// provider.
+/// provider. Run as a service, the client answers the login action (and a second factor's, which
+/// it refuses) itself with the configurator's credentials.
 /// </summary>
 public class LoginLogic : IAsyncDisposable
 {
@@ -45,6 +47,7 @@ public class LoginLogic : IAsyncDisposable
     private readonly ISecureStorage _secureStorage;
     private readonly ISettingsManager _settingsManager;
     private readonly FileCertificateStore _certificateStore;
+    private readonly IConfiguratorManager _configuratorManager;
     private readonly Profile _profile;
     private AuthenticationLoginAction _loginAction;
     private LoginMfaAction _mfaAction;
@@ -57,7 +60,7 @@ public class LoginLogic : IAsyncDisposable
 
     public LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, string caFingerprint, ActionCenter actionCenter,
         IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage, ISettingsManager settingsManager,
-        FileCertificateStore certificateStore, Profile profile)
+        FileCertificateStore certificateStore, IConfiguratorManager configuratorManager, Profile profile)
     {
         _loginData = loginData;
         _shouldAutoLogin = shouldAutoLogin;
@@ -67,6 +70,7 @@ public class LoginLogic : IAsyncDisposable
         _secureStorage = secureStorage;
         _settingsManager = settingsManager;
         _certificateStore = certificateStore;
+        _configuratorManager = configuratorManager;
         _profile = profile;
     }
 
@@ -109,11 +113,11 @@ public class LoginLogic : IAsyncDisposable
             return false;
         }
 
-        if (!_autoLoginTried && !removeCredentials && _loginAction.State == ActionState.WAITING &&
-            (_loginAction is ExternalLoginAction ? _settingsManager.AutoSaml : _loginAction is CredentialsLoginAction && _shouldAutoLogin()))
+        if (!_autoLoginTried && !removeCredentials && _loginAction.State == ActionState.WAITING && (_settingsManager.IsService ||
+            (_loginAction is ExternalLoginAction ? _settingsManager.AutoSaml : _loginAction is CredentialsLoginAction && _shouldAutoLogin())))
         {
             _autoLoginTried = true;
-            await AutoLoginAsync().ConfigureAwait(false);
+            await (_settingsManager.IsService ? AnswerAsServiceAsync(_loginAction) : AutoLoginAsync()).ConfigureAwait(false);
         }
 
         if (_loginAction.State == ActionState.SUBMITTED)
@@ -188,6 +192,24 @@ public class LoginLogic : IAsyncDisposable
         _loginAction.RememberMe = true;
         _loginAction.AutoLoginOngoing = true;
         await _loginAction.SubmitWithLinksAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A service answers the action itself; one it cannot answer keeps the refusal as its error.
+    /// </summary>
+    private async Task AnswerAsServiceAsync(LoginAction action)
+    {
+        Log.Info($"Answering {action.GetType().Name} as a service.");
+        try
+        {
+            await action.ServiceResponseAsync(_configuratorManager).ConfigureAwait(false);
+        }
+        catch (ProviderNotSupportedException e)
+        {
+            Log.Info($"The service cannot answer it: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(e.Message);
+            await _actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+        }
     }
 
     /// <summary>
@@ -327,6 +349,10 @@ public class LoginLogic : IAsyncDisposable
         _mfaAction.OnProcessingDone += HandleProcessingDone;
         await _actionCenter.RemoveRequestAsync(_loginAction, true).ConfigureAwait(false);
         await _actionCenter.RequestNewInputAsync(_mfaAction).ConfigureAwait(false);
+        if (_settingsManager.IsService)
+        {
+            await AnswerAsServiceAsync(_mfaAction).ConfigureAwait(false);
+        }
     }
 
     private async Task ShowPasswordAsync(ErrorMessage errorMessage)

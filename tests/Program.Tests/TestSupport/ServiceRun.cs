@@ -41,10 +41,10 @@ public sealed class ServiceRun : IAsyncDisposable
 
     /// <summary>
     /// Starts the service in folder (a new temp folder when null), reusing its data folder; the
-    /// driver is looked for at driverPort (a free port when null).
+    /// driver is looked for at driverPort (a free port when null); with serviceUser it runs as a service.
     /// </summary>
     public static async Task<ServiceRun> StartAsync(string folder = null, string clientType = "Desktop", int? driverPort = null,
-        PlatformTools platformTools = null, ISystemInformationProvider systemInformationProvider = null)
+        PlatformTools platformTools = null, ISystemInformationProvider systemInformationProvider = null, (string Name, string Password)? serviceUser = null)
     {
         folder ??= Directory.CreateTempSubdirectory("client-start-").FullName;
         int port = FreePort();
@@ -57,6 +57,8 @@ public sealed class ServiceRun : IAsyncDisposable
             dataFolder = "data",
             logLevel = "Debug",
             clientType,
+            serviceUsername = serviceUser?.Name,
+            servicePassword = serviceUser?.Password,
         }));
         var run = new ServiceRun(folder, Task.Run(() => ClientProgram.RunAsync([settingsPath],
             platformTools ?? new PlatformTools(), systemInformationProvider ?? new SystemInformationProvider()))) { Port = port };

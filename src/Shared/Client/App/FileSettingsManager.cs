@@ -16,8 +16,9 @@ public class FileSettingsManager : ISettingsManager
     private readonly string _path;
     private readonly JsonObject _values;
 
-    public FileSettingsManager(string dataFolder)
+    public FileSettingsManager(string dataFolder, bool isService = false)
     {
+        IsService = isService;
         _path = Path.Combine(dataFolder, FileName);
         _values = File.Exists(_path) ? JsonNode.Parse(File.ReadAllText(_path))!.AsObject() : new JsonObject();
     }
@@ -28,10 +29,7 @@ public class FileSettingsManager : ISettingsManager
         set => Set("profile", value);
     }
 
-    /// <summary>
-    /// The start runs the client for a signed-in user's UI, so settings are kept.
-    /// </summary>
-    public bool IsService => false;
+    public bool IsService { get; }
 
     public bool AutoStart
     {

@@ -8,8 +8,9 @@ namespace Shared.Client.App.Configuration;
 public class AppConfiguration
 {
     public AppConfiguration(ISettingsManager settingsManager, ISecureStorage secureStorage, IPlatformTools platformTools,
-        FileCertificateStore certificateStore)
+        FileCertificateStore certificateStore, IConfiguratorManager configuratorManager)
     {
+        ConfiguratorManager = configuratorManager;
         SettingsManager = settingsManager;
         SecureStorage = secureStorage;
         PlatformTools = platformTools;
@@ -23,4 +24,6 @@ public class AppConfiguration
     public IPlatformTools PlatformTools { get; }
 
     public FileCertificateStore CertificateStore { get; }
+
+    public IConfiguratorManager ConfiguratorManager { get; }
 }
