@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Program.Tests.TestSupport;
 using Shared.Client.Resources;
 using Xunit;
@@ -30,11 +29,7 @@ public class ExternalSignInTests
     [Fact]
     public async Task RenewalSignsInAgainThroughTheLinkAndTheCallback()
     {
-        string configPath = Path.Combine(Directory.CreateTempSubdirectory("controller-").FullName, "controller.json");
-        JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json")));
-        config["claimsTokenMinutes"] = 0.1;
-        File.WriteAllText(configPath, config.ToJsonString());
-        await using var signIn = await ControllerSignIn.StartAsync("idp", configPath);
+        await using var signIn = await ControllerSignIn.StartAsync("idp", ControllerConfigs.With("claimsTokenMinutes", 0.1));
         await signIn.LoginActionAsync(action => action.Type == "ExternalLoginAction");
         await signIn.Ui.InvokeAsync<object>("loginSaml");
         await signIn.Ui.InvokeAsync<object>("setMimeUrl", await SignInAsHeidiAsync(await signIn.Ui.NextAsync<string>("samlLink")), false);

@@ -18,8 +18,9 @@ public class SetMimeUrlContractLogic : ContractLogicBase<UrlContract>
 
     /// <summary>
     /// An external sign-in's callback URL (with a samlResponse) submits its token on the pending
-    /// external login action, or else on the pending external token renewal. Any other URL adds the profile of the URL and selects it. A URL that
-    /// is not a profile URL is refused with ErrorMessageException and changes nothing.
+    /// external login action, or else on the pending external token renewal. Any other URL adds the
+    /// profile of the URL and selects it. A URL that is not a profile URL is refused with
+    /// ErrorMessageException and changes nothing.
     /// </summary>
     public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
