@@ -43,7 +43,7 @@ public static class Program
         Log.Info($"Starting with '{settingsPath}', data in '{dataFolder}'.");
 
         bool web = settings.ClientType == ClientType.Web;
-        var settingsManager = new FileSettingsManager(dataFolder);
+        var settingsManager = new FileSettingsManager(dataFolder, settings.GetCredentials() != null);
         var secureStorage = new FileSecureStorage(dataFolder, web ? [FileSettingsManager.FileName, Setup.FileName] : []);
         secureStorage.OnReload += settingsManager.Reload;
         var appSettings = new AppSettings
@@ -60,7 +60,7 @@ public static class Program
         var statusProvider = new StatusProvider(new SetupLogic(setup, sessionCollection, settingsManager), new LogPackageHandler(),
             settingsManager, secureStorage, systemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
         var sessionLogicFactory = new SessionLogicFactory(
-            new AppConfiguration(settingsManager, secureStorage, platformTools, new FileCertificateStore(dataFolder)), versionUpdateLogic, statusProvider,
+            new AppConfiguration(settingsManager, secureStorage, platformTools, new FileCertificateStore(dataFolder), settings), versionUpdateLogic, statusProvider,
             new ShortcutHandler(), systemInformationProvider, setup,
             new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds, settings.DriverHost, settings.DriverPort);
         var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(platformTools));

@@ -16,8 +16,9 @@ public class FileSettingsManager : ISettingsManager
     private readonly string _path;
     private JsonObject _values;
 
-    public FileSettingsManager(string dataFolder)
+    public FileSettingsManager(string dataFolder, bool isService = false)
     {
+        IsService = isService;
         _path = Path.Combine(dataFolder, FileName);
         Reload();
     }
@@ -30,10 +31,7 @@ public class FileSettingsManager : ISettingsManager
         set => Set("profile", value);
     }
 
-    /// <summary>
-    /// The start runs the client for a signed-in user's UI, so settings are kept.
-    /// </summary>
-    public bool IsService => false;
+    public bool IsService { get; }
 
     public bool AutoStart
     {
