@@ -35,8 +35,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
 
     /// <summary>
     /// The message of the day, the password warning, an unsupported shortcut and the profile
-    /// configuration become their actions; a token renewal is the provider handler's prompt. The
-    /// other consumables are not written yet.
+    /// configuration become their actions; a token renewal is the provider handler's prompt.
     /// </summary>
     public Task ConsumeAsync(IConsumable consumable) => consumable switch
     {
