@@ -36,6 +36,7 @@ public class TokenProvider : ITokenProvider
             _claimsToken = value;
             if (value == null)
             {
+                OnClaimsTokenUpdated?.Invoke(null);
                 return;
             }
 

@@ -62,6 +62,53 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task PasswordWarningOfANewClaimsTokenStaysOnePrompt()
+    {
+        await using var run = await SignedInRun.StartAsync(config => config["users"]![0]!["passwordExpiresInDays"] = 5);
+        int authorizations = run.Authorizer.Authorizations;
+
+        Assert.Equal(1, run.Gateway.Send("{\"jsonrpc\":\"2.0\",\"method\":\"session-removed\",\"params\":{\"reason\":\"removed\"}}"));
+        await SignedInRun.UntilAsync(() => run.Answered("POST /authentication/ -> 200") == 2 && run.Authorizer.Authorizations > authorizations);
+        await run.Ui.InvokeAsync<object>("setAutoStart", true);
+
+        CurrentStateContract state = await run.NextStateAsync(state => state.Settings.AutoStart);
+        Assert.Single(state.PendingActions, action => action.Id == "password-expiration");
+    }
+
+    [Fact]
+    public async Task ConfirmedMessageOfTheDayIsNotShownAgain()
+    {
+        using var controller = ControllerStub.Start(0);
+        await using ServiceRun run = await ServiceRun.StartAsync();
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        Func<CurrentStateContract, bool> signedIn = state => state.ConnectionStatus == ConnectionStatus.Connecting;
+        await SignInAsync(ui, controller.ProfileUrl, "alice", "alice-password",
+            state => signedIn(state) && state.PendingActions.Any(action => action.Type == "messageOfTheDay"));
+
+        await ui.InvokeAsync<object>("respondMotd", "message-of-the-day");
+        await ui.InvokeAsync<object>("logout");
+        await ui.StateAsync(state => LoginAction(state) != null);
+        await ui.InvokeAsync<object>("loginCredentials", "alice", "alice-password", false, false);
+
+        Assert.DoesNotContain((await ui.StateAsync(signedIn)).PendingActions, action => action.Type == "messageOfTheDay");
+    }
+
+    [Fact]
+    public async Task CancelAutoLoginBeforeItBeginsLeavesTheLoginActionWaiting()
+    {
+        using var controller = ControllerStub.Start(0);
+        await using ServiceRun run = await ServiceRun.StartAsync(ServiceRun.ProfilesFolder(controller.ProfileUrl));
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+
+        await ui.InvokeAsync<object>("ready");
+        await ui.InvokeAsync<object>("cancelAutoLogin");
+        await ui.StateAsync(state => LoginAction(state) != null);
+        await Task.Delay(1000);
+
+        Assert.DoesNotContain(controller.Requests, request => request.StartsWith("POST /authentication/"));
+    }
+
+    [Fact]
     public async Task ServiceSignsInWithItsSettingsCredentialsWithoutTheUi()
     {
         using var controller = ControllerStub.Start(0);

@@ -19,9 +19,18 @@ public class SessionDetailsHandler
 
     public SessionDetails SessionDetails { get; } = new();
 
+    /// <summary>
+    /// Without a claims token (a sign-in dropped or refused) the details are cleaned as at a logout.
+    /// </summary>
     public void OnNewClaimsToken(ClaimsToken claimsToken)
     {
-        SessionDetails.Username = claimsToken?.Info?.Username;
+        if (claimsToken == null)
+        {
+            CleanUp();
+            return;
+        }
+
+        SessionDetails.Username = claimsToken.Info?.Username;
         OnSessionDetailsUpdated?.Invoke();
     }
 

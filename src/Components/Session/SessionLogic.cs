@@ -136,6 +136,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // matching removal there keeps this session alive and reacting after disposal.
         ActionCenter.OnAppShortcutLaunchedAsync += HandleAppShortcutLaunchedAsync;
         ActionCenter.OnMessageOfTheDayConfirmed += _settingsManager.AddOrUpdateConfirmedMessageOfTheDay;
+        ActionCenter.OnAutoLoginCancelledAsync += HandleAutoLoginCancelledAsync;
         tokenProvider.OnClaimsTokenUpdated += SessionDetailsHandler.OnNewClaimsToken;
         tokenProvider.OnClaimsTokenExpired += SessionDetailsHandler.OnClaimsTokenExpired;
         // The session details handler is registered on entitlement updates before this class's own
@@ -277,6 +278,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         _disposing = true;
         ActionCenter.OnAppShortcutLaunchedAsync -= HandleAppShortcutLaunchedAsync;
         ActionCenter.OnMessageOfTheDayConfirmed -= _settingsManager.AddOrUpdateConfirmedMessageOfTheDay;
+        ActionCenter.OnAutoLoginCancelledAsync -= HandleAutoLoginCancelledAsync;
         _tokenProvider.OnClaimsTokenUpdated -= SessionDetailsHandler.OnNewClaimsToken;
         _tokenProvider.OnClaimsTokenExpired -= SessionDetailsHandler.OnClaimsTokenExpired;
         _tokenProvider.OnEntitlementTokensUpdated -= SessionDetailsHandler.OnNewEntitlementTokensAsync;
@@ -616,6 +618,15 @@ public class SessionLogic : IStateLogic, ISessionLogic
         {
             await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
         }
+    }
+
+    /// <summary>
+    /// A cancel that comes before the automatic sign-in has begun keeps it from beginning.
+    /// </summary>
+    private Task HandleAutoLoginCancelledAsync()
+    {
+        _statusProvider.ShouldAutoLogin = false;
+        return Task.CompletedTask;
     }
 
     private async Task HandleAppShortcutLaunchedAsync(string uri, string source, bool succeeded)
@@ -995,7 +1006,9 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
                 _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
                 // Updates buffered before sign-in are handed over as soon as the user action logic
-                // exists.
+                // exists; a message of the day the user confirmed for its controller is not shown again.
+                _loginData.Consumables.RemoveAll(consumable => consumable is MotdConsumable motd
+                    && _settingsManager.IsMessageOfTheDayConfirmed(motd.ControllerHost, motd.MessageOfTheDay));
                 await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
                 _loginData.Consumables.Clear();
                 _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic,

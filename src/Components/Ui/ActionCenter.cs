@@ -170,10 +170,15 @@ public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterCo
 
     public async Task RequestNewInputAsync(IAction action)
     {
-        // A duplicate request is not added again but still waits for input.
+        // A duplicate request is not added again but takes the pending one's place and still waits
+        // for input.
         if (!ActionAlreadyExist(action))
         {
             AddAction(action);
+        }
+        else
+        {
+            _actions[_actions.IndexOf(action)] = action;
         }
 
         Log.Debug($"Request new input for '{action.PrintClassName()}'");

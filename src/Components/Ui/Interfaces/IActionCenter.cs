@@ -9,6 +9,8 @@ public interface IActionCenter : IActionCenterConsumer
 
     event MessageOfTheDayConfirmedDelegate? OnMessageOfTheDayConfirmed;
 
+    event Func<Task>? OnAutoLoginCancelledAsync;
+
     Task CleanUpAsync();
 
     void ResetLoginActionProcessing();

@@ -44,4 +44,11 @@ public abstract class UserAction : Action, IUserAction
     /// The UI stops showing the prompt; it stays pending unless the action center drops it.
     /// </summary>
     public virtual Task DeactivateAsync() => Task.CompletedTask;
+
+    /// <summary>
+    /// Prompts of one kind and id are the same prompt.
+    /// </summary>
+    public override bool Equals(object? obj) => obj is UserAction other && other.GetType() == GetType() && other.Id == Id;
+
+    public override int GetHashCode() => HashCode.Combine(GetType(), Id);
 }

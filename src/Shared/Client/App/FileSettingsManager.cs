@@ -81,6 +81,9 @@ public class FileSettingsManager : ISettingsManager
         Set("confirmedMessagesOfTheDay", confirmed);
     }
 
+    public bool IsMessageOfTheDayConfirmed(string collective, string message) =>
+        Get<Dictionary<string, string>>("confirmedMessagesOfTheDay")?.GetValueOrDefault(collective ?? "") == message;
+
     public void Wipe()
     {
         lock (_lock)

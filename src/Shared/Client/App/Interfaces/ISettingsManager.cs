@@ -30,5 +30,7 @@ public interface ISettingsManager
 
     void AddOrUpdateConfirmedMessageOfTheDay(string? collective, string message);
 
+    bool IsMessageOfTheDayConfirmed(string? collective, string message);
+
     void Wipe();
 }
