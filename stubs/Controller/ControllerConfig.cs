@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
 
 namespace Stubs.Controller;
 
@@ -79,6 +80,15 @@ public class ControllerConfig
     /// </summary>
     [JsonPropertyName("trustedNetworkCheckDnsSuffix")]
     public string TrustedNetworkCheckDnsSuffix { get; set; }
+
+    [JsonPropertyName("proxyAutoConfigUrl")]
+    public string ProxyAutoConfigUrl { get; set; }
+
+    [JsonPropertyName("proxyAutoConfigPersist")]
+    public bool ProxyAutoConfigPersist { get; set; }
+
+    [JsonPropertyName("ringfenceRules")]
+    public List<RingfenceRule> RingfenceRules { get; set; }
 
     [JsonPropertyName("identityProviders")]
     public List<ProviderNameObject> IdentityProviders { get; set; } = [];

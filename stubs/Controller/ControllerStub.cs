@@ -371,6 +371,9 @@ public sealed partial class ControllerStub : IDisposable
             MessageOfTheDay = _config.MessageOfTheDay,
             ClientSettings = _config.ClientSettings,
             HelpUrl = _config.HelpUrl,
+            RingfenceRules = _config.RingfenceRules,
+            ProxyAutoConfigUrl = _config.ProxyAutoConfigUrl,
+            ProxyAutoConfigPersist = _config.ProxyAutoConfigPersist,
             ProfileSettings = _config.ProfileSettings == null ? null : new ProfileSettingsContract
             {
                 ControlledByAdmin = _config.ProfileSettings.ControlledByAdmin,

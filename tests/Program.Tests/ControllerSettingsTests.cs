@@ -1,4 +1,8 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using Program.Tests.TestSupport;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
@@ -6,6 +10,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
+using Shared.Proxy;
 using Xunit;
 
 namespace Program.Tests;
@@ -43,6 +48,22 @@ public class ControllerSettingsTests
         Assert.Equal((Toggle.Disabled, Toggle.Enabled), (state.ClientSettings.KeepMeSignedIn, state.ClientSettings.AutoStart));
         Assert.True(state.Settings.AutoStart);
         Assert.Null(new FileSecureStorage(run.Service.DataFolder).FetchCredentials(state.SelectedProfile));
+    }
+
+    [Fact]
+    public async Task PolicyProxyAutoConfigScriptReachesTheDriversDevice()
+    {
+        const string script = "function FindProxyForURL(url, host) { return \"DIRECT\"; }";
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var pacServer = builder.Build();
+        pacServer.Run(context => context.Response.WriteAsync(script));
+        await pacServer.StartAsync();
+
+        await using var run = await SignedInRun.StartAsync(config => config["proxyAutoConfigUrl"] = pacServer.Urls.First() + "/proxy.pac");
+
+        await SignedInRun.UntilAsync(() => SdpProxyWrapper.GetSettings("Office").Contains("pac-script " + script));
     }
 
     [Theory]

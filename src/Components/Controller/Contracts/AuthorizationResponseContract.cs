@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts;
 
@@ -33,6 +34,15 @@ public class AuthorizationResponseContract
 
     [JsonPropertyName("helpUrl")]
     public string HelpUrl { get; set; }
+
+    [JsonPropertyName("ringfenceRules")]
+    public List<RingfenceRule> RingfenceRules { get; set; }
+
+    [JsonPropertyName("proxyAutoConfigUrl")]
+    public string ProxyAutoConfigUrl { get; set; }
+
+    [JsonPropertyName("proxyAutoConfigPersist")]
+    public bool ProxyAutoConfigPersist { get; set; }
 
     /// <summary>
     /// While a network interface has this DNS suffix, the device is on a trusted network.
