@@ -1,5 +1,9 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Program.Tests.TestSupport;
 using Shared.Client.Resources;
+using Shared.Proxy;
+using Stubs;
 using Xunit;
 
 namespace Program.Tests;
@@ -40,6 +44,39 @@ public class ExternalSignInTests
 
         await signIn.Ui.StateAsync(state => !state.PendingActions.Exists(action => action.Id == "token-renewal"));
         Assert.Equal(2, signIn.Controller.Requests.Count(request => request == "POST /authentication/ -> 200"));
+    }
+
+    [Fact]
+    public async Task GatewaysPasswordRemedyIsAnsweredThroughTheLinkAndTheCallback()
+    {
+        using var gateway = new GatewayStub(0);
+        using var driver = new DriverStub(0, new ProxyVpnDevice(null, "127.0.0.1"));
+        string configPath = ControllerConfigs.With(config =>
+            config["sites"]![0]!["gateways"] = JsonNode.Parse($$"""[{"name":"gw","host":"127.0.0.1:{{gateway.Port}}","vpnProtocol":"Tls","weight":1}]"""));
+        await using var signIn = await ControllerSignIn.StartAsync("idp", configPath, driverPort: driver.Port);
+        var authorizer = new GatewayAuthorizer(gateway, GatewayAuthorizer.FromController(signIn.Controller.Port));
+        await signIn.LoginActionAsync(action => action.Type == "ExternalLoginAction");
+        await signIn.Ui.InvokeAsync<object>("loginSaml");
+        await signIn.Ui.InvokeAsync<object>("setMimeUrl", await SignInAsHeidiAsync(await signIn.Ui.NextAsync<string>("samlLink")), false);
+        await SignedInRun.UntilAsync(() => authorizer.Authorizations > 0);
+
+        gateway.Send(JsonSerializer.Serialize(new
+        {
+            jsonrpc = "2.0",
+            method = "password-authentication",
+            @params = new { message = "Sign in again.", claimSuffix = "pw", actionIdentifier = "p1" },
+        }));
+        await signIn.Ui.StateAsync(state => state.PendingActions.Exists(action => action is { Id: "p1", Type: "enterPasswordExternal" }));
+        int authorizations = authorizer.Authorizations;
+        await signIn.Ui.InvokeAsync<object>("respondEnterPasswordExternal", "p1");
+        string callback = await SignInAsHeidiAsync(await signIn.Ui.NextAsync<string>("samlLink"));
+
+        await signIn.Ui.InvokeAsync<object>("setMimeUrl", callback.Replace("samlResponse=", "samlResponse=x"), false);
+        await signIn.Ui.StateAsync(state => state.PendingActions.Exists(action => action.Id == "p1" && action.ErrorMessage == DisplayMessages.SamlFailed));
+
+        await signIn.Ui.InvokeAsync<object>("setMimeUrl", callback, false);
+        await signIn.Ui.StateAsync(state => !state.PendingActions.Exists(action => action.Id == "p1"));
+        await SignedInRun.UntilAsync(() => authorizer.Authorizations > authorizations);
     }
 
     /// <summary>

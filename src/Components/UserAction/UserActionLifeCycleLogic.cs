@@ -2,6 +2,7 @@ using System.Net;
 using System.Security;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
@@ -17,6 +18,7 @@ using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Fido2;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -78,6 +80,8 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
             RemedyReason reason => new ReasonAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, reason.RemedyProperties),
             RemedyEnterPassword password when identityProvider is CertificateProvider { SecureCertificate: { } certificate } =>
                 CreateCertificateAction(password, certificate),
+            RemedyEnterPassword password when identityProvider is SamlProvider =>
+                new EnterPasswordExternalAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, password.RemedyProperties, identityProvider.Name),
             RemedyEnterPassword password => new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.GroupId, password.RemedyProperties),
             RemedyOtp otp => CreateOtpAction(otp),
             _ => null,
@@ -200,7 +204,14 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
                 continue;
             }
 
-            if (errorMessage is null)
+            if (errorMessage is null && action is EnterPasswordExternalAction { SamlResponse: null, SamlLink: { } link })
+            {
+                // The prompt waits for the callback's token before the link goes out.
+                Log.Info("Sending the external identity provider's sign-in link for the remedy to the UI.");
+                await actionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
+                actionCenter.SendSamlLink(link, null);
+            }
+            else if (errorMessage is null)
             {
                 await actionCenter.RemoveRequestAsync(action).ConfigureAwait(false);
             }
@@ -222,6 +233,8 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
         EnterPasswordCredentialsAction password => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = password.RemedyProperties, Password = password.Password }),
         EnterPasswordCertificateAction certificate => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = certificate.RemedyProperties, SignedData = certificate.CreateSignedDataFunction() }),
         EnterPasswordCertificatePinAction certificate => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = certificate.RemedyProperties, SignedData = certificate.CreateSignedDataFunction(certificate.Pin) }),
+        EnterPasswordExternalAction { SamlResponse: { } token } external => () => CheckPasswordAsync(new EnterPasswordInfo { RemedyProperties = external.RemedyProperties, SamlToken = token }),
+        EnterPasswordExternalAction external => () => FetchSamlLinkAsync(external),
         _ => null,
     };
 
@@ -289,6 +302,24 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHa
     {
         remedyActionHandler.AddReason(action.RemedyProperties.ClaimSuffix, action.Reason);
         return Task.FromResult<ErrorMessage?>(null);
+    }
+
+    /// <summary>
+    /// Without the callback's token, an external provider's answer is its sign-in link, which the
+    /// controller gives as at sign-in (303).
+    /// </summary>
+    private async Task<ErrorMessage?> FetchSamlLinkAsync(EnterPasswordExternalAction action)
+    {
+        try
+        {
+            await remedyActionHandler.UpdateClaimsTokenAsync(identityProvider).ConfigureAwait(false);
+        }
+        catch (HttpSeeOtherException e)
+        {
+            action.SamlLink = SeeOtherRestErrorContract.FromBody(e.Body).Location;
+        }
+
+        return null;
     }
 
     private Task<ErrorMessage?> CheckPasswordAsync(EnterPasswordInfo info) =>

@@ -18,5 +18,15 @@ public class EnterPasswordExternalAction : UserAction
 
     public string Name { get; }
 
+    /// <summary>
+    /// The provider's sign-in link, once the answer brought it; its callback answers this prompt.
+    /// </summary>
+    public string? SamlLink { get; set; }
+
+    /// <summary>
+    /// The token of the sign-in's callback, until the prompt is answered again without it.
+    /// </summary>
+    public string? SamlResponse { get; set; }
+
     public override string Type => "enterPasswordExternal";
 }

@@ -25,6 +25,11 @@ public interface IRemedyActionHandler
     ProviderNameObject FetchIdentityProviderByName(string name);
 
     /// <summary>
+    /// An external provider without its token is answered with its sign-in link (HttpSeeOtherException).
+    /// </summary>
+    Task<PostAuthenticationResponse> UpdateClaimsTokenAsync(IdentityProvider provider);
+
+    /// <summary>
     /// The untrusted claims of the next authorizations carry the reason.
     /// </summary>
     void AddReason(string claimSuffix, string reason);

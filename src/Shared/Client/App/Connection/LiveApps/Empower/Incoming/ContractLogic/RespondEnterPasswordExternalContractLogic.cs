@@ -8,4 +8,9 @@ public class RespondEnterPasswordExternalContractLogic : UserActionContractLogic
     public RespondEnterPasswordExternalContractLogic(RespondGenericContract contract) : base(contract)
     {
     }
+
+    protected override void Fill(EnterPasswordExternalAction action)
+    {
+        action.SamlResponse = null;
+    }
 }

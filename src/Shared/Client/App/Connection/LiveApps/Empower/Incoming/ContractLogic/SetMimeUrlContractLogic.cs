@@ -18,7 +18,8 @@ public class SetMimeUrlContractLogic : ContractLogicBase<UrlContract>
 
     /// <summary>
     /// An external sign-in's callback URL (with a samlResponse) submits its token on the pending
-    /// external login action, or else on the pending external token renewal. Any other URL adds the
+    /// external login action, or else on the gateway's password prompt whose sign-in link was sent,
+    /// or else on the pending external token renewal. Any other URL adds the
     /// profile of the URL and selects it. A URL that is not a profile URL is refused with
     /// ErrorMessageException and changes nothing.
     /// </summary>
@@ -30,6 +31,13 @@ public class SetMimeUrlContractLogic : ContractLogicBase<UrlContract>
             {
                 action.SamlResponse = samlResponse;
                 await action.SubmitWithLinksAsync().ConfigureAwait(false);
+                return null;
+            }
+
+            if (statusProvider.GetPendingConsumerActions().OfType<EnterPasswordExternalAction>().FirstOrDefault(remedy => remedy.SamlLink != null) is { } remedy)
+            {
+                remedy.SamlResponse = samlResponse;
+                await remedy.SubmitAsync().ConfigureAwait(false);
                 return null;
             }
 
