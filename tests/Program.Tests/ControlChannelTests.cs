@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Program.Tests.TestSupport;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Stubs;
@@ -43,6 +46,28 @@ public class ControlChannelTests
         session.RestartDriver(start: true);
 
         await session.ProcessUntilAsync(() => gateway.Authorizations == 2);
+    }
+
+    private sealed class DriverLink : IVpnDriverControlChannelCommunication
+    {
+        public event ControlChannelMessageReceivedDelegate OnControlChannelMessageReceived;
+        public event ControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
+        public event Action<bool> OnConnectionChanged;
+
+        public bool Subscribed => OnControlChannelMessageReceived != null || OnControlChannelErrorReceived != null || OnConnectionChanged != null;
+
+        public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract)
+        {
+        }
+    }
+
+    [Fact]
+    public void DisposedSiteChannelLeavesTheSharedDriverLink()
+    {
+        var link = new DriverLink();
+        new VpnDriverControlChannel(link, "site").Dispose();
+
+        Assert.False(link.Subscribed);
     }
 
     [Theory]

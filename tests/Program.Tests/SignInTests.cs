@@ -94,6 +94,19 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task ResumeAtTheLoginActionLeavesTheNextSignInWorking()
+    {
+        using var controller = ControllerStub.Start(0);
+        await using ServiceRun run = await ServiceRun.StartAsync();
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        await SignInAsync(ui, controller.ProfileUrl, null, null, state => LoginAction(state) != null);
+
+        await ui.InvokeAsync<object>("resume");
+        await ui.InvokeAsync<object>("loginCredentials", "alice", "alice-password", false, false);
+        await ui.StateAsync(state => state.PendingActions.Any(action => action.Type == "messageOfTheDay"));
+    }
+
+    [Fact]
     public async Task CancelAutoLoginBeforeItBeginsLeavesTheLoginActionWaiting()
     {
         using var controller = ControllerStub.Start(0);

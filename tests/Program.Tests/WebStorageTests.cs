@@ -4,6 +4,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
+using Shared.Debug;
 using Xunit;
 
 namespace Program.Tests;
@@ -33,6 +34,7 @@ public class WebStorageTests
         Assert.Equal([id], state.Profiles.Select(p => p.Id));
         Assert.True(state.Settings.AutoSaml);
         Assert.Equal("alice", new FileSecureStorage(fresh.DataFolder).FetchCredentials(id).Username);
+        Assert.DoesNotContain("alice-password", File.ReadAllText(Path.Combine(fresh.DataFolder, Log.LogFileName)));
         await freshUi.InvokeAsync<object>("reloadWebProfiles");
     }
 

@@ -456,11 +456,15 @@ namespace Shared.Client.Logic.Components.Controller
                 }
                 var onBoardingCookieKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(certificateProvider.CaCertificate, identityProvider, systemInformationProvider.DeviceInfo);
                 // Returning null tells the caller that nothing from this response was applied. The
-                // on-boarding cookie is still kept for the next sign-in.
-                if (isCanceled() && onBoardingCookieKey != null)
+                // on-boarding cookie is still kept for the next sign-in when a key exists.
+                if (isCanceled())
                 {
                     Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but storing the on-boarding cookie.");
-                    secureStorage.StoreOnBoardingCookie(onBoardingCookieKey, authenticationData.OnBoardingCookie);
+                    if (onBoardingCookieKey != null)
+                    {
+                        secureStorage.StoreOnBoardingCookie(onBoardingCookieKey, authenticationData.OnBoardingCookie);
+                    }
+
                     return null;
                 }
 

@@ -306,6 +306,20 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_userActionLifeCycleLogic is not null)
+        {
+            await _userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        if (_deviceNetworkLogic is not null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
+        _clientAppLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
         // The login API is disposed with the session, so it must not be shared with another
@@ -356,7 +370,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // The state shows connecting even when no site status provider exists yet and the login
         // dialog is needed.
         _internalState.ConnectionStatus = ConnectionStatus.Connecting;
-        _controllerLogic.ForceDeviceClaimUpdate();
+        _controllerLogic?.ForceDeviceClaimUpdate();
         SessionDetailsHandler.Resume();
         if (_siteStatusProvider == null)
         {
@@ -557,7 +571,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     private void HandleDeviceClaimsNeedUpdate()
     {
-        _controllerLogic.ForceDeviceClaimUpdate();
+        _controllerLogic?.ForceDeviceClaimUpdate();
         // Marked expired here, while an IP address change only marks them expiring.
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
     }
@@ -633,8 +647,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         if (!succeeded)
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(new UnsupportedShortcutConsumable(source))
-                .ConfigureAwait(false);
+            await AddConsumableAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
         }
     }
 

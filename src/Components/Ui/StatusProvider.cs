@@ -80,7 +80,7 @@ public class StatusProvider : IActionCenterConsumer
 
     public bool ShouldAutoLogin { get; set; }
 
-    public bool IsProfileGroup => CurrentSessionLogic.Profile.Grouping is not null;
+    public bool IsProfileGroup => CurrentSessionLogic?.Profile.Grouping is not null;
 
     public SessionDetailsHandler SessionDetailsHandler => CurrentSessionLogic?.SessionDetailsHandler  ?? _sessionDetailsHandlerDefault;
     private readonly SessionDetailsHandler _sessionDetailsHandlerDefault = new SessionDetailsHandler();
@@ -192,7 +192,7 @@ public class StatusProvider : IActionCenterConsumer
 
         if (SessionDetailsHandler != null)
         {
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
         }
 
         if (sessionLogic == null)
@@ -201,9 +201,7 @@ public class StatusProvider : IActionCenterConsumer
             return;
         }
 
-        // This captures the OnWebStatusUpdated delegate as it is now. Handlers subscribed later
-        // are not forwarded until the next session change.
-        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
         // Refresh the interface at once for the new session's web status.
         OnWebStatusUpdated?.Invoke();
         Log.Debug("Session has been updated");
@@ -324,7 +322,7 @@ public class StatusProvider : IActionCenterConsumer
         // The guard avoids serializing the parameters when debug logging is off.
         if (Log.IsDebugEnabled)
         {
-            Log.Debug("NotifyOnReady with '" + Serializer.ToJson(readyParams) + "'");
+            Log.Debug("NotifyOnReady with '" + Serializer.ToJson(new { readyParams.AutoLogin }) + "'");
         }
 
         Log.Trace("Received ready");
@@ -536,6 +534,8 @@ public class StatusProvider : IActionCenterConsumer
         Log.Trace("[NotifyOnSendWeblink]");
         OnSendWeblink?.Invoke(url);
     }
+
+    private void NotifyOnWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
 
     /// <summary>
     /// Adds session details to the log package in the given directory and returns the shortcut

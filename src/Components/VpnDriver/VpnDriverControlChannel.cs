@@ -135,6 +135,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
             {
                 // Cancelling before Complete makes pending reads fail as a lost connection instead
                 // of a closed channel.
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete();
             }
