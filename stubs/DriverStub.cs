@@ -135,8 +135,9 @@ public sealed class DriverStub : IDisposable
     }
 
     /// <summary>
-    /// A deploy runs on a thread of its own: it blocks until a site has connected. What it throws
-    /// (the device's own Logout may pull the deployment from under it) is logged.
+    /// A deploy runs on a thread of its own: it blocks until a site has connected, a Logout stops
+    /// the connecting, or 30 s have passed. What it throws (the device's own Logout may pull the
+    /// deployment from under it) is logged.
     /// </summary>
     private void DeployOffThread(string deploymentJson, string p12, string ca)
     {

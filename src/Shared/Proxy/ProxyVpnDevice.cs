@@ -341,9 +341,15 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
         }
 
         // Setting _redeploying makes Restart back off and keeps VpnProxySiteClose from
-        // reconnecting. The finally resets it even if Redeploy throws.
+        // reconnecting. A deploy or restart already running is waited for first. The finally
+        // resets it even if Redeploy throws.
         lock (_redeployLock)
         {
+            while (_redeploying)
+            {
+                Monitor.Wait(_redeployLock);
+            }
+
             _redeploying = true;
         }
 
@@ -360,6 +366,7 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
             lock (_redeployLock)
             {
                 _redeploying = false;
+                Monitor.PulseAll(_redeployLock);
             }
         }
     }
@@ -379,11 +386,14 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
         
         // This locks the deployment's site list, the same object Logout locks while logging sites
         // out, so a send does not overlap that teardown. contract.SiteId is used as the site-name
-        // key, and the indexer throws if that site is not registered.
-        lock(_vpnDeployment.Sites){
-            VpnProxySite site = _vpnProxySites[contract.SiteId];
-            Debug.Log.Debug($"SendToServer / {site.Name} : {redactedMessage}");
-            result = site.SendTo(Utility.Json.Serializer.ToJson(contract.Message));
+        // key. Without a deployment or a registered site of that name nothing is sent.
+        Vpn.VpnDeployment? deployment = _vpnDeployment;
+        lock((object?)deployment?.Sites ?? _vpnProxySites){
+            if (_vpnProxySites.TryGetValue(contract.SiteId, out VpnProxySite? site))
+            {
+                Debug.Log.Debug($"SendToServer / {site.Name} : {redactedMessage}");
+                result = site.SendTo(Utility.Json.Serializer.ToJson(contract.Message));
+            }
         }
 
         if (!result)
@@ -432,6 +442,7 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
                 lock (_redeployLock)
                 {
                     _redeploying = false;
+                    Monitor.PulseAll(_redeployLock);
                 }
             }
         });
@@ -447,7 +458,11 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
             // Everything is cleared before the sites are torn down. ConnectSite threads then find
             // no deployment or credentials, and ReconnectSite returns early for any close that
             // follows.
-            _keepConnecting = false;
+            lock (_vpnProxySites)
+            {
+                _keepConnecting = false;
+            }
+
             _vpnDeployment = null;
             _p12 = null;
             _ca = null;
@@ -482,7 +497,10 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             // A policy PAC URL marked to persist stays set after logout. Otherwise the OS settings
@@ -562,10 +580,15 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
         // Connection attempts are enabled again after a previous Logout.
         _keepConnecting = true;
 
-        // Reset SdpProxy if sites are already deployed
+        // Reset SdpProxy if sites are already deployed, and close their tunnels
         if (_vpnProxySites.Count > 0)
         {
             SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+            foreach (VpnProxySite proxySite in _vpnProxySites.Values)
+            {
+                proxySite.CloseTunnel(false);
+            }
+
             _vpnProxySites.Clear();
         }
 
@@ -588,9 +611,10 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
         // the end of this method.
         _proxyPacUpdateDisabled = true;
 
-        // Blocks, polling every 500 ms, until at least one site has connected and registered.
-        // There is no timeout.
+        // Blocks, polling every 500 ms, until at least one site has connected and registered, a
+        // Logout stops the connecting, or 30 s (as long as one connect attempt may take) have passed.
         bool wait = true;
+        int waited = 0;
         do
         {
             lock (_vpnProxySites)
@@ -599,7 +623,14 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
             }
 
             Thread.Sleep(500);
-        } while (wait);
+            waited += 500;
+        } while (wait && _keepConnecting && waited < 30000);
+
+        if (_vpnDeployment == null)
+        {
+            _proxyPacUpdateDisabled = false;
+            return;
+        }
 
         bool isDnsSet = false;
         bool isDnsDomainSet = false;
@@ -821,9 +852,17 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
                     vpnCloseCallback, GCHandle.ToIntPtr(proxyHandle));
                 Debug.Log.Info("Site '" + site.Name + "' registered in SdpProxy");
 
-                // Redeploy polls this map, so adding to it ends the wait there.
+                // Redeploy polls this map, so adding to it ends the wait there. A Logout that ran
+                // during the connect has already torn the sites down, so this one is taken back.
                 lock (_vpnProxySites)
                 {
+                    if (!_keepConnecting)
+                    {
+                        SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
+                        site.CloseTunnel(false);
+                        return;
+                    }
+
                     _vpnProxySites[site.Name] = site;
                 }
 

@@ -861,7 +861,7 @@ namespace Shared.Proxy
                     fragment[2] = (byte)((fragment_len + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     fragment[3] = (byte)((fragment_len + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragment[4] = VpnSubTypeJsonRpc;
-                    fragment[5] = ZlibCompression;
+                    fragment[5] = message[4];
                     // Example: 150000 bytes go out as 65529, 65529 and 18942 bytes, announcing
                     // 84471, 18942 and 0 remaining.
                     var remaining_len = payload_len - pos - fragment_len;

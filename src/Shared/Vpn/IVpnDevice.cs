@@ -22,7 +22,7 @@ public interface IVpnDevice
     event OnProxyControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
 
     /// <summary>
-    /// Blocks until at least one site has connected.
+    /// Blocks until at least one site has connected, a Logout stops the connecting, or 30 s have passed.
     /// </summary>
     void Deploy(string deploymentJson, string p12, string ca);
 
