@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Program.Tests.TestSupport;
 using Microsoft.AspNetCore.Builder;
@@ -104,6 +105,26 @@ public class SignInTests
         await ui.InvokeAsync<object>("resume");
         await ui.InvokeAsync<object>("loginCredentials", "alice", "alice-password", false, false);
         await ui.StateAsync(state => state.PendingActions.Any(action => action.Type == "messageOfTheDay"));
+    }
+
+    [Fact]
+    public async Task DeviceClaimsChangedBeforeARefusedSignInIsTriedAgainLeaveTheRefusalShown()
+    {
+        string flag = Path.Combine(Directory.CreateTempSubdirectory("claims-").FullName, "flag");
+        using var controller = ControllerStub.Start(0, ControllerConfigs.With(config =>
+        {
+            config["licensedUsers"] = 0;
+            config["onDemandClaims"] = new JsonArray(new JsonObject { ["name"] = "flag", ["command"] = "fileExists", ["args"] = new JsonArray(flag) });
+        }));
+        await using ServiceRun run = await ServiceRun.StartAsync();
+        await using ServiceRun.Ui ui = await run.ConnectAsync();
+        await SignInAsync(ui, controller.ProfileUrl, "alice", "alice-password", state => LoginAction(state)?.ErrorCode == 402);
+        await ui.InvokeAsync<object>("removeLoginError");
+        await ui.StateAsync(state => LoginAction(state) is { ErrorMessage: null });
+
+        File.WriteAllText(flag, "");
+        await ui.InvokeAsync<object>("loginCredentials", "alice", "alice-password", false, false);
+        Assert.Equal(402, LoginAction(await ui.StateAsync(state => LoginAction(state)?.ErrorMessage != null)).ErrorCode);
     }
 
     [Fact]
