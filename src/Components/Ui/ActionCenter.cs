@@ -183,10 +183,10 @@ public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterCo
 
         Log.Debug($"Request new input for '{action.PrintClassName()}'");
 
-        await action.WaitForUserInputAsync().ConfigureAwait(false);
-
-        // The UI is notified only after the input wait has completed.
+        // The UI is notified before the input wait, so the prompt is shown while it waits.
         await NotifyActionUpdatedAsync(action).ConfigureAwait(false);
+
+        await action.WaitForUserInputAsync().ConfigureAwait(false);
     }
 
     public async Task RemoveRequestAsync(IAction action, bool silent = false)
