@@ -18,7 +18,7 @@ public class DeviceNetworkLogic(ITokenProvider tokenProvider, SiteStatusProvider
     private readonly ITokenProvider _TokenProvider = tokenProvider;
     private readonly SiteStatusProvider _SiteStatusProvider = siteStatusProvider;
     private readonly ISystemInformationProvider _SystemInformationProvider = systemInformationProvider;
-    private readonly RetryTimer _checkDeviceNetworkRetryTimer = new((TimePassed)NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
+    private readonly RetryTimer _checkDeviceNetworkRetryTimer = new(NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
     private bool _suspended = false;
     private HashSet<(string AdapterLower, string Ip)>? _adapterIps;
     /// <summary>
@@ -213,7 +213,7 @@ public class DeviceNetworkLogic(ITokenProvider tokenProvider, SiteStatusProvider
     private void ResetTimer()
     {
         _checkDeviceNetworkRetryTimer.Reset();
-        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer((TimePassed)3d);
+        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(3d);
     }
 
     /// <summary>

@@ -36,8 +36,8 @@ public class GatewayLogicFactory(ITextMessageCommunicationFactory vpnCommunicati
 
         ControlChannelFactory controlChannelFactory = new(entitlementToken.SiteInfo.ApiVersion, siteId, gatewayName, debugName, _CommunicationFactory, _RemedyConsumer, _SiteStatusProvider, _TokenProvider, clientAppSource, _LogPackageHandler);
         // Both timers start inactive; reconnect backs off from 1 to 30, reauthorize from 3 to 10.
-        RetryTimerIncreasing reconnectTimer = new((TimePassed)1d, (TimePassed)30d, RetryTimer.Behavior.Inactive);
-        RetryTimerIncreasing reauthorizeTimer = new((TimePassed)3d, (TimePassed)10d, RetryTimer.Behavior.Inactive);
+        RetryTimerIncreasing reconnectTimer = new(1d, 30d, RetryTimer.Behavior.Inactive);
+        RetryTimerIncreasing reauthorizeTimer = new(3d, 10d, RetryTimer.Behavior.Inactive);
         Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
         return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _TokenProvider, _DeviceTokenConsumer, reconnectTimer, reauthorizeTimer);
     }
