@@ -151,8 +151,7 @@ public class ControlChannelClientRpcService
             Debug.Log.Debug($"On Apps Update notification '{Utility.Json.Serializer.ToJson(apps)}'");
         }
 
-        var appsContract = new AppsContract { Apps = apps };
-        _receiver.HandleAppUpdate(appsContract);
+        _receiver.HandleAppUpdate(new AppsContract { Apps = apps });
     }
 
     [JsonRpcMethod("send-logs", UseSingleObjectParameterDeserialization = true)]

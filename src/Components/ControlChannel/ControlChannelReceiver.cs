@@ -134,9 +134,8 @@ public class ControlChannelReceiver : IControlChannelRemedyEvents
             Log.Warn(_debugName.CreateCallerLog($"Could not find entitlement for site with id '{_siteId}'"));
             return;
         }
-        var siteInfo = token.SiteInfo;
         // The whole app list is replaced, so apps absent from the update disappear.
-        _clientAppSource.ClientApps = Logic.Components.ClientApps.ClientAppParser.ParseSiteApps(siteInfo.Name, appsContract);
+        _clientAppSource.ClientApps = Logic.Components.ClientApps.ClientAppParser.ParseSiteApps(token.SiteInfo.Name, appsContract);
     }
 
     public void HandleSendLogs(string id, string hostname)

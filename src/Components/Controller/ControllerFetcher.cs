@@ -497,8 +497,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // Escaping keeps characters such as '/' or '?' in the name inside a single path
                 // segment.
-                var data = Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null);
-                return data;
+                return Request<ProviderNameObject, object>($"GET:{UriProviderNames}{Uri.EscapeDataString(name)}", null);
             }
             catch (HttpNotFoundException)
             {
@@ -511,8 +510,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                var data = Request<ProviderNameObject, object>($"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString())}", null);
-                return data;
+                return Request<ProviderNameObject, object>($"GET:{UriProviderNamesId}{Uri.EscapeDataString(id.ToString())}", null);
             }
             catch (Exception e) when (e is HttpNotFoundException || e is System.IO.IOException)
             {

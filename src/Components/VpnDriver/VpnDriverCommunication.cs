@@ -42,9 +42,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public VpnDriverCommunication(ITextCommunicationFactory vpnDriverCommunicationFactory)
         {
-            var rpcService = new VpnDriverRpcService(this);
-
-            _rpc = new VpnRpc(rpcService, vpnDriverCommunicationFactory);
+            _rpc = new VpnRpc(new VpnDriverRpcService(this), vpnDriverCommunicationFactory);
             _rpc.OnDisconnected += HandleDisconnect;
 
             // This is checked once, at construction. _isMultiClient stays false unless the filter
@@ -140,10 +138,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         public void SetLogLevel(LogLevel logLevel)
         {
             Log.Trace("setloglevel");
-            var logLevelStr = logLevel.ToString();
             // The driver answers 0 on success. A remote error goes to OnError and also yields 0
             // here, so it does not throw this exception.
-            if (SendRequest<int>("setloglevel", logLevelStr) != 0)
+            if (SendRequest<int>("setloglevel", logLevel.ToString()) != 0)
             {
                 throw new OperationFailedException("Couldn't set loglevel");
             }
