@@ -136,7 +136,7 @@ public class SessionCollectionLogic : IAsyncDisposable
       /// <summary>
       /// Gets the smallest <see cref="ISessionLogic.UnavailableAt"/> of all sessions with the same <see cref="ISessionLogic.Profile"/> group.
       /// </summary>
-      public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+      public DateTimeOffset GetFirstUnavailableAtInGroup()
       {
             // Assumes a current session with a profile; a null current session throws here.
             Profile profile = CurrentSessionLogic!.Profile!;

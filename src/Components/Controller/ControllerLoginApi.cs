@@ -305,13 +305,13 @@ public class ControllerLoginApi(
 
         try
         {
-            PostAuthenticationResponse? respone = await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider!,
+            PostAuthenticationResponse? response = await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider!,
                                                                                        loginData.OnBoardingOtpSeed!,
                                                                                        otp,
                                                                                        isCanceled).ConfigureAwait(false);
 
             // The response may be null here, and in that case no password warning is added.
-            AddPasswordWarningUserActionIfNeeded(loginData, respone?.PasswordWarning);
+            AddPasswordWarningUserActionIfNeeded(loginData, response?.PasswordWarning);
 
             await RetrieveEntitlementTokenAsync(loginData).ConfigureAwait(false);
             await UpdateVpnTokenAsync().ConfigureAwait(false);

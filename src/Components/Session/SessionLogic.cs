@@ -795,7 +795,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         Log.Info($"Collective failover triggered.");
         // DateTimeOffset subtraction compares instants, so using Now against UtcNow stamps is
         // consistent.
-        var unavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+        var unavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
         var minutesUnavailableInGroup = (DateTimeOffset.Now - unavailableAt).TotalMinutes;
         var delayRetryForGroupMinutes = 1;
 

@@ -680,11 +680,11 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
                 {
                     // For IPv6, the server ends at the first '.' after the prefix. Example:
                     // "dns.server.fd00::53.corp" gives server "fd00::53" and domain "corp".
-                    int nextColon = dnsDomain.IndexOf('.', startIndex);
-                    if (nextColon != -1)
+                    int nextDot = dnsDomain.IndexOf('.', startIndex);
+                    if (nextDot != -1)
                     {
-                        dnsDomainI = dnsDomain.Substring(nextColon + 1);
-                        dnsServerI = dnsDomain.Substring(startIndex, nextColon - startIndex);
+                        dnsDomainI = dnsDomain.Substring(nextDot + 1);
+                        dnsServerI = dnsDomain.Substring(startIndex, nextDot - startIndex);
                         dnsDomainsI.Add(dnsDomain);
                     }
                     else
@@ -940,42 +940,42 @@ public class ProxyVpnDevice : Shared.Vpn.IVpnDevice
     /// The route must be "address/mask". Without a '/', indexing ipMask[1] throws. ConnectSite
     /// calls this for IPv6 routes too. Nothing happens when there is no native proxy.
     /// </summary>
-    public void AddSiteRoute(long siteId, string routeIp4)
+    public void AddSiteRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] ipMask = routeIp4.Split('/');
-            Debug.Log.Debug($"Adding route {routeIp4} through site {siteId}");
+            string[] ipMask = route.Split('/');
+            Debug.Log.Debug($"Adding route {route} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, ipMask[0], ipMask[1], siteId);
         }
     }
     
-    public void AddSiteExcludedRoute(long siteId, string routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] ipMask = routeIp4.Split('/');
-            Debug.Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+            string[] ipMask = route.Split('/');
+            Debug.Log.Debug($"Adding Excluded route {route} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, ipMask[0], ipMask[1], siteId);
         }
     }
     
-    public void RemoveSiteRoute(long siteId, string routeIp4)
+    public void RemoveSiteRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] ipMask = routeIp4.Split('/');
-            Debug.Log.Debug($"Removing route {routeIp4} from site {siteId}");
+            string[] ipMask = route.Split('/');
+            Debug.Log.Debug($"Removing route {route} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, ipMask[0], ipMask[1], siteId);
         }
     }
     
-    public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] ipMask = routeIp4.Split('/');
-            Debug.Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+            string[] ipMask = route.Split('/');
+            Debug.Log.Debug($"Removing Excluded route {route} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, ipMask[0], ipMask[1], siteId);
         }
     }
