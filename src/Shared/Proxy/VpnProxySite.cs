@@ -677,7 +677,7 @@ namespace Shared.Proxy
                             return;
                         }
                     }
-                    Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + 1 + fragmentPacketPos, payloadLen);
+                    Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentPacketPos, payloadLen);
                     fragmentPacketPos += payloadLen;
                     if (fragmentPacketPos == fragmentTotalLength)
                     {
@@ -689,7 +689,7 @@ namespace Shared.Proxy
                         fragmentPacket[CTRL_MSG_HDR_SIZE] = fragmentCompression;
                         // Recursion! We should only have one supported level of fragmentation, so that
                         // calling with checkHeader=false is safe...
-                        HandleControlPacket(fragmentPacket, CTRL_MSG_HDR_SIZE + 1 + (int)fragmentTotalLength, checkHeader: false);
+                        HandleControlPacket(fragmentPacket, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (int)fragmentTotalLength, checkHeader: false);
                         // Reassembly state is cleared only after the complete message has been
                         // handled.
                         fragmentPacketPos = 0;
