@@ -65,8 +65,6 @@ public class UiActionContract
             ErrorMessage = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message,
             ErrorCode = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Code ?? 0,
             Seed = (action as OtpAction)?.Seed ?? (action as LoginMfaAction)?.Seed,
-
-    /// <summary>
             Certificates = (action as CertificateLoginAction)?.Certificates?.ToDictionary(certificate => certificate.Id, certificate => certificate.Name),
             ShowPinUi = (action as CertificateLoginAction)?.ShowPinUi ?? false,
             LoginInProgress = (action as ExternalLoginAction)?.LoginInProgress ?? false,
